@@ -1,0 +1,233 @@
+using valranix.Entities.Reporting;
+using ValraNix.API.Entities;
+using ValraNix.API.Entities.Reporting;
+using ValraNix.API.Procesors.Report;
+using log4net;
+using MongoDB.Driver;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using static ValraNix.API.Services.ReportService;
+
+namespace ValraNix.API.Services
+{
+    public class ReportWebService
+    {
+        private MongoContext _mongoContext;
+
+        private static readonly ILog _log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
+
+        public ReportWebService()
+        {
+            _mongoContext = new MongoContext();
+        }
+
+        public List<CallTypeInGranularity> GetNumberOfCalls(string tenantId, ReportHelper.Granularity granularity, DateTime start, DateTime end, string operatorFilter, string groupFilter, ReportServiceBase reportServiceBase)
+        {
+            List<ConsoleEventWeb> initializedWeb = (reportServiceBase).initializedWeb;
+            if (initializedWeb.Count == 0)
+            {
+                return new List<CallTypeInGranularity>();
+            }
+            List<ConsoleEventWeb> answered = (reportServiceBase).answeredWeb;
+            List<ConsoleEventWeb> ringing = (reportServiceBase).ringingWeb;
+            List<ConsoleEventWeb> ended = (reportServiceBase).endedWeb;
+            List<CallTypeInGranularity> callTypeList = new List<CallTypeInGranularity>();
+
+            FilterDefinitionBuilder<ConsoleEventWeb> b = Builders<ConsoleEventWeb>.Filter;
+            FilterDefinition<ConsoleEventWeb> filterParked = reportServiceBase.baseFilterWeb & b.Eq(foo => foo.CallEventType, ConnectionStateWeb.ConnectionState_Parked);
+            List<ConsoleEventWeb> listParked = _mongoContext.ConsoleEventWeb.Find(filterParked).ToList();
+            FilterDefinition<ConsoleEventWeb> filterConsult = reportServiceBase.baseFilterWeb & b.Eq(foo => foo.CallEventType, ConnectionStateWeb.ConnectionState_Partially_Connected);
+            List<ConsoleEventWeb> listConsult = _mongoContext.ConsoleEventWeb.Find(filterConsult).ToList();
+            FilterDefinition<ConsoleEventWeb> filterHoldResume = reportServiceBase.baseFilterWeb & b.Eq(foo => foo.CallEventType, ConnectionStateWeb.ConnectionState_Held);
+            List<ConsoleEventWeb> listHold = _mongoContext.ConsoleEventWeb.Find(filterHoldResume).ToList();
+            FilterDefinition<ConsoleEventWeb> filterTransfer = reportServiceBase.baseFilterWeb & b.Eq(foo => foo.CallEventType, ConnectionStateWeb.ConnectionState_Transferred);
+            List<ConsoleEventWeb> listTransfer = _mongoContext.ConsoleEventWeb.Find(filterTransfer).ToList();
+            string time = "";
+            if (initializedWeb.Count <= 0)
+            {
+                _log.Debug("There is no calls");
+                return callTypeList;
+            }
+            List<int> idList = new List<int>();
+            DateTime timeStart = new DateTime();
+            DateTime timeEnd = new DateTime();
+            ConsoleEventWeb de = initializedWeb.First();
+            time = ReportHelper.CallDateBaseOnGranularityWeb(granularity, de);
+
+            callTypeList = CallTrendsProcessor.ProcessCallTrendsWeb(tenantId, granularity, operatorFilter, groupFilter, idList, time, timeStart, timeEnd, initializedWeb, answered, ringing, listConsult, listParked, listHold, listTransfer, ended);
+            return callTypeList;
+        }
+
+        public List<NumberOfCallsByTime> ConvertWebToFinalCountReport(ReportServiceBase reportServiceBase, List<CallTypeInGranularity> callsByGran, ReportHelper.Granularity gran)
+        {
+            List<NumberOfCallsByTime> finalList = new List<NumberOfCallsByTime>();
+            IEnumerable<IGrouping<string, CallTypeInGranularity>> callsGroupWeb = callsByGran.GroupBy(c => c.Granularity);
+            IEnumerable<NumberOfCallsByTime> callByGranularity = callsGroupWeb.Select(c => new NumberOfCallsByTime
+            {
+                AmountOfCalls = c.Count(c => c.CallType.Equals(WebCallType.Call)),
+                AmountOfConsultTransferred = c.Count(c => c.CallType.Equals(WebCallType.Consult)),
+                AmountOfHold = c.Count(c => c.CallType.Equals(WebCallType.Hold)),
+                AmountOfParked = c.Count(c => c.CallType.Equals(WebCallType.Parked)),
+                AmountOfTransferred = c.Count(c => c.CallType.Equals(WebCallType.Transferred)),
+                Time = c.First().Granularity,
+                AvgHold = c.Where(c => c.CallType.Equals(WebCallType.Hold)).Average(c => (double?)c.CallDuration).GetValueOrDefault()
+            });
+
+            foreach (NumberOfCallsByTime cbt in callByGranularity)
+            {
+                finalList.Add(cbt);
+            }
+
+            return finalList;
+        }
+
+        public List<NumberOfCallsByTime> MergeWebAndDesktop(List<NumberOfCallsByTime> web, List<NumberOfCallsByTime> desk)
+        {
+            List<NumberOfCallsByTime> toRemove = new List<NumberOfCallsByTime> { };
+            List<NumberOfCallsByTime> toRemoveW = new List<NumberOfCallsByTime> { };
+            List<NumberOfCallsByTime> argh = new List<NumberOfCallsByTime>();
+            foreach (NumberOfCallsByTime c in web)
+            {
+                foreach (NumberOfCallsByTime p in desk)
+                {
+                    if (c.Time.Equals(p.Time))
+                    {
+                        NumberOfCallsByTime merged = new NumberOfCallsByTime();
+                        merged.AmountOfCalls = c.AmountOfCalls + p.AmountOfCalls;
+                        merged.AmountOfConsultTransferred = c.AmountOfConsultTransferred + p.AmountOfConsultTransferred;
+                        merged.AmountOfHold = c.AmountOfHold + p.AmountOfHold;
+                        merged.AmountOfParked = c.AmountOfParked + p.AmountOfParked;
+                        merged.AmountOfTransferred = c.AmountOfTransferred + p.AmountOfTransferred;
+                        merged.AvgHold = (double)(c.AvgHold + p.AvgHold) / 2;
+                        merged.Time = c.Time;
+
+                        toRemove.Add(c);
+                        toRemoveW.Add(p);
+                        argh.Add(merged);
+                        break;
+                    }
+                }
+            }
+
+            foreach (NumberOfCallsByTime n in toRemove)
+            {
+                web.Remove(n);
+            }
+            foreach (NumberOfCallsByTime n in toRemoveW)
+            {
+                desk.Remove(n);
+            }
+            argh = argh.Concat(web).Concat(desk).ToList();
+            argh.Sort();
+            return argh;
+        }
+
+        public List<ReportSummaryByNumberOutbound> MergeWebAndDesktopSummaryByNumbers(List<ReportSummaryByNumberOutbound> web, List<ReportSummaryByNumberOutbound> desk)
+        {
+            List<ReportSummaryByNumberOutbound> toRemove = new List<ReportSummaryByNumberOutbound>();
+            List<ReportSummaryByNumberOutbound> toRemoveW = new List<ReportSummaryByNumberOutbound>();
+            List<ReportSummaryByNumberOutbound> argh = new List<ReportSummaryByNumberOutbound>();
+            foreach (ReportSummaryByNumberOutbound c in web)
+            {
+                foreach (ReportSummaryByNumberOutbound p in desk)
+                {
+                    if (c.CalledNumber.Equals(p.CalledNumber))
+                    {
+                        if (c.CallType.Equals(p.CallType))
+                        {
+                            ReportSummaryByNumberOutbound merged = new ReportSummaryByNumberOutbound();
+                            merged.TotalCallDuration = p.TotalCallDuration + c.TotalCallDuration;
+                            merged.AvgCallsDuration = (double)(p.AvgCallsDuration + c.AvgCallsDuration) / 2;
+                            merged.AvgCallsPerRange = (double)(p.AvgCallsPerRange + c.AvgCallsPerRange) / 2;
+                            merged.CallType = p.CallType;
+                            merged.TotalCalls = p.TotalCalls + c.TotalCalls;
+                            merged.CalledNumber = p.CalledNumber;
+
+                            toRemove.Add(c);
+                            toRemoveW.Add(p);
+                            argh.Add(merged);
+                            break;
+                        }
+                    }
+                }
+            }
+
+            foreach (ReportSummaryByNumberOutbound n in toRemove)
+            {
+                web.Remove(n);
+            }
+            foreach (ReportSummaryByNumberOutbound n in toRemoveW)
+            {
+                desk.Remove(n);
+            }
+            IEnumerable<ReportSummaryByNumberOutbound> combined = argh.Concat(web).Concat(desk);
+            argh = combined.OrderBy(c => c.CalledNumber).ToList();
+            return argh;
+        }
+
+        public List<ReportSummaryByNumberOutbound> GetSummaryReportByNumberWeb(DateTime start, DateTime endTime, string operatorFilter, string tenantId, string groupFilter, Range range)
+        {
+            ReportServiceBase reportServiceBase = new ReportServiceBase(tenantId, operatorFilter, groupFilter, start, endTime);
+            List<ConsoleEventWeb> initialized = reportServiceBase.initializedWeb;
+            List<ConsoleEventWeb> answered = reportServiceBase.answeredWeb;
+            List<ConsoleEventWeb> ended = reportServiceBase.endedWeb;
+            List<ConsoleEventWeb> ringing = reportServiceBase.ringingWeb;
+            List<int> idList = new List<int>();
+            List<ReportSummaryByNumberOutbound> finalReport = new List<ReportSummaryByNumberOutbound>();
+            foreach (ConsoleEventWeb c in initialized.Where(c => !idList.Contains(c.CiscoCallId)))
+            {
+                idList.Add(c.CiscoCallId);
+                ConsoleEventWeb endedCall = ended.Find(foo => foo.CiscoCallId == c.CiscoCallId && foo.OperatorId == c.OperatorId);
+                ConsoleEventWeb answer = ringing.Find(foo => foo.CiscoCallId == c.CiscoCallId && foo.OperatorId == c.OperatorId);
+                ConsoleEventWeb answerCom = answered.Find(foo => foo.CiscoCallId == c.CiscoCallId && foo.OperatorId == c.OperatorId);
+                if (endedCall != null)
+                {
+                    ReportSummaryByNumberOutbound temp = new ReportSummaryByNumberOutbound();
+                    ConnectionDirection connectionDirection = ConnectionDirection.OUTGOING;
+                    if (connectionDirection.Equals(c.Direction))
+                        temp.CallType = "Sortant";
+                    else
+                    {
+                        connectionDirection = ConnectionDirection.INCOMING;
+                        if (connectionDirection.Equals(c.Direction))
+                            temp.CallType = "Entrant";
+                    }
+                    if (answer != null && answerCom == null)
+                        temp.CallType = "Manqué";
+                    temp.CalledNumber = c.CalledAddress ?? "inconnu";
+                    DateTime ha = endedCall.Start;
+                    TimeSpan time = ha.Subtract(c.Start);
+                    double timeD = time.TotalSeconds;
+                    var b = finalReport.FirstOrDefault(g => g.CalledNumber.Equals(temp.CalledNumber) && temp.CallType.Equals(g.CallType));
+                    if (b != null)
+                    {
+                        b.TotalCalls = b.TotalCalls + 1;
+                        int rangeQ = 0;
+                        if (range.Equals(Range.Last30Days))
+                            rangeQ = 30;
+                        if (range.Equals(Range.Last3Month))
+                            rangeQ = 365;
+                        if (range.Equals(Range.Last4Weeks))
+                            rangeQ = 84;
+                        if (range.Equals(Range.Last24Hours))
+                            rangeQ = 1;
+                        b.AvgCallsPerRange = (double)b.TotalCalls / rangeQ;
+                        b.TotalCallDuration = b.TotalCallDuration + timeD;
+                        b.AvgCallsDuration = (((double)b.AvgCallsDuration * (b.TotalCalls - 1)) / b.TotalCalls) + timeD / b.TotalCalls;
+                    }
+                    else
+                    {
+                        temp.TotalCalls = temp.TotalCalls + 1;
+                        temp.TotalCallDuration = timeD;
+                        temp.AvgCallsPerRange = 1;
+                        temp.AvgCallsDuration = timeD;
+                        finalReport.Add(temp);
+                    }
+                }
+            }
+            return finalReport;
+        }
+    }
+}

@@ -1,0 +1,183 @@
+using System;
+using System.Collections.Generic;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Threading.Tasks;
+
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.Authorization;
+
+using Quartz;
+using Quartz.Impl;
+using Quartz.Impl.Matchers;
+
+//For Log Data
+using log4net;
+using System.Reflection;
+using ValraNix.API.Entities;
+
+namespace ValraNix.API.Jobs
+{
+    public class JobScheduler
+    {
+
+        private static readonly ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
+
+        public static StdSchedulerFactory SchedulerFactory;
+        public static IScheduler scheduler;
+
+        private static JobScheduler instance;
+        private static string Daily;
+        private static string Weekly;
+        private static string Monthly;
+
+        private JobScheduler() {
+            SchedulerFactory = new StdSchedulerFactory();
+        }
+        public static async Task<JobScheduler> GetInstance() {
+            if(instance == null) {
+                instance = new JobScheduler();
+            }
+
+            scheduler = await SchedulerFactory.GetScheduler();
+
+            return instance;
+        }
+
+        public async void List() {
+            IReadOnlyCollection<string> jobGroupNames = await scheduler.GetJobGroupNames();
+
+            try {
+                foreach (string group in jobGroupNames) {
+                    GroupMatcher<JobKey> groupMatcher = Quartz.Impl.Matchers.GroupMatcher<JobKey>.GroupContains(group);
+
+                    IReadOnlyCollection<JobKey> jobKeys = await scheduler.GetJobKeys(groupMatcher);
+
+                    foreach (var jobKey in jobKeys) {
+                        var detail = await scheduler.GetJobDetail(jobKey);
+
+                        var triggers = await scheduler.GetTriggersOfJob(jobKey);
+                        foreach (ITrigger trigger in triggers) {
+                            log.Info(DateTime.UtcNow.ToString() + " - Job Key: " + group + "." + jobKey.Name + " with Description " + detail.Description + " with Trigger: " + trigger.Key.Name + " in Trigger group: " + trigger.Key.Group + " of type " + trigger.GetType().Name + " with State: " + await scheduler.GetTriggerState(trigger.Key));
+
+                            DateTimeOffset? nextFireTime = trigger.GetNextFireTimeUtc();
+
+                            if (nextFireTime != null) {
+                                log.Info(DateTime.UtcNow.ToString() + " - Next Fire Time: " + nextFireTime.Value.LocalDateTime.ToString());
+                            }
+                            DateTimeOffset? previousFireTime = trigger.GetPreviousFireTimeUtc();
+
+                            if (previousFireTime != null) {
+                                log.Info(DateTime.UtcNow.ToString() + " - Previous Fire Time: " + previousFireTime.Value.LocalDateTime.ToString());
+                            }
+                        }
+                    }
+                }
+            } catch(Exception e) {
+                log.Error("Exception: " + e.ToString());
+            }
+        }
+
+        public async void Delete(Entities.Schedule schdl) {
+            var jobKey = new JobKey(schdl.Name+schdl.identifier, schdl.groupJobName);
+
+            await scheduler.DeleteJob(jobKey);
+        }
+        public async void Reschedule(Entities.Schedule schdl) {
+            try {
+
+                var sched = BuildSchedule(schdl);
+
+                var trigger = TriggerBuilder.Create()
+                    .WithIdentity(schdl.Name+"Trigger", schdl.groupName)
+                    .StartNow()
+                    .WithSchedule(sched)
+                    .ForJob(schdl.Name+schdl.identifier, schdl.groupJobName)
+                    .Build();
+
+                var oldTrigger = new TriggerKey(schdl.Name+"Trigger", schdl.groupName);
+
+                if (await scheduler.RescheduleJob(oldTrigger, trigger) != null) {
+                    log.Info(DateTime.UtcNow.ToString() + " - Rescheduling of Job: " + schdl.Name + " has been completed");
+                } else {
+                    log.Error(DateTime.UtcNow.ToString() + " - Rescheduling of Job: " + schdl.Name + " has failed");
+                }
+
+            } catch (Exception e) {
+                log.Error("Exception: " + e.ToString());
+            }
+        }
+        public async void Create(Entities.Schedule schdl) {
+            try {
+                await scheduler.Start();
+
+                var sched = BuildSchedule(schdl);
+
+                IJobDetail job = null;
+                JobBuilder builder = null;
+
+                if(schdl.GetType() == typeof(Entities.BackupSchedule)) {
+                    builder = JobBuilder.Create<BackupsJob>();
+                }
+                if(schdl.GetType() == typeof(Entities.JobSync)) {
+                    builder = JobBuilder.Create<JobSyncJob>();
+                }
+
+                if (builder != null) {
+                    job = builder
+                    .WithIdentity(schdl.Name+schdl.identifier, schdl.groupJobName)
+                    .UsingJobData("scheduleID", schdl.Id)
+                    .Build();
+                }
+
+                if (job != null) {
+
+                    var trigger = TriggerBuilder.Create()
+                        .WithIdentity(schdl.Name+"Trigger", schdl.groupName)
+                        .StartNow()
+                        .WithSchedule(sched)
+                        .ForJob(schdl.Name+schdl.identifier, schdl.groupJobName)
+                        .Build();
+
+                    await JobScheduler.scheduler.ScheduleJob(job, trigger);
+                    log.Info(DateTime.UtcNow.ToString() + " - Scheduling of Job: " + schdl.Name+schdl.identifier +" has been created");
+                } else {
+                    log.Error(DateTime.UtcNow.ToString() + " - Scheduling of Job: " + schdl.Name+schdl.identifier +" hasn't been created because it did not exit");
+                }
+            } catch (Exception e) {
+                log.Error("Exception: " + e.ToString());
+            }
+        }
+
+        private CronScheduleBuilder BuildSchedule(Entities.Schedule c) {
+            var day = new DayOfWeek();
+            int dayofmonth = 0;
+            DateTime DateMod = new DateTime();
+            CronScheduleBuilder result = null;
+            DateTime ts = c.nextBackupDate;
+
+            ts = ts.ToLocalTime();
+            day = ts.DayOfWeek;
+
+            ts = c.nextBackupDate;
+            ts = ts.ToLocalTime();
+            dayofmonth = ts.Day;
+
+            ts = c.nextBackupDate;
+            DateMod = ts.ToLocalTime();
+
+            if (Daily.Equals(c.frequency)) {
+                log.Info("The first task will be at: " + DateMod.Hour + ":" + DateMod.Minute);
+                result = CronScheduleBuilder.DailyAtHourAndMinute(DateMod.Hour, DateMod.Minute);
+            } else if (Weekly.Equals(c.frequency)) {
+                log.Info("The first weekly task will be at: " + DateMod.Hour + ":" + DateMod.Minute);
+                result = CronScheduleBuilder.WeeklyOnDayAndHourAndMinute(day, DateMod.Hour, DateMod.Minute);
+            } else if (Monthly.Equals(c.frequency)) {
+                log.Info("The first monthly task will be at: " + DateMod.Hour + ":" + DateMod.Minute);
+                result = CronScheduleBuilder.MonthlyOnDayAndHourAndMinute(dayofmonth, DateMod.Hour, DateMod.Minute);
+            }
+
+            return result;
+        }
+    }
+}

@@ -1,0 +1,6 @@
+namespace ValraNix.API.Entities
+{
+    public class AvailableUpdatesResponse : ResponseData<AvailableUpdate>
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace ValraNix.API.Jobs
+{
+    public class ReporterCallsByOperatorJob
+    {
+    }
+}

@@ -1,0 +1,105 @@
+using ValraNix.API.Entities;
+using ValraNix.API.Models;
+using ValraNix.API.Services;
+using log4net;
+using Quartz;
+using System;
+using System.Data;
+using System.Diagnostics;
+using System.Reflection;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading.Tasks;
+
+namespace ValraNix.API.Jobs
+{
+    public class JobSyncJob : IJob
+    {
+        private static readonly log4net.ILog log = log4net.LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
+
+        /**
+         * * Within high availability this job is only executed on the master or on the primary container
+         */
+        public Task Execute(IJobExecutionContext context)
+        {
+            bool isPrimaryOnLoadBalancer = false;
+            if (HighAvailabilityService.IsPartOfHa())
+            {
+                bool isMaster = HighAvailabilityService.IsMaster();
+                isPrimaryOnLoadBalancer = HighAvailabilityService.IsPrimaryOnLoadBalancer();
+                log.Debug("-> Is this SELVEDEX master: " + isMaster.ToString());
+                if (isMaster | isPrimaryOnLoadBalancer)
+                {
+                    log.Debug("-> This SELVEDEX is master or primary, so it will run the 'JobSyncJob'");
+                    Run(context);
+                }
+            } else
+            {
+                log.Debug("-> This SELVEDEX is not part of high availability, so it will run the 'JobSyncJob'");
+                Run(context);
+            }
+
+            return Task.CompletedTask;
+        }
+
+        private static void Run(IJobExecutionContext c)
+        {
+            JobSync job_sync = null;
+            string jobHash = "";
+            log.Debug("Job '" + c.JobDetail.Key + "' was shoot at " + c.NextFireTimeUtc.ToString());
+
+            var data = c.JobDetail.JobDataMap;
+            jobHash = data.GetString("jobSyncHash");
+
+            job_sync = JobSyncModel.GetInstance().GetJobSync(jobHash);
+            if (job_sync == null)
+            {
+                return;
+            }
+
+            job_sync.nextBackupDate = c.NextFireTimeUtc.Value.UtcDateTime;
+
+            if (job_sync.file != null && !job_sync.file.Equals(""))
+            {
+                try
+                {
+                    string result = "";
+                    using (Process p = new Process())
+                    {
+                        p.StartInfo.FileName = job_sync.file;
+                        p.StartInfo.RedirectStandardOutput = true;
+                        p.StartInfo.RedirectStandardError = true;
+                        p.StartInfo.UseShellExecute = false;
+                        p.Start();
+                        result += p.StandardOutput.ReadToEnd();
+                        result += p.StandardError.ReadToEnd();
+                        p.WaitForExit();
+                    }
+                    if (result != null)
+                    {
+                        result = Regex.Replace(result, @"<[^>]*>", String.Empty);
+                    }
+
+                    job_sync.status = JobErrorStatus.SUCCESSFULLY_EXECUTED;
+                    job_sync.statusDescription = "Job executed successfully";
+                    log.Info("Job run successfully");
+                }
+                catch (Exception e)
+                {
+                    job_sync.status = JobErrorStatus.FAIL_EXECUTED;
+                    job_sync.statusDescription = "Exception -> (" + e.Message + ") - Execution file not found found";
+                    log.Error("Exception -> (" + e.Message + ") - Executing job '" + c.JobDetail.Key + "' for the " + c.NextFireTimeUtc.ToString());
+                }
+            }
+            else
+            {
+                job_sync.status = JobErrorStatus.FAIL_EXECUTED;
+                job_sync.statusDescription = "Execution file not found found";
+                log.Error("No file to run for the job '" + c.JobDetail.Key + "' for the " + c.NextFireTimeUtc.ToString());
+            }
+
+            JobSyncModel.GetInstance().UpdateJobSync(job_sync.Id, job_sync, true);
+           
+        }
+    }
+}

@@ -1,0 +1,6 @@
+namespace ValraNix.API.Services
+{
+    public class ProviderService
+    {
+    }
+}
