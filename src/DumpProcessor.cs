@@ -1,4 +1,3 @@
-using ValraNix.API.Configuration;
 using ValraNix.API.Entities;
 using ValraNix.API.Entities.Reporting;
 using ValraNix.API.Models;

@@ -191,7 +191,7 @@ namespace ValraNix.API.Jobs
 
             try
             {
-                List<User> users = UserModel.GetInstance().GetAllUsers();
+                IList<User> users = UserModel.GetInstance().GetAllUsers();
                 foreach (var user in users)
                 {
                     bool correctDecrypt = false;
@@ -321,7 +321,7 @@ namespace ValraNix.API.Jobs
 
             try
             {
-                List<LdapConfig> ldapConfigs = LdapConfigModel.GetInstance().GetLdapConfigs();
+                IList<LdapConfig> ldapConfigs = LdapConfigModel.GetInstance().GetLdapConfigs();
                 foreach (var ldapConfig in ldapConfigs)
                 {
                     bool correctDecrypt = false;
@@ -408,7 +408,7 @@ namespace ValraNix.API.Jobs
 
             try
             {
-                List<Group> groups = GroupModel.GetInstance().GetGroups();
+                IList<Group> groups = GroupModel.GetInstance().GetGroups();
                 foreach (var group in groups)
                 {
                     bool correctDecrypt = false;
@@ -464,7 +464,7 @@ namespace ValraNix.API.Jobs
 
             try
             {
-                List<Configuration> configurations = ConfigurationModel.GetInstance().GetAllConfigurations();
+                IList<ValraNix.API.Entities.Configuration> configurations = ConfigurationModel.GetInstance().GetAllConfigurations();
                 foreach (var conf in configurations)
                 {
                     bool correctDecrypt = false;

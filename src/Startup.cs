@@ -29,7 +29,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;
 using Quartz;
 using Quartz.Impl;
-using Name = valranix.Entities.Name;
 using Property = valranix.Entities.Property;
 using valranix.Services;
 
@@ -163,7 +162,7 @@ namespace valranix
                 log.Debug((object)"********** START REMOVE OLDER EVENTS JOB **********");
                 RemoveOlderEvents();
 
-                var migration = MigrationsModel.GetInstance().GetMigrationByName("cbe7c904-c9cd-5a1b-9a87-912633a52e38");
+                var migration = MigrationsModel.GetInstance().GetMigrationByName("ConfigsToGroupsMigration");
 
                 if (migration == null)
                 {

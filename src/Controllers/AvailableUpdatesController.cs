@@ -7,6 +7,7 @@ using System.Configuration;
 using System.Linq;
 using System.Reflection;
 using System.Text.RegularExpressions;
+using Group = ValraNix.API.Entities.Group;
 
 namespace ValraNix.API.Controllers
 {

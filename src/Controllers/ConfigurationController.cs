@@ -18,7 +18,6 @@ using System.Net.Http.Headers;
 using valranix.Services;
 using System.Linq;
 using valranix.Entities;
-using valranix.Services.jtapiSyncEvents;
 using log4net;
 using log4net.Appender;
 using ValraNix.API.Services.security;

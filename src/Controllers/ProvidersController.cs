@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using ValraNix.API.Attributes;
 using ValraNix.API.Entities;
 using ValraNix.API.Models;
 using ValraNix.API.Services;

@@ -27,9 +27,10 @@ namespace ValraNix.API.Jobs
         public static IScheduler scheduler;
 
         private static JobScheduler instance;
-        private static string Daily;
-        private static string Weekly;
-        private static string Monthly;
+        // Backup schedules say "frequencyDaily", job-sync schedules "daily"; both end with these.
+        private static string Daily = "daily";
+        private static string Weekly = "weekly";
+        private static string Monthly = "monthly";
 
         private JobScheduler() {
             SchedulerFactory = new StdSchedulerFactory();
@@ -166,13 +167,13 @@ namespace ValraNix.API.Jobs
             ts = c.nextBackupDate;
             DateMod = ts.ToLocalTime();
 
-            if (Daily.Equals(c.frequency)) {
+            if (c.frequency != null && c.frequency.EndsWith(Daily, StringComparison.OrdinalIgnoreCase)) {
                 log.Info("The first task will be at: " + DateMod.Hour + ":" + DateMod.Minute);
                 result = CronScheduleBuilder.DailyAtHourAndMinute(DateMod.Hour, DateMod.Minute);
-            } else if (Weekly.Equals(c.frequency)) {
+            } else if (c.frequency != null && c.frequency.EndsWith(Weekly, StringComparison.OrdinalIgnoreCase)) {
                 log.Info("The first weekly task will be at: " + DateMod.Hour + ":" + DateMod.Minute);
                 result = CronScheduleBuilder.WeeklyOnDayAndHourAndMinute(day, DateMod.Hour, DateMod.Minute);
-            } else if (Monthly.Equals(c.frequency)) {
+            } else if (c.frequency != null && c.frequency.EndsWith(Monthly, StringComparison.OrdinalIgnoreCase)) {
                 log.Info("The first monthly task will be at: " + DateMod.Hour + ":" + DateMod.Minute);
                 result = CronScheduleBuilder.MonthlyOnDayAndHourAndMinute(dayofmonth, DateMod.Hour, DateMod.Minute);
             }

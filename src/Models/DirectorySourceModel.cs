@@ -160,7 +160,7 @@ namespace ValraNix.API.Models
             {
                 case DirectorySourceType.LDAP:
                     string[] data = null;
-                    if (record.ConnectionString != null && !record.Equals(""))
+                    if (record.ConnectionString != null && !record.ConnectionString.Equals(""))
                     {
                         data = LDAPService.parserData(record);
                     }

@@ -6,7 +6,6 @@ using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
 using ValraNix.API.Entities;
-using ValraNix.API.Entities.Jobs;
 using ValraNix.API.Models;
 using ValraNix.API.Services;
 using ValraNix.ControlSources;

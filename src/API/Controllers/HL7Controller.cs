@@ -17,13 +17,11 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.SignalR;
-using ValraNix.API.Realtime;
 using ValraNix.API.Services;
 using System.Reflection;
 using CsvHelper;
 using CsvHelper.Configuration;
 using static ValraNix.API.Models.HL7FacilityModel;
-using ValraNix.API.Realtime.HealthCheck;
 
 namespace ValraNix.API.Controllers
 {
@@ -187,7 +185,7 @@ namespace ValraNix.API.Controllers
         public IActionResult CleanCsv()
         {
             log.Debug(Keys.StartingCSVCleanup);
-            var webRoot = ConfigurationManager.AppSettings[Keys.ConfigCsvClean];
+            var webRoot = System.Configuration.ConfigurationManager.AppSettings[Keys.ConfigCsvClean];
             DirectoryInfo directory = new DirectoryInfo(webRoot);
             int count=0;
             FileInfo[] files = directory.GetFiles(Keys.ConfigCsvParameter);
@@ -212,7 +210,7 @@ namespace ValraNix.API.Controllers
             string path = null;
             string filename = null;
             log.Debug(Keys.ConfigCsvGetTemplateLog);
-            var webRoot = ConfigurationManager.AppSettings[Keys.ConfigCsvClean];
+            var webRoot = System.Configuration.ConfigurationManager.AppSettings[Keys.ConfigCsvClean];
             filename = Keys.ConfigCsvGetTemplateName;
             path = webRoot + filename;
             using (StreamWriter writer = new StreamWriter(path, false))

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Collections.Generic;
-using ValraNix.API.Core;
 using ValraNix.API.Entities;
 
 using log4net;

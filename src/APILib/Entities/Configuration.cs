@@ -31,6 +31,9 @@ namespace ValraNix.API.Entities
         private string _syncStatus;
         public string SyncStatus { get => _syncStatus; set => _syncStatus = value; }
 
+        private string _csvName;
+        public string CsvName { get => _csvName; set => _csvName = value; }
+
         private IList<DialDirRule> _dialRules;
         public IList<DialDirRule> DialRules { get => _dialRules; set => _dialRules = value; }
 

@@ -1,6 +1,5 @@
 using ValraNix.API.Entities;
 using ValraNix.API.Models;
-using ValraNix.API.Service.Maestrano.Connec.Response;
 using valranix.Services;
 using log4net;
 using Quartz;

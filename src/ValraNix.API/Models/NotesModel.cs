@@ -5,7 +5,6 @@ using System.Threading;
 using ValraNix.API.Entities;
 using MongoDB.Bson;
 using Microsoft.AspNetCore.Mvc;
-using ValraNix.API.Controllers;
 using MongoDB.Driver;
 
 namespace ValraNix.API.Models

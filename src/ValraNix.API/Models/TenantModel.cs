@@ -15,6 +15,10 @@ namespace ValraNix.API.Models
     {
         IMongoContext db;
         static TenantModel instance = null;
+
+        // The tenant that the start seeds for the super admin.
+        public static string systemTenantId => GetInstance().GetTenantsByName("Selvedex Tenant")?.Id;
+        public static string SuperAdministradorTenantId => systemTenantId;
         static FilterDefinitionBuilder<Tenant> fd = Builders<Tenant>.Filter;
 
         private static readonly ILog logger = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);

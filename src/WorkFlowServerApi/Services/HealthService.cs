@@ -59,8 +59,7 @@ namespace valranix.Services
 
             log.Debug("execute() res: " + res);
 
-            String[] splitRes = res.Split(":");
-            return splitRes[1] !=  "is SERVICE (not active)";//没找到服务
+            return res.Contains("is running") || res.Contains("active (running)");//没找到服务
         }
 
 

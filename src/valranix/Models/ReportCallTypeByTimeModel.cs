@@ -1,7 +1,4 @@
-using ValraNix.API.Commons;
 using ValraNix.API.Entities;
-using ValraNix.API.Models.ControlCenter;
-using ValraNix.API.Services.data_services;
 using log4net;
 using MongoDB.Bson;
 using MongoDB.Driver;

@@ -64,7 +64,7 @@ namespace ValraNix.API.Models
         public bool UpdateGroup(string id, Role item)
         {
             log.Debug("RoleModel/UpdateGroup");
-            var updateResult = _context.Role.ReplaceOne(x => x.Id.Equals(id), item, upsert: true);
+            var updateResult = _context.Role.ReplaceOne(x => x.Id.Equals(id), item, new ReplaceOptions { IsUpsert = true });
             return updateResult.ModifiedCount >= 1;
         }
     }

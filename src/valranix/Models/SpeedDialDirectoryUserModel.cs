@@ -46,7 +46,7 @@ namespace ValraNix.API.Models
         {
             FilterDefinition<SpeedDialDirectoryUser> filter = _builder.Eq("_id", id);
             item.Id = id;
-            var updateResult = _context.SpeedDialDirectoryUser.ReplaceOne(x => x.Id.Equals(id), item, upsert: true);
+            var updateResult = _context.SpeedDialDirectoryUser.ReplaceOne(x => x.Id.Equals(id), item, new ReplaceOptions { IsUpsert = true });
             return item;
         }
     }

@@ -2,7 +2,6 @@ using System;
 using System.Reflection;
 using System.Threading.Tasks;
 using System.Diagnostics;
-using ValraNix.Utility;
 
 using AXLAPI;
 
@@ -12,7 +11,6 @@ using System.Net.Http;
 using System.Threading;
 
 using System.Xml;
-using ValraNix.API.DAO.DAOs;
 
 
 namespace mirovik.console.services

@@ -6,6 +6,7 @@ using ValraNix.API.Entities;
 using MongoDB.Bson;
 using MongoDB.Driver;
 using System.Text.RegularExpressions;
+using Group = ValraNix.API.Entities.Group;
 using ValraNix.API.Services;
 
 namespace ValraNix.API.Models

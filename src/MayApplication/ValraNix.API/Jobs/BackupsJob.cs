@@ -46,7 +46,7 @@ namespace ValraNix.API.Jobs
 
             log.Debug("Job " + c.JobDetail.Key?.ToString() +" executed at: " + c.NextFireTimeUtc.ToString());
             JobDataMap jobDataMap = c.JobDetail.JobDataMap;
-            string idItem = jobDataMap.GetString("backupScheduleId");
+            string idItem = jobDataMap.GetString("scheduleID");
             BackupSchedule backupScheduleItem = BackupScheduleModel.GetInstance().GetSchedule(idItem);
 
             if (backupScheduleItem != null)

@@ -1,12 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
-using ValraNix.API.Configuration;
-using ValraNix.API.Controllers.Base;
-using ValraNix.API.Data;
 using ValraNix.API.Entities;
 using ValraNix.API.Models;
-using ValraNix.API.Util;
 using Microsoft.AspNetCore.Mvc;
 using System.Net.Http;
 using System.Reflection;

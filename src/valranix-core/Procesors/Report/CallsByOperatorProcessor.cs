@@ -2,7 +2,6 @@ using ValraNix.API.Entities;
 using ValraNix.API.Entities.Reporting;
 using ValraNix.API.Models;
 using ValraNix.API.Services;
-using ValraNix.API.Services.Logging;
 using MongoDB.Driver;
 using System;
 using System.Collections.Generic;

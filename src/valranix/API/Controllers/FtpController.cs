@@ -222,9 +222,6 @@ namespace ValraNix.API.Controllers
 
                 if (isValidConnection)
                 {
-                    //Password encryption
-                    value.Password = EncryptProxy.Encrypt(value.Password);
-
                     FTP result = FTPModel.GetInstance().UpdateFTP(id, value);
                     if (result == null)
                     {

@@ -49,7 +49,7 @@ namespace ValraNix.API.Jobs
             log.Debug("Job '" + c.JobDetail.Key + "' was shoot at " + c.NextFireTimeUtc.ToString());
 
             var data = c.JobDetail.JobDataMap;
-            jobHash = data.GetString("jobSyncHash");
+            jobHash = data.GetString("scheduleID");
 
             job_sync = JobSyncModel.GetInstance().GetJobSync(jobHash);
             if (job_sync == null)

@@ -5,7 +5,6 @@ using System.Net.Http;
 using System.Security.Cryptography;
 using log4net;
 using log4net.Config;
-using ValraNix.API.Extensions;
 using ValraNix.API.Services;
 using ValraNix.API.Services.security;
 using ValraNix.API.Entities;

@@ -11,7 +11,6 @@ using Microsoft.Extensions.Configuration;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using ValraNix.API.Entities;
-using ValraNix.API.Entities.JsonResponses;
 using log4net;
 using System.Reflection;
 namespace ValraNix.API.Controllers

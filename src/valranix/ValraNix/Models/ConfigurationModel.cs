@@ -8,6 +8,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Text.RegularExpressions;
+using Group = ValraNix.API.Entities.Group;
 using valranix.Services.security;
 
 namespace ValraNix.API.Models

@@ -1,5 +1,4 @@
 using System;
-using ValraNix.API.Infrastructure;
 using System.Linq;
 using ValraNix.API.Entities;
 using MongoDB.Bson;

@@ -2,7 +2,6 @@ using MongoDB.Bson;
 using MongoDB.Driver;
 using System.Collections.Generic;
 using ValraNix.API.Models;
-using ValraNix.API.Infrastructure;
 using System.Linq.Expressions;
 using ValraNix.API.Entities;
 

@@ -12,6 +12,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
+using Group = ValraNix.API.Entities.Group;
 
 namespace ValraNix.API.Models
 {

@@ -123,7 +123,7 @@ namespace ValraNix.API.Models
         {
             try
             {
-                var jobSync = _context.JobSync.Find(_filter.Eq(x => x.currentUserId, id)).Single();
+                var jobSync = _context.JobSync.Find(_filter.Eq(x => x.Id, id)).Single();
                 return jobSync;
             }
             catch

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using valranix.Services.security;
 using ValraNix.API.Entities;
-using ValraNix.API.Filters;
 using ValraNix.API.Models;
 using ValraNix.API.Services;
 using ValraNix.API.Services.security;

@@ -72,7 +72,7 @@ namespace ValraNix.API.Controllers
         {
             string data = "{ isMaster:" + HighAvailabilityService.IsMaster() +", isPartOfHa:"
                           + HighAvailabilityService.IsPartOfHa()
-                          +", getNodes:"+ HighAvailabilityService.GetNodes()?.ToString() + "}";
+                          +", getNodes:"+ string.Join(",", HighAvailabilityService.GetNodes()) + "}";
             
             return Ok(data);
         }

@@ -11,6 +11,7 @@ namespace ValraNix.API.Entities.Reporting
     private double _duration;
     private string _remoteinfo;
     private string _direction;
+    private DateTime _createdOn = DateTime.Now;
 
     public string OperatorId
     {
@@ -29,6 +30,16 @@ namespace ValraNix.API.Entities.Reporting
       }
       set {
           _operator = value;
+      }
+    }
+
+    public DateTime CreatedOn
+    {
+      get {
+          return _createdOn;
+      }
+      set {
+          _createdOn = value;
       }
     }
 

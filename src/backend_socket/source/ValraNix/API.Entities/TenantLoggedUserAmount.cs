@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using ValraNix.API.Models;
 using ValraNix.API.Services;
-using ValraNix.API.Utils;
 using log4net;
 
 

@@ -5,8 +5,6 @@ using Microsoft.AspNetCore.Mvc;
 using ValraNix.API.Models;
 using ValraNix.API.Entities;
 using System.Collections;
-using ValraNix.API.Utils;
-using ValraNix.API.Enums;
 using log4net;
 using Microsoft.AspNetCore.SignalR;
 using ValraNix.API.Socket;

@@ -5,7 +5,6 @@ using ValraNix.API.Jobs;
 using ValraNix.API.Models;
 using Microsoft.AspNetCore.Mvc;
 using log4net;
-using ValraNix.API.Loggers;
 using System.Threading.Tasks;
 using ValraNix.API.Services.security;
 
@@ -187,7 +186,7 @@ namespace ValraNix.API.Controllers
                     jobs.file = "-";
                 }
 
-                if (!JobSyncModel.GetInstance().UpdateJobSync(id, jobs))
+                if (!JobSyncModel.GetInstance().UpdateJobSync(id, jobs, false))
                 {
                     return BadRequest("bad_request_update");
                 }

@@ -1,5 +1,4 @@
 using System.ComponentModel.DataAnnotations;
-using ValraNix.API.Security;
 using Quartz;
 
 namespace ValraNix.API.Entities
@@ -7,6 +6,7 @@ namespace ValraNix.API.Entities
     public class BackupSchedule : Schedule
     {
         private string _storeLocation;
+        private string _statusErrDesc;
 
         public BackupSchedule()
         {
@@ -19,6 +19,12 @@ namespace ValraNix.API.Entities
         {
             get => _storeLocation;
             set => _storeLocation = value;
+        }
+
+        public string statusErrDesc
+        {
+            get => _statusErrDesc;
+            set => _statusErrDesc = value;
         }
     }
 }

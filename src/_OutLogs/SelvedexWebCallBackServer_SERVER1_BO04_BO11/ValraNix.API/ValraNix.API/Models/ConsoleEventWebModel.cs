@@ -8,9 +8,6 @@ using ValraNix.API.Entities;
 using MongoDB.Bson;
 using MongoDB.Driver;
 using log4net;
-using ValraNix.API.Helpers;
-using ValraNix.API.Extensions;
-using ValraNix.API.Configurations;
 using ValraNix.API.Services;
 
 namespace ValraNix.API.Models

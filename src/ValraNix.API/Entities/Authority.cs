@@ -1,0 +1,9 @@
+namespace ValraNix.API.Entities
+{
+    public enum Authority
+    {
+        SuperAdmin,
+        AccountAdmin,
+        ConsoleAdmin
+    }
+}

@@ -1,0 +1,8 @@
+namespace ValraNix.API.Entities
+{
+    public enum JobType
+    {
+        ExecuteFile,
+        RestartTomcat
+    }
+}

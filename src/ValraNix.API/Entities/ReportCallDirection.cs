@@ -1,0 +1,7 @@
+namespace ValraNix.API.Entities
+{
+    public enum ReportCallDirection
+    {
+        INCOMING
+    }
+}

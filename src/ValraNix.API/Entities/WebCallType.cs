@@ -1,0 +1,11 @@
+namespace ValraNix.API.Entities
+{
+    public enum WebCallType
+    {
+        Call,
+        Consult,
+        Hold,
+        Parked,
+        Transferred
+    }
+}

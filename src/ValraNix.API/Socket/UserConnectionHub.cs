@@ -1,0 +1,50 @@
+using System;
+using System.Reflection;
+using System.Threading.Tasks;
+using log4net;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.SignalR;
+using ValraNix.API.Entities;
+using ValraNix.API.Services.security;
+
+namespace ValraNix.API.Socket
+{
+    // Hub at /acohub for the console users' connections: records their LOGIN and LOGOUT events.
+    public class UserConnectionHub : Hub
+    {
+        private static readonly ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
+        private const string TOKEN_KEY = "token";
+
+        public override async Task OnConnectedAsync()
+        {
+            HttpContext http = Context.GetHttpContext();
+            string value = http?.Request.Headers["Authorization"];
+            if (string.IsNullOrEmpty(value))
+            {
+                value = http?.Request.Query["access_token"];
+            }
+            try
+            {
+                Token token = TokenService.LoadFromToken(value);
+                Context.Items[TOKEN_KEY] = token;
+                TenantLoggedUserAmount.Login(token.LoginId, token.TenantId, token.UserName, http.Connection.RemoteIpAddress?.ToString());
+            }
+            catch (Exception e)
+            {
+                log.Error("Connection " + Context.ConnectionId + " without a valid token, no login recorded: " + e.Message);
+            }
+            await base.OnConnectedAsync();
+        }
+
+        public override async Task OnDisconnectedAsync(Exception exception)
+        {
+            if (Context.Items.TryGetValue(TOKEN_KEY, out object value))
+            {
+                Token token = (Token)value;
+                TenantLoggedUserAmount.Loggedout(token.LoginId, token.TenantId, token.UserName,
+                    Context.GetHttpContext()?.Connection.RemoteIpAddress?.ToString());
+            }
+            await base.OnDisconnectedAsync(exception);
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace ValraNix.API.Services
+{
+    public enum Range
+    {
+        Last24Hours,
+        Last30Days,
+        Last4Weeks,
+        Last3Month
+    }
+}

@@ -1,0 +1,7 @@
+namespace valranix.ServiceSoap.EAgent
+{
+    public enum RegisteredSkillType
+    {
+        Emergency
+    }
+}

@@ -1,0 +1,63 @@
+// Stands in for the MongoDB server for tries and tests of the ValraNix back end.
+// It runs CongoDB, the in-memory wire-protocol MongoDB server of @push.rocks/smartmongo,
+// on a loopback port; the data lives only as long as the process.
+// Usage: node server.mjs [port]   (port: argv[2], else env MONGO_PORT, else 27017)
+import { CongoServer, ObjectId } from '@push.rocks/smartmongo/dist_ts/congodb/index.js';
+import { CommandRouter } from '@push.rocks/smartmongo/dist_ts/congodb/server/index.js';
+
+// CongoDB turns every _id into an ObjectId when it stores a document, where MongoDB keeps a string _id a
+// string. The program's ids are ObjectId strings, so _id values are turned into ObjectIds on the way in
+// (documents and filters alike) and back into strings on the way out: clients see MongoDB's behaviour.
+const HEX_ID = /^[0-9a-fA-F]{24}$/;
+function walk(value, underId, convert) {
+  if (Array.isArray(value)) return value.map(v => walk(v, underId, convert));
+  if (value && typeof value === 'object' && value.constructor === Object) {
+    const out = {};
+    for (const [k, v] of Object.entries(value)) out[k] = walk(v, k === '_id' || (underId && k.startsWith('$')), convert);
+    return out;
+  }
+  return underId ? convert(value) : value;
+}
+const idIn = v => (typeof v === 'string' && HEX_ID.test(v) ? new ObjectId(v) : v);
+const idOut = v => (v instanceof ObjectId ? v.toHexString() : v);
+const route = CommandRouter.prototype.route;
+CommandRouter.prototype.route = async function (parsed) {
+  parsed.command = walk(parsed.command, false, idIn);
+  if (parsed.documentSequences) {
+    for (const [name, docs] of parsed.documentSequences) parsed.documentSequences.set(name, walk(docs, false, idIn));
+  }
+  return walk(await route.call(this, parsed), false, idOut);
+};
+
+const host = '127.0.0.1';
+const port = Number(process.argv[2] ?? process.env.MONGO_PORT ?? 27017);
+if (!Number.isInteger(port) || port <= 0 || port > 65535) {
+  console.error(`mongo stand-in: bad port '${process.argv[2] ?? process.env.MONGO_PORT}'`);
+  process.exit(2);
+}
+
+const server = new CongoServer({ port, host });
+
+let stopping = false;
+async function stop(signal) {
+  if (stopping) return;
+  stopping = true;
+  try {
+    await server.stop();
+    console.log(`mongo stand-in stopped (${signal})`);
+    process.exit(0);
+  } catch (err) {
+    console.error('mongo stand-in: error while stopping:', err);
+    process.exit(1);
+  }
+}
+process.on('SIGTERM', () => stop('SIGTERM'));
+process.on('SIGINT', () => stop('SIGINT'));
+
+try {
+  await server.start();
+} catch (err) {
+  console.error(`mongo stand-in: cannot listen on ${host}:${port}: ${err.message}`);
+  process.exit(1);
+}
+console.log(`mongo stand-in listening on ${host}:${port}`);
