@@ -24,7 +24,8 @@ namespace ValraNix.API.Services
     ///   The profile: &lt;valranixProfile version="1"&gt; with server (host[:port] the request came to), groupId,
     ///   groupName, tenantId, configurationId and, when the group has a version, update (id, version, name, file).
     /// - GenerateInstallerFileName: the download name of the generic client package (api/getClientPackage), which
-    ///   carries the server (packageInfo) and the group id: "Setup_{packageInfo}_{groupId}.exe".
+    ///   carries the server (packageInfo, e.g. "ValraNix_HTTPS_host_console") and the group id:
+    ///   "{packageInfo}_{groupId}.exe" ("Setup_{groupId}.exe" without packageInfo).
     /// Files are rebuilt only when their source or profile changed, through a temporary file, so a download never
     /// sees half a file.
     /// </summary>
@@ -103,8 +104,9 @@ namespace ValraNix.API.Services
         }
 
         /// <summary>
-        /// Download name of the client package for the group: "Setup_{packageInfo}_{groupId}.exe", packageInfo being
-        /// what the caller puts in it (protocol, server name); characters a Windows file name cannot hold become "-".
+        /// Download name of the client package for the group: "{packageInfo}_{groupId}.exe", packageInfo being what
+        /// the caller puts in it (product, protocol, server name, client kind); "Setup_{groupId}.exe" when it is empty.
+        /// Characters a Windows file name cannot hold become "-".
         /// </summary>
         public static string GenerateInstallerFileName(Group group, string packageInfo)
         {
@@ -113,7 +115,7 @@ namespace ValraNix.API.Services
                 throw new ArgumentNullException(nameof(group));
             }
             string info = SafeName(packageInfo);
-            string fileName = INSTALLER_PREFIX + (info.Length == 0 ? "" : info + "_") + SafeName(group.Id) + INSTALLER_EXTENSION;
+            string fileName = (info.Length == 0 ? INSTALLER_PREFIX : info + "_") + SafeName(group.Id) + INSTALLER_EXTENSION;
             log.Debug("ClientPackageGeneratorService->GenerateInstallerFileName>> " + fileName);
             return fileName;
         }

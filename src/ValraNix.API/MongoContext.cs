@@ -25,7 +25,7 @@ namespace ValraNix.API
                         new CamelCaseElementNameConvention(),
                         new IgnoreExtraElementsConvention(true)
                     }, t => true);
-                    IConfiguration config = null ?? new ConfigurationBuilder()
+                    IConfiguration config = valranix.Program.ConfigurationApp ?? new ConfigurationBuilder()
                         .SetBasePath(AppContext.BaseDirectory).AddJsonFile("config.json").Build();
                     string connection = config["MongoDB:ConnectionString"];
                     string name = config["MongoDB:Database"];
