@@ -18,7 +18,7 @@ namespace ValraNix.API.Jobs
 
             foreach (var group in groups)
             {
-                if (group.SyncStatus.Equals(Group.SYNC_STATUS_IN_PROGRESS))
+                if (Group.SYNC_STATUS_IN_PROGRESS.Equals(group.SyncStatus))
                 {
                     if (group.LastSync.AddMinutes(10) < DateTime.Now.ToUniversalTime())
                     {

@@ -1,5 +1,4 @@
-using MongoDB.Driver;
-using ValraNix.API;
+using System.Linq;
 using ValraNix.API.Entities;
 using ValraNix.API.Models;
 using Xunit;
@@ -11,23 +10,19 @@ namespace ValraNix.API.Tests.Models
         [Fact]
         public void GetTenantsPagesAndMarksTenantsWithInfoTied()
         {
-            var db = new MongoContext();
-            db.Tenant.DeleteMany(t => true);
-            db.LdapConfigs.DeleteMany(l => true);
             var tenants = TenantModel.GetInstance();
+            int before = tenants.GetTenants(0, 1000).TotalItems;
             Tenant tied = tenants.AddTenant(new Tenant { Name = "Tied" });
-            tenants.AddTenant(new Tenant { Name = "Free" });
-            tenants.AddTenant(new Tenant { Name = "Third" });
+            Tenant free = tenants.AddTenant(new Tenant { Name = "Free" });
             LdapConfigModel.GetInstance().AddLdapConfig(new LdapConfig { Name = "corp" }, tied.Id);
 
-            Page<Tenant> first = tenants.GetTenants(0, 2);
-            Page<Tenant> second = tenants.GetTenants(2, 2);
+            Page<Tenant> all = tenants.GetTenants(0, before + 2);
+            Page<Tenant> last = tenants.GetTenants(before + 1, 5);
 
-            Assert.Equal(3, first.TotalItems);
-            Assert.Equal(2, first.Items.Count);
-            Assert.Single(second.Items);
-            Assert.True(first.Items.Find(t => t.Id == tied.Id).HasInfoTied);
-            Assert.False(first.Items.Find(t => t.Id != tied.Id).HasInfoTied);
+            Assert.Equal(before + 2, all.TotalItems);
+            Assert.Single(last.Items);
+            Assert.True(all.Items.Single(t => t.Id == tied.Id).HasInfoTied);
+            Assert.False(all.Items.Single(t => t.Id == free.Id).HasInfoTied);
         }
     }
 }
