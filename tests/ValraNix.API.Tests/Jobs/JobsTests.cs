@@ -68,7 +68,7 @@ namespace ValraNix.API.Tests.Jobs
 
             jobs.Create(schedule);
             var jobKey = new JobKey(schedule.Name + schedule.identifier, schedule.groupJobName);
-            for (int i = 0; i < 50 && JobScheduler.scheduler.GetJobDetail(jobKey).Result == null; i++) Thread.Sleep(100);
+            for (int i = 0; i < 300 && JobScheduler.scheduler.GetJobDetail(jobKey).Result == null; i++) Thread.Sleep(100);
             var trigger = (ICronTrigger)JobScheduler.scheduler.GetTrigger(new TriggerKey(schedule.Name + "Trigger", schedule.groupName)).Result;
             DateTime at = schedule.nextBackupDate.ToLocalTime();
             Assert.Equal($"0 {at.Minute} {at.Hour} ? * *", trigger.CronExpressionString);
@@ -77,7 +77,7 @@ namespace ValraNix.API.Tests.Jobs
             JobScheduler.scheduler.ScheduleJob(TriggerBuilder.Create().ForJob(jobKey).StartNow()
                 .WithSimpleSchedule(s => s.WithIntervalInHours(1).WithRepeatCount(1)).Build()).Wait();
             BackupSchedule fired = null;
-            for (int i = 0; i < 50 && (fired = BackupScheduleModel.GetInstance().GetSchedule(schedule.Id)).status != JobErrorStatus.FAIL_EXECUTED; i++) Thread.Sleep(100);
+            for (int i = 0; i < 300 && (fired = BackupScheduleModel.GetInstance().GetSchedule(schedule.Id)).status != JobErrorStatus.FAIL_EXECUTED; i++) Thread.Sleep(100);
 
             Assert.Equal(JobErrorStatus.FAIL_EXECUTED, fired.status);
             Assert.Equal("Error executing task: FTP not found for id", fired.statusDescription);

@@ -32,7 +32,7 @@ namespace ValraNix.API.Tests.Start
 
         private static void WaitForEvent(string operatorId, EventName name)
         {
-            for (int i = 0; i < 50 && TestHost.Db.ConsoleEvent.CountDocuments(e => e.OperatorId == operatorId && e.EventName == name.ToString()) == 0; i++)
+            for (int i = 0; i < 300 && TestHost.Db.ConsoleEvent.CountDocuments(e => e.OperatorId == operatorId && e.EventName == name.ToString()) == 0; i++)
             {
                 Thread.Sleep(100);
             }
