@@ -72,7 +72,7 @@ namespace ValraNix.API.Controllers
 
             try
             {
-                availableUpdate = AvailableUpdatesModel.GetInstance().GetAvailableUpdates(version, token.TenantId);
+                availableUpdate = AvailableUpdatesModel.GetInstance().GetAvailableUpdateByVersionAndTenantId(version, token.TenantId);
             }
             catch (Exception e)
             {
@@ -168,7 +168,7 @@ namespace ValraNix.API.Controllers
                             string[] filenames = info.Name.Split('_');
 
                             log.Debug("UpdateFile : filename splited " + filenames[1]);
-                            var version = filenames[1].Split('.')[0];
+                            var version = filenames[1];
 
                             AvailableUpdate au = null;
                             try

@@ -52,27 +52,24 @@ namespace ValraNix.API.Services
         /// <summary>
         /// Makes (or keeps, when up to date) the group's profile installer in Packages/ for a client that reaches this
         /// server at host, and gives its file name. When the group has no client version, or its installer file is
-        /// missing, no profile installer exists (an old one is removed) and the name given is not found by the caller.
+        /// missing (or there is no such group), no profile installer exists (an old one is removed) and the name given
+        /// is not found by the caller.
         /// </summary>
         public static string GenerateProfile(Group group, string host)
         {
-            if (group == null)
-            {
-                throw new ArgumentNullException(nameof(group));
-            }
-            string fileName = INSTALLER_PREFIX + SafeName(group.Id) + INSTALLER_EXTENSION;
+            string fileName = INSTALLER_PREFIX + SafeName(group?.Id) + INSTALLER_EXTENSION;
             string target = PackagesFolder() + fileName;
 
             AvailableUpdate update = UpdateOf(group);
             string installer = update == null ? null : UpdatesFolder() + SafeName(update.Path);
-            byte[] profile = Profile(group, host, update);
+            byte[] profile = update == null ? null : Profile(group, host, update);
 
             lock (filesLock)
             {
                 if (installer == null || !File.Exists(installer))
                 {
-                    log.Error("ClientPackageGeneratorService->GenerateProfile>> group " + group.Id + ": "
-                        + (update == null ? "no client version offered (AvailableVersion " + group.AvailableVersion + ")"
+                    log.Error("ClientPackageGeneratorService->GenerateProfile>> group " + group?.Id + ": "
+                        + (update == null ? "no such group or no client version offered (AvailableVersion " + group?.AvailableVersion + ")"
                                           : "installer " + installer + " not found") + "; no profile installer");
                     if (File.Exists(target))
                     {
@@ -122,24 +119,22 @@ namespace ValraNix.API.Services
 
         /// <summary>
         /// Puts the installer of the group's client version in Packages/ (copied again when the one in the updates
-        /// folder changed) and gives its name there, without extension. Throws InvalidOperationException when the
-        /// group has no client version.
+        /// folder changed) and gives its name there, without extension. When there is no such group or it has no
+        /// client version, the name given ("Setup_{groupId}", which this class never writes) is not found by the caller.
         /// </summary>
         public static string GetInstallerForGroup(Group group)
         {
-            if (group == null)
-            {
-                throw new ArgumentNullException(nameof(group));
-            }
+            string packages = PackagesFolder();
             AvailableUpdate update = UpdateOf(group);
             if (update == null)
             {
-                throw new InvalidOperationException("Group " + group.Id + " has no client version (AvailableVersion "
-                    + group.AvailableVersion + ")");
+                log.Error("ClientPackageGeneratorService->GetInstallerForGroup>> group " + group?.Id
+                    + ": no such group or no client version offered (AvailableVersion " + group?.AvailableVersion + ")");
+                return INSTALLER_PREFIX + SafeName(group?.Id);
             }
             string fileName = SafeName(update.Path);
             string source = UpdatesFolder() + fileName;
-            string target = PackagesFolder() + fileName;
+            string target = packages + fileName;
 
             lock (filesLock)
             {
@@ -168,7 +163,7 @@ namespace ValraNix.API.Services
 
         private static AvailableUpdate UpdateOf(Group group)
         {
-            if (string.IsNullOrWhiteSpace(group.AvailableVersion))
+            if (group == null || string.IsNullOrWhiteSpace(group.AvailableVersion))
             {
                 return null;
             }

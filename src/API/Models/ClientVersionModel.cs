@@ -39,7 +39,7 @@ namespace ValraNix.API.Models
 
         public ClientVersion GetClientVersion(string id)
         {
-            var clientVersion = context.ClientVersion.Find(filterBuilder.Eq("Id", id)).First();
+            var clientVersion = context.ClientVersion.Find(filterBuilder.Eq("Id", id)).FirstOrDefault();
 
             return clientVersion;
         }

@@ -67,7 +67,7 @@ namespace ValraNix.API.Controllers
         /// <param name="operatorId"></param>
         /// <returns></returns>
         [HttpGet, Route("api/aspect/{operatorId}")]
-        public HttpResponseMessage Get(string operatorId)
+        public IActionResult Get(string operatorId)
         {
             Token token = GetTokenFromHeader();
 
@@ -77,7 +77,7 @@ namespace ValraNix.API.Controllers
             if (operatorFilter == null || operatorData == null || operatorFilter.Id != operatorData.Id)
             {
                 log.Error("Operator not  allowed to get Aspect");
-                return new HttpResponseMessage(System.Net.HttpStatusCode.Forbidden);
+                return StatusCode(403);
             }
 
             Aspect aspect = null;
@@ -93,20 +93,14 @@ namespace ValraNix.API.Controllers
             if (aspect == null || aspect.Layout == null)
             {
                 log.Error("Null Aspect By operatorId:" + operatorId);
-                return new HttpResponseMessage(System.Net.HttpStatusCode.Conflict);
+                return StatusCode(409);
             }
             else
             {
                 log.Debug("Layout fechted from DB");
             }
 
-            HttpResponseMessage result = new HttpResponseMessage(System.Net.HttpStatusCode.OK);
-            Stream layoutStream = new MemoryStream(aspect.Layout);
-            result.Content = new StreamContent(layoutStream);
-            result.Content.Headers.ContentDisposition = new System.Net.Http.Headers.ContentDispositionHeaderValue("attachment");
-            result.Content.Headers.ContentDisposition.FileName = "imagen.png";
-            result.Content.Headers.ContentType = new MediaTypeHeaderValue("application/octet-stream");
-            return result;
+            return File(aspect.Layout, "application/octet-stream", "imagen.png");
         }
     }
 }
