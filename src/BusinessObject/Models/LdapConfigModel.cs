@@ -139,6 +139,7 @@ namespace ValraNix.API.Models
                 item.ldappassword = EncryptProxy.Encrypt(item.ldappassword);
         
             item.LastModified = DateTime.UtcNow;
+            item.TenantId = tenantId;
             
             var actionResult
                = _context.LdapConfigs.ReplaceOne(
@@ -147,7 +148,6 @@ namespace ValraNix.API.Models
                     replacement: item,
                     options: new UpdateOptions { IsUpsert = true });
 
-            item.TenantId = tenantId;
             return actionResult.ModifiedCount >= 1;
         }
 

@@ -28,8 +28,9 @@ namespace ValraNix.API.Tests.Jobs
             });
             db.ConsoleEventWeb.InsertMany(new[]
             {
-                new ConsoleEventWeb { Id = NewId(), TenantId = tenant, Start = DateTime.Today.AddDays(-days - 1) },
-                new ConsoleEventWeb { Id = NewId(), TenantId = tenant, Start = DateTime.Today.AddDays(-days + 1) }
+                // Call ids of their own: a kept web event of call 0 would stop the hub's LOGIN events (CallId 0) being stored.
+                new ConsoleEventWeb { Id = NewId(), TenantId = tenant, CiscoCallId = 901, Start = DateTime.Today.AddDays(-days - 1) },
+                new ConsoleEventWeb { Id = NewId(), TenantId = tenant, CiscoCallId = 902, Start = DateTime.Today.AddDays(-days + 1) }
             });
 
             new RemoveOlderEventsJob().Execute(null).Wait();
