@@ -63,7 +63,7 @@ namespace ValraNix.API.Models
 
         public IList<Note> GetPublicNotesByNoteTypeAndNumber(string groupId, string noteType, string number)
         {
-            var filters = filterBuilder.Eq("TenantId", groupId)
+            var filters = filterBuilder.Eq("GroupId", groupId)
                 & filterBuilder.Eq("IsPublic", true)
                 & filterBuilder.Eq("NoteType", noteType)
                 & filterBuilder.Eq("Number", number);
@@ -87,7 +87,7 @@ namespace ValraNix.API.Models
 
         public IList<Note> GetPublicNotesByNoteTypeAndListOfNumber(string groupId, string noteType)
         {
-            var filters = filterBuilder.Eq("TenantId", groupId)
+            var filters = filterBuilder.Eq("GroupId", groupId)
                 & filterBuilder.Eq("IsPublic", true)
                 & filterBuilder.Eq("NoteType", noteType);
             return _context.Notes.Find(filterBuilder.And(filters)).ToList();
@@ -118,7 +118,7 @@ namespace ValraNix.API.Models
 
         public IList<Note> GetPublicNotes(string groupId)
         {
-            return _context.Notes.Find(filterBuilder.Eq("TenantId", groupId) & filterBuilder.Eq("IsPublic", true)).ToList();
+            return _context.Notes.Find(filterBuilder.Eq("GroupId", groupId) & filterBuilder.Eq("IsPublic", true)).ToList();
         }
 
 

@@ -26,10 +26,11 @@ namespace ValraNix.API.Tests.Jobs
                 new ConsoleEvent { Id = NewId(), TenantId = tenant, StartTime = DateTime.Today.AddDays(-days - 1) },
                 new ConsoleEvent { Id = NewId(), TenantId = tenant, StartTime = DateTime.Today.AddDays(-days + 1) }
             });
+            // A call id of their own: a web event of call 0 left behind would hide the LOGIN events (call 0) of other tests.
             db.ConsoleEventWeb.InsertMany(new[]
             {
-                new ConsoleEventWeb { Id = NewId(), TenantId = tenant, Start = DateTime.Today.AddDays(-days - 1) },
-                new ConsoleEventWeb { Id = NewId(), TenantId = tenant, Start = DateTime.Today.AddDays(-days + 1) }
+                new ConsoleEventWeb { Id = NewId(), TenantId = tenant, CiscoCallId = 1, Start = DateTime.Today.AddDays(-days - 1) },
+                new ConsoleEventWeb { Id = NewId(), TenantId = tenant, CiscoCallId = 1, Start = DateTime.Today.AddDays(-days + 1) }
             });
 
             new RemoveOlderEventsJob().Execute(null).Wait();

@@ -76,9 +76,17 @@ namespace ValraNix.API.Controllers
             string sql = "xxx";
             lock (mysql)//适用于中对 同一个对象进行操作的线程
             {
-                mysql.OpenConnection();
-                mysql.executeQuery(sql);
-                mysql.CloseConnection();
+                try
+                {
+                    mysql.OpenConnection();
+                    mysql.executeQuery(sql);
+                    mysql.CloseConnection();
+                }
+                catch (Exception e)
+                {
+                    // A thread's exception would end the program: the failed search is logged instead.
+                    log.Error("SearchingMysql failed: " + e);
+                }
             }
         }
     }

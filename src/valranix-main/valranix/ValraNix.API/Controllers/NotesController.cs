@@ -298,7 +298,7 @@ namespace ValraNix.API.Controllers
         /// <param name="OperatorId">메모운영자</param>
         /// <returns></returns>
         [HttpDelete("deletenotes")]
-        public IActionResult DeleteNotes([FromBody] IList<string> idList, [FromBody]string OperatorId, [FromBody] string groupId)
+        public IActionResult DeleteNotes([FromBody] IList<string> idList, string OperatorId, string groupId)
         {
             int totalCount = NotesModel.GetInstance().RemoveNotes(idList, OperatorId);
             _shareNoteHub.Clients.Group(groupId).SendAsync("DeleteNotesList", OperatorId);
