@@ -37,7 +37,8 @@ namespace ValraNix.API.Services
         /// <param name="name">start of the file name (BackupsJob: schedule name + "_")</param>
         /// <param name="location">the location as stored (password encrypted)</param>
         /// <param name="date">rest of the file name (BackupsJob: yyyy-MM-dd-HHmmss)</param>
-        /// <returns>true when the zip was made and sent</returns>
+        /// <returns>true when the zip was made and sent; false when no location is given</returns>
+        /// <exception cref="Exception">the zip could not be made or sent (the reason is in the message)</exception>
         public static bool createBackup(string name, FTP location, string date)
         {
             if (location == null)
@@ -58,17 +59,13 @@ namespace ValraNix.API.Services
                     log.Info("Backup " + fileName + " holds " + collections + " collections and " + settings + " settings files");
                 }
 
-                bool sent = FtpService.uploadFile(location, tempFile, fileName, false);
-                if (!sent)
+                if (!FtpService.uploadFile(location, tempFile, fileName, false))
                 {
-                    log.Error("Backup " + fileName + " could not be sent to " + location.Name + " (" + location.HostName + ")");
+                    // BackupsJob records the message of a failed backup as the schedule's status.
+                    throw new IOException("Backup " + fileName + " could not be sent to " + location.Name + " ("
+                                          + location.HostName + (location.Port > 0 ? ":" + location.Port : "") + ")");
                 }
-                return sent;
-            }
-            catch (Exception e)
-            {
-                log.Error("Backup " + fileName + " failed: " + e);
-                return false;
+                return true;
             }
             finally
             {

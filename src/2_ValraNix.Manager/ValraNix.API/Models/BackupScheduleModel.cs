@@ -219,6 +219,7 @@ namespace ValraNix.API.Models
                         b.Eq(c => c.startDate, schedule.startDate)
                     )
                 ).First();
+                valid = true;
             }
             catch
             {

@@ -279,7 +279,7 @@ namespace ValraNix.API.Controllers
             {
                 if (ftp.Path.StartsWith(@"//"))
                 {
-                    test_path = ftp.HostName + ftp.Path;
+                    test_path = ftp.HostName + (ftp.Port > 0 ? ":" + ftp.Port : "") + ftp.Path;
                 }
                 else
                 {

@@ -189,6 +189,7 @@ namespace ValraNix.API.Models
                         _filter.Eq(x => x.@file, js.@file),
                        _filter.Eq(x => x.startDate, js.startDate))
                 ).First();
+                flag = true;
             }
             catch
             {
@@ -246,7 +247,7 @@ namespace ValraNix.API.Models
         {
             try
             {
-                var stored = _context.JobSync.Find(_filter.Eq(x => x.toUrl, name)).First();
+                var stored = _context.JobSync.Find(_filter.Eq(x => x.Name, name)).First();
             }
             catch
             {
@@ -299,7 +300,7 @@ namespace ValraNix.API.Models
         {
             DateTime startDateTmp = new DateTime();
 
-            if (!isFromCron)
+            if (isFromCron)
             {
                 startDateTmp = new DateTime(nextBackupDate.Year, nextBackupDate.Month, nextBackupDate.Day, nextBackupDate.Hour, nextBackupDate.Minute, 0);
                 nextBackupDate = startDateTmp.Add(offset);

@@ -166,14 +166,14 @@ namespace ValraNix.API.Controllers
 
                 if (act.Name != jobs.Name)
                 {
-                    if (!JobSyncModel.GetInstance().ValidateJobSyncName(jobs.Name))
+                    if (JobSyncModel.GetInstance().ValidateJobSyncName(jobs.Name))
                     {
                         log.Debug("Does Not Validate Job Sync Name - " + jobs.Name);
                         return BadRequest("bad_request");
                     }
                 }
 
-                if (!JobSyncModel.GetInstance().ValidateJobSyncForUpdate(jobs))
+                if (JobSyncModel.GetInstance().ValidateJobSyncForUpdate(jobs))
                 {
                     return BadRequest("bad_request_date");
                 }
@@ -213,13 +213,13 @@ namespace ValraNix.API.Controllers
 
                 job.createdBy = user.Id;
 
-                if (!JobSyncModel.GetInstance().ValidateJobSyncName(job.Name))
+                if (JobSyncModel.GetInstance().ValidateJobSyncName(job.Name))
                 {
                     log.Error("Does Not Validate Job Name - " + job.Name);
                     return BadRequest("bad_request");
                 }
 
-                if (!JobSyncModel.GetInstance().ValidateJobSync(job))
+                if (JobSyncModel.GetInstance().ValidateJobSync(job))
                 {
                     return BadRequest("bad_request");
                 }
