@@ -19,5 +19,10 @@ CLEANUP+=("sh stubs/ldap/stop.sh '$SERVERS/ldap'" "sh stubs/mariadb/stop.sh '$SE
 sh stubs/ldap/start.sh "$SERVERS/ldap" 3389
 sh stubs/mariadb/start.sh "$SERVERS/mariadb" 3307
 
+# FTP and SFTP backup targets (tests/ValraNix.API.Tests/Admin): Debian's pyftpdlib and OpenSSH sshd (stubs/ftp).
+export VALRANIX_TEST_FTP_DIR="$SERVERS/ftp" VALRANIX_TEST_FTP_PORT=2121 VALRANIX_TEST_SFTP_PORT=2222
+CLEANUP+=("sh stubs/ftp/stop.sh '$SERVERS/ftp' >/dev/null")
+sh stubs/ftp/start.sh "$VALRANIX_TEST_FTP_DIR" "$VALRANIX_TEST_FTP_PORT" "$VALRANIX_TEST_SFTP_PORT"
+
 dotnet build ValraNix.sln
 dotnet test ValraNix.sln --no-build
