@@ -28,7 +28,7 @@ namespace ValraNix.API.Tests.Admin
         public void JobSyncScheduleRunsItsFileAndShowsItsStatus()
         {
             string token = AdminToken();
-            string dir = Directory.CreateTempSubdirectory("valranix-jobsync").FullName;
+            string dir = System.IO.Directory.CreateTempSubdirectory("valranix-jobsync").FullName;
             string script = Path.Combine(dir, "job.sh");
             File.WriteAllText(script, "#!/bin/sh\necho ran > " + Path.Combine(dir, "out.txt") + "\n");
             File.SetUnixFileMode(script, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);

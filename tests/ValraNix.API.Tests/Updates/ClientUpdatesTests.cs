@@ -23,8 +23,8 @@ namespace ValraNix.API.Tests.Updates
 
         public void Dispose()
         {
-            foreach (string file in Directory.GetFiles(updates, "Setup_*")) File.Delete(file);
-            if (Directory.Exists(updates + "Packages")) Directory.Delete(updates + "Packages", true);
+            foreach (string file in System.IO.Directory.GetFiles(updates, "Setup_*")) File.Delete(file);
+            if (System.IO.Directory.Exists(updates + "Packages")) System.IO.Directory.Delete(updates + "Packages", true);
         }
 
         private static HttpResponseMessage Send(HttpMethod method, string path, string token, HttpContent content = null)
