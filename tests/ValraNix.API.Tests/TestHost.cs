@@ -60,7 +60,7 @@ namespace ValraNix.API.Tests
         {
             Start();
             User admin = UserModel.GetInstance().GetAllUsers()[0];
-            return TokenService.GenerateToken(new Token { LoginId = admin.Id, UserName = admin.Email, TenantId = admin.TenantId });
+            return TokenService.GenerateToken(new Token { LoginId = admin.Email, UserName = admin.UserName, TenantId = admin.TenantId });
         }
 
         public static HttpRequestMessage Request(HttpMethod method, string path, string token = null)

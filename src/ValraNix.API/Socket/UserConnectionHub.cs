@@ -5,6 +5,7 @@ using log4net;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.SignalR;
 using ValraNix.API.Entities;
+using ValraNix.API.Models;
 using ValraNix.API.Services.security;
 
 namespace ValraNix.API.Socket
@@ -27,7 +28,7 @@ namespace ValraNix.API.Socket
             {
                 Token token = TokenService.LoadFromToken(value);
                 Context.Items[TOKEN_KEY] = token;
-                TenantLoggedUserAmount.Login(token.LoginId, token.TenantId, token.UserName, http.Connection.RemoteIpAddress?.ToString());
+                TenantLoggedUserAmount.Login(OperatorId(token), token.TenantId, token.LoginId, http.Connection.RemoteIpAddress?.ToString());
             }
             catch (Exception e)
             {
@@ -41,10 +42,16 @@ namespace ValraNix.API.Socket
             if (Context.Items.TryGetValue(TOKEN_KEY, out object value))
             {
                 Token token = (Token)value;
-                TenantLoggedUserAmount.Loggedout(token.LoginId, token.TenantId, token.UserName,
+                TenantLoggedUserAmount.Loggedout(OperatorId(token), token.TenantId, token.LoginId,
                     Context.GetHttpContext()?.Connection.RemoteIpAddress?.ToString());
             }
             await base.OnDisconnectedAsync(exception);
+        }
+
+        // The token's LoginId is the user's e-mail; the events name the operator of that e-mail.
+        private static string OperatorId(Token token)
+        {
+            return OperatorModel.GetInstance().GetOperatorByEmail(token.LoginId)?.Id ?? token.LoginId;
         }
     }
 }

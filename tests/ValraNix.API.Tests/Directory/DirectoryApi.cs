@@ -13,7 +13,7 @@ namespace ValraNix.API.Tests.Directory
     {
         public const string LdapServer = "127.0.0.1";
         public const string LdapPort = "3389";
-        public const string Admin = "cn=admin,dc=valranix,dc=test";
+        public const string AdminDn = "cn=admin,dc=valranix,dc=test";
         public const string People = "ou=people,dc=valranix,dc=test";
         public const string MySqlDirectory = "server=127.0.0.1;port=3307;database=directory";
 
@@ -36,7 +36,7 @@ namespace ValraNix.API.Tests.Directory
 
         public static JObject LdapSource(string name, string password) => JObject.FromObject(new
         {
-            name, directorySourceType = "LDAP", username = Admin, password, ldapprotocol = "ldap", ldapserver = LdapServer,
+            name, directorySourceType = "LDAP", username = AdminDn, password, ldapprotocol = "ldap", ldapserver = LdapServer,
             ldapport = LdapPort, ldapbasedn = People, searchFilter = "(objectClass=inetOrgPerson)",
             fieldMapping = "department=departmentNumber;;firstname=givenName"
         });

@@ -33,7 +33,7 @@ namespace ValraNix.API.Tests.Directory
             // The admin sends back the stored (encrypted) password with the source's id.
             source["id"] = id;
             source["password"] = stored;
-            string query = "?Id=" + id + "&DirectorySourceType=LDAP&Username=" + Uri.EscapeDataString(Admin) + "&Password=" + Uri.EscapeDataString(stored)
+            string query = "?Id=" + id + "&DirectorySourceType=LDAP&Username=" + Uri.EscapeDataString(AdminDn) + "&Password=" + Uri.EscapeDataString(stored)
                 + "&ldapserver=127.0.0.1&ldapport=3389&ldapbasedn=" + Uri.EscapeDataString(People) + "&SearchFilter=(uid%3Da*)";
             var sample = Send(HttpMethod.Post, "api/directorySource/getsampledata/" + query);
             Assert.Equal("Reception", (string)JArray.Parse(sample.Body).Single()["departmentNumber"]);
@@ -70,7 +70,7 @@ namespace ValraNix.API.Tests.Directory
         {
             var refused = Send(HttpMethod.Post, "api/directorySource/validate", LdapSource("Wrong", "not-admin"));
             Assert.Equal(HttpStatusCode.BadRequest, refused.Status);
-            Assert.Contains("Cannot bind to ldap://127.0.0.1:3389 as " + Admin, refused.Body);
+            Assert.Contains("Cannot bind to ldap://127.0.0.1:3389 as " + AdminDn, refused.Body);
         }
 
         [Fact]

@@ -13,7 +13,7 @@ namespace ValraNix.API.Tests.Directory
         private static JObject Config(string name, string password) => JObject.FromObject(new
         {
             name, ldapprotocol = "ldap", ldapserver = LdapServer, ldapport = LdapPort, ldapbasedn = People,
-            ldapuser = Admin, ldappassword = password, ldapfilter = "(&(objectClass=inetOrgPerson)"
+            ldapuser = AdminDn, ldappassword = password, ldapfilter = "(&(objectClass=inetOrgPerson)"
         });
 
         [Fact]

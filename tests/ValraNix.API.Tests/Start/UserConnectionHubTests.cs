@@ -3,6 +3,7 @@ using Microsoft.AspNetCore.SignalR.Client;
 using MongoDB.Bson;
 using MongoDB.Driver;
 using ValraNix.API.Entities;
+using ValraNix.API.Models;
 using ValraNix.API.Services.security;
 using Xunit;
 
@@ -14,9 +15,10 @@ namespace ValraNix.API.Tests.Start
         public void ConnectionRecordsLoginAndDisconnectionLogout()
         {
             TestHost.Start();
-            string operatorId = ObjectId.GenerateNewId().ToString();
+            string email = "op" + ObjectId.GenerateNewId() + "@example.com";
             string tenantId = ObjectId.GenerateNewId().ToString();
-            string token = TokenService.GenerateToken(new Token { LoginId = operatorId, UserName = "op@example.com", TenantId = tenantId });
+            string operatorId = OperatorModel.GetInstance().AddOperator(new Operator { Email = email, userId = email }, tenantId).Id;
+            string token = TokenService.GenerateToken(new Token { LoginId = email, UserName = email, TenantId = tenantId });
             var connection = new HubConnectionBuilder()
                 .WithUrl("http://127.0.0.1:5005/acohub?access_token=" + System.Uri.EscapeDataString(token))
                 .Build();
