@@ -3,7 +3,7 @@
 set -euo pipefail
 cd "$(dirname "$0")/.."
 CLEANUP=()
-trap 'for c in "${CLEANUP[@]}"; do eval "$c" || true; done' EXIT
+trap 'for ((i=${#CLEANUP[@]}-1; i>=0; i--)); do eval "${CLEANUP[i]}" || true; done' EXIT
 SERVERS=$(mktemp -d /tmp/valranix-test-servers.XXXXXX)
 CLEANUP+=("rm -rf '$SERVERS'")
 
