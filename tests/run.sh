@@ -5,6 +5,7 @@ cd "$(dirname "$0")/.."
 CLEANUP=()
 trap 'for ((i=${#CLEANUP[@]}-1; i>=0; i--)); do eval "${CLEANUP[i]}" || true; done' EXIT
 SERVERS=$(mktemp -d /tmp/valranix-test-servers.XXXXXX)
+chmod 755 "$SERVERS"  # the SFTP test user reaches its folder below it
 CLEANUP+=("rm -rf '$SERVERS'")
 
 # MongoDB stand-in on 127.0.0.1:27017.
