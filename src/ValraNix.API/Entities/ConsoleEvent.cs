@@ -24,7 +24,6 @@ namespace ValraNix.API.Entities
         private string _callingNumber;
         private string _remoteNumber;
         private string _transferNumber;
-        private string _toPhoneNumber;
         private string _monitoredNumber;
         private string _direction;
         private string _party;
@@ -71,7 +70,6 @@ namespace ValraNix.API.Entities
         public string CallingNumber { get => _callingNumber; set => _callingNumber = value; }
         public string RemoteNumber { get => _remoteNumber; set => _remoteNumber = value; }
         public string TransferNumber { get => _transferNumber; set => _transferNumber = value; }
-        public string ToPhoneNumber { get => _toPhoneNumber; set => _toPhoneNumber = value; }
         public string MonitoredNumber { get => _monitoredNumber; set => _monitoredNumber = value; }
         public string Direction { get => _direction; set => _direction = value; }
         public string Party { get => _party; set => _party = value; }

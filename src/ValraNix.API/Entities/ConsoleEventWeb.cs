@@ -12,7 +12,6 @@ namespace ValraNix.API.Entities
         private string _id;
         private string _tenantId;
         private string _operatorId;
-        private string _toPhoneNumber;
         private int _ciscoCallId;
         private int _ciscoConnectionId;
         private string _eventName;
@@ -30,7 +29,6 @@ namespace ValraNix.API.Entities
         public string Id { get => _id; set => _id = value; }
         public string TenantId { get => _tenantId; set => _tenantId = value; }
         public string OperatorId { get => _operatorId; set => _operatorId = value; }
-        public string ToPhoneNumber { get => _toPhoneNumber; set => _toPhoneNumber = value; }
         public int CiscoCallId { get => _ciscoCallId; set => _ciscoCallId = value; }
         public int CiscoConnectionId { get => _ciscoConnectionId; set => _ciscoConnectionId = value; }
         public string EventName { get => _eventName; set => _eventName = value; }

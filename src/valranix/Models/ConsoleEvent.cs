@@ -239,7 +239,7 @@ namespace ValraNix.API.Models
                 }
                 else
                 {
-                    loginList.Remove(e);
+                    logoutList.Remove(e);
                 }
                 loginList = new List<ConsoleEvent>(loginList.Skip(1));
 
@@ -258,13 +258,13 @@ namespace ValraNix.API.Models
             linkToInsert = ConsoleEventWebModel.GetInstance().GetConsoleEventWebByCallId(item.CallId);
             if (linkToInsert != null &&
                 item.EventName != EventName.BUTTON_PRESS.ToString() &&
-                item.EventName != EventName.END.ToString())
+                item.EventName != EventName.END.ToString() && item.EventName != EventName.LOGIN.ToString() && item.EventName != EventName.LOGOUT.ToString())
             {
                 return item;
             }
 
             if (item.EventName != EventName.BUTTON_PRESS.ToString() &&
-                item.EventName != EventName.END.ToString())
+                item.EventName != EventName.END.ToString() && item.EventName != EventName.LOGIN.ToString() && item.EventName != EventName.LOGOUT.ToString())
             {
                 ConsoleEvent tmp = GetConsoleEventByCallIdAndOperatorIdAndMonitoredLine(item.CallId, item.OperatorId, item.MonitoredNumber, item.EventName);
                 if (tmp == null)
@@ -303,6 +303,7 @@ namespace ValraNix.API.Models
         public ConsoleEvent UpdateConsoleEvent(string id, ConsoleEvent item)
         {
             String itemId = id;
+            item.Id = id;
 
             ReplaceOneResult actionResult = _context.ConsoleEvent.ReplaceOne(
                  filter: g => g.Id.Equals(itemId),

@@ -120,7 +120,7 @@ namespace ValraNix.API.Models
 
 			call = ConsoleEventModel.GetInstance().GetConsoleEventByCallId(item.CiscoCallId);
 
-            if (call != null) return item;
+            if (call != null && item.EventName != EventName.LOGIN.ToString() && item.EventName != EventName.LOGOUT.ToString()) return item;
 
             if (item.EventName != EventName.LOGIN.ToString()
                 && item.EventName != EventName.LOGOUT.ToString())
