@@ -4,6 +4,7 @@
 // Usage: node server.mjs [port]   (port: argv[2], else env MONGO_PORT, else 27017)
 import { CongoServer, ObjectId } from '@push.rocks/smartmongo/dist_ts/congodb/index.js';
 import { CommandRouter } from '@push.rocks/smartmongo/dist_ts/congodb/server/index.js';
+import { bson } from '@push.rocks/smartmongo/dist_ts/congodb/congodb.plugins.js';
 
 // CongoDB turns every _id into an ObjectId when it stores a document, where MongoDB keeps a string _id a
 // string. The program's ids are ObjectId strings, so _id values are turned into ObjectIds on the way in
@@ -20,13 +21,22 @@ function walk(value, underId, convert) {
 }
 const idIn = v => (typeof v === 'string' && HEX_ID.test(v) ? new ObjectId(v) : v);
 const idOut = v => (v instanceof ObjectId ? v.toHexString() : v);
+// MongoDB's $avg always gives a double; CongoDB's gives a plain number, which goes out as an int32 when it is
+// whole (an average of 60.0, say). The fields that a $group stage makes with $avg are sent as doubles.
+const avgFields = pipeline => (Array.isArray(pipeline) ? pipeline : []).flatMap(stage =>
+  Object.entries(stage?.$group ?? {}).filter(([, acc]) => acc && typeof acc === 'object' && '$avg' in acc).map(([field]) => field));
 const route = CommandRouter.prototype.route;
 CommandRouter.prototype.route = async function (parsed) {
   parsed.command = walk(parsed.command, false, idIn);
   if (parsed.documentSequences) {
     for (const [name, docs] of parsed.documentSequences) parsed.documentSequences.set(name, walk(docs, false, idIn));
   }
-  return walk(await route.call(this, parsed), false, idOut);
+  const result = walk(await route.call(this, parsed), false, idOut);
+  const fields = parsed.command.aggregate !== undefined ? avgFields(parsed.command.pipeline) : [];
+  for (const doc of fields.length ? result?.cursor?.firstBatch ?? [] : []) {
+    for (const field of fields) if (typeof doc[field] === 'number') doc[field] = new bson.Double(doc[field]);
+  }
+  return result;
 };
 
 const host = '127.0.0.1';
