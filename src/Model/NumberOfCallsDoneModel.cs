@@ -50,11 +50,11 @@ namespace ValraNix.API.Models
                             {"Day", new BsonDocument("$dayOfMonth", "$Day")}
                         }
                 },
-                { "CallsDone", new BsonDocument("$sum","$NumberOfCallsDone")},
-                { "Parked", new BsonDocument("$sum", "$NumberOfCallsParked")},
-                { "Hold", new BsonDocument("$sum", "$NumberOfCallsHold")},
-                { "Transferred", new BsonDocument("$sum", "$NumberOfTransferredCalls")},
-                { "ConsultTransferred", new BsonDocument("$sum", "$NumberOfConsultCallsTransferred")},
+                { "CallsDone", new BsonDocument("$sum","$Calls")},
+                { "Parked", new BsonDocument("$sum", "$Parked")},
+                { "Hold", new BsonDocument("$sum", "$Hold")},
+                { "Transferred", new BsonDocument("$sum", "$Transferred")},
+                { "ConsultTransferred", new BsonDocument("$sum", "$Consult")},
                 { "AvgHold", new BsonDocument("$avg", "$AvgHold")}
             };
 
@@ -125,7 +125,7 @@ namespace ValraNix.API.Models
                             {
                                 new BsonDocument
                                 {
-                                   { "Ops.GroupId", groupId}
+                                   { "GroupId", groupId}
                                 },
                                 new BsonDocument
                                 {
@@ -179,11 +179,11 @@ namespace ValraNix.API.Models
 
                         }
                 },
-                { "CallsDone", new BsonDocument("$sum","$NumberOfCallsDone")},
-                { "Parked", new BsonDocument("$sum", "$NumberOfCallsParked")},
-                { "Hold", new BsonDocument("$sum", "$NumberOfCallsHold")},
-                { "Transferred", new BsonDocument("$sum", "$NumberOfTransferredCalls")},
-                { "ConsultTransferred", new BsonDocument("$sum", "$NumberOfConsultCallsTransferred")},
+                { "CallsDone", new BsonDocument("$sum","$Calls")},
+                { "Parked", new BsonDocument("$sum", "$Parked")},
+                { "Hold", new BsonDocument("$sum", "$Hold")},
+                { "Transferred", new BsonDocument("$sum", "$Transferred")},
+                { "ConsultTransferred", new BsonDocument("$sum", "$Consult")},
                 { "AvgHold", new BsonDocument("$avg", "$AvgHold")}
             };
 
@@ -228,11 +228,11 @@ namespace ValraNix.API.Models
 
                         }
                 },
-                { "CallsDone", new BsonDocument("$sum","$NumberOfCallsDone")},
-                { "Parked", new BsonDocument("$sum", "$NumberOfCallsParked")},
-                { "Hold", new BsonDocument("$sum", "$NumberOfCallsHold")},
-                { "Transferred", new BsonDocument("$sum", "$NumberOfTransferredCalls")},
-                { "ConsultTransferred", new BsonDocument("$sum", "$NumberOfConsultCallsTransferred")},
+                { "CallsDone", new BsonDocument("$sum","$Calls")},
+                { "Parked", new BsonDocument("$sum", "$Parked")},
+                { "Hold", new BsonDocument("$sum", "$Hold")},
+                { "Transferred", new BsonDocument("$sum", "$Transferred")},
+                { "ConsultTransferred", new BsonDocument("$sum", "$Consult")},
                 { "AvgHold", new BsonDocument("$avg", "$AvgHold")}
             };
 
@@ -278,11 +278,11 @@ namespace ValraNix.API.Models
 
                         }
                 },
-                { "CallsDone", new BsonDocument("$sum","$NumberOfCallsDone")},
-                { "Parked", new BsonDocument("$sum", "$NumberOfCallsParked")},
-                { "Hold", new BsonDocument("$sum", "$NumberOfCallsHold")},
-                { "Transferred", new BsonDocument("$sum", "$NumberOfTransferredCalls")},
-                { "ConsultTransferred", new BsonDocument("$sum", "$NumberOfConsultCallsTransferred")},
+                { "CallsDone", new BsonDocument("$sum","$Calls")},
+                { "Parked", new BsonDocument("$sum", "$Parked")},
+                { "Hold", new BsonDocument("$sum", "$Hold")},
+                { "Transferred", new BsonDocument("$sum", "$Transferred")},
+                { "ConsultTransferred", new BsonDocument("$sum", "$Consult")},
                 { "AvgHold", new BsonDocument("$avg", "$AvgHold")}
             };
 

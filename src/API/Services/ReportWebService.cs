@@ -56,7 +56,7 @@ namespace ValraNix.API.Services
             ConsoleEventWeb de = initializedWeb.First();
             time = ReportHelper.CallDateBaseOnGranularityWeb(granularity, de);
 
-            callTypeList = CallTrendsProcessor.ProcessCallTrendsWeb(tenantId, granularity, operatorFilter, groupFilter, idList, time, timeStart, timeEnd, initializedWeb, answered, ringing, listConsult, listParked, listHold, listTransfer, ended);
+            callTypeList = CallTrendsProcessor.ProcessCallTrendsWeb(tenantId, granularity, operatorFilter, groupFilter, idList, time, timeStart, timeEnd, initializedWeb, answered, ringing, listTransfer, listHold, listConsult, listParked, ended);
             return callTypeList;
         }
 
@@ -92,7 +92,7 @@ namespace ValraNix.API.Services
             {
                 foreach (NumberOfCallsByTime p in desk)
                 {
-                    if (c.Time.Equals(p.Time))
+                    if (c.CompareTo(p) == 0)
                     {
                         NumberOfCallsByTime merged = new NumberOfCallsByTime();
                         merged.AmountOfCalls = c.AmountOfCalls + p.AmountOfCalls;

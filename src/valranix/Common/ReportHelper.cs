@@ -466,7 +466,7 @@ namespace ValraNix.API.Services
 
             if (granularity.Equals(ReportHelper.Granularity.Week))
             {
-                string[] week_aux = callGranularityBefore.Split('/');
+                string[] week_aux = callGranularityBefore.Split("week");
                 string[] yearOfWeek = week_aux[0].Split('-');
                 year = yearOfWeek[0];
                 var startEnd_ = StartEndFromGranularity(granularity, year, "", "", "", week_aux[1]);
@@ -477,11 +477,9 @@ namespace ValraNix.API.Services
 
             if (!granularity.Equals(ReportHelper.Granularity.Month))
             {
-                start = System.DateTime.Parse(callGranularityBefore);
-                start_ = start.Date;
-                end = System.DateTime.Parse(callGranularityBefore);
-                end = end.Date;
-                end_ = end.AddHours(24);
+                start = System.DateTime.Parse(callGranularityBefore.Replace(":", " ").Replace("h", ":00"));
+                start_ = start;
+                end_ = start.AddHours(1);
                 return;
             }
 
@@ -657,8 +655,7 @@ namespace ValraNix.API.Services
             var reportServiceBase = new ReportServiceBase(tenantId, operatorFilter, groupFilter, start, end);
 
             colletionFirstHoldEvents = startEvents[0].ToString().Equals(CallType.EvtCallActive.ToString())
-                ? builder.Ne<BsonNull>("StartRobinConnectionId",
-                    MongoDB.Bson.BsonNull.Value)
+                ? builder.Ne<string>("StartRobinConnectionId", null)
                 : builder.Type(x => x.StartRobinConnectionId, BsonType.String);
 
             var result = db.ConsoleEvent.Find(

@@ -20,6 +20,8 @@ namespace ValraNix.API.Entities.Reporting
 
         public int CompareTo(ReportOverallAnsweredVsAbandoned that)
         {
+            // Periods the reports write as dates, hours or weeks ("yyyy-M-d", "yyyy/M/d Hh", "yyyy-M-weekN", ...) compare by the period they name.
+            if (!System.Text.RegularExpressions.Regex.IsMatch(this.Date, @"^\d+\s*-\s*\d+\s*/\s*\d+$")) return new valranix.Entities.Reporting.NumberOfCallsByTime { Time = this.Date }.CompareTo(new valranix.Entities.Reporting.NumberOfCallsByTime { Time = that.Date });
             if (this.Date.Contains(":")) //Compare for hours hh:mm format
             {
                 var thisDates = this.Date.Split('-');

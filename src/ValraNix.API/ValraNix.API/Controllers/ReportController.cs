@@ -266,7 +266,7 @@ namespace ValraNix.API.Controllers {
                     foreach (NumberOfCallsByTime numberOfCallsByTime in allDataArgus)   //Sumo los dos ReportCallTrendes de mongo y argus
                     {
                         foreach(NumberOfCallsByTime ct in allDataMongo) {
-                            if(numberOfCallsByTime.Time == ct.Time) {
+                            if(numberOfCallsByTime.CompareTo(ct) == 0) {
                                 ct.AmountOfCalls = ct.AmountOfCalls + numberOfCallsByTime.AmountOfCalls;
                                 ct.AmountOfParked = ct.AmountOfParked + numberOfCallsByTime.AmountOfParked;
                                 ct.AmountOfHold = ct.AmountOfHold + numberOfCallsByTime.AmountOfHold;
@@ -571,7 +571,7 @@ namespace ValraNix.API.Controllers {
 
             var data = rs.GetDumpCallSummary(token.TenantId, fromDate, toDate, operatorId, groupFilter, offset, max);
 
-            var csv = "Caller,Receiver,StartTime,EndTime,WasHeld,HoldStartTime,WasTransferred,TransferredStartTime\n";
+            var csv = "Caller;Receiver;StartTime;EndTime;WasHeld;HoldStartTime;WasTransferred;TransferredStartTime\n";
 
             foreach (var r in data) {
 
@@ -599,7 +599,7 @@ namespace ValraNix.API.Controllers {
             }
 
             var fileName = "dump_" + fromDate.ToString("yyyy-MM-dd") + "_" + toDate.ToString("yyyy-MM-dd");
-            var result = new FileContentResult(csvBytes, "text/csv; application/excel");
+            var result = new FileContentResult(csvBytes, "text/csv");
             result.FileDownloadName = fileName + ".csv";
 
             return result;
@@ -798,7 +798,7 @@ namespace ValraNix.API.Controllers {
             }
 
             var fromDay = fromDate.Date;
-            startEnd = ReportHelper.StartEndFromGranularity(0, fromDay.Year.ToString(), fromDay.Month.ToString(), fromDay.Day.ToString(), "null", "");
+            startEnd = ReportHelper.StartEndFromGranularity(ReportHelper.Granularity.Day, fromDay.Year.ToString(), fromDay.Month.ToString(), fromDay.Day.ToString(), "null", "");
             startEnd.End = startEnd.Start.Date.AddHours(24);
 
             switch (r) {

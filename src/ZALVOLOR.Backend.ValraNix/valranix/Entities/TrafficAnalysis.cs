@@ -112,6 +112,8 @@ namespace ValraNix.API.Entities
 
         public int CompareTo(TrafficAnalysis that)
         {
+            // Periods the reports write as dates, hours or weeks ("yyyy-M-d", "yyyy/M/d Hh", "yyyy-M-weekN", ...) compare by the period they name.
+            if (!System.Text.RegularExpressions.Regex.IsMatch(Date, @"^\d+\s*-\s*\d+\s*/\s*\d+$")) return new valranix.Entities.Reporting.NumberOfCallsByTime { Time = Date }.CompareTo(new valranix.Entities.Reporting.NumberOfCallsByTime { Time = that.Date });
             int iy, ix, ibig, @is;
 
             if(Date.Contains("-"))

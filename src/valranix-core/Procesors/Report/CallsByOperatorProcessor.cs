@@ -26,6 +26,7 @@ namespace ValraNix.API.Procesors.Report
                 if (operatorCreatePojo != null)
                 {
                     callByOperator.Operator = operatorCreatePojo.firstName + " " + operatorCreatePojo.lastName;
+                    callByOperator.OperatorId = activeCall.OperatorId;
                 }
                 else
                 {

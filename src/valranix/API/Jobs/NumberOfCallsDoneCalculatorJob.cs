@@ -22,30 +22,31 @@ namespace ValraNix.API.Jobs
             DateTime fromDate = nowDate.AddMonths(-3);
             DateTime toDate = DateTime.Now;
             var list = new List<ReportCallByOperator>();
-            NumberOfCallsDone lastCalculation = NumberOfCallsDoneModel.GetInstance().FindTheLastestOneForThisOperator("test");
+            NumberOfCallsDone lastCalculation = NumberOfCallsDoneModel.GetInstance().FindTheLastestOneForThisOperator("all");
             if (lastCalculation != null)
             {
                 nowDate = lastCalculation.Day;
-                fromDate = nowDate.AddMonths(0);
+                fromDate = nowDate.AddHours(1);
                 toDate = DateTime.Now;
             }
             else
             {
                 NumberOfCallsDoneModel.GetInstance().RemoveFirstDayLastThreeMonths();
             }
+            toDate = toDate.Date.AddHours(toDate.Hour);
             String granularity = "Hour";
 
             Services.ReportHelper.Granularity grTime = (Services.ReportHelper.Granularity)Enum.Parse(typeof(Services.ReportHelper.Granularity), granularity, true);
             var operators = OperatorModel.GetInstance().GetOperators();
             foreach (var operatorengine in operators)
             {
-                var amount = service.GetCallTrends("AmountOfCalls", grTime, fromDate, toDate, operatorengine.Id, "test");
+                var amount = service.GetCallTrends("-1", grTime, fromDate, toDate, operatorengine.Id, "-1");
                 List<NumberOfCallsByTime> calls = amount.ReportCallTrendses;
                 foreach (var agt in calls)
                 {
                     NumberOfCallsDoneModel.GetInstance().Add(new NumberOfCallsDone()
                     {
-                        Day = Convert.ToDateTime(agt.Time),
+                        Day = Convert.ToDateTime(agt.Time.Replace(":", " ").Replace("h", ":00")),
                         OperatorId = operatorengine.Id,
                         GroupId = operatorengine.GroupId,
                         Calls = agt.AmountOfCalls,

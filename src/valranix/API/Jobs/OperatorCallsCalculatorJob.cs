@@ -21,7 +21,7 @@ namespace ValraNix.API.Jobs
             DateTime toDate = DateTime.Now;
             var list = new List<ReportCallByOperator>();
 
-            var lastCallRegister = OperatorCallModel.GetInstance().FindTheLastestOne("test");
+            var lastCallRegister = OperatorCallModel.GetInstance().FindTheLastestOne("default");
             if (lastCallRegister != null)
             {
                 fromDate = lastCallRegister.StartAtTime.AddMilliseconds(1);
@@ -32,7 +32,7 @@ namespace ValraNix.API.Jobs
                 OperatorCallModel.GetInstance().RemoveFirstDayLastThreeMonths();
             }
 
-            list = service.GetCallsByOperatorId("test", fromDate, toDate, "test", "test");
+            list = service.GetCallsByOperatorId("-1", fromDate, toDate, "-1", "-1");
             foreach (var sevEvent in list)
             {
                 OperatorCallModel.GetInstance().Add(sevEvent);

@@ -3,6 +3,7 @@ using ValraNix.API.Models;
 using ValraNix.API.Services.security;
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Linq.Expressions;
 using MongoDB.Bson;
 using Microsoft.Extensions.Options;
@@ -74,7 +75,7 @@ namespace ValraNix.API.Services
             }
 
             // Filter operator
-            operatorQuery = Builders<ConsoleEvent>.Filter.Eq(x => x.ToPhoneNumber, _operatorFilter);
+            operatorQuery = Builders<ConsoleEvent>.Filter.Eq(x => x.OperatorId, _operatorFilter);
 
             // group filter
             if (!_groupFilter.Equals("-1"))
@@ -86,14 +87,14 @@ namespace ValraNix.API.Services
                 {
                     opps.Add(oppInThisGroup.Id);
                 }
-                operatorQuery = Builders<ConsoleEvent>.Filter.In(x => x.ToPhoneNumber, opps);
+                operatorQuery = Builders<ConsoleEvent>.Filter.In<BsonValue>("OperatorId", opps);
             }   
             else
             {
                 if (_operatorFilter.Equals("-1"))
                 {
                     // no filter operator. get all
-                    operatorQuery = Builders<ConsoleEvent>.Filter.Type(x => x.ToPhoneNumber, BsonType.String);
+                    operatorQuery = Builders<ConsoleEvent>.Filter.Type(x => x.OperatorId, BsonType.String);
                 } 
             }
 
@@ -153,7 +154,7 @@ namespace ValraNix.API.Services
             }
 
             // Filter operator
-            operatorQueryWeb = Builders<ConsoleEventWeb>.Filter.Eq("ToPhoneNumber", _operatorFilter);
+            operatorQueryWeb = Builders<ConsoleEventWeb>.Filter.Eq("OperatorId", _operatorFilter);
 
             // group filter
             if (!_groupFilter.Equals("-1"))
@@ -165,14 +166,14 @@ namespace ValraNix.API.Services
                 {
                     opps.Add(oppInThisGroup.Id);
                 }
-                operatorQueryWeb = Builders<ConsoleEventWeb>.Filter.In<BsonValue>("ToPhoneNumber", opps);
+                operatorQueryWeb = Builders<ConsoleEventWeb>.Filter.In<BsonValue>("OperatorId", opps);
             }
             else
             {
                 if (_operatorFilter.Equals("-1"))
                 {
                     // no filter operator. get all
-                    operatorQueryWeb = Builders<ConsoleEventWeb>.Filter.Type("ToPhoneNumber", BsonType.String);
+                    operatorQueryWeb = Builders<ConsoleEventWeb>.Filter.Type("OperatorId", BsonType.String);
                 }
             }
 
@@ -215,7 +216,8 @@ namespace ValraNix.API.Services
 
         private void initForEmergency(string _groupFilter, DateTime _start, DateTime _endTime)
         {
-            FilterDefinition<ConsoleEventWeb> tenantQuery = Builders<ConsoleEventWeb>.Filter.Eq("TenantId", _groupFilter);
+            BsonArray oppsInThisGroup = new BsonArray(GroupModel.GetInstance().GetOperatorsInGroupId(_groupFilter).Select(o => o.Id));
+            FilterDefinition<ConsoleEventWeb> tenantQuery = Builders<ConsoleEventWeb>.Filter.In<BsonValue>("OperatorId", oppsInThisGroup);
 
             FilterDefinition<ConsoleEventWeb> baseFilterEmergency;
             baseFilterEmergency = tenantQuery

@@ -90,7 +90,7 @@ namespace ValraNix.API.Procesors.Report
 
                             ReportHelper.CalculateStatus(abandoned, answer, processedReport, end, init);
 
-                            if ("Outgoing".Equals(processedReport.Direction))
+                            if ("Incoming".Equals(processedReport.Direction))
                             {
                                 totalCalls++;
 

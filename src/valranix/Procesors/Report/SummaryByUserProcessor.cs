@@ -123,11 +123,11 @@ namespace ValraNix.API.Procesors.Report
                         reportSummaryByUserFound.HoldAvg = totalHoldSeconds / holdCount;
                         reportSummaryByUserFound.Hold = holdCount;
                     }
-                    else
+                    else if (holdCount != 0)
                     {
-                        reportSummaryByUserFound.HoldAvg = (reportSummaryByUserFound.HoldAvg * (reportSummaryByUserFound.Hold - (holdsFound.Count)) / reportSummaryByUserFound.Hold) + (totalHoldSeconds / reportSummaryByUserFound.Hold);
-
                         reportSummaryByUserFound.Hold = reportSummaryByUserFound.Hold + holdCount;
+
+                        reportSummaryByUserFound.HoldAvg = (reportSummaryByUserFound.HoldAvg * (reportSummaryByUserFound.Hold - holdCount) / reportSummaryByUserFound.Hold) + (totalHoldSeconds / reportSummaryByUserFound.Hold);
                     }
                 }
 
@@ -237,11 +237,11 @@ namespace ValraNix.API.Procesors.Report
                         reportSummaryByUserFound.HoldAvg = totalHoldSeconds / holdCount;
                         reportSummaryByUserFound.Hold = holdCount;
                     }
-                    else
+                    else if (holdCount != 0)
                     {
-                        reportSummaryByUserFound.HoldAvg = (reportSummaryByUserFound.HoldAvg * (reportSummaryByUserFound.Hold - (holdsTransferred.Count)) / reportSummaryByUserFound.Hold) + (totalHoldSeconds / reportSummaryByUserFound.Hold);
-
                         reportSummaryByUserFound.Hold = reportSummaryByUserFound.Hold + holdCount;
+
+                        reportSummaryByUserFound.HoldAvg = (reportSummaryByUserFound.HoldAvg * (reportSummaryByUserFound.Hold - holdCount) / reportSummaryByUserFound.Hold) + (totalHoldSeconds / reportSummaryByUserFound.Hold);
                     }
                 }
 

@@ -78,6 +78,13 @@ namespace ValraNix.API.Services
             var ringing = mongoContext.ConsoleEvent.Find(lineRingingFilter).ToList();
             var ended = mongoContext.ConsoleEvent.Find(callEndedFilter).ToList();
 
+            var transferResult = mongoContext.ConsoleEvent.Find(service.baseFilter & Builders<ConsoleEvent>.Filter.Eq(entry => entry.EventName,
+                CallType.EvtTransferResult.ToString())).ToList();
+            var termConnSelectChanged = mongoContext.ConsoleEvent.Find(service.baseFilter & Builders<ConsoleEvent>.Filter.Eq(entry => entry.EventName,
+                CallType.EvtTermConnSelectChanged.ToString())).ToList();
+            var held = mongoContext.ConsoleEvent.Find(service.baseFilter & Builders<ConsoleEvent>.Filter.Eq(entry => entry.EventName,
+                CallType.EvtCallHeld.ToString())).ToList();
+
             List<NumberOfCallsByTime> combinedDesktop = new List<NumberOfCallsByTime>();
 
             NumberOfCallsByTime resultTemp = new NumberOfCallsByTime();
@@ -97,7 +104,7 @@ namespace ValraNix.API.Services
             {
                 dateBasedOnGranularity = ReportHelper.CallDateBaseOnGranularity(granularity, results.First());
 
-                dateBasedOnGranularity = ValraNix.API.Procesors.Report.CallTrendsProcessor.ProcessCallTrends(service, tenantId, granularity, operatorFilter, groupFilter, processed, dateBasedOnGranularity, firstDate, lastDate, combinedDesktop, initialized, established, answered, ringing, ref counter, ref initializedCount, ref answeredCount, ref processHour, webNumbers);
+                dateBasedOnGranularity = ValraNix.API.Procesors.Report.CallTrendsProcessor.ProcessCallTrends(service, tenantId, granularity, operatorFilter, groupFilter, processed, dateBasedOnGranularity, firstDate, lastDate, combinedDesktop, transferResult, termConnSelectChanged, held, termConnSelectChanged, ref counter, ref initializedCount, ref answeredCount, ref processHour, webNumbers);
 
                 resultTemp = ReportHelper.GenerateCallTrendsReportElement(service, granularity, firstDate, lastDate, dateBasedOnGranularity, tenantId, operatorFilter, groupFilter, counter,
                     initializedCount, answeredCount, processHour);
@@ -169,9 +176,8 @@ namespace ValraNix.API.Services
                 CallType.EvtCallActive.ToString())).SortBy(x => x.StartTime).ToList();
             var callEnded = mongoContext.ConsoleEvent.Find(service.baseFilter & builder.Eq(entry => entry.EventName,
                 CallType.EvtCallEnded.ToString())).SortBy(x => x.StartTime).ToList();
-            var transferred = mongoContext.ConsoleEvent.Find(service.baseFilter & builder.Eq(entry => entry.EventName, CallType.EvtTransferResult.ToString()) & builder.Eq(entry => entry.EventName,
-                CallType.EvtTermConnSelectChanged.ToString())).SortBy(x => x.StartTime).ToList();
-            var transferredSelected = mongoContext.ConsoleEvent.Find(service.baseFilter & builder.Eq(entry => entry.EventName, CallType.EvtTransferResult.ToString()) & builder.Eq(entry => entry.EventName,
+            var transferred = mongoContext.ConsoleEvent.Find(service.baseFilter & builder.Eq(entry => entry.EventName, CallType.EvtTransferResult.ToString())).SortBy(x => x.StartTime).ToList();
+            var transferredSelected = mongoContext.ConsoleEvent.Find(service.baseFilter & builder.Eq(entry => entry.EventName,
                 CallType.EvtTermConnSelectChanged.ToString())).SortBy(x => x.StartTime).ToList();
             var talking = mongoContext.ConsoleEvent.Find(service.baseFilter & builder.Eq(entry => entry.EventName,
                 CallType.EvtConnTalking.ToString())).SortBy(x => x.StartTime).ToList();
@@ -180,8 +186,8 @@ namespace ValraNix.API.Services
 
             if (initialized.Count > 0)
             {
-                TopMostTransferredProcessor.ProcessTopMostTransferred(initialized, answered, callEnded, callActive,
-                    transferred, transferredSelected, talking, ended, result);
+                TopMostTransferredProcessor.ProcessTopMostTransferred(initialized, answered, transferred, transferredSelected,
+                    transferredSelected, transferredSelected, transferred, ended, result);
             }
 
             List<ConsoleEventWeb> initializedWeb = service.initializedWeb;
@@ -422,11 +428,18 @@ namespace ValraNix.API.Services
                CallType.EvtCallEnded.ToString());
             var callEndedCallsWeb = mongoContext.ConsoleEventWeb.Find(callEndedFilterWeb).SortBy(x => x.Start).ToList();
 
-            ValraNix.API.Procesors.Report.SummaryByUserProcessor.ProcessSummaryByUser(initialized, processedCalls, answered, established, ringing, ended, answeredCalls, 
-                connEstablishedCalls, callEndedCalls, ringingCalls, combined, 
+            var transferResultCalls = mongoContext.ConsoleEvent.Find(service.baseFilter & builder.Eq(entry => entry.EventName, CallType.EvtTransferResult.ToString())).ToList();
+            var termConnSelectChangedCalls = mongoContext.ConsoleEvent.Find(service.baseFilter & builder.Eq(entry => entry.EventName, CallType.EvtTermConnSelectChanged.ToString())).ToList();
+            var heldCalls = mongoContext.ConsoleEvent.Find(service.baseFilter & builder.Eq(entry => entry.EventName, CallType.EvtCallHeld.ToString())).ToList();
+            var transferredCallsWeb = mongoContext.ConsoleEventWeb.Find(service.baseFilterWeb & builderWeb.Eq(entry => entry.CallEventType, ConnectionStateWeb.ConnectionState_Transferred)).ToList();
+            var heldCallsWeb = mongoContext.ConsoleEventWeb.Find(service.baseFilterWeb & builderWeb.Eq(entry => entry.CallEventType, ConnectionStateWeb.ConnectionState_Held)).ToList();
+            var consultCallsWeb = mongoContext.ConsoleEventWeb.Find(service.baseFilterWeb & builderWeb.Eq(entry => entry.CallEventType, ConnectionStateWeb.ConnectionState_Partially_Connected)).ToList();
+
+            ValraNix.API.Procesors.Report.SummaryByUserProcessor.ProcessSummaryByUser(initialized, processedCalls, answered, established, ringing, ended, transferResultCalls, 
+                termConnSelectChangedCalls, heldCalls, termConnSelectChangedCalls, combined, 
                 counter, initializedCount, answeredCount);
 
-            ValraNix.API.Procesors.Report.SummaryByUserProcessor.ProcessSummaryByUserWeb(initializedWeb, processedCalls, answeredWeb, ringingWeb, endedWeb, answeredCallsWeb, connEstablishedCallsWeb, callEndedCallsWeb, combined, counter, initializedCount, answeredCount);
+            ValraNix.API.Procesors.Report.SummaryByUserProcessor.ProcessSummaryByUserWeb(initializedWeb, processedCalls, answeredWeb, ringingWeb, endedWeb, transferredCallsWeb, heldCallsWeb, consultCallsWeb, combined, counter, initializedCount, answeredCount);
             
             return combined;
         }
@@ -472,11 +485,11 @@ namespace ValraNix.API.Services
                         // Get and Calculate inbound or outbound
                         ReportHelper.CalculateStatus(ringingCall, answeredCall, callByOperator, endedCall, initCall);
 
-                        if ("Outbound".Equals(callByOperator.Direction))
+                        if ("Outgoing".Equals(callByOperator.Direction))
                         {
                             rpt.CallType = "Outbound";
                         }
-                        else if ("Inbound".Equals(callByOperator.Direction))
+                        else if ("Incoming".Equals(callByOperator.Direction))
                         {
                             rpt.CallType = "Inbound";
                         }

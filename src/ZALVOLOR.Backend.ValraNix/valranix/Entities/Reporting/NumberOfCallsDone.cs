@@ -1,7 +1,10 @@
 using System;
+using MongoDB.Bson.Serialization.Attributes;
 
 namespace ValraNix.API.Entities.Reporting
 {
+  // Stored under the member names themselves: NumberOfCallsDoneModel matches and sums these elements by name in
+  // its aggregation stages, which the driver passes on as written.
   public class NumberOfCallsDone : BaseEntity
   {
     private DateTime _day;
@@ -14,6 +17,7 @@ namespace ValraNix.API.Entities.Reporting
     private int _consult;
     private double _avghold; 
 
+    [BsonElement("Day")]
     public DateTime Day
     {
       get {
@@ -24,6 +28,7 @@ namespace ValraNix.API.Entities.Reporting
       }
     }
 
+    [BsonElement("OperatorId")]
     public string OperatorId
     {
       get {
@@ -34,6 +39,7 @@ namespace ValraNix.API.Entities.Reporting
       }
     }
 
+    [BsonElement("GroupId")]
     public string GroupId
     {
       get {
@@ -44,6 +50,7 @@ namespace ValraNix.API.Entities.Reporting
       }
     }
 
+    [BsonElement("Calls")]
     public int Calls
     {
       get {
@@ -54,6 +61,7 @@ namespace ValraNix.API.Entities.Reporting
       }
     }
 
+    [BsonElement("Parked")]
     public int Parked
     {
       get {
@@ -64,6 +72,7 @@ namespace ValraNix.API.Entities.Reporting
       }
     }
 
+    [BsonElement("Transferred")]
     public int Transferred
     {
       get {
@@ -74,6 +83,7 @@ namespace ValraNix.API.Entities.Reporting
       }
     }
 
+    [BsonElement("Hold")]
     public int Hold
     {
       get {
@@ -84,6 +94,7 @@ namespace ValraNix.API.Entities.Reporting
       }
     }
 
+    [BsonElement("Consult")]
     public int Consult
     {
       get {
@@ -94,6 +105,7 @@ namespace ValraNix.API.Entities.Reporting
       }
     }
 
+    [BsonElement("AvgHold")]
     public double AvgHold
     {
       get {

@@ -23,7 +23,7 @@ namespace ValraNix.API.Procesors.Report
                 {
                     ReportCallByOperator report = new ReportCallByOperator();
                     ReportHelper.CalculateStatus(r, a, report, d, c);// llena los datos del reporte de acuerdo a la metrica que se midio
-                    if ("Outbound".Equals(report.Direction))
+                    if ("Outgoing".Equals(report.Direction))
                         continue;
 
                     Operator operatorAsoc = OperatorModel.GetInstance().GetOperator(e.OperatorId);

@@ -30,7 +30,7 @@ namespace ValraNix.API.Procesors.Report
                 string dateBase = ReportHelper.CallDateBaseOnGranularity(granularity, ceInitialized);
                 if (!dateBase.Equals(callGranularityBefore))
                 {
-                    string[] words = callGranularityBefore.Split('-');
+                    string[] words = callGranularityBefore.Split('-', '/');
                     ReportHelper.StartEnd startEnd = ReportHelper.StartEndFromGranularity(ReportHelper.Granularity.Day, words[0], words[1], words[2], "", "");
                     Tuple<string, int> granularityBeforeWithMaxSimultaneousCalls = GetMaximunSimultaneousCallsPerGranularityBefore(startEnd, reportServiceBase);
                     ReportHelper.FillReportTrafficAnalysis(callGranularityBefore, incomingCalls, incomingCallsTotalDuration,
@@ -49,7 +49,7 @@ namespace ValraNix.API.Procesors.Report
                 {
                     ReportCallByOperator call = new ReportCallByOperator();
                     ReportHelper.CalculateStatus(ringingExtended, answeredExtended, call, endedExtended, ceInitialized);
-                    if (ReportCallDirection.INCOMING.Equals(call.Direction))
+                    if (CallDirection.Incoming.ToString().Equals(call.Direction))
                     {
                         incomingCalls++;
                         if (call.Duration > 0.5)
@@ -66,7 +66,7 @@ namespace ValraNix.API.Procesors.Report
 
             if (callGranularityBefore != null)
             {
-                string[] words = callGranularityBefore.Split('-');
+                string[] words = callGranularityBefore.Split('-', '/');
                 ReportHelper.StartEnd startEnd = ReportHelper.StartEndFromGranularity(ReportHelper.Granularity.Day, words[0], words[1], words[2], "", "");
                 Tuple<string, int> granularityBeforeWithMaxSimultaneousCalls = GetMaximunSimultaneousCallsPerGranularityBefore(startEnd, reportServiceBase);
                 ReportHelper.FillReportTrafficAnalysis(callGranularityBefore, incomingCalls, incomingCallsTotalDuration, incomingCallDurationMax, 
@@ -94,7 +94,7 @@ namespace ValraNix.API.Procesors.Report
                 string dateBase = ReportHelper.CallDateBaseOnGranularityWeb(granularity, ceInitializedWeb);
                 if (!dateBase.Equals(callGranularityBefore))
                 {
-                    string[] words = callGranularityBefore.Split('-');
+                    string[] words = callGranularityBefore.Split('-', '/');
                     ReportHelper.StartEnd startEnd = ReportHelper.StartEndFromGranularity(ReportHelper.Granularity.Day, words[0], words[1], words[2], "", "");
                     Tuple<string, int> granularityBeforeWithMaxSimultaneousCalls = GetMaximunSimultaneousCallsPerGranularityBeforeWeb(startEnd, reportServiceBase);
                     ReportHelper.FillReportTrafficAnalysis(callGranularityBefore, incomingCalls, incomingCallsTotalDuration,
@@ -129,7 +129,7 @@ namespace ValraNix.API.Procesors.Report
 
             if (callGranularityBefore != null)
             {
-                string[] words = callGranularityBefore.Split('-');
+                string[] words = callGranularityBefore.Split('-', '/');
                 ReportHelper.StartEnd startEnd = ReportHelper.StartEndFromGranularity(ReportHelper.Granularity.Day, words[0], words[1], words[2], "", "");
                 Tuple<string, int> granularityBeforeWithMaxSimultaneousCalls = GetMaximunSimultaneousCallsPerGranularityBeforeWeb(startEnd, reportServiceBase);
                 ReportHelper.FillReportTrafficAnalysis(callGranularityBefore, incomingCalls, incomingCallsTotalDuration, incomingCallDurationMax, 
@@ -236,7 +236,7 @@ namespace ValraNix.API.Procesors.Report
                     {
                         ReportCallByOperator call = new ReportCallByOperator();
                         ReportHelper.CalculateStatus(ringingExtended, answeredExtended, call, endedExtended, ce);
-                        if (ReportCallDirection.INCOMING.Equals(call.Direction))
+                        if (CallDirection.Incoming.ToString().Equals(call.Direction))
                             countCallsOnSameHour++;
                     }
                     callIdProcessed.Add(ce.CallId);
