@@ -62,18 +62,21 @@ namespace ValraNix.API.Tests.Admin
             Assert.Equal(name, (string)JObject.Parse(Send(HttpMethod.Get, "api/backupschedule/" + schedule.Id).body)["Name"]);
             Assert.NotNull(TriggerOf(schedule));
 
-            var changed = new { schedule.Id, Name = name, storeLocation = ftpId, frequency = "frequencyWeekly", startDate = next.Date, nextBackupDate = next.AddHours(2) };
+            string renamed = NewName("renamed");
+            var changed = new { schedule.Id, Name = renamed, storeLocation = ftpId, frequency = "frequencyWeekly", startDate = next.Date, nextBackupDate = next.AddHours(2) };
             Assert.Equal(200, Send(HttpMethod.Put, "api/backupschedule/" + schedule.Id, changed).status);
-            Assert.Equal(JobErrorStatus.RESCHEDULED_PENDING_EXECUTION, BackupScheduleModel.GetInstance().GetSchedule(schedule.Id).status);
+            BackupSchedule stored = BackupScheduleModel.GetInstance().GetSchedule(schedule.Id);
+            Assert.Equal(JobErrorStatus.RESCHEDULED_PENDING_EXECUTION, stored.status);
             DateTime at = next.AddHours(2).ToLocalTime();
             string weekly = $"0 {at.Minute} {at.Hour} ? * {(int)at.DayOfWeek + 1}";
-            for (int i = 0; i < 50 && TriggerOf(schedule).CronExpressionString != weekly; i++) System.Threading.Thread.Sleep(100);
-            Assert.Equal(weekly, TriggerOf(schedule).CronExpressionString);
+            for (int i = 0; i < 50 && TriggerOf(stored)?.CronExpressionString != weekly; i++) System.Threading.Thread.Sleep(100);
+            Assert.Equal(weekly, TriggerOf(stored).CronExpressionString);
+            Assert.Null(TriggerOf(schedule));
 
             Assert.Equal(200, Send(HttpMethod.Delete, "api/backupschedule/" + schedule.Id).status);
             Assert.Equal(400, Send(HttpMethod.Delete, "api/backupschedule/" + schedule.Id).status);
-            for (int i = 0; i < 50 && TriggerOf(schedule) != null; i++) System.Threading.Thread.Sleep(100);
-            Assert.Null(TriggerOf(schedule));
+            for (int i = 0; i < 50 && TriggerOf(stored) != null; i++) System.Threading.Thread.Sleep(100);
+            Assert.Null(TriggerOf(stored));
         }
 
         [Fact]

@@ -119,6 +119,8 @@ namespace ValraNix.API.Controllers
 				return BadRequest("Unable to update schedule");
 			}
             var scheduler = await JobScheduler.GetInstance();
+            // Quartz knows the job under its old name: a renamed schedule's job is made anew.
+            if (oldSchedule.Name != schedule.Name) { scheduler.Delete(oldSchedule); scheduler.Create(schedule); } else
             scheduler.Reschedule(schedule);
 			return Ok();
 		}

@@ -191,6 +191,8 @@ namespace ValraNix.API.Controllers
                     return BadRequest("bad_request_update");
                 }
 
+                // Quartz knows the job under its old name: a renamed schedule's job is made anew.
+                if (act.Name != jobs.Name) { (await JobScheduler.GetInstance()).Delete(act); (await JobScheduler.GetInstance()).Create(jobs); } else
                 (await JobScheduler.GetInstance()).Reschedule(jobs);
             }
             catch (Exception ex)
