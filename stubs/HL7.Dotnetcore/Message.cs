@@ -28,8 +28,9 @@ namespace HL7.Dotnetcore
         public string MessageControlID => _messageControlID;
 
         /// <summary>
-        /// Message type and trigger event from MSH-9, joined with "_" (ADT^A08 gives "ADT_A08"); the type alone
-        /// when MSH-9 has no trigger event. Set by ParseMessage.
+        /// The message structure, as the library reads MSH-9: its third component when given (ADT^A08^ADT_A01 gives
+        /// "ADT_A01"), "ACK" for an acknowledgement, else type and trigger event joined with "_" (ADT^A08 gives
+        /// "ADT_A08"). Set by ParseMessage.
         /// </summary>
         public string MessageStructure => _messageStructure;
 
@@ -39,7 +40,8 @@ namespace HL7.Dotnetcore
         /// <summary>
         /// Parses the message. False when it is not an HL7 v2 message: empty, not starting with an MSH segment,
         /// with bad delimiters in MSH-1/MSH-2, a segment whose id is not three capital letters or digits, or
-        /// without the required MSH-9 (message type), MSH-10 (control id) or MSH-12 (version).
+        /// without the required MSH-9 (message type with a trigger event or structure, or ACK), MSH-10 (control id)
+        /// or MSH-12 (version).
         /// </summary>
         public bool ParseMessage()
         {
@@ -98,15 +100,18 @@ namespace HL7.Dotnetcore
             _encoding = encoding;
             _segments = segments;
 
-            var charset = GetValue("MSH.18");
+            var charset = segments[0].Field(18);
             encoding.HexIsUtf8 = charset.IndexOf("UTF-8", StringComparison.OrdinalIgnoreCase) >= 0
                                  || charset.IndexOf("UTF8", StringComparison.OrdinalIgnoreCase) >= 0;
 
-            var messageType = GetValue("MSH.9.1");
-            var triggerEvent = GetValue("MSH.9.2");
-            var controlId = GetValue("MSH.10");
-            var version = GetValue("MSH.12.1");
-            if (string.IsNullOrEmpty(messageType) || string.IsNullOrEmpty(controlId) || string.IsNullOrEmpty(version))
+            var typeComponents = segments[0].Field(9).Split(encoding.ComponentDelimiter);
+            var messageType = typeComponents[0];
+            var triggerEvent = typeComponents.Length > 1 ? typeComponents[1] : string.Empty;
+            var structure = typeComponents.Length > 2 ? typeComponents[2] : string.Empty;
+            var controlId = segments[0].Field(10);
+            var version = segments[0].Field(12).Split(encoding.ComponentDelimiter)[0];
+            if (string.IsNullOrEmpty(messageType) || string.IsNullOrEmpty(controlId) || string.IsNullOrEmpty(version)
+                || (structure.Length == 0 && messageType != "ACK" && triggerEvent.Length == 0))
             {
                 _encoding = null;
                 _segments = new List<Segment>();
@@ -114,7 +119,7 @@ namespace HL7.Dotnetcore
             }
 
             _messageControlID = controlId;
-            _messageStructure = string.IsNullOrEmpty(triggerEvent) ? messageType : messageType + "_" + triggerEvent;
+            _messageStructure = structure.Length > 0 ? structure : messageType == "ACK" ? "ACK" : messageType + "_" + triggerEvent;
             _messageDate = GetValue("MSH.7.1");
             return true;
         }
@@ -127,13 +132,16 @@ namespace HL7.Dotnetcore
 
         /// <summary>
         /// The value at a path SEGMENT[.FIELD[.COMPONENT[.SUBCOMPONENT]]], numbers from 1, parts separated by
-        /// "." or "/" (e.g. "PID.5.2", "PID/5/2", "PID/3.1"). A segment or field part may name a repetition,
+        /// "." or "/" (e.g. "PID.5.2", "PID/5/2", "PID/3.1"; the library itself takes "." only, the feed writes
+        /// "/"). A segment or field part may name a repetition,
         /// e.g. "OBX(2).5" or "PID.3(2).1"; without one the first is taken. A part the message does not
-        /// hold gives "". A leaf value comes back with its escape sequences decoded; a field or component
-        /// that still has components or subcomponents comes back as written.
+        /// hold is an error, as in the library: a segment the message lacks, a field past the segment's last one,
+        /// a component or subcomponent past the last one written (an empty field has one empty component).
+        /// A leaf value comes back with its escape sequences decoded; a field or component that still has
+        /// components or subcomponents comes back as written.
         /// </summary>
         /// <exception cref="InvalidOperationException">the message has not been parsed successfully</exception>
-        /// <exception cref="ArgumentException">the path is not of that form</exception>
+        /// <exception cref="ArgumentException">the path is not of that form, or names a part the message does not hold</exception>
         public string GetValue(string strValueFormat)
         {
             if (_encoding == null)
@@ -159,7 +167,7 @@ namespace HL7.Dotnetcore
                 ReadNumber(parts[3], strValueFormat, false, out subComponentNumber, out _);
 
             if (segment == null)
-                return string.Empty;
+                throw new ArgumentException("Segment name not available: " + strValueFormat, nameof(strValueFormat));
             if (parts.Length == 1)
                 return segment.Value;
 
@@ -171,18 +179,26 @@ namespace HL7.Dotnetcore
                 return fieldNumber == 1 ? _encoding.FieldDelimiter.ToString() : _encoding.EncodingCharacters;
             }
 
+            if (fieldNumber >= segment.FieldCount)
+                throw new ArgumentException("Field not available - " + strValueFormat, nameof(strValueFormat));
             var repetitions = segment.Field(fieldNumber).Split(_encoding.RepeatDelimiter);
-            var field = fieldRepetition <= repetitions.Length ? repetitions[fieldRepetition - 1] : string.Empty;
+            if (fieldRepetition > repetitions.Length)
+                throw new ArgumentException("Field not available - " + strValueFormat, nameof(strValueFormat));
+            var field = repetitions[fieldRepetition - 1];
             if (parts.Length == 2)
                 return HasStructure(field, true) ? field : _encoding.Decode(field);
 
             var components = field.Split(_encoding.ComponentDelimiter);
-            var component = componentNumber <= components.Length ? components[componentNumber - 1] : string.Empty;
+            if (componentNumber > components.Length)
+                throw new ArgumentException("Component not available - " + strValueFormat, nameof(strValueFormat));
+            var component = components[componentNumber - 1];
             if (parts.Length == 3)
                 return HasStructure(component, false) ? component : _encoding.Decode(component);
 
             var subComponents = component.Split(_encoding.SubComponentDelimiter);
-            var subComponent = subComponentNumber <= subComponents.Length ? subComponents[subComponentNumber - 1] : string.Empty;
+            if (subComponentNumber > subComponents.Length)
+                throw new ArgumentException("SubComponent not available - " + strValueFormat, nameof(strValueFormat));
+            var subComponent = subComponents[subComponentNumber - 1];
             return _encoding.Decode(subComponent);
         }
 

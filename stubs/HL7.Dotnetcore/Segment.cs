@@ -28,6 +28,9 @@ namespace HL7.Dotnetcore
         /// <summary>The segment as written in the message.</summary>
         public string Value => _value;
 
+        /// <summary>Number of fields held, counting the segment id as field 0.</summary>
+        internal int FieldCount => _fields.Count;
+
         /// <summary>Field number n as written (delimiters and escapes untouched); "" when the segment has no such field.</summary>
         internal string Field(int number)
         {

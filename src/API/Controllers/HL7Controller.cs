@@ -104,7 +104,7 @@ namespace ValraNix.API.Controllers
             log.Debug(Keys.UpdateFacilityEmpty + id);
             HL7Facility db = HL7FacilityModel.GetInstance().GetFacility(id);
             if(db != null && facility.Name!=db.Name){
-                if(!HL7FacilityModel.GetInstance().ValidateFacilityName(facility.Name)){
+                if(HL7FacilityModel.GetInstance().ValidateFacilityName(facility.Name)){
                     log.Debug(Keys.ValidateFacilityEmpty + facility.Name);
                     return BadRequest(Keys.ValidateFacilityNameEmpty);
                 }
@@ -115,7 +115,7 @@ namespace ValraNix.API.Controllers
                 && ( ( !db.Name.Equals(facility.Name) )
                     || ( !db.Hospital.Equals(facility.Hospital) ) ) )
             {
-                for(int i = 0;i < facility.Rooms.Count;i++)
+                for(int i = 0;i < (facility.Rooms?.Count ?? 0);i++)
                 {
                     facility.Rooms[i].FacilityCode = facility.Name;
                     facility.Rooms[i].Hospital = facility.Hospital;
@@ -145,7 +145,7 @@ namespace ValraNix.API.Controllers
         {
             log.Debug(Keys.AddFacilityEmpty);
             Token tk = GetTokenFromHeader();
-            if(!HL7FacilityModel.GetInstance().ValidateFacilityName(facility.Name)){
+            if(HL7FacilityModel.GetInstance().ValidateFacilityName(facility.Name)){
                 log.Error(Keys.ValidateFacilityEmpty + facility.Name);
                 return BadRequest(Keys.ValidateFacilityNameEmpty);
             }
@@ -180,7 +180,7 @@ namespace ValraNix.API.Controllers
             return Ok();
         }
 
-        [Route("api/cleanCSV")]
+        [Route("api/hl7/cleanCSV")]
         [HttpDelete]
         public IActionResult CleanCsv()
         {

@@ -27,7 +27,7 @@ namespace ValraNix.API.Entities
         public string facility { get => _facility; set => _facility = value; }
         public string hospital { get => _hospital; set => _hospital = value; }
 
-        /// <summary>Read from PV1-2; Hl7PatientModel switches on it.</summary>
+        /// <summary>Patient class (PV1-2) while the prior location is read, then the trigger event (MSH-9.2) Hl7PatientModel switches on.</summary>
         public string type { get => _type; set => _type = value; }
         public string room { get => _room; set => _room = value; }
         public string bed { get => _bed; set => _bed = value; }

@@ -129,6 +129,7 @@ namespace Mirovik.HL7FeedService.Controllers
                                         hl7Feed.fromFacility = Request.GetValue("PV1/6/5");
                                     }
                                 }
+                                hl7Feed.type = Request.GetValue("MSH/9/2"); // the trigger event (A08, A11) Hl7PatientModel switches on
 
                                 try
                                 {
