@@ -267,7 +267,7 @@ namespace ValraNix.API.Models
         {
             var speedDialMemList = new List<SpeedDial>();
 
-            var speedDialMemList2 = db.SpeedDial.Find(Builders<SpeedDial>.Filter.Eq("Operator", id)).ToList();
+            var speedDialMemList2 = db.SpeedDial.Find(Builders<SpeedDial>.Filter.Eq("Owner", id)).ToList();
 
 
             if (speedDialMemList2 != null)
@@ -316,7 +316,7 @@ namespace ValraNix.API.Models
         {
             try
             {
-                var speedDial = db.SpeedDial.Find(Builders<SpeedDial>.Filter.And(Builders<SpeedDial>.Filter.Eq("Name", name), Builders<SpeedDial>.Filter.Eq("TenantId", tenantId), Builders<SpeedDial>.Filter.Eq("Private", false) )).First();
+                var speedDial = db.SpeedDial.Find(Builders<SpeedDial>.Filter.And(Builders<SpeedDial>.Filter.Eq("Name", name), Builders<SpeedDial>.Filter.Eq("TenantId", tenantId), Builders<SpeedDial>.Filter.Eq("IsPrivate", false) )).First();
                 return speedDial;
             }
             catch
@@ -329,7 +329,7 @@ namespace ValraNix.API.Models
         {
             try
             {
-                var speedDial = db.SpeedDial.Find(Builders<SpeedDial>.Filter.And(Builders<SpeedDial>.Filter.Eq("Name", name), Builders<SpeedDial>.Filter.Eq("TenantId", tenantId),Builders<SpeedDial>.Filter.Eq("Private",true),Builders<SpeedDial>.Filter.Eq("Owner", owner) )).First();
+                var speedDial = db.SpeedDial.Find(Builders<SpeedDial>.Filter.And(Builders<SpeedDial>.Filter.Eq("Name", name), Builders<SpeedDial>.Filter.Eq("TenantId", tenantId),Builders<SpeedDial>.Filter.Eq("IsPrivate",true),Builders<SpeedDial>.Filter.Eq("Owner", owner) )).First();
                 return speedDial;
             }
             catch
