@@ -95,7 +95,7 @@ namespace ValraNix.API.Controllers
         {
             bool result = false;
 
-            int licensedCount = int.Parse(LicenseService.Current().GetValueFor("licensed_combinedUserLimit"));
+            int licensedCount = int.Parse(LicenseService.Current().GetValueFor("licensed_combinedUserLimit") ?? "0");
 
             int existingCount = TenantModel.GetInstance().GetTenants().Count;
 
@@ -155,7 +155,7 @@ namespace ValraNix.API.Controllers
 
             var response = LicenseService.Current().GetTrialLicenseAsync(request);
 
-            return Ok(response);
+            return Ok(response.Result);
         }
 
         #endregion

@@ -50,7 +50,7 @@ namespace ValraNix.API.Controllers
                 FileStream fsSource = null;
                 try
                 {
-                    var path = ConfigurationManager.AppSettings["CertSource"] + @"\certificate.pfx";
+                    var path = ConfigurationManager.AppSettings["CertSource"] + "/certificate.pfx";
                     fsSource = new FileStream(path, FileMode.Open);
                 }
                 catch (FileNotFoundException e)
@@ -87,7 +87,7 @@ namespace ValraNix.API.Controllers
 
         [Route("api/acoweb/getCertificate")]
         [HttpGet]
-        public HttpResponseMessage Get()
+        public IActionResult Get()
         {
             HttpResponseMessage result;
             FileStream fsSource;
@@ -98,13 +98,9 @@ namespace ValraNix.API.Controllers
                 fsSource = new FileStream(path, FileMode.Open);
             } else
             {
-                return new HttpResponseMessage(System.Net.HttpStatusCode.ServiceUnavailable);
+                return StatusCode(503);
             }
-            result = new HttpResponseMessage(System.Net.HttpStatusCode.OK);
-            result.Content = new StreamContent(fsSource);
-            result.Content.Headers.ContentDisposition = new ContentDispositionHeaderValue("attachment") { FileName = "myCertificate.pfx" };
-            result.Content.Headers.ContentType = new MediaTypeHeaderValue("application/octet-stream");
-            return result;
+            return File(fsSource, "application/octet-stream", "myCertificate.pfx");
         }
 
         /// <summary>

@@ -212,7 +212,7 @@ namespace ValraNix.API.Models
             {
                 log.Debug("Getting user from userModel by email : " + email);
                 var returnResult = mongoContext.Users.Find(Filter.And(Filter.Or(Filter.Not(Filter.Exists("Deleted")),Filter.Eq("Deleted",false)),
-                    Filter.Eq("Email", BsonRegularExpression.Create(new Regex("^" + Regex.Escape(email ?? string.Empty) + "$", RegexOptions.IgnoreCase))))).First();
+                    Filter.Regex("Email", BsonRegularExpression.Create(new Regex("^" + Regex.Escape(email ?? string.Empty) + "$", RegexOptions.IgnoreCase))))).First();
 
                 if (returnResult != null)
                     log.Debug("User found: " + returnResult.Id);

@@ -121,7 +121,7 @@ namespace ValraNix.API.Models
             try
             {
                 var sso = _context.SSOObject.Find(filter.And(
-                    filter.Eq("DisplayName", name),
+                    filter.Eq("Name", name),
                     filter.Eq("TenantId", tenantId)
                 )).First();
                 if(sso != null)

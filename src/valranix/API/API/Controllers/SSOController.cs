@@ -333,7 +333,7 @@ namespace ValraNix.API.Controllers
                 currentSSO.SPSingleLogoutURL = (String)hrequest.Form["spsingleLogout"];
                 currentSSO.TypeConfiguration = "OTHER";
                 currentSSO.Type = (String)hrequest.Form["id"];
-                currentSSO.Enabled = !String.IsNullOrEmpty((String)hrequest.Form["enabled"]) && !"true".Equals(((String)hrequest.Form["enabled"]).ToLower());
+                currentSSO.Enabled = !String.IsNullOrEmpty((String)hrequest.Form["enabled"]) && "true".Equals(((String)hrequest.Form["enabled"]).ToLower());
 
                 if (String.IsNullOrEmpty(currentSSO.Name) ||
                     String.IsNullOrEmpty(currentSSO.TypeConfiguration) ||
