@@ -444,7 +444,7 @@ namespace ValraNix.API.Controllers
             System.Text.RegularExpressions.Match match = rg.Match(curlResponseVersion);
             string restVersion = "";
             if (match.Success)
-                restVersion = match.Groups[2].Value;
+                restVersion = match.Groups[1].Value;
             restVersion = restVersion.Replace("<restVersion>v", "");
 
             restVersion = restVersion.Replace("-", ".");
@@ -622,7 +622,7 @@ namespace ValraNix.API.Controllers
                 {
                     ret = "Sync request will be performed on all configs but the those that are currently in sync";
                 }
-                groupInfoEvent.configs = w;
+                groupInfoEvent.configs = nw;
 
                 groupInfoEvent.Name = (groupInfoEvent.GetType().Name);
                 log.Debug("Sync request prepared for the requested configurations");
@@ -651,7 +651,7 @@ namespace ValraNix.API.Controllers
                     {
                         log.Debug("Multiple nodes case :--> the request will be sent to all nodes in the cluster to be proceded");
 
-                        GetSocket.SocketSendReceive("current_node", 6789, rbody + "\n");
+                        GetSocket.SocketSendReceive(receiver, 6789, rbody + "\n");
                         log.Debug("Request sent to the current node, now sending it to the other nodes in the cluster");
 
                         existingNodeIPs.RemoveAll(x => x.Equals(sender, StringComparison.OrdinalIgnoreCase) || x.Equals(receiver, StringComparison.OrdinalIgnoreCase));
@@ -675,7 +675,7 @@ namespace ValraNix.API.Controllers
                         int timerSendSocketToWen = 0;
                         string body = "{\"receiver\":" + timerSendSocketToWen + ", \"payload\":" + rbody + "}";
 
-                        GetSocket.SocketSendReceive("current_node", 6789, body + "\n");
+                        GetSocket.SocketSendReceive(receiver, 6789, body + "\n");
                         log.Debug("Here I'm trying sending my request to myself as current node ------------->" + sender + ".");
                     }
                 }

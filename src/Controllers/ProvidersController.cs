@@ -530,6 +530,7 @@ namespace ValraNix.API.Controllers
 
                     provider = new ProviderForSync
                     {
+                        Id = cucm.Id,
                         JtapiUrl1 = Jtapi1Url,
                         JtapiUrl2 = Jtapi2Url,
                         JtapiUrl3 = Jtapi3Url,

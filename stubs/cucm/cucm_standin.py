@@ -19,6 +19,7 @@ ValraNix code sends:
         lineCallsInQueue, lineAgentsAvail (members whose live HLog is on), lineWaitTime (seconds)
   GET  <any prefix>eptList  (UDS end-user list the departments code reads, no credentials)
     -> <endUsers><endUser><userName/>...<Department>x</Department></endUser>...</endUsers>
+  GET  /hlog  (for tries and tests) -> JSON {device name: live HLog state (true = logged in)}
 
 Usage: python3 cucm_standin.py PORT [DATA_FILE]
 """
@@ -234,7 +235,11 @@ class Handler(BaseHTTPRequestHandler):
 
     def do_GET(self):
         path = self.path.split("?")[0]
-        if path.endswith("eptList"):
+        if path == "/hlog":
+            with self.cucm.lock:
+                state = {d["name"]: d.get("hlog", False) for d in self.cucm.devices}
+            self.send(200, json.dumps(state), "application/json")
+        elif path.endswith("eptList"):
             self.send(200, self.cucm.end_user_list())
         elif path.rstrip("/") == "/axl":
             self.send(200, "<html><body>Cisco CallManager: AXL Web Service (stand-in)</body></html>", "text/html")

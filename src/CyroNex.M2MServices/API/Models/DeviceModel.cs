@@ -161,7 +161,7 @@ namespace ValraNix.API.Models
                     Builder.And(
                         Builder.Eq(Device.KeyGroupId, groupId),
                         Builder.Regex(Device.KeyName, new BsonRegularExpression(new Regex("^" + Regex.Escape(name) + "$", RegexOptions.IgnoreCase))),
-                        Builder.Eq("TenantID", tenantId)
+                        Builder.Eq("TenantId", tenantId)
                     )
                 ).First();
                 if (d != null)

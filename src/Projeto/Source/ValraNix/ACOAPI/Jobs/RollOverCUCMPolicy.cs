@@ -38,7 +38,7 @@ namespace ValraNix.API.Jobs
                     config.IpToUseForAxlCUCM = ipToUseForAxlCUCM;
                     config.AxlVersion = callManagerService.axlVersion;
 
-                    ConfigurationModel.GetInstance().UpdateConfiguration(config.Id, config, config.TenantId);
+                    ConfigurationModel.GetInstance().UpdateConfigurationFromMigration(config.Id, config);
                 }
 
             }
