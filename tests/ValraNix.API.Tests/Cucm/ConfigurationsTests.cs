@@ -87,7 +87,7 @@ namespace ValraNix.API.Tests.Cucm
             {
                 Name = "rollover-" + NewId(), AxlServer1 = Dead, AxlServer2 = Live, IpToUseForAxlCUCM = Dead,
                 AxlServiceUsername = "axladmin", AxlServicePassword = "axlpass"
-            }, TenantId);
+            }, NewId());   // another tenant: the same servers as the shared configuration are allowed there
 
             new RollOverCUCMPolicy().Execute(null).Wait();
 

@@ -23,7 +23,7 @@ namespace ValraNix.API.Tests.Cucm
 
         public static string NewId() => ObjectId.GenerateNewId().ToString();
 
-        public static string TenantId => UserModel.GetInstance().GetAllUsers()[0].TenantId;
+        public static string TenantId { get { TestHost.Start(); return UserModel.GetInstance().GetAllUsers()[0].TenantId; } }
 
         public static HttpResponseMessage Call(HttpMethod method, string path, object body = null, string token = null)
         {

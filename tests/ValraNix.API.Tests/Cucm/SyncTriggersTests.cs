@@ -27,6 +27,7 @@ namespace ValraNix.API.Tests.Cucm
         [Fact]
         public void WebSyncUpByGroupWaitsForSyncingGroupsThenReachesWebAndApplicationKit()
         {
+            NewGroup(null, status: valranix.Entities.Schedule.SYNC_STATUS_WAINTING);   // without a configuration: not counted
             Group syncing = NewGroup(ConfigId, status: valranix.Entities.Schedule.SYNC_STATUS_WAINTING);
             Assert.Equal(HttpStatusCode.BadRequest, Call(HttpMethod.Post, "api/configurations/websyncupbygroup/", "{}").StatusCode);
             TestHost.Db.Groups.DeleteOne(g => g.Id == syncing.Id);

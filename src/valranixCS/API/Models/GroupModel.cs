@@ -113,7 +113,7 @@ namespace ValraNix.API.Models
 
         public IList<Group> GetGroupsWithConfigs()
         {
-            return this.context.Groups.Find(filterBuilder.Ne("ConfigurationId", BsonNull.Value)).SortByDescending(g => g.LastModified).ToList();
+            return this.context.Groups.Find(filterBuilder.Ne("ConfigurationId", (string)null)).SortByDescending(g => g.LastModified).ToList();
         }
 
         public Page<GroupView> GetSelectedGroups(int offset, int max, String tenantId)
