@@ -1,27 +1,39 @@
 #!/usr/bin/env bash
-# Builds the solution and runs the tests with the stand-ins they need (MongoDB stand-in on 127.0.0.1:27017).
+# Builds the solution and runs the tests with the stand-ins and servers they need; stops them at the end.
 set -euo pipefail
 cd "$(dirname "$0")/.."
-[ -d stubs/mongo/node_modules ] || (cd stubs/mongo && npm ci --no-audit --no-fund)
-node stubs/mongo/server.mjs 27017 > /tmp/valranix-mongo-test.log 2>&1 &
-MONGO_PID=$!
-trap 'kill $MONGO_PID 2>/dev/null || true' EXIT
-for i in $(seq 1 50); do grep -q listening /tmp/valranix-mongo-test.log && break; sleep 0.2; done
+CLEANUP=()
+trap 'for ((i=${#CLEANUP[@]}-1; i>=0; i--)); do eval "${CLEANUP[i]}" || true; done' EXIT
+SERVERS=$(mktemp -d /tmp/valranix-test-servers.XXXXXX)
+chmod 755 "$SERVERS"  # the SFTP test user reaches its folder below it
+CLEANUP+=("rm -rf '$SERVERS'")
 
-# --- CUCM area (configurations, sync triggers, providers, devices, hunts, departments) ---
-# Stand-ins: CUCM (AXL, UDS) on 18443, Selvedex web REST on 18080, ApplicationKit REST (HTTPS) on 1111, console
-# server peer on 6789; and Debian's slapd on 3389 (installed by stubs/ldap/start.sh when missing) for LDAP
-# departments. All stopped at the end.
-CUCM_AREA_TMP=$(mktemp -d /tmp/valranix-cucm-area.XXXXXX)
-sh stubs/cucm/start.sh 18443 > "$CUCM_AREA_TMP/cucm.log" 2>&1 & CUCM_AREA_PIDS="$!"
-sh stubs/selvedexweb/start.sh 18080 > "$CUCM_AREA_TMP/selvedexweb.log" 2>&1 & CUCM_AREA_PIDS="$CUCM_AREA_PIDS $!"
-sh stubs/applicationkit/start.sh 1111 > "$CUCM_AREA_TMP/applicationkit.log" 2>&1 & CUCM_AREA_PIDS="$CUCM_AREA_PIDS $!"
-sh stubs/consolepeer/start.sh 6789 > "$CUCM_AREA_TMP/consolepeer.log" 2>&1 & CUCM_AREA_PIDS="$CUCM_AREA_PIDS $!"
-sh stubs/ldap/start.sh "$CUCM_AREA_TMP/ldap" 3389 > "$CUCM_AREA_TMP/ldap.log" 2>&1
-trap 'kill $MONGO_PID $CUCM_AREA_PIDS 2>/dev/null || true; sh stubs/ldap/stop.sh "$CUCM_AREA_TMP/ldap" >/dev/null 2>&1 || true; rm -rf "$CUCM_AREA_TMP"' EXIT
-for log in cucm selvedexweb applicationkit consolepeer; do
-    for i in $(seq 1 50); do grep -q listening "$CUCM_AREA_TMP/$log.log" && break; sleep 0.2; done
+# MongoDB stand-in on 127.0.0.1:27017.
+[ -d stubs/mongo/node_modules ] || (cd stubs/mongo && npm ci --no-audit --no-fund)
+node stubs/mongo/server.mjs 27017 > "$SERVERS/mongo.log" 2>&1 &
+CLEANUP+=("kill $! 2>/dev/null")
+for i in $(seq 1 50); do grep -q listening "$SERVERS/mongo.log" && break; sleep 0.2; done
+
+# Directory tests (tests/ValraNix.API.Tests/Directory): Debian's slapd on 127.0.0.1:3389 (stubs/ldap/directory.ldif)
+# and MariaDB on 127.0.0.1:3307 (database directory).
+CLEANUP+=("sh stubs/ldap/stop.sh '$SERVERS/ldap'" "sh stubs/mariadb/stop.sh '$SERVERS/mariadb'")
+sh stubs/ldap/start.sh "$SERVERS/ldap" 3389
+sh stubs/mariadb/start.sh "$SERVERS/mariadb" 3307
+
+# FTP and SFTP backup targets (tests/ValraNix.API.Tests/Admin): Debian's pyftpdlib and OpenSSH sshd (stubs/ftp).
+export VALRANIX_TEST_FTP_DIR="$SERVERS/ftp" VALRANIX_TEST_FTP_PORT=2121 VALRANIX_TEST_SFTP_PORT=2222
+CLEANUP+=("sh stubs/ftp/stop.sh '$SERVERS/ftp' >/dev/null")
+sh stubs/ftp/start.sh "$VALRANIX_TEST_FTP_DIR" "$VALRANIX_TEST_FTP_PORT" "$VALRANIX_TEST_SFTP_PORT"
+
+# CUCM area (tests/ValraNix.API.Tests/Cucm; LDAP departments use the slapd above): stand-ins for CUCM (AXL, UDS) on
+# 18443, the Selvedex web REST service on 18080, the ApplicationKit REST service (HTTPS) on 1111 and the console
+# server peer on 6789.
+for standin in "cucm 18443" "selvedexweb 18080" "applicationkit 1111" "consolepeer 6789"; do
+    set -- $standin
+    sh "stubs/$1/start.sh" "$2" > "$SERVERS/$1.log" 2>&1 &
+    CLEANUP+=("kill $! 2>/dev/null")
+    for i in $(seq 1 50); do grep -q listening "$SERVERS/$1.log" && break; sleep 0.2; done
 done
-# --- end of the CUCM area ---
+
 dotnet build ValraNix.sln
 dotnet test ValraNix.sln --no-build

@@ -19,7 +19,7 @@ namespace ValraNix.API.Tests.Cucm
         public void DepartmentsComeFromCsvLdapCucmAndUdsSources()
         {
             string folder = ConfigurationManager.AppSettings["RouteCSVRemote"];
-            Directory.CreateDirectory(folder);
+            System.IO.Directory.CreateDirectory(folder);
             File.WriteAllText(folder + "wards.csv", "firstname,lastname,title,mailid,department,homephone,mobile,telephonenumber\n"
                 + "Ana,Ruiz,Nurse,ana@x.test,Cardiology,,,2101\nBo,Li,Clerk,bo@x.test,Admissions,,,2102\nCy,Ng,Nurse,cy@x.test,Cardiology,,,2103\n");
             var csv = NewSource(DirectorySourceType.CSV, s => s.RemoteCSVPath = "wards");
