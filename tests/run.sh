@@ -25,5 +25,15 @@ export VALRANIX_TEST_FTP_DIR="$SERVERS/ftp" VALRANIX_TEST_FTP_PORT=2121 VALRANIX
 CLEANUP+=("sh stubs/ftp/stop.sh '$SERVERS/ftp' >/dev/null")
 sh stubs/ftp/start.sh "$VALRANIX_TEST_FTP_DIR" "$VALRANIX_TEST_FTP_PORT" "$VALRANIX_TEST_SFTP_PORT"
 
+# CUCM area (tests/ValraNix.API.Tests/Cucm; LDAP departments use the slapd above): stand-ins for CUCM (AXL, UDS) on
+# 18443, the Selvedex web REST service on 18080, the ApplicationKit REST service (HTTPS) on 1111 and the console
+# server peer on 6789.
+for standin in "cucm 18443" "selvedexweb 18080" "applicationkit 1111" "consolepeer 6789"; do
+    set -- $standin
+    sh "stubs/$1/start.sh" "$2" > "$SERVERS/$1.log" 2>&1 &
+    CLEANUP+=("kill $! 2>/dev/null")
+    for i in $(seq 1 50); do grep -q listening "$SERVERS/$1.log" && break; sleep 0.2; done
+done
+
 dotnet build ValraNix.sln
 dotnet test ValraNix.sln --no-build
