@@ -56,24 +56,10 @@ namespace ValraNix.API.Tests.HL7
         {
             TestHost.Db.HL7Facility.InsertOne(new HL7Facility { Id = MongoDB.Bson.ObjectId.GenerateNewId().ToString(), Name = "Ward Feed", HostCode = "WF1" });
             TestHost.Db.HL7Patient.InsertOne(new HL7Patient { Id = MongoDB.Bson.ObjectId.GenerateNewId().ToString(), ExternalId = "P100", FacilityCode = "WF1", LastName = "Old" });
-            var peer = new TcpListener(IPAddress.Loopback, 6789);
-            peer.Start();
-            Task<string> relayed = Task.Run(() =>
-            {
-                using (TcpClient client = peer.AcceptTcpClient())
-                {
-                    var buffer = new byte[1024];
-                    int read = client.GetStream().Read(buffer, 0, buffer.Length);
-                    client.GetStream().Write(Encoding.UTF8.GetBytes("OK\n"));
-                    return Encoding.UTF8.GetString(buffer, 0, read);
-                }
-            });
-
             IActionResult result = Feed(Adt("A08", "P100", "WF1"));
-            peer.Stop();
 
             Assert.IsType<OkResult>(result);
-            Assert.Equal("USEDHFRE@WF1@REFERRING_MEMBER_CONTROL_NUM^P100^", relayed.Result);
+            Assert.Contains("USEDHFRE@WF1@REFERRING_MEMBER_CONTROL_NUM^P100^", ValraNix.API.Tests.Cucm.CucmSetup.PeerReceived());
             HL7Patient patient = TestHost.Db.HL7Patient.Find(p => p.ExternalId == "P100").Single();
             Assert.Equal(("Doe", "John", "201", "2", "General"), (patient.LastName, patient.FirstName, patient.RoomNumber, patient.Bed, patient.Hospital));
             HL7FeedLog log = TestHost.Db.HL7FeedLog.Find(l => l.pid == "P100").Single();
