@@ -156,6 +156,8 @@ namespace valranix
 
                 StartTomcatRunningSyncJob();
 
+                StartRollOverCUCMPolicy();
+
                 log.Debug((object)"********** START REMOVE DUPLICATED EVENTS JOB **********");
                 RemoveDuplicatedEvents();
 

@@ -2,6 +2,8 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using MongoDB.Driver;
+using Quartz;
+using Quartz.Impl;
 using valranix.Services.security;
 using ValraNix.API.Entities;
 using Xunit;
@@ -29,6 +31,13 @@ namespace ValraNix.API.Tests.Start
             foreach (string name in new[] { "ConfigsToGroupsMigration", "MultiDirectoryMigration", "encryption" })
             {
                 Assert.Equal(1, db.Migration.CountDocuments(m => m.Name == name));
+            }
+            IScheduler scheduler = new StdSchedulerFactory().GetScheduler().Result;
+            foreach (var (name, group) in new[] { ("operatorNCallsCalculatorJob", "group15"), ("NumberOfCallsDoneCalculatorJob", "group14"),
+                ("rolloverCUCMPolicyJob", "CUCMJobGroup"), ("inProgressCheckerPopUpJob", "Checkers"), ("licenseSyncJob", "Checkers"),
+                ("isTomcatRunningSyncJob", "GeneralAdapters"), ("removeDuplicatedEventsJob", "group9"), ("RemoveOlderEventsJob", "group11") })
+            {
+                Assert.Single(scheduler.GetTriggersOfJob(new JobKey(name, group)).Result);
             }
         }
 
