@@ -88,35 +88,32 @@ namespace ValraNix.API.Models
         private static BsonDocument CreateMongoCondition(string opetatorId, string groupId, DateTime start, DateTime end)
         {
             var match = new BsonDocument();
-            if (opetatorId != "all")
+            if (opetatorId != "-1")
             {
-                if (groupId == "all")
+                match = new BsonDocument
                 {
-                    match = new BsonDocument
                     {
+                        "$and", new BsonArray
                         {
-                            "$and", new BsonArray
+                            new BsonDocument
                             {
-                                new BsonDocument
-                                {
-                                    {"Day", new BsonDocument("$gte", start)}
-                                },
-                                new BsonDocument
-                                {
-                                    {"Day", new BsonDocument("$lte", end)}
-                                },
-                                new BsonDocument
-                                {
-                                    { "OperatorId", opetatorId}
-                                }
+                                {"Day", new BsonDocument("$gte", start)}
+                            },
+                            new BsonDocument
+                            {
+                                {"Day", new BsonDocument("$lte", end)}
+                            },
+                            new BsonDocument
+                            {
+                                { "OperatorId", opetatorId}
                             }
                         }
-                    };
-                }
+                    }
+                };
             }
             else
             {
-                if (groupId != "all")
+                if (groupId != "-1")
                 {
                     match = new BsonDocument
                     {

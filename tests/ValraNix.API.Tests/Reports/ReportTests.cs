@@ -104,9 +104,10 @@ namespace ValraNix.API.Tests.Reports
             }
 
             Assert.Equal(4, (int)r.Post($"api/report/callsbyoperator/vs2/{r.Ben}/0/10/-1/false", Filter)["TotalItems"]);
-            JToken days = r.Post($"api/report/calls/vs2/x/Day/Last30Days/{r.Ben}/x/all", Filter);
+            // Ben's stored rows only, with no group filter ("-1")
+            JToken days = r.Post($"api/report/calls/vs2/x/Day/Last30Days/{r.Ben}/x/-1", Filter);
             Assert.Equal(new[] { $"{Day2.Day}.{Day2.Month}.{Day2.Year}:3", $"{Day1.Day}.{Day1.Month}.{Day1.Year}:1" }, days.Select(d => d["Time"] + ":" + d["AmountOfCalls"]));
-            Assert.Equal(new[] { 1, 1, 1, 1 }, r.Post($"api/report/calls/vs2/x/Hour/Last30Days/{r.Ben}/x/all", Filter).Select(h => (int)h["AmountOfCalls"]));
+            Assert.Equal(new[] { 1, 1, 1, 1 }, r.Post($"api/report/calls/vs2/x/Hour/Last30Days/{r.Ben}/x/-1", Filter).Select(h => (int)h["AmountOfCalls"]));
         }
 
         [Fact]
@@ -149,6 +150,9 @@ namespace ValraNix.API.Tests.Reports
             Assert.Equal(new[] { 1, 1 }, new[] { (int)ben["Hold"], (int)ben["TransferOut"] });
             Assert.Equal(5, (double)ben["HoldAvg"]);
             Assert.Equal(1, (int)ben["InboundSummary"].Single(s => (string)s["Extension"] == "1002")["TotalCalls"]);
+            // his desktop incoming call 4, under its caller's number, talked from 4 s to 126 s
+            Assert.DoesNotContain("", ben["Extensions"].Select(e => (string)e));
+            Assert.Equal(122, (double)ben["OutboundSummary"].Single(s => (string)s["Extension"] == Remote(4))["TotalAvgTalkTime"]);
             JToken ana = users.Single(u => (string)u["UserName"] == "Ana Lopez");
             Assert.Equal(new[] { 1, 0 }, new[] { (int)ana["TransferOut"], (int)ana["Hold"] });
             Assert.Equal(65 - 5, (double)ana["OutboundSummary"].Single(s => (string)s["Extension"] == "1001")["TotalAvgTalkTime"]);

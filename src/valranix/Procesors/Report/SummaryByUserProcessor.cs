@@ -60,12 +60,12 @@ namespace ValraNix.API.Procesors.Report
                     calledNumber = callInitialized.CalledNumber;
                     totalInternalCalls += 1;
                 }
-                else if (ConnectionDirection.INCOMING.Equals(reportCallByOperator.Direction))
+                else if ("Incoming".Equals(reportCallByOperator.Direction))
                 {
                     calledNumber = callInitialized.CallingNumber;
                     totalInboundCalls += 1;
                 }
-                else if (ConnectionDirection.OUTGOING.Equals(reportCallByOperator.Direction))
+                else if ("Outgoing".Equals(reportCallByOperator.Direction))
                     continue;
 
                 totalOutboundCalls += 1;
