@@ -4,7 +4,6 @@ using MongoDB.Bson.IO;
 using MongoDB.Driver;
 using System;
 using System.Collections.Generic;
-using System.Configuration;
 using System.IO;
 using System.IO.Compression;
 using System.Reflection;
@@ -21,7 +20,6 @@ namespace ValraNix.API.Services
         private static readonly ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
 
         private const string DATA_FOLDER = "mongo/";
-        private const string SETTINGS_FOLDER = "settings/";
 
         // Cleaning timers still waiting, kept referenced until they have run.
         private static readonly HashSet<Timer> pendingCleans = new HashSet<Timer>();
@@ -29,10 +27,7 @@ namespace ValraNix.API.Services
         /// <summary>
         /// Makes the backup <c>&lt;name&gt;&lt;date&gt;.zip</c> and puts it into the folder of the FTP/SFTP location.
         /// The zip holds every collection of the program's MongoDB database as <c>mongo/&lt;collection&gt;.json</c>
-        /// (one document a line, MongoDB relaxed extended JSON, as mongoexport writes it and mongoimport reads it)
-        /// and, under <c>settings/</c>, the program's settings files that exist: config.json, the App.config in use,
-        /// log4net.config and the key files named by the AppSettings rijndaelConfig and
-        /// generalConfigurations:EncryptPropertyLocalizationPath (needed to read the encrypted values back).
+        /// (one document a line, MongoDB relaxed extended JSON, as mongoexport writes it and mongoimport reads it).
         /// </summary>
         /// <param name="name">start of the file name (BackupsJob: schedule name + "_")</param>
         /// <param name="location">the location as stored (password encrypted)</param>
@@ -55,8 +50,7 @@ namespace ValraNix.API.Services
                 using (ZipArchive zip = new ZipArchive(zipFile, ZipArchiveMode.Create))
                 {
                     int collections = AddDatabase(zip);
-                    int settings = AddSettingsFiles(zip);
-                    log.Info("Backup " + fileName + " holds " + collections + " collections and " + settings + " settings files");
+                    log.Info("Backup " + fileName + " holds " + collections + " collections");
                 }
 
                 if (!FtpService.uploadFile(location, tempFile, fileName, false))
@@ -177,44 +171,6 @@ namespace ValraNix.API.Services
                     }
                 }
                 log.Debug("Backup: collection " + collectionName + ", " + documents + " documents");
-                count++;
-            }
-            return count;
-        }
-
-        /// <summary>Copies the program's settings files that exist into the zip; returns how many.</summary>
-        private static int AddSettingsFiles(ZipArchive zip)
-        {
-            List<string> files = new List<string>
-            {
-                Path.Combine(AppContext.BaseDirectory, "config.json"),
-                Path.Combine(AppContext.BaseDirectory, "log4net.config"),
-                ConfigurationManager.AppSettings["rijndaelConfig"],
-                ConfigurationManager.AppSettings["generalConfigurations:EncryptPropertyLocalizationPath"]
-            };
-            try
-            {
-                files.Add(ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None).FilePath);
-            }
-            catch (Exception e)
-            {
-                log.Warn("Backup: cannot find the App.config file in use: " + e.Message);
-            }
-
-            int count = 0;
-            HashSet<string> added = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            foreach (string file in files)
-            {
-                if (string.IsNullOrWhiteSpace(file) || !File.Exists(file))
-                {
-                    continue;
-                }
-                string entryName = SETTINGS_FOLDER + Path.GetFileName(file);
-                if (!added.Add(entryName))
-                {
-                    continue;
-                }
-                zip.CreateEntryFromFile(file, entryName, CompressionLevel.Optimal);
                 count++;
             }
             return count;

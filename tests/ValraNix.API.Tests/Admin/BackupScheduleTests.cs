@@ -44,7 +44,7 @@ namespace ValraNix.API.Tests.Admin
             using (ZipArchive zip = ZipFile.OpenRead(Path.Combine(FtpBackups, taken.Name)))
             {
                 Assert.Contains(zip.Entries, e => e.FullName == "mongo/BackupSchedules.json");
-                Assert.Contains(zip.Entries, e => e.FullName == "settings/config.json");
+                Assert.DoesNotContain(zip.Entries, e => e.FullName.StartsWith("settings/"));
             }
         }
 

@@ -12,12 +12,12 @@ namespace ValraNix.API.Tests.Admin
 {
     public class JobSyncTests
     {
-        private static object Job(string name, string file, DateTime next) =>
-            new { Name = name, jobType = JobType.ExecuteFile, file, frequency = "daily", startDate = next.Date, nextBackupDate = next };
+        private static object Job(string name, string file, DateTime next, JobType jobType = JobType.ExecuteFile) =>
+            new { Name = name, jobType, file, frequency = "daily", startDate = next.Date, nextBackupDate = next };
 
-        private static JobSync RunNow(string name, string file, string token)
+        private static JobSync RunNow(string name, string file, string token, JobType jobType = JobType.ExecuteFile)
         {
-            var (status, body) = Send(HttpMethod.Post, "api/jobsync", Job(name, file, DateTime.UtcNow.AddHours(1)), token);
+            var (status, body) = Send(HttpMethod.Post, "api/jobsync", Job(name, file, DateTime.UtcNow.AddHours(1), jobType), token);
             Assert.Equal(200, status);
             JobSync job = JobSyncModel.GetInstance().GetJobSync((string)JObject.Parse(body)["Id"]);
             FireNow(job, () => JobSyncModel.GetInstance().GetJobSync(job.Id).status);
@@ -39,6 +39,19 @@ namespace ValraNix.API.Tests.Admin
             Assert.Equal("ran\n", File.ReadAllText(Path.Combine(dir, "out.txt")));
             JObject view = JObject.Parse(Send(HttpMethod.Get, "api/jobsync/" + ran.Id).body);
             Assert.Equal(("SUCCESSFULLY_EXECUTED", "Job executed successfully"), ((string)view["status"], (string)view["statusDescription"]));
+        }
+
+        [Fact]
+        public void RestartTomcatScheduleAsksTheWebServiceToRestart()
+        {
+            const string received = "http://127.0.0.1:18080/received";
+            int before = JArray.Parse(TestHost.Client.GetStringAsync(received).Result).Count;
+
+            JobSync ran = RunNow(NewName("restart"), null, AdminToken(), JobType.RestartTomcat);
+
+            Assert.Equal(JobErrorStatus.SUCCESSFULLY_EXECUTED, ran.status);
+            var restart = (JObject)JArray.Parse(TestHost.Client.GetStringAsync(received).Result)[before];
+            Assert.Equal(("/G", "to_restart"), ((string)restart["path"], (string)restart["body"]));
         }
 
         [Fact]

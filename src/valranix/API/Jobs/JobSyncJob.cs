@@ -59,7 +59,13 @@ namespace ValraNix.API.Jobs
 
             job_sync.nextBackupDate = c.NextFireTimeUtc.Value.UtcDateTime;
 
-            if (job_sync.file != null && !job_sync.file.Equals(""))
+            if (job_sync.jobType == JobType.RestartTomcat)
+            {
+                bool restarted = ShellServices.RestartTomcat();
+                job_sync.status = restarted ? JobErrorStatus.SUCCESSFULLY_EXECUTED : JobErrorStatus.FAIL_EXECUTED;
+                job_sync.statusDescription = restarted ? "Job executed successfully" : "Restart failed";
+            }
+            else if (job_sync.file != null && !job_sync.file.Equals(""))
             {
                 try
                 {
