@@ -102,11 +102,10 @@ namespace ValraNix.API.Controllers
                 using (var stream = new StreamWriter(path, false))
                 {
                     stream.WriteLine(
-                        @"JobName*,Type*,SubType,Source*,Destination*,Description,Sheduler*,WhitelistPath*,FolderValidation*,SchemaValidation*,ExecConditions,NextJob,NextJobConditions,TenantUuid*,End,JobOption,EventCode"
+                        @"firstname,lastname,title,mailid,department,homephone,mobile,telephonenumber"
                     );
                     stream.WriteLine(
-                        @"PICKUP_OUT2_SFTP_GENERIC_CSV,ingest,pickup,directory://local/PICKUP_SFTP,sftp://{username}:{password}@{server}:{port},Job description,0 0/5 * * * ?,List:/test_selvedex_3sftp/PICKUP_SFTP/*.csv,true,true,EMPTY,1,"
-                        + @"SENSORS2_OUT3_SFTP_GENERIC_CSV,{tenant_uuid},false,{""processType"":""TEST"",""orgCode"":""PL""},123456");
+                        @"John,Smith,Receptionist,john.smith@example.com,Front desk,5550100,5550101,1001");
                     stream.Close();
                     log.Debug("[ConfigCsvController][getDirectoryCSV] finish create template");
                 }

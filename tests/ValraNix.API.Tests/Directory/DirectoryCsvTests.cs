@@ -38,7 +38,8 @@ namespace ValraNix.API.Tests.Directory
             Assert.Equal(uploaded.Body, TestHost.Db.DirectorySource.Find(d => d.Id == id).Single().RemoteCSVPath);
             Assert.False(File.Exists(folder + "stale_Temp.csv"));
             Assert.Equal((HttpStatusCode.OK, csv), Send(HttpMethod.Get, "api/getDirectoryCSV/" + uploaded.Body + "/false"));
-            Assert.StartsWith("JobName*,Type*,", Send(HttpMethod.Get, "api/getDirectoryCSV/any/true").Body);
+            // the template, uploaded back to the source, is accepted
+            Assert.Equal(HttpStatusCode.OK, Upload(id, "template.csv", Send(HttpMethod.Get, "api/getDirectoryCSV/" + id + "/true").Body).Status);
         }
 
         [Fact]

@@ -39,6 +39,7 @@ namespace ValraNix.API.Tests.Settings
             Assert.Equal(HttpStatusCode.BadRequest, credits.StatusCode);
             Assert.Equal("Invalid License", Text(credits));
             Assert.Equal("false", Text(Send(HttpMethod.Get, "api/license/islicenseServerReachable")));
+            Assert.Equal(System.Configuration.ConfigurationManager.AppSettings["Server"], Text(Send(HttpMethod.Get, "api/license/weburl")));
 
             string purchaser = "{\"VolumeLicenseKey\":\"KEY\",\"LicenseInformation\":{\"purchaserFirstName\":\"Ann\",\"purchaserLastName\":\"Lee\",\"purchaserEmail\":\"ann@example.test\",\"purchaserCompany\":\"Example\"}}";
             string refused = ((int)mirovik.license.core.data.LicenseStatus.NOT_LICENSED).ToString();
