@@ -2,7 +2,7 @@
 // It runs CongoDB, the in-memory wire-protocol MongoDB server of @push.rocks/smartmongo,
 // on a loopback port; the data lives only as long as the process.
 // Usage: node server.mjs [port]   (port: argv[2], else env MONGO_PORT, else 27017)
-import { CongoServer, ObjectId } from '@push.rocks/smartmongo/dist_ts/congodb/index.js';
+import { CongoServer, ObjectId, UpdateEngine, MemoryStorageAdapter } from '@push.rocks/smartmongo/dist_ts/congodb/index.js';
 import { CommandRouter } from '@push.rocks/smartmongo/dist_ts/congodb/server/index.js';
 import { bson } from '@push.rocks/smartmongo/dist_ts/congodb/congodb.plugins.js';
 
@@ -37,6 +37,19 @@ CommandRouter.prototype.route = async function (parsed) {
     for (const field of fields) if (typeof doc[field] === 'number') doc[field] = new bson.Double(doc[field]);
   }
   return result;
+};
+// CongoDB's update engine deep-copies values as plain objects, which turns a BSON Binary into
+// {sub_type, buffer, position}: an update keeps a Binary as the binary it is.
+const deepClone = UpdateEngine.deepClone;
+UpdateEngine.deepClone = function (obj) { return obj instanceof bson.Binary ? obj : deepClone.call(this, obj); };
+// MongoDB refuses an update or replacement that would change a stored document's _id (code 66, ImmutableField).
+const updateById = MemoryStorageAdapter.prototype.updateById;
+MemoryStorageAdapter.prototype.updateById = function (dbName, collName, id, doc) {
+  if (String(doc._id) !== String(id)) {
+    throw Object.assign(new Error(`After applying the update, the (immutable) field '_id' was found to have been altered to _id: ${doc._id}`),
+      { code: 66, codeName: 'ImmutableField' });
+  }
+  return updateById.call(this, dbName, collName, id, doc);
 };
 
 const host = '127.0.0.1';

@@ -193,6 +193,11 @@ namespace ValraNix.API.Tests.Updates
             Assert.Equal(HttpStatusCode.Conflict, Send(HttpMethod.Get, "api/aspect/" + op.Id, token).StatusCode);
             Assert.Equal(HttpStatusCode.OK, Send(HttpMethod.Post, "api/aspect/" + op.Id, token, form).StatusCode);
             Assert.Equal(image, Bytes(Send(HttpMethod.Get, "api/aspect/" + op.Id, token)));
+            // a second upload replaces the image
+            byte[] second = RandomBytes(900);
+            var replacement = new MultipartFormDataContent { { new ByteArrayContent(second), "file", "layout.png" } };
+            Assert.Equal(HttpStatusCode.OK, Send(HttpMethod.Post, "api/aspect/" + op.Id, token, replacement).StatusCode);
+            Assert.Equal(second, Bytes(Send(HttpMethod.Get, "api/aspect/" + op.Id, token)));
 
             Assert.Equal(HttpStatusCode.Unauthorized, Send(HttpMethod.Post, "api/aspect/" + op.Id, otherToken, form).StatusCode);
             Assert.Equal(HttpStatusCode.Forbidden, Send(HttpMethod.Get, "api/aspect/" + op.Id, otherToken).StatusCode);
