@@ -9,7 +9,7 @@ namespace ValraNix.API.Tests.Reports
     //                 3 Ana incoming, rang, hung up 30 s after it was put through (abandoned)
     //   Day1 web:     11 Ben incoming, answered, held 5 s, parked, transferred to 2002, 2 minutes
     //                 12 Ana incoming, rang, hung up after 38 s (abandoned; the web abandoned report takes calls put through, EvtCallTransferred)
-    //   Day2 desktop: 2 Ben outgoing, answered, 3 minutes;  4 Ben incoming, answered, 126 s;  5 Ben incoming, abandoned after 5 s
+    //   Day2 desktop: 2 Ben outgoing, answered, 3 minutes;  4 Ben incoming, answered, 126 s;  5 Ben incoming at 10:05, abandoned after 5 s
     //   Day2 web:     13 Ana outgoing, answered, 65 s;  14 Ana emergency call (EC)
     // and, today, Ana's login and logout and Ben's login from the same PC. Desktop callers are 55501nn (nn: the call).
     // Status: 1 call starts, 5 (desktop) or 4 (web) rings, 2 put through, 3 answered, 6 ended.
@@ -34,7 +34,7 @@ namespace ValraNix.API.Tests.Reports
             Desktop(2, Ben, "1002", Day2.AddHours(8), ("EvtCallActive", 1, 0, null), ("EvtConnEstablished", 2, 3, null), ("EvtConnTalking", 3, 8, null), ("EvtCallEnded", 6, 180, null));
             Desktop(4, Ben, "1002", Day2.AddHours(9), ("EvtCallActive", 1, 0, "r4"), ("EvtLineRinging", 5, 3, null), ("EvtConnEstablished", 2, 4, null),
                 ("EvtConnTalking", 3, 6, null), ("EvtCallEnded", 6, 126, null));
-            Desktop(5, Ben, "1002", Day2.AddHours(10), ("EvtCallActive", 1, 0, null), ("EvtLineRinging", 5, 1, null), ("EvtConnEstablished", 2, 2, null), ("EvtCallEnded", 6, 7, null));
+            Desktop(5, Ben, "1002", Day2.AddHours(10).AddMinutes(5), ("EvtCallActive", 1, 0, null), ("EvtLineRinging", 5, 1, null), ("EvtConnEstablished", 2, 2, null), ("EvtCallEnded", 6, 7, null));
             Web(13, Ana, 2, "1001", "5550505", Day2.AddHours(11), ("StartRealtimeCdrEvent", 1, 0, 0), ("EvtConnEstablished", 4, 2, 0), ("EvtConnTalking", 3, 5, 0), ("EvtCallEnded", 6, 65, 0));
             Post("api/V2/consoleEvent", new { CiscoCallId = Base + 14, CiscoConnectionId = Base + 14, OperatorId = Ana, EventName = "StartRealtimeCdrEvent", Status = 1,
                 Direction = 1, CallingAddress = "5550112", CalledAddress = "1001", EC = true, Start = Day2.AddHours(12), StartTime = Day2.AddHours(12) });

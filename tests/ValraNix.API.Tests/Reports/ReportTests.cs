@@ -104,7 +104,7 @@ namespace ValraNix.API.Tests.Reports
             }
 
             Assert.Equal(4, (int)r.Post($"api/report/callsbyoperator/vs2/{r.Ben}/0/10/-1/false", Filter)["TotalItems"]);
-            // Ben's stored rows only, with no group filter ("-1")
+            // Ben's stored rows only, with no group filter ("-1"); call 5, at minute 5 of his latest stored hour, counts once
             JToken days = r.Post($"api/report/calls/vs2/x/Day/Last30Days/{r.Ben}/x/-1", Filter);
             Assert.Equal(new[] { $"{Day2.Day}.{Day2.Month}.{Day2.Year}:3", $"{Day1.Day}.{Day1.Month}.{Day1.Year}:1" }, days.Select(d => d["Time"] + ":" + d["AmountOfCalls"]));
             Assert.Equal(new[] { 1, 1, 1, 1 }, r.Post($"api/report/calls/vs2/x/Hour/Last30Days/{r.Ben}/x/-1", Filter).Select(h => (int)h["AmountOfCalls"]));

@@ -256,12 +256,12 @@ namespace ValraNix.API.Controllers {
             //Un informe si se cumplen 2 condiciones, uno con datos históricos, uno con datos nuevos y el tercero con todo.
 
 
-            if(fromDate < lastestNumberOfCallsDoneForThis.Day.AddMinutes(1)) {
-                if(lastestNumberOfCallsDoneForThis.Day.AddMinutes(1) < toDate) {  //Conjuntos Intercalados - Conjunto 1
-                    var allDataMongo = GetCallsFromMongo(operatorFilter, groupFilter, gra, fromDate.Date, lastestNumberOfCallsDoneForThis.Day.AddMinutes(1));
+            if(fromDate < lastestNumberOfCallsDoneForThis.Day.AddHours(1)) {
+                if(lastestNumberOfCallsDoneForThis.Day.AddHours(1) < toDate) {  //Conjuntos Intercalados - Conjunto 1
+                    var allDataMongo = GetCallsFromMongo(operatorFilter, groupFilter, gra, fromDate.Date, lastestNumberOfCallsDoneForThis.Day.AddHours(1));
                     var allDataArgus = new List<NumberOfCallsByTime>();
 
-                    allDataArgus = GetAllCallsFromArgusInVS2(operatorFilter, groupFilter, token, gra, lastestNumberOfCallsDoneForThis.Day.AddMinutes(1), toDate);
+                    allDataArgus = GetAllCallsFromArgusInVS2(operatorFilter, groupFilter, token, gra, lastestNumberOfCallsDoneForThis.Day.AddHours(1), toDate);
 
                     foreach (NumberOfCallsByTime numberOfCallsByTime in allDataArgus)   //Sumo los dos ReportCallTrendes de mongo y argus
                     {
