@@ -16,13 +16,10 @@ namespace ValraNix.API.Services
         private static readonly ILog log = LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
         public static void LocalUserAuthenticationProcess(User user, string password, string email)
         {
-            if (user.Password != null && password != null)
+            if (user.Password == null || password == null || user.Password != EncryptProxy.Encrypt(password))
             {
-                if (user.Password != EncryptProxy.Encrypt(password))
-                {
-                    log.Debug("Error-Password doesn't match");
-                    throw new System.UnauthorizedAccessException("Error-Password doesn't match");
-                }
+                log.Debug("Error-Password doesn't match");
+                throw new System.UnauthorizedAccessException("Error-Password doesn't match");
             }
             log.Debug("Password Authentication Succesfully DONE");
             string tenantId = "";
@@ -47,7 +44,7 @@ namespace ValraNix.API.Services
                 LdapConnection lc = LDAPService.GetLDAPConnection(config.ldapprotocol, config.ldapserver, config.ldapport, config.ldapuser, EncryptProxy.Decrypt(config.ldappassword));
                 if (lc == null)
                     throw new System.UnauthorizedAccessException("Could not authenticate the service provider against the LDAP");
-                string query = (string.IsNullOrEmpty(config.ldapfilter)) ? "" : string.Format(config.ldapfilter + "(cn={0}))", EscapeLdapFilterValue(user.UserName));
+                string query = (string.IsNullOrEmpty(config.ldapfilter)) ? string.Format("(cn={0})", EscapeLdapFilterValue(user.UserName)) : string.Format(config.ldapfilter + "(cn={0}))", EscapeLdapFilterValue(user.UserName));
                 LdapSearchResults lsc = (LdapSearchResults)lc.Search(config.ldapbasedn, LdapConnection.ScopeSub, query, null, true);
                 LdapConnection connUserChecker = null;
                 String dnUser = "";
@@ -96,7 +93,7 @@ namespace ValraNix.API.Services
             return user;
         }
 
-        private static string EscapeLdapFilterValue(string value)
+        internal static string EscapeLdapFilterValue(string value)
         {
             if (value == null)
             {

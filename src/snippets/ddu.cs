@@ -102,10 +102,10 @@ namespace ValraNix.Others
 			else if (result == "Linux")
 			{
 				const string command = "/bin/bash";
-				const string args = "/c blkid | grep UUID= | cut -d'\"' -f2";
+				const string args = "blkid | grep UUID= | cut -d'\"' -f2";
 				try
 				{
-					ProcessStartInfo start = new ProcessStartInfo(command, args);
+					ProcessStartInfo start = new ProcessStartInfo(command, new[] { "-c", args });
 					start.RedirectStandardOutput = true;
 					start.UseShellExecute = false;
 					start.CreateNoWindow = true;

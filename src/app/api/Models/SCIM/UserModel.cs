@@ -132,7 +132,7 @@ namespace ValraNix.API.Models
             result = new Page<User>();
 
             try { result.Items = filterAdmin.GetRange(offset, max);}
-            catch (SystemException ex) { result.Items = filterAdmin.GetRange(offset, filterAdmin.Count - offset); }
+            catch (SystemException ex) { result.Items = filterAdmin.Skip(offset).ToList(); }
 
             result.TotalItems = filterAdmin.Count;
             return result;

@@ -1,4 +1,6 @@
 using System.Threading.Tasks;
+using Novell.Directory.Ldap;
+using ValraNix.API.Services;
 
 namespace mirovik.console.services {
     public class LDAP {
@@ -102,7 +104,25 @@ namespace mirovik.console.services {
         
         public Task<bool> IsUserValid(string userName, string Password) {
             return Task.Run(() => {
-                return true;
+                LdapConnection lc = LDAPService.GetLDAPConnection("ldap", this.ldapServer, this.ldapPort, this.ldapUserName, this.ldapPassword);
+                if (lc == null) {
+                    return false;
+                }
+                try {
+                    string name = SecurityService.EscapeLdapFilterValue(userName);
+                    string query = string.IsNullOrEmpty(this.ldapFilter) ? string.Format("(cn={0})", name) : string.Format(this.ldapFilter + "(cn={0}))", name);
+                    LdapSearchResults lsc = lc.Search(this.ldapBaseDN, LdapConnection.ScopeSub, query, null, true);
+                    while (lsc.HasMore()) {
+                        LdapConnection userConn = LDAPService.GetLDAPConnection("ldap", this.ldapServer, this.ldapPort, lsc.Next().Dn, Password);
+                        if (userConn != null) {
+                            userConn.Disconnect();
+                            return true;
+                        }
+                    }
+                    return false;
+                } finally {
+                    lc.Disconnect();
+                }
             });
         }
     }
