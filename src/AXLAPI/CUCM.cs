@@ -10,7 +10,7 @@ namespace AXLAPI
             public static List<Phone> GetInfoForDevices(string server,string username,string password, List<Phone> devices)
             {
 			string SOAResponse;
-			HttpRequest.SyncPostRequest poster = new HttpRequest.SyncPostRequest(string.Format("http://{0}:8080/axl/",server));
+			HttpRequest.SyncPostRequest poster = new HttpRequest.SyncPostRequest(string.Format("https://{0}:8443/axl/",server));
 
 			poster.contentType = kt.dmx (86259);
 			poster.J2EECompatible = true;
@@ -91,7 +91,7 @@ namespace AXLAPI
                     public static string GetIPForDevice(string server, string username, string password, string deviceName)
                     {
 			string SOAResponse;
-			HttpRequest.SyncPostRequest poster = new HttpRequest.SyncPostRequest(string.Format("http://{0}:8080/axl/",server));
+			HttpRequest.SyncPostRequest poster = new HttpRequest.SyncPostRequest(string.Format("https://{0}:8443/axl/",server));
 
 			poster.contentType = kt.dmx (83405);
 			poster.J2EECompatible = true;

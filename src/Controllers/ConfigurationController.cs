@@ -34,13 +34,18 @@ namespace ValraNix.API.Controllers
         [Microsoft.AspNetCore.Mvc.HttpGet]
         public Microsoft.AspNetCore.Mvc.IActionResult Get(string id)
         {
+            Token token = GetTokenFromHeader();
+            if (token == null)
+                return StatusCode(400);
 
             log.Debug("Get configuration with id: " + id);
             Configuration configuration = null;
 
             try {
-                // Get the configuration from our model helper
+                // Get the configuration from our model helper; another tenant's one is not there for this caller
                 configuration = ConfigurationModel.GetInstance().GetConfiguration(id);
+                if (configuration != null && configuration.TenantId != null && configuration.TenantId != token.TenantId)
+                    configuration = null;
             }
             catch (Exception e)
             {
@@ -259,14 +264,19 @@ namespace ValraNix.API.Controllers
         [AllowAnonymous]
         [Microsoft.AspNetCore.Mvc.Route("api/configurations/{id}")]
         [Microsoft.AspNetCore.Mvc.HttpDelete]
-        public void Delete(string id)
+        public Microsoft.AspNetCore.Mvc.IActionResult Delete(string id)
         {
+            Token token = GetTokenFromHeader();
+            if (token == null)
+                return StatusCode(400);
+
             log.Debug("***Trying to delete configuration id: " + id);
-            if (!ConfigurationModel.GetInstance().RemoveConfiguration(id))
+            if (!ConfigurationModel.GetInstance().RemoveConfiguration(id, token.TenantId))
             {
                 log.Error("***Not able to remove configuration id: " + id);
                 throw new System.Net.Http.HttpRequestException("Ups, wasn't able to delete the Configuration, check if the services has configurations assign");
             }
+            return Ok();
         }
 
         // POST api/config

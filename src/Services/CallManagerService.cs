@@ -130,8 +130,7 @@ namespace ValraNix.API.Services
             return cucmIp;
         }
 
-        // The server AxlService.GetValidCucm picks, once its version is read (GetValidCucm may hand back
-        // a server that did not answer).
+        // The server AxlService.GetValidCucm picks (null when none answered its test), once its version is read.
         private static string TryServers(string server1, string server2, string server3, string username, string password, out string version)
         {
             version = null;

@@ -27,10 +27,12 @@ public class GetSocket
                 byte[] request = Encoding.UTF8.GetBytes(message);
                 stream.Write(request, 0, request.Length);
                 byte[] buffer = new byte[4096];
+                Decoder decoder = Encoding.UTF8.GetDecoder();   // keeps a character split across two reads
+                char[] chars = new char[Encoding.UTF8.GetMaxCharCount(buffer.Length)];
                 int read;
                 while ((read = stream.Read(buffer, 0, buffer.Length)) > 0)
                 {
-                    answer.Append(Encoding.UTF8.GetString(buffer, 0, read));
+                    answer.Append(chars, 0, decoder.GetChars(buffer, 0, read, chars, 0));
                     if (answer.ToString().EndsWith("\n"))
                     {
                         break;

@@ -202,6 +202,7 @@ namespace mirovik.console.services
                 return null;
 
             int attempnum = 1;
+            bool answered = false;
             while (true)
             {
 
@@ -209,6 +210,7 @@ namespace mirovik.console.services
                 {
                     if (AxlService.Instance.SendAxlTestReq(cucmIp, CUCMAppUser, CUCMAppPassword, timeout))
                     {
+                        answered = true;
                         break;
                     }
                 }
@@ -242,7 +244,7 @@ namespace mirovik.console.services
             }
 
             log.Debug(kt.dmx(115356) + version);
-            return cucmIp;
+            return answered ? cucmIp : null;
         }
         /// <summary>
         /// Hlog In

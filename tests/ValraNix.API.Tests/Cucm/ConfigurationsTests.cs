@@ -2,6 +2,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using MongoDB.Driver;
+using Newtonsoft.Json.Linq;
 using valranix.Services.security;
 using ValraNix.API.Entities;
 using ValraNix.API.Jobs;
@@ -27,17 +28,23 @@ namespace ValraNix.API.Tests.Cucm
             Assert.Equal(HttpStatusCode.BadRequest, Call(HttpMethod.Post, "api/configurations", new { Name = "other", AxlServer1 = "localhost" }).StatusCode);
 
             Assert.Equal("crud-cucm", (string)Call(HttpMethod.Get, "api/configurations/" + id).Json()["Name"]);
+            var other = new TenantCaller();
+            Assert.Equal("", other.Call(HttpMethod.Get, "api/configurations/" + id, null, out _));
             Assert.Contains(Call(HttpMethod.Get, "api/configurations/0/100").Json()["Items"], c => (string)c["Id"] == id);
             Assert.Equal(id, (string)Call(HttpMethod.Post, "api/configurations/search/0/10", "\"crud-cu\"").Json()["Items"].Single()["Id"]);
 
             Group group = NewGroup(id);
             var changed = Call(HttpMethod.Get, "api/configurations/" + id).Json();
             changed["AxlServer2"] = "127.0.0.8";
+            changed["listConfigurationDS"] = JToken.FromObject(new[] { new { DirectorySourceId = NewId(), DirectorySourceLDAPPassword = "ldappass" } });
             Assert.Equal(HttpStatusCode.OK, Call(HttpMethod.Put, "api/configurations/" + id, changed.ToString()).StatusCode);
             Assert.Equal("127.0.0.8", ConfigurationModel.GetInstance().GetConfiguration(id).AxlServer2);
+            Assert.Equal("ldappass", EncryptProxy.Decrypt(ConfigurationModel.GetInstance().GetConfiguration(id).listConfigurationDS[0].DirectorySourceLDAPPassword));
             Assert.Equal(valranix.Entities.Schedule.SYNC_STATUS_TOBESYNCH, GroupModel.GetInstance().GetGroup(group.Id).SyncStatus);
             TestHost.Db.Groups.DeleteOne(g => g.Id == group.Id);
 
+            other.Call(HttpMethod.Delete, "api/configurations/" + id, null, out _);
+            Assert.NotNull(ConfigurationModel.GetInstance().GetConfiguration(id));
             Assert.Equal(HttpStatusCode.OK, Call(HttpMethod.Delete, "api/configurations/" + id).StatusCode);
             Assert.Null(ConfigurationModel.GetInstance().GetConfiguration(id));
             Assert.Equal(HttpStatusCode.InternalServerError, Call(HttpMethod.Delete, "api/configurations/" + id).StatusCode);

@@ -27,6 +27,7 @@ namespace ValraNix.API.Tests.Cucm
             var queue = Call(HttpMethod.Get, "api/hunts/" + group.Id).Json();
             Assert.Equal("3000", (string)queue["QueueHuntPilotNumbers"]);
             Assert.Equal("axlpass", (string)queue["QueuePassword"]);
+            Assert.Null((string)new TenantCaller().Get("api/hunts/" + group.Id)["QueuePassword"]);
 
             Assert.Equal(HttpStatusCode.OK, Call(HttpMethod.Post, "api/hunts/on", token: TokenFor(op.email)).StatusCode);
             Assert.True(HLogBecomes(true));

@@ -202,7 +202,7 @@ namespace ValraNix.API.Models
         /// <returns></returns>
         public bool RemoveDevice(String id, String tenantId)
         {
-            FilterDefinition<Device> filter = Builders<Device>.Filter.Eq(m => m.Id, id);
+            FilterDefinition<Device> filter = Builder.And(Builders<Device>.Filter.Eq(m => m.Id, id), Builder.Eq(Device.KeyTenantId, tenantId));
 
             var result = amo.Device.DeleteOne(filter);
             return result.DeletedCount == 1;
@@ -216,6 +216,8 @@ namespace ValraNix.API.Models
         /// <returns>true or false</returns>
         public bool UpdateDevice(String id, Device item, string tenantId)
         {
+            Device old = GetDevice(id);
+            if (old != null && old.TenantId != tenantId) return false;
             item.LastModified = DateTime.UtcNow;
             item.TenantId = tenantId;
             ReplaceOneResult UpdateResult = amo.Device.ReplaceOne(d => d.Id.Equals(id), item, new UpdateOptions { IsUpsert = true });

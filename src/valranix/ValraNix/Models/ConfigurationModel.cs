@@ -537,7 +537,7 @@ namespace ValraNix.API.Models
                 for (int x = 0; x < c.listConfigurationDS.Count; x++)
                 {
                     int idx = -1;
-                    for (int i = 0; i < e.listConfigurationDS.Count; i++)
+                    for (int i = 0; e.listConfigurationDS != null && i < e.listConfigurationDS.Count; i++)
                     {
                         if (c.listConfigurationDS[x].DirectorySourceId != e.listConfigurationDS[i].DirectorySourceId)
                         {
@@ -556,6 +556,9 @@ namespace ValraNix.API.Models
                                 c.listConfigurationDS[x].DirectorySourceLDAPPassword = EncryptProxy.Encrypt(c.listConfigurationDS[x].DirectorySourceLDAPPassword);
                             }
                     }
+                    // A directory source the old configuration did not have: its password is new
+                    else if (c.listConfigurationDS[x].DirectorySourceLDAPPassword != null)
+                        c.listConfigurationDS[x].DirectorySourceLDAPPassword = EncryptProxy.Encrypt(c.listConfigurationDS[x].DirectorySourceLDAPPassword);
                 }
             }
             if (c.ExchangePassword != null)
@@ -601,10 +604,11 @@ namespace ValraNix.API.Models
         /// Removes the configuration from mongodb.
         /// </summary>
         /// <param name="id">Id of the configuration.</param>
+        /// <param name="tenantId">tenantId of the caller; a configuration of another tenant is not removed.</param>
         /// <returns>Returns true if the configuration is removed succesfully, otherwise returns false. </returns>
-        public Boolean RemoveConfiguration(String id)    
+        public Boolean RemoveConfiguration(String id, String tenantId)    
         {
-            var removeResult = _context.Configurations.DeleteOne(x => x.Id == id);
+            var removeResult = _context.Configurations.DeleteOne(x => x.Id == id && (x.TenantId == null || x.TenantId == tenantId));
             return removeResult.DeletedCount == 1;
         }
 

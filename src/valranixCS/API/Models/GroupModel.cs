@@ -323,9 +323,9 @@ namespace ValraNix.API.Models
         {
             item.Id = ObjectId.GenerateNewId().ToString();
             encryptQueuePassword(item);
-            this.context.Groups.InsertOne(item);
             item.LastModified = DateTime.UtcNow;
             item.TenantId = tenantId;
+            this.context.Groups.InsertOne(item);
             return item;
         }
 

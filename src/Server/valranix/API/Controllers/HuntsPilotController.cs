@@ -29,6 +29,8 @@ namespace ValraNix.API.Controllers
 			Configuration configuration = new Configuration();
 			try
 			{
+				Group group = GroupModel.GetInstance().GetGroup(groupid);
+				if (group != null && group.TenantId != null && group.TenantId != token.TenantId) return Ok(configuration);
 				configuration = _GetConfiguration(groupid);
 			}
 			catch (System.Exception ex)

@@ -23,6 +23,7 @@ namespace ValraNix.API.Controllers
             try
             {
                 var config = ConfigurationModel.GetInstance().GetConfiguration(deviceFilter.configurationId);
+                if (config.TenantId != null && config.TenantId != GetTokenFromHeader().TenantId) return NotFound(404);
 
                 var serverIp = config.AxlServer1;
                 var username = config.AxlServiceUsername;
@@ -93,6 +94,7 @@ namespace ValraNix.API.Controllers
             try
             {
                 var config = ConfigurationModel.GetInstance().GetConfiguration(deviceFilter.configurationId);
+                if (config.TenantId != null && config.TenantId != GetTokenFromHeader().TenantId) return NotFound(404);
 
                 var serverIp = config.AxlServer1;
                 var username = config.AxlServiceUsername;
@@ -178,8 +180,13 @@ namespace ValraNix.API.Controllers
         public IActionResult Get(string id)
         {
             Log.Debug("DevicesController.Get: " + id);
+            Token token = GetTokenFromHeader();
             Device device = null;
-            try { device = DeviceModel.GetInstance().GetDevice(id); }
+            try
+            {
+                device = DeviceModel.GetInstance().GetDevice(id);
+                if (device != null && device.TenantId != token.TenantId) device = null;
+            }
             catch (Exception e)
             {
                 Log.Error("DevicesController.Get: " + id + "\n\r" + e.ToString());
@@ -234,7 +241,7 @@ namespace ValraNix.API.Controllers
             {
                 var device = DeviceModel.GetInstance().GetDevice(id);
 
-                if (device.Number != value.Number && DeviceModel.GetInstance().ValidateDeviceNameInGroup(value.Name, value.GroupId, token.TenantId)) return BadRequest("Bad Request - Duplicate Device Name");
+                if (!string.Equals(device.Name, value.Name, StringComparison.OrdinalIgnoreCase) && DeviceModel.GetInstance().ValidateDeviceNameInGroup(value.Name, value.GroupId, token.TenantId)) return BadRequest("Bad Request - Duplicate Device Name");
                 if (!DeviceModel.GetInstance().UpdateDevice(id, value, token.TenantId))
                 {
                     Log.Debug("DevicesController.Put: " + id);
