@@ -169,8 +169,8 @@ namespace ValraNix.API.Procesors.Report
                             dumpCall.Receiver = caller;
                             dumpCall.EndTime = endCmdEvent.StartTime;
                         }
+                        dumpCalls.Add(dumpCall);
                     }
-                    dumpCalls.Add(dumpCall);
                 }
             }
         }

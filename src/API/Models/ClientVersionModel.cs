@@ -95,7 +95,7 @@ namespace ValraNix.API.Models
 
             ReportClientVersion reportClientVersion;
             List<ReportClientVersion> reportClientVersions = new List<ReportClientVersion>();
-            var clientVersion = GetClientVersion();
+            var clientVersion = context.ClientVersion.Find(filterBuilder.Eq("TenantId", tenantId)).ToList();
             var result = clientVersion.GroupBy(c => c.Version).Select(c => new
             {
                 version = c.Key,

@@ -208,9 +208,9 @@ namespace ValraNix.API.Services
                         if (range.Equals(Range.Last30Days))
                             rangeQ = 30;
                         if (range.Equals(Range.Last3Month))
-                            rangeQ = 365;
+                            rangeQ = 90;
                         if (range.Equals(Range.Last4Weeks))
-                            rangeQ = 84;
+                            rangeQ = 28;
                         if (range.Equals(Range.Last24Hours))
                             rangeQ = 1;
                         b.AvgCallsPerRange = (double)b.TotalCalls / rangeQ;
@@ -221,7 +221,7 @@ namespace ValraNix.API.Services
                     {
                         temp.TotalCalls = temp.TotalCalls + 1;
                         temp.TotalCallDuration = timeD;
-                        temp.AvgCallsPerRange = 1;
+                        temp.AvgCallsPerRange = 1.0 / (range.Equals(Range.Last30Days) ? 30 : range.Equals(Range.Last3Month) ? 90 : range.Equals(Range.Last4Weeks) ? 28 : 1);
                         temp.AvgCallsDuration = timeD;
                         finalReport.Add(temp);
                     }

@@ -264,7 +264,7 @@ namespace ValraNix.API.Services
         public static Page<ReportCallByOperator> ReversePagination(int offset, int max, List<ReportCallByOperator> callByOperators)
         {
             Page<ReportCallByOperator> page;
-            var skipped = callByOperators.Skip(Math.Max(offset, callByOperators.Count - max));
+            var skipped = callByOperators.Skip(Math.Max(0, callByOperators.Count - offset - max)).Take(Math.Min(max, callByOperators.Count - offset));
             page = new Page<ReportCallByOperator>();
             page.Items = skipped.ToList();
             page.TotalItems = callByOperators.Count;
@@ -275,7 +275,7 @@ namespace ValraNix.API.Services
         public static Page<ReportEmergencyCallByGroup> ReversePagination(int offset, int max, List<ReportEmergencyCallByGroup> emergencyCallByGroups)
         {
             Page<ReportEmergencyCallByGroup> page;
-            var skipped = emergencyCallByGroups.Skip(Math.Max(offset, emergencyCallByGroups.Count - max));
+            var skipped = emergencyCallByGroups.Skip(Math.Max(0, emergencyCallByGroups.Count - offset - max)).Take(Math.Min(max, emergencyCallByGroups.Count - offset));
             page = new Page<ReportEmergencyCallByGroup>();
             page.Items = skipped.ToList();
             page.TotalItems = emergencyCallByGroups.Count;

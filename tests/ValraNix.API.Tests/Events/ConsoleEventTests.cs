@@ -29,6 +29,17 @@ namespace ValraNix.API.Tests.Events
             c.Send(HttpMethod.Put, "api/consoleEvent/" + id, new { TenantId = c.Tenant, CallId = c.Base, EventName = "EvtCallEnded", Status = 6 });
             Assert.Equal(6, (int)c.Get("api/consoleEvent/" + id)["Status"]);
 
+            // a caller of another tenant neither reads, replaces nor deletes it
+            var other = NewCaller();
+            foreach (string route in new[] { "api/consoleEvent/", "api/V2/consoleEvent/" })
+            {
+                Assert.Equal("", other.Call(HttpMethod.Get, route + id, null, out int otherStatus));
+                other.Call(HttpMethod.Put, route + id, new { CallId = c.Base, EventName = "EvtCallHeld", Status = 0 }, out otherStatus);
+                Assert.Equal(400, otherStatus);
+                Assert.Equal("Cannot find console event.", other.Call(HttpMethod.Delete, route + id, null, out otherStatus));
+            }
+            Assert.Equal(6, (int)c.Get("api/consoleEvent/" + id)["Status"]);
+
             Assert.Equal("Delete console event successful.", (string)c.Send(HttpMethod.Delete, "api/V2/consoleEvent/" + id, null));
             Assert.Equal("Cannot find console event.", c.Call(HttpMethod.Delete, "api/consoleEvent/" + id, null, out int status));
             Assert.Equal(400, status);

@@ -34,6 +34,17 @@ namespace ValraNix.API.Tests.Reports
             Assert.Equal(4, (int)days[0]["AmountOfCalls"]);
             Assert.Equal(0, (int)days[0]["AmountOfHold"]);
             Assert.Equal(days.ToString(), r.Get($"api/report/calls/AllInOne/Day/Last30Days/-1/x/{r.Group}/{window}")["All"].ToString());
+            // the tenant value "default" in the path does not replace the caller's tenant
+            Assert.Equal(days.ToString(), r.Get($"api/report/calls/EvtCallActive/Day/Last30Days/-1/default/{r.Group}/{window}").ToString());
+
+            // a web call still on hold, neither answered nor ended, counts its hold
+            var held = new TenantCaller();
+            foreach (var e in new[] { ("StartRealtimeCdrEvent", 1, 0), ("EvtCallHeld", 0, 1) })
+            {
+                held.Post("api/V2/consoleEvent", new { CiscoCallId = held.Base, CiscoConnectionId = held.Base, OperatorId = held.Ana, EventName = e.Item1, Status = e.Item2,
+                    CallEventType = e.Item3, Direction = 1, Start = Day2.AddHours(9), StartTime = Day2.AddHours(9) });
+            }
+            Assert.Equal(1, (int)held.Get($"api/report/calls/EvtCallActive/Day/Last30Days/-1/x/-1/{window}").Single()["AmountOfHold"]);
         }
 
         [Fact]
@@ -87,6 +98,9 @@ namespace ValraNix.API.Tests.Reports
 
             JToken history = r.Post($"api/report/callhistory/{r.Ben}/0/10/-1", null);
             Assert.Equal(new[] { "Incoming:120", "Incoming:126", "Missed:0", "Outgoing:180" }, history["Items"].Select(c => c["Direction"] + ":" + c["Duration"]).OrderBy(c => c));
+            // pages of one call each hold his four calls
+            Assert.Equal(new[] { "Incoming:120", "Incoming:126", "Missed:0", "Outgoing:180" }, Enumerable.Range(0, 4)
+                .Select(p => r.Post($"api/report/callhistory/{r.Ben}/{p}/1/-1", null)["Items"].Single()).Select(c => c["Direction"] + ":" + c["Duration"]).OrderBy(c => c));
         }
 
         [Fact]
@@ -152,7 +166,7 @@ namespace ValraNix.API.Tests.Reports
             Assert.Equal(1, (int)ben["InboundSummary"].Single(s => (string)s["Extension"] == "1002")["TotalCalls"]);
             // his desktop incoming call 4, under its caller's number, talked from 4 s to 126 s
             Assert.DoesNotContain("", ben["Extensions"].Select(e => (string)e));
-            Assert.Equal(122, (double)ben["OutboundSummary"].Single(s => (string)s["Extension"] == Remote(4))["TotalAvgTalkTime"]);
+            Assert.Equal(122, (double)ben["InboundSummary"].Single(s => (string)s["Extension"] == Remote(4))["TotalAvgTalkTime"]);
             JToken ana = users.Single(u => (string)u["UserName"] == "Ana Lopez");
             Assert.Equal(new[] { 1, 0 }, new[] { (int)ana["TransferOut"], (int)ana["Hold"] });
             Assert.Equal(65 - 5, (double)ana["OutboundSummary"].Single(s => (string)s["Extension"] == "1001")["TotalAvgTalkTime"]);
@@ -160,6 +174,17 @@ namespace ValraNix.API.Tests.Reports
             JToken numbers = r.Post($"api/report/callsummarybynumber/Last30Days/-1/x/{r.Group}", Filter);
             Assert.Equal(new[] { "1001 Inbound 1", "1001 Manqué 1", "1002 Entrant 1", "1002 Inbound 1", "5550102 Outbound 1", "5550505 Sortant 1" },
                 numbers.Select(n => n["CalledNumber"] + " " + n["CallType"] + " " + n["TotalCalls"]).OrderBy(n => n, StringComparer.Ordinal));
+            // one call a number in the 30 days: 1/30 of a call a day
+            Assert.All(numbers, n => Assert.Equal(1.0 / 30, (double)n["AvgCallsPerRange"], 6));
+
+            // a web call that rang from the client (status 5) and was not answered is missed
+            var other = new TenantCaller();
+            foreach (var e in new[] { ("StartRealtimeCdrEvent", 1), ("EvtConnEstablished", 5), ("EvtCallEnded", 6) })
+            {
+                other.Post("api/V2/consoleEvent", new { CiscoCallId = other.Base, CiscoConnectionId = other.Base, OperatorId = other.Ana, EventName = e.Item1, Status = e.Item2,
+                    Direction = 1, CallingAddress = "5550199", CalledAddress = "1009", Start = Day1.AddHours(9), StartTime = Day1.AddHours(9) });
+            }
+            Assert.Equal("1009 Manqué 1", other.Post("api/report/callsummarybynumber/Last30Days/-1/x/-1", Filter).Select(n => n["CalledNumber"] + " " + n["CallType"] + " " + n["TotalCalls"]).Single());
         }
 
         [Fact]
@@ -179,6 +204,8 @@ namespace ValraNix.API.Tests.Reports
         public void ClientVersionAmountsCountTheVersionsInUse()
         {
             string version = "9." + r.Base;
+            // a client of another tenant on the same version is not counted
+            new TenantCaller().Post("api/clientversion/", new { Hid = "pc3" + r.Base, OperatorId = TenantCaller.NewId(), Version = version });
             foreach (string hid in new[] { "pc1", "pc2" })
             {
                 r.Post("api/clientversion/", new { Hid = hid + r.Base, OperatorId = r.Ana, Version = version });

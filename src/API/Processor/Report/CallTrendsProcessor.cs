@@ -198,7 +198,8 @@ namespace ValraNix.API.Procesors.Report
 
                     if (eventAnswered.Count == 0)
                     {
-                        cType.CallDuration = (eventEnded.Start - eventHold[i].Start).TotalSeconds;
+                        if (eventEnded != null)
+                            cType.CallDuration = (eventEnded.Start - eventHold[i].Start).TotalSeconds;
                     }
                     else
                     {
@@ -206,7 +207,8 @@ namespace ValraNix.API.Procesors.Report
                             .ToList();
                         if (eventAnswered.Count == 0)
                         {
-                            cType.CallDuration = (eventEnded.Start - eventHold[i].Start).TotalSeconds;
+                            if (eventEnded != null)
+                                cType.CallDuration = (eventEnded.Start - eventHold[i].Start).TotalSeconds;
                         }
                         else
                         {

@@ -22,7 +22,7 @@ namespace ValraNix.API.Entities.Reporting
         {
             // Periods the reports write as dates, hours or weeks ("yyyy-M-d", "yyyy/M/d Hh", "yyyy-M-weekN", ...) compare by the period they name.
             if (!System.Text.RegularExpressions.Regex.IsMatch(this.Date, @"^\d+\s*-\s*\d+\s*/\s*\d+$")) return new valranix.Entities.Reporting.NumberOfCallsByTime { Time = this.Date }.CompareTo(new valranix.Entities.Reporting.NumberOfCallsByTime { Time = that.Date });
-            if (this.Date.Contains(":")) //Compare for hours hh:mm format
+            if (this.Date.Contains("/")) //Compare for hour ranges, H-m/m format
             {
                 var thisDates = this.Date.Split('-');
                 int thisEndHour = int.Parse(thisDates[0]);

@@ -186,7 +186,7 @@ namespace ValraNix.API.Controllers {
 			
             var rs = new ReportService();
             string tenantFilterLocal = token.TenantId;
-            if (tenantFilter.Equals("default")){
+            if (tenantFilter.Equals("default") && token.TenantId == TenantModel.SuperAdministradorTenantId){
                 tenantFilterLocal = tenantFilter;
             }
 
@@ -359,7 +359,7 @@ namespace ValraNix.API.Controllers {
             var tenantFilterToTop20 = token.TenantId;
             
             var rs = new ReportService();
-            if (tenantFilter.Equals("default"))
+            if (tenantFilter.Equals("default") && token.TenantId == TenantModel.SuperAdministradorTenantId)
             {
                 tenantFilterToTop20 = tenantFilter;
 
@@ -400,7 +400,7 @@ namespace ValraNix.API.Controllers {
             var data = new SortedDictionary<string, double>();
 
             var tenantFilterLocal = token.TenantId;
-            if (tenantFilter.Equals("default"))
+            if (tenantFilter.Equals("default") && token.TenantId == TenantModel.SuperAdministradorTenantId)
             {
                 tenantFilterLocal = "default";
             }
@@ -635,7 +635,7 @@ namespace ValraNix.API.Controllers {
                 return BadRequest("Internal Server Error");
             }
 
-            var tenant = (tenantFilter.Equals("default")) ? tenantFilter : token.TenantId;
+            var tenant = (tenantFilter.Equals("default") && token.TenantId == TenantModel.SuperAdministradorTenantId) ? tenantFilter : token.TenantId;
 
             data = rs.GetPerformance(fromDate, toDate, operatorFilter, tenant, groupFilter, gra);
             var opPerformance = new ReportOperatorPerformance() {
@@ -681,7 +681,7 @@ namespace ValraNix.API.Controllers {
             GetStartAndEnd(r, out fromDate, out toDate, dateFilter.startTime, dateFilter.endTime);
 
             string tenant = token.TenantId;
-            if (tenantFilter.Equals("September")) {
+            if (tenantFilter.Equals("September") && token.TenantId == TenantModel.SuperAdministradorTenantId) {
                 tenant = "September";
             }
             data = rs.GetTrafficAnalysis(fromDate, toDate, operatorFilter, tenant, groupFilter, ReportHelper.Granularity.Day);
@@ -718,7 +718,7 @@ namespace ValraNix.API.Controllers {
                 return BadRequest("Parametros Incorrectos");
             }
 
-            var tenant = (tenantFilter.Equals("September")) ? tenantFilter : token.TenantId;
+            var tenant = (tenantFilter.Equals("September") && token.TenantId == TenantModel.SuperAdministradorTenantId) ? tenantFilter : token.TenantId;
 
             data = rs.GetAbbandonedCall(fromDate, toDate, operatorFilter, tenant, groupFilter, gra);
 
@@ -746,7 +746,7 @@ namespace ValraNix.API.Controllers {
 
             GetStartAndEnd(r, out fromDate, out toDate, dateFilter.startTime, dateFilter.endTime);
 
-            var tenant = (tenantFilter.Equals("108")) ? tenantFilter : token.TenantId;
+            var tenant = (tenantFilter.Equals("108") && token.TenantId == TenantModel.SuperAdministradorTenantId) ? tenantFilter : token.TenantId;
 
             List<ReportSummaryByUser> data = rs.GetCallSummaryReportByUser(fromDate, toDate, operatorFilter, tenant, groupFilter);
 
@@ -773,7 +773,7 @@ namespace ValraNix.API.Controllers {
 
             GetStartAndEnd(r, out fromDate, out toDate, dateFilter.startTime, dateFilter.endTime);
 
-            var tenant = (tenantFilter.Equals("September")) ? tenantFilter : token.TenantId;
+            var tenant = (tenantFilter.Equals("September") && token.TenantId == TenantModel.SuperAdministradorTenantId) ? tenantFilter : token.TenantId;
 
             List<ReportSummaryByNumberOutbound> data = rs.GetSummaryReportByNumber(fromDate, toDate, operatorFilter, tenant, groupFilter, r);
 

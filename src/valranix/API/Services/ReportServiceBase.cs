@@ -203,7 +203,11 @@ namespace ValraNix.API.Services
 
             // RINGING: Get list ringing
             FilterDefinition<ConsoleEventWeb> filterRinging;
-            filterRinging = baseFilterWeb & Builders<ConsoleEventWeb>.Filter.Eq("Status", Constants.CALL_STATUS_INCOMING_CALL_RING_FROM_OTHER);
+            filterRinging = baseFilterWeb
+                & (
+                    Builders<ConsoleEventWeb>.Filter.Eq("Status", Constants.CALL_STATUS_INCOMING_CALL_RING_FROM_OTHER)
+                    | Builders<ConsoleEventWeb>.Filter.Eq("Status", Constants.CALL_STATUS_INCOMING_CALL_RING_FROM_CLIENT)
+                  );
             ringingWeb = _context.ConsoleEventWeb.Find(filterRinging).ToList();
 
 

@@ -97,13 +97,13 @@ namespace ValraNix.API.Procesors.Report
 
                 CalculateStatisticsByExtension(reportSummaryByUserFound.GeneralSummary, calledNumber, totalOutboundCalls, totalTalkTimeSeconds);
 
-                CalculateStatisticsByExtension(reportSummaryByUserFound.InboundSummary, calledNumber, totalInternalCalls, totalTalkTimeSeconds);
+                CalculateStatisticsByExtension(reportSummaryByUserFound.InboundSummary, calledNumber, totalInboundCalls, totalTalkTimeSeconds);
 
-                CalculateStatisticsByExtension(reportSummaryByUserFound.OutboundSummary, calledNumber, totalInboundCalls, totalTalkTimeSeconds);
+                CalculateStatisticsByExtension(reportSummaryByUserFound.OutboundSummary, calledNumber, totalInternalCalls, totalTalkTimeSeconds);
 
-                CalculateStatisticsByExtension(reportSummaryByUserFound.InboundSummary, "GENERAL", totalInternalCalls, totalTalkTimeSeconds);
+                CalculateStatisticsByExtension(reportSummaryByUserFound.InboundSummary, "GENERAL", totalInboundCalls, totalTalkTimeSeconds);
 
-                CalculateStatisticsByExtension(reportSummaryByUserFound.OutboundSummary, "GENERAL", totalInboundCalls, totalTalkTimeSeconds);
+                CalculateStatisticsByExtension(reportSummaryByUserFound.OutboundSummary, "GENERAL", totalInternalCalls, totalTalkTimeSeconds);
 
                 if (holdsFound.Count > 0)
                 {

@@ -30,10 +30,10 @@ namespace ValraNix.API.Services
         {
             List<ConsoleEvent> result = null;
 
-            if (mongoContext.ConsoleEvent.Find(c => !c.TenantId.Equals(tenantId) && c.StartTime >= start && c.StartTime < end && c.EventName == eventName).ToList() != null)
+            if (mongoContext.ConsoleEvent.Find(c => c.TenantId.Equals(tenantId) && c.StartTime >= start && c.StartTime < end && c.EventName == eventName).ToList() != null)
             {
 
-                result = mongoContext.ConsoleEvent.Find(c => !c.TenantId.Equals(tenantId) && c.StartTime >= start && c.StartTime < end
+                result = mongoContext.ConsoleEvent.Find(c => c.TenantId.Equals(tenantId) && c.StartTime >= start && c.StartTime < end
                  && c.EventName == eventName).ToList();
 
             }
@@ -538,7 +538,7 @@ namespace ValraNix.API.Services
                             // Create Entry
                             rpt.TotalCalls++;
                             rpt.AvgCallsDuration = convertedDuration;
-                            rpt.AvgCallsPerRange = (double)1;
+                            rpt.AvgCallsPerRange = 1.0 / (range.Equals(Range.Last30Days) ? 30 : range.Equals(Range.Last3Month) ? 90 : range.Equals(Range.Last4Weeks) ? 28 : 1);
                             rpt.TotalCallDuration = convertedDuration;
                             result.Add(rpt);
                         }

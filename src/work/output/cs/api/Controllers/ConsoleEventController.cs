@@ -31,6 +31,7 @@ namespace ValraNix.API.Controllers
             catch (Exception e)
             {
                 log.Error("Erreur dans GET ConsoleEvents: " + e.ToString());
+                return BadRequest(HttpStatusCode.BadRequest);
             }
 
             return Ok(consoleEvents);
@@ -42,15 +43,19 @@ namespace ValraNix.API.Controllers
         {
             log.Debug("GetConsoleEvent");
 
+            Token token = GetTokenFromHeader();
             ConsoleEvent consoleEvent = null;
 
             try
             {
                 consoleEvent = ConsoleEventModel.GetInstance().GetConsoleEvent(id);
+                if (consoleEvent != null && consoleEvent.TenantId != token.TenantId)
+                    consoleEvent = null;
             }
             catch (Exception e)
             {
                 log.Error("Erreur dans GET ConsoleEvent '" + id + "': " + e.ToString());
+                return BadRequest(HttpStatusCode.BadRequest);
             }
 
             return Ok(consoleEvent);
@@ -72,6 +77,7 @@ namespace ValraNix.API.Controllers
             catch (Exception e)
             {
                 log.Error("Erreur dans POST consoleEvent '" + value.Id + " " + value.EventName + "': " + e.ToString());
+                return BadRequest(HttpStatusCode.BadRequest);
             }
 
             var request = HttpContext.Request;
@@ -88,7 +94,12 @@ namespace ValraNix.API.Controllers
             ConsoleEvent consoleEvent = null;
 
             Token token = GetTokenFromHeader();
+            ConsoleEvent oldConsoleEvent = ConsoleEventModel.GetInstance().GetConsoleEvent(id);
 
+            if (token == null || (oldConsoleEvent != null && oldConsoleEvent.TenantId != token.TenantId))
+                return BadRequest(HttpStatusCode.BadRequest);
+
+            value.TenantId = token.TenantId;
             consoleEvent = ConsoleEventModel.GetInstance().UpdateConsoleEvent(id, value);
 
             if (consoleEvent == null)
@@ -106,9 +117,10 @@ namespace ValraNix.API.Controllers
         {
             log.Debug("Delete consoleEvent with id: " + id);
 
+            Token token = GetTokenFromHeader();
             var consoleEvent = ConsoleEventModel.GetInstance().GetConsoleEvent(id);
 
-            if (consoleEvent == null)
+            if (token == null || consoleEvent == null || consoleEvent.TenantId != token.TenantId)
                 return BadRequest("Cannot find console event.");
 
             var result = ConsoleEventModel.GetInstance().RemoveConsoleEvent(id);

@@ -29,6 +29,7 @@ namespace ValraNix.API.Controllers
             catch (Exception e)
             {
                 log.Error("Erreur dans GET ConsoleEvents: " + e.ToString());
+                return BadRequest(HttpStatusCode.BadRequest);
             }
 
             return Ok(consoleEvents);
@@ -40,15 +41,19 @@ namespace ValraNix.API.Controllers
         {
             log.Debug("GetConsoleEvent");
 
+            Token token = GetTokenFromHeader();
             ConsoleEvent consoleEvent = null;
 
             try
             {
                 consoleEvent = ConsoleEventModel.GetInstance().GetConsoleEvent(id);
+                if (consoleEvent != null && consoleEvent.TenantId != token.TenantId)
+                    consoleEvent = null;
             }
             catch (Exception e)
             {
                 log.Error("Erreur dans GET ConsoleEv7nt '" + id + "': " + e.ToString());
+                return BadRequest(HttpStatusCode.BadRequest);
             }
 
             return Ok(consoleEvent);
@@ -70,6 +75,7 @@ namespace ValraNix.API.Controllers
             catch (Exception e)
             {
                 log.Error("Exception en POST consoleEvent '" + consoleEventWeb.Id + " " + consoleEventWeb.EventName + "': " + e.ToString());
+                return BadRequest(HttpStatusCode.BadRequest);
             }
 
             return Ok(consoleEvent);
@@ -84,7 +90,12 @@ namespace ValraNix.API.Controllers
             ConsoleEvent consoleEvent = null;
 
             Token token = GetTokenFromHeader();
+            ConsoleEvent oldConsoleEvent = ConsoleEventModel.GetInstance().GetConsoleEvent(id);
 
+            if (token == null || (oldConsoleEvent != null && oldConsoleEvent.TenantId != token.TenantId))
+                return BadRequest(HttpStatusCode.BadRequest);
+
+            value.TenantId = token.TenantId;
             consoleEvent = ConsoleEventModel.GetInstance().UpdateConsoleEvent(id, value);
 
             if (consoleEvent == null)
@@ -102,9 +113,10 @@ namespace ValraNix.API.Controllers
         {
             log.Debug("Delete consoleEvent with id: " + id);
 
+            Token token = GetTokenFromHeader();
             var consoleEvent = ConsoleEventModel.GetInstance().GetConsoleEvent(id);
 
-            if (consoleEvent == null)
+            if (token == null || consoleEvent == null || consoleEvent.TenantId != token.TenantId)
             {
                 log.Error("Cannot find console event " + id);
                 return BadRequest("Cannot find console event.");
