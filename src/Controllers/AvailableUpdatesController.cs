@@ -265,6 +265,7 @@ namespace ValraNix.API.Controllers
             var result = new byte[stream.Length];
 
             for (int index = 0; index < stream.Length; index += stream.Read(result, index, Convert.ToInt32(stream.Length) - index));
+            stream.Dispose();
 
             var res = new FileContentResult(result, "application/octet-stream");
 
@@ -287,39 +288,44 @@ namespace ValraNix.API.Controllers
             //Get the group settings
             Group group = GroupModel.GetInstance().GetGroup(groupId);
 
-            if (fileType == "proxy")
+            // The file is made and read under the lock of its maker, so that no other request replaces it meanwhile.
+            lock (ClientPackageGeneratorService.filesLock)
             {
-                fileName = ClientPackageGeneratorService.GetInstallerForGroup(group);
+                if (fileType == "proxy")
+                {
+                    fileName = ClientPackageGeneratorService.GetInstallerForGroup(group);
+                }
+                else
+                {
+                    fileName = ClientPackageGeneratorService.GenerateProfile(group, this.HttpContext.Request.Host.ToString());
+                }
+
+                log.Debug("GetFile fileName");
+
+                System.IO.FileStream stream = null;
+                try
+                {
+                    stream = new System.IO.FileStream(ConfigurationManager.AppSettings["updatesPath"] + "Packages/" + fileName, System.IO.FileMode.Open);
+                }
+                catch (System.IO.FileNotFoundException e)
+                {
+                    log.Error("AvailableUpdatesController : no se encontró el archivo solicitado : " + e.ToString());
+                    return BadRequest("no existe el archivo solicitado");
+                }
+
+                stream.Position = 0;
+
+                var result = new byte[stream.Length];
+
+                for (int index = 0; index < stream.Length; index += stream.Read(result, index, Convert.ToInt32(stream.Length) - index)) ;
+                stream.Dispose();
+
+                var res = new FileContentResult(result, "application/octet-stream");
+
+                res.FileDownloadName = (fileType.Equals("proxy") ? fileName + ".exe" : "Setup.exe");
+
+                return res;
             }
-            else
-            {
-                fileName = ClientPackageGeneratorService.GenerateProfile(group, this.HttpContext.Request.Host.ToString());
-            }
-
-            log.Debug("GetFile fileName");
-
-            System.IO.FileStream stream = null;
-            try
-            {
-                stream = new System.IO.FileStream(ConfigurationManager.AppSettings["updatesPath"] + "Packages/" + fileName, System.IO.FileMode.Open);
-            }
-            catch (System.IO.FileNotFoundException e)
-            {
-                log.Error("AvailableUpdatesController : no se encontró el archivo solicitado : " + e.ToString());
-                return BadRequest("no existe el archivo solicitado");
-            }
-
-            stream.Position = 0;
-
-            var result = new byte[stream.Length];
-
-            for (int index = 0; index < stream.Length; index += stream.Read(result, index, Convert.ToInt32(stream.Length) - index)) ;
-
-            var res = new FileContentResult(result, "application/octet-stream");
-
-            res.FileDownloadName = (fileType.Equals("proxy") ? fileName + ".exe" : "Setup.exe");
-
-            return res;
         }
 
         [Route("api/availableupdates/{id}")]
@@ -367,9 +373,11 @@ namespace ValraNix.API.Controllers
         {
             log.Debug("Buscando si ese update se usa en algún método d einstalación xD "+id);
 
+            var token = GetTokenFromHeader();
+
             var result = AvailableUpdatesModel.GetInstance().GetAvailableUpdate(id);
 
-            if (result == null)
+            if (result == null || result.TenantId != token.TenantId)
             {
                 return new BadRequestObjectResult("error al eliminar un available update");
             }

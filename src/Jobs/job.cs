@@ -80,9 +80,13 @@ namespace ValraNix.API.Jobs
         }
 
         public async void Delete(Entities.Schedule schdl) {
-            var jobKey = new JobKey(schdl.Name+schdl.identifier, schdl.groupJobName);
+            try {
+                var jobKey = new JobKey(schdl.Name+schdl.identifier, schdl.groupJobName);
 
-            await scheduler.DeleteJob(jobKey);
+                await scheduler.DeleteJob(jobKey);
+            } catch (Exception e) {
+                log.Error("Exception: " + e.ToString());
+            }
         }
         public async void Reschedule(Entities.Schedule schdl) {
             try {

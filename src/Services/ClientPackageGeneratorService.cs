@@ -27,7 +27,8 @@ namespace ValraNix.API.Services
     ///   carries the server (packageInfo, e.g. "ValraNix_HTTPS_host_console") and the group id:
     ///   "{packageInfo}_{groupId}.exe" ("Setup_{groupId}.exe" without packageInfo).
     /// Files are rebuilt only when their source or profile changed, through a temporary file, so a download never
-    /// sees half a file.
+    /// sees half a file; the caller reads the file under filesLock, so a request for another host does not replace it
+    /// in between.
     /// </summary>
     public class ClientPackageGeneratorService
     {
@@ -47,7 +48,8 @@ namespace ValraNix.API.Services
         private static readonly char[] InvalidFileNameChars =
             { '<', '>', ':', '"', '/', '\\', '|', '?', '*' };
 
-        private static readonly object filesLock = new object();
+        /// <summary>Held while the files of Packages/ are made and while a caller reads the one it was given.</summary>
+        internal static readonly object filesLock = new object();
 
         /// <summary>
         /// Makes (or keeps, when up to date) the group's profile installer in Packages/ for a client that reaches this

@@ -230,7 +230,7 @@ namespace ValraNix.API.Models
         {
             var result = db.FTP.ReplaceOne(o => o.Id.Equals(id), item, new UpdateOptions { IsUpsert = true });
 
-            return result.ModifiedCount >= 1;
+            return result.ModifiedCount >= 1 || result.UpsertedId != null;
         }
 
     }

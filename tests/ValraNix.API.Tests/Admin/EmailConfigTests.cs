@@ -1,6 +1,9 @@
 using System.Linq;
 using System.Net.Http;
+using MongoDB.Bson;
+using MongoDB.Driver;
 using Newtonsoft.Json.Linq;
+using ValraNix.API.Entities;
 using valranix.Services.security;
 using Xunit;
 using static ValraNix.API.Tests.Admin.AdminTestServers;
@@ -30,6 +33,11 @@ namespace ValraNix.API.Tests.Admin
             Assert.Equal(200, Send(HttpMethod.Delete, "api/emailconfigs/" + id).status);
             Assert.Equal(404, Send(HttpMethod.Delete, "api/emailconfigs/" + id).status);
             Assert.Equal("false", Send(HttpMethod.Get, "api/emailconfigs/configured").body);
+
+            // Saving a configuration keeps those of other tenants.
+            TestHost.Db.selveDexConfigs.InsertOne(new selveDexConfigs { Id = ObjectId.GenerateNewId().ToString(), TenantId = "other-tenant", MailServerIp = "127.0.0.9" });
+            Send(HttpMethod.Post, "api/emailconfigs", settings, token);
+            Assert.Equal(1, TestHost.Db.selveDexConfigs.CountDocuments(c => c.TenantId == "other-tenant"));
         }
     }
 }

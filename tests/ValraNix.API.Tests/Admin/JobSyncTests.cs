@@ -30,7 +30,8 @@ namespace ValraNix.API.Tests.Admin
             string token = AdminToken();
             string dir = System.IO.Directory.CreateTempSubdirectory("valranix-jobsync").FullName;
             string script = Path.Combine(dir, "job.sh");
-            File.WriteAllText(script, "#!/bin/sh\necho ran > " + Path.Combine(dir, "out.txt") + "\n");
+            // The script writes more to standard error than a pipe holds before it ends.
+            File.WriteAllText(script, "#!/bin/sh\nhead -c 100000 /dev/zero | tr '\\0' e >&2\necho ran > " + Path.Combine(dir, "out.txt") + "\n");
             File.SetUnixFileMode(script, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
             string name = NewName("job");
 

@@ -54,13 +54,15 @@ namespace ValraNix.API.Tests.Settings
         {
             string token = NewOperator(out Operator op);
             var received = new BlockingCollection<string>();
-            var connection = new HubConnectionBuilder().WithUrl("http://127.0.0.1:5005/sharenote").Build();
+            var connection = new HubConnectionBuilder().WithUrl("http://127.0.0.1:5005/sharenote?access_token=" + System.Uri.EscapeDataString(token)).Build();
             foreach (string name in new[] { "PostNote", "PutNote", "DeleteNote", "PostNotes", "DeleteNotesList" })
             {
                 connection.On<string>(name, m => received.Add(name + " " + m));
             }
             connection.StartAsync().Wait();
             connection.InvokeAsync("JoinGroup", op.GroupId).Wait();
+            // another group's notes are not for this operator
+            Assert.ThrowsAny<System.Exception>(() => connection.InvokeAsync("JoinGroup", ObjectId.GenerateNewId().ToString()).Wait());
             string prefix = op.Id + "/" + op.GroupId + "/";
 
             string id = Post(token, op, "call back", true);
@@ -100,6 +102,8 @@ namespace ValraNix.API.Tests.Settings
             JArray ownerNotes = List("api/notes/" + owner.Id + "/" + owner.GroupId, ownerToken);
             Assert.Equal(new[] { own, shared }, ownerNotes.Select(n => (string)n["Id"]).OrderBy(i => i == shared));
             Assert.Equal(new[] { shared }, List("api/notes/" + mate.Id + "/" + mate.GroupId, mateToken).Select(n => (string)n["Id"]));
+            Assert.Equal(HttpStatusCode.BadRequest, Send(HttpMethod.Get, "api/notes/" + owner.Id + "/" + owner.GroupId, mateToken).StatusCode);
+            Assert.Equal(HttpStatusCode.BadRequest, Send(HttpMethod.Get, "api/notes/getnote/" + owner.Id + "/" + owner.GroupId + "/" + own, mateToken).StatusCode);
             Assert.Equal(new[] { shared }, List("api/notes/call", mateToken).Select(n => (string)n["Id"]));
             Assert.Equal(2, JArray.Parse(Send(HttpMethod.Post, "api/notes/call", ownerToken, "{\"offset\":\"100\"}").Content.ReadAsStringAsync().Result).Count);
             Assert.Equal(HttpStatusCode.NoContent, Send(HttpMethod.Get, "api/notes/" + mate.Id + "/" + mate.GroupId + "/" + own, mateToken).StatusCode);
@@ -111,15 +115,18 @@ namespace ValraNix.API.Tests.Settings
         public void OnlyTheOwnerDeletesANote()
         {
             string ownerToken = NewOperator(out Operator owner);
-            NewOperator(out Operator mate, owner.GroupId);
+            string mateToken = NewOperator(out Operator mate, owner.GroupId);
             string first = Post(ownerToken, owner, "first", true);
             string second = Post(ownerToken, owner, "second", true);
             string third = Post(ownerToken, owner, "third", false);
 
             Assert.Equal("0", Send(HttpMethod.Delete, "api/notes/deletenote/" + mate.Id + "/" + owner.GroupId + "/" + first, ownerToken).Content.ReadAsStringAsync().Result);
+            Assert.Equal("0", Send(HttpMethod.Delete, "api/notes/deletenote/" + owner.Id + "/" + owner.GroupId + "/" + first, mateToken).Content.ReadAsStringAsync().Result);
             Assert.Equal("1", Send(HttpMethod.Delete, "api/notes/deletenote/" + owner.Id + "/" + owner.GroupId + "/" + first, ownerToken).Content.ReadAsStringAsync().Result);
+            Assert.Equal("0", Send(HttpMethod.Delete, "api/notes/" + owner.Id + "/" + owner.GroupId + "/" + second, mateToken).Content.ReadAsStringAsync().Result);
             string ids = new JArray(second, third, "6b1ad4749819ed6349e253d9").ToString();
             Assert.Equal("0", Send(HttpMethod.Delete, "api/notes/deletenotes?OperatorId=" + mate.Id + "&groupId=" + owner.GroupId, ownerToken, ids).Content.ReadAsStringAsync().Result);
+            Assert.Equal("0", Send(HttpMethod.Delete, "api/notes/deletenotes?OperatorId=" + owner.Id + "&groupId=" + owner.GroupId, mateToken, ids).Content.ReadAsStringAsync().Result);
             Assert.Equal("2", Send(HttpMethod.Delete, "api/notes/deletenotes?OperatorId=" + owner.Id + "&groupId=" + owner.GroupId, ownerToken, ids).Content.ReadAsStringAsync().Result);
             Assert.Equal(0, TestHost.Db.Notes.CountDocuments(n => n.GroupId == owner.GroupId));
         }

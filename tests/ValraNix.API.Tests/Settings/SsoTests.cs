@@ -92,6 +92,10 @@ namespace ValraNix.API.Tests.Settings
             changed["Id"] = id;
             Assert.Equal(HttpStatusCode.OK, Send(HttpMethod.Put, "api/sso/" + id, token, changed).StatusCode);
             Assert.Equal("Renamed", (string)JObject.Parse(Send(HttpMethod.Get, "api/sso/" + id, token).Content.ReadAsStringAsync().Result)["Name"]);
+            // A user of another tenant neither reads nor deletes it.
+            string otherTenant = TenantToken();
+            Assert.Equal(HttpStatusCode.NoContent, Send(HttpMethod.Get, "api/sso/" + id, otherTenant).StatusCode);
+            Assert.Equal(HttpStatusCode.NotFound, Send(HttpMethod.Delete, "api/sso/" + id, otherTenant).StatusCode);
             Assert.Equal(HttpStatusCode.OK, Send(HttpMethod.Delete, "api/sso/" + id, token).StatusCode);
             Assert.Equal(HttpStatusCode.NoContent, Send(HttpMethod.Get, "api/sso/" + id, token).StatusCode);
         }

@@ -84,6 +84,7 @@ namespace ValraNix.API.Tests.Updates
 
             var changed = new { Name = "Client renamed", Path = "Setup_4.1.28", Version = "4.1.28" };
             Assert.Equal("Client renamed", (string)Json(Send(HttpMethod.Put, "api/availableupdates/" + id, token, Body(changed)))["Name"]);
+            Assert.Equal(HttpStatusCode.BadRequest, Send(HttpMethod.Delete, "api/availableupdates/" + id, new TenantCaller().Token).StatusCode);
             Assert.Equal(HttpStatusCode.OK, Send(HttpMethod.Delete, "api/availableupdates/" + id, token).StatusCode);
             Assert.False(File.Exists(updates + "Setup_4.1.28"));
             Assert.Equal(HttpStatusCode.BadRequest, Send(HttpMethod.Get, "api/availableupdates/4.1.28", token).StatusCode);

@@ -77,8 +77,9 @@ namespace ValraNix.API.Jobs
                         p.StartInfo.RedirectStandardError = true;
                         p.StartInfo.UseShellExecute = false;
                         p.Start();
+                        var error = p.StandardError.ReadToEndAsync();
                         result += p.StandardOutput.ReadToEnd();
-                        result += p.StandardError.ReadToEnd();
+                        result += error.Result;
                         p.WaitForExit();
                     }
                     if (result != null)

@@ -168,7 +168,7 @@ namespace ValraNix.API.Models
             _context.JobSync.InsertOne(item);
 
 			//Turn the UTC time back to local time
-			item.nextBackupDate = (new DateTime(item.startDate.Year, item.startDate.Month, item.startDate.Day, item.nextBackupDate.Hour, item.nextBackupDate.Minute, 0).Subtract(offset));
+			item.nextBackupDate = (new DateTime(item.nextBackupDate.Year, item.nextBackupDate.Month, item.nextBackupDate.Day, item.nextBackupDate.Hour, item.nextBackupDate.Minute, 0).Subtract(offset));
 
             return item;
         }

@@ -67,7 +67,7 @@ namespace ValraNix.API.Models
                 item.MailPassword = EncryptProxy.Encrypt(item.MailPassword);
             }
 
-            _ctx.selveDexConfigs.DeleteMany(_ => true);
+            _ctx.selveDexConfigs.DeleteMany(Builder.Eq(r => r.TenantId, item.TenantId));
 
             _ctx.selveDexConfigs.InsertOne(item);
             return item;
@@ -122,7 +122,7 @@ namespace ValraNix.API.Models
                 item,
                 new UpdateOptions { IsUpsert = true });
 
-            return updateResult.ModifiedCount >= 1;
+            return updateResult.ModifiedCount >= 1 || updateResult.UpsertedId != null;
         }
     }
 }

@@ -50,8 +50,8 @@ namespace ValraNix.API.Models
         public ExecutedScript AddExecutedScript(ExecutedScript item)
         {
             item.Id = ObjectId.GenerateNewId().ToString();
-            _ctx.ExecutedScript.InsertOne(item);
             item.When = System.DateTime.UtcNow;
+            _ctx.ExecutedScript.InsertOne(item);
             return item;
         }
     }

@@ -25,6 +25,7 @@ namespace ValraNix.API.Controllers
             catch (Exception e)
             {
                 log.Error("GetInformation: " + e);
+                return BadRequest("GetInformation: ");
             }
 
             return Ok(nodes);
@@ -101,7 +102,8 @@ namespace ValraNix.API.Controllers
             }
             catch (Exception e)
             {
-                return BadRequest(e);
+                log.Error("getNodes: " + e);
+                return BadRequest("getNodes: ");
             }
         }
     }

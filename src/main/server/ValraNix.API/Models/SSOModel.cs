@@ -67,21 +67,24 @@ namespace ValraNix.API.Models
 
             Regex regex = SearchService.TuneUpSearchString(ref query);
 
-            items = _context.SSOObject.Find(filter.And(
+            var searchFilter = filter.And(
                 filter.Or(
                     filter.Regex("Details.Name", regex),
                     filter.Regex("Description", regex)
                 ),
                 filter.Eq("TenantId", tenantId)
-            )).SortBy(m => m.LastModified)
+            );
+            items = _context.SSOObject.Find(searchFilter).SortBy(m => m.LastModified)
             .Limit(max)
             .Skip(offset).ToList();
 
-            count = items.Count();
+            count = (int)_context.SSOObject.Find(searchFilter).Count();
 
             Page<SSO> page = new Page<SSO>();
+            page.CurrentOffset = offset;
             page.Items = items;
             page.TotalItems = count;
+            page.CurrentMax = max;
             return page;
         }
 
@@ -145,7 +148,7 @@ namespace ValraNix.API.Models
 
         public bool RemoveSSO(string id, string tenantId)
         {
-            FilterDefinition<SSO> filter = Builders<SSO>.Filter.Eq("Id", id);
+            FilterDefinition<SSO> filter = Builders<SSO>.Filter.And(Builders<SSO>.Filter.Eq("Id", id), Builders<SSO>.Filter.Eq("TenantId", tenantId));
 
             DeleteResult actionResult =
             _context.SSOObject.DeleteOne(filter);

@@ -42,6 +42,11 @@ namespace ValraNix.API.Controllers
 
             try
             {
+                Operator requestOperator = OperatorModel.GetInstance().GetOperatorByEmail(GetTokenFromHeader().LoginId);
+                if (requestOperator.Id != operatorId || requestOperator.GroupId != groupId)
+                {
+                    return BadRequest("해당 운영자 메모를 찾을 수 없습니다.");
+                }
                 notes = NotesModel.GetInstance().GetNotes(operatorId, groupId);
             }catch (Exception ex)
             {
@@ -169,6 +174,11 @@ namespace ValraNix.API.Controllers
 
             try
             {
+                Operator requestOperator = OperatorModel.GetInstance().GetOperatorByEmail(GetTokenFromHeader().LoginId);
+                if (requestOperator.Id != operatorId || requestOperator.GroupId != groupId)
+                {
+                    return BadRequest("해당 운영자 메모를 찾을 수 없습니다.");
+                }
                 note = NotesModel.GetInstance().GetNote(operatorId, groupId, noteId);
             }catch (Exception ex)
             {
@@ -186,6 +196,11 @@ namespace ValraNix.API.Controllers
 
             try
             {
+                Operator requestOperator = OperatorModel.GetInstance().GetOperatorByEmail(GetTokenFromHeader().LoginId);
+                if (requestOperator.Id != operatorId || requestOperator.GroupId != groupId)
+                {
+                    return BadRequest("해당 운영자 메모를 찾을 수 없습니다.");
+                }
                 note = NotesModel.GetInstance().GetNote(operatorId, groupId, noteId);
             }
             catch (Exception ex)
@@ -300,7 +315,8 @@ namespace ValraNix.API.Controllers
         [HttpDelete("deletenotes")]
         public IActionResult DeleteNotes([FromBody] IList<string> idList, string OperatorId, string groupId)
         {
-            int totalCount = NotesModel.GetInstance().RemoveNotes(idList, OperatorId);
+            Operator requestOperator = OperatorModel.GetInstance().GetOperatorByEmail(GetTokenFromHeader().LoginId);
+            int totalCount = requestOperator.Id == OperatorId ? NotesModel.GetInstance().RemoveNotes(idList, OperatorId) : 0;
             _shareNoteHub.Clients.Group(groupId).SendAsync("DeleteNotesList", OperatorId);
             return Ok(totalCount);
         }
@@ -308,7 +324,8 @@ namespace ValraNix.API.Controllers
         [HttpDelete("deletenote/{operatorId}/{groupId}/{noteId}")]
         public IActionResult DeleteNote(string operatorId, string groupId, string noteId)
         {
-            int totalCount = NotesModel.GetInstance().RemoveNote(operatorId, noteId);
+            Operator requestOperator = OperatorModel.GetInstance().GetOperatorByEmail(GetTokenFromHeader().LoginId);
+            int totalCount = requestOperator.Id == operatorId ? NotesModel.GetInstance().RemoveNote(operatorId, noteId) : 0;
             if (totalCount == 1)
             {
                 _shareNoteHub.Clients.Group(groupId).SendAsync("DeleteNotes", operatorId + "/" + groupId + "/" + noteId);
@@ -327,7 +344,8 @@ namespace ValraNix.API.Controllers
         [HttpDelete("{operatorId}/{groupId}/{noteId}")]
         public IActionResult DeleteNoteByNoteId(string operatorId, string groupId, string noteId)
         {
-            int totalCount = NotesModel.GetInstance().RemoveNote(operatorId, noteId);
+            Operator requestOperator = OperatorModel.GetInstance().GetOperatorByEmail(GetTokenFromHeader().LoginId);
+            int totalCount = requestOperator.Id == operatorId ? NotesModel.GetInstance().RemoveNote(operatorId, noteId) : 0;
             if (totalCount == 1)
             {
                 _shareNoteHub.Clients.Group(groupId).SendAsync("DeleteNote", operatorId + "/" + groupId + "/" + noteId);

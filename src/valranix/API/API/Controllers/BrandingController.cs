@@ -59,13 +59,13 @@ namespace ValraNix.API.Controllers
 
                 if (fs == null)
                 {
-                    string brandLocationCeo = diskLocation + "\\acoco_logo_" + type + ".png";
+                    string brandLocationCeo = diskLocation + "/acoco_logo_" + Path.GetFileName(type) + ".png";
 
                     if (System.IO.File.Exists(brandLocationCeo))
                     {
                         fs = System.IO.File.OpenRead(brandLocationCeo);
                         mimeType = FileExtension.GetMimeTypeFromExtension(".png");
-                        name = fs.Name != null ? fs.Name.Replace(diskLocation + @"\", "") : "";
+                        name = fs.Name != null ? fs.Name.Replace(diskLocation + "/", "") : "";
                     }
                 }
 
@@ -93,6 +93,12 @@ namespace ValraNix.API.Controllers
                 if (!type.Equals("ce0") && !type.Equals("ce1"))
                 {
                     return BadRequest("Bad Logo Request");
+                }
+
+                // A file name without extension is refused before the current logo is deleted.
+                if (HttpContext.Request.HasFormContentType && HttpContext.Request.Form.Files.Count > 0 && !Path.HasExtension(HttpContext.Request.Form.Files[0].FileName))
+                {
+                    return BadRequest("Cannot save " + type);
                 }
 
                 log.Debug("Branding image request");
@@ -136,9 +142,9 @@ namespace ValraNix.API.Controllers
                             {
                                 string contentType = imageFile.ContentType;
                                 string contentDisposition = imageFile.ContentDisposition;
-                                var splitName = imageFile.FileName.Split('.');
+                                var extension = Path.GetExtension(imageFile.FileName);
                                 
-                                finalPath = diskLocation + "\\acoco_logo_" + type + "_" + splitName[1];
+                                finalPath = diskLocation + "/acoco_logo_" + type + "_" + extension;
                                 using (var fileStream = new FileStream(finalPath, FileMode.Create))
                                 {
                                     imageFile.CopyTo(fileStream);
@@ -245,7 +251,7 @@ namespace ValraNix.API.Controllers
             
             if (!licensed || (fs == null))
             {
-                string certPath = diskLocation + "/acoco_logo_" + type + ".png";
+                string certPath = diskLocation + "/acoco_logo_" + Path.GetFileName(type) + ".png";
 
                 if (System.IO.File.Exists(certPath))
                 {

@@ -50,11 +50,15 @@ namespace ValraNix.API.Controllers
         public IActionResult Get(string id)
         {
             log.Debug("SSOController: Get " + id);
-          
+            string tenantId = GetTokenFromHeader().TenantId;
             SSO res = null;
             try
             {
                 res = SSOModel.GetInstance().GetSSO(id);
+                if (res != null && res.TenantId != null && res.TenantId != tenantId)
+                {
+                    res = null;
+                }
             }
             catch (Exception ex)
             {

@@ -65,7 +65,7 @@ namespace ValraNix.API.Services
             {
                 if (!string.IsNullOrWhiteSpace(properties[field]))
                 {
-                    writer.WriteLine(field + " = \"" + properties[field]);
+                    writer.WriteLine(field + " = \"" + properties[field] + "\"");
                 }
             }
             writer.Close();
