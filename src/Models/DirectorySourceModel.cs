@@ -101,22 +101,23 @@ namespace ValraNix.API.Models
 
         public Page<DirectorySourceView> Search(string query, int offset, int max, string tenantId)
         {
-            BsonRegularExpression regex = BsonRegularExpression.Create(new Regex(@"" + query + "", RegexOptions.IgnoreCase));
-            var listDir = database.DirectorySource.Find(
-                                                        builder.And(builder.Or(
-                                                                            builder.Regex("name", regex),
-                                                                            builder.Regex("directorySourceType", regex)
-                                                                            ),
-                                                                    builder.Eq("tenantId", tenantId)
-                                                                    )
-                                                        )
+            BsonRegularExpression regex = BsonRegularExpression.Create(new Regex(@"" + Regex.Escape(query ?? "") + "", RegexOptions.IgnoreCase));
+            var filter = builder.And(builder.Or(
+                                                builder.Regex("name", regex),
+                                                builder.Regex("directorySourceType", regex)
+                                                ),
+                                     builder.Eq("tenantId", tenantId)
+                                     );
+            var listDir = database.DirectorySource.Find(filter)
                                                         .Limit(max)
                                                         .Skip(offset)
                                                         .ToList();
 
-            int count = listDir.Count();
+            int count = (int)database.DirectorySource.Find(filter).Count();
             Page<DirectorySourceView> result = new Page<DirectorySourceView>();
             result.Items = convertToDirectorySourceViewList(listDir);
+            result.CurrentOffset = offset;
+            result.CurrentMax = max;
             result.TotalItems = count;
             return result;
         }

@@ -420,7 +420,7 @@ namespace ValraNix.API.Services
             }
         }
 
-        /// <summary>Reads the results; a size limit ends the list quietly (logged). max 0 = all.</summary>
+        /// <summary>Reads the results; a size limit ends the list quietly (logged), search references are skipped. max 0 = all.</summary>
         private static List<LdapEntry> Drain(LdapSearchResults results, int max)
         {
             var entries = new List<LdapEntry>();
@@ -437,6 +437,10 @@ namespace ValraNix.API.Services
                         log.Warn("LDAPService>> the server's size limit stopped the search after " + entries.Count + " entries");
                     }
                     break;
+                }
+                catch (LdapException e) when (e.ResultCode == LdapException.Referral)
+                {
+                    // a search reference (referral) to another server is skipped; the entries go on
                 }
             }
             return entries;

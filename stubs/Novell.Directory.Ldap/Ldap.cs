@@ -16,6 +16,9 @@ namespace Novell.Directory.Ldap
         /// <summary>Result code of a search that stopped at its size limit (the entries before it are returned).</summary>
         public const int SizeLimitExceeded = 4;
 
+        /// <summary>Result code of a search reference (LdapReferralException in the library); System.DirectoryServices.Protocols gives none.</summary>
+        public const int Referral = 10;
+
         /// <summary>Result code when the server cannot be reached or the TLS handshake fails.</summary>
         public const int ConnectError = 91;
 

@@ -89,6 +89,7 @@ namespace ValraNix.API.Controllers
             if (!bool.Parse(isCsvTemplate))
             {
                 String csvPath = ConfigurationManager.AppSettings["CSVPath"];
+                id = Path.GetFileName(id);
                 path = csvPath + (id.Contains(".csv") ? id : id + ".csv");
                 fileName = id.Contains(".csv") ? id : id + ".csv";
             }

@@ -260,6 +260,8 @@ namespace ValraNix.API.Controllers
             HL7Facility hL7Facility = HL7FacilityModel.GetInstance().GetFacility(id);
             if (!(hL7Facility != null))
                 return BadRequest("empty facility");
+            if (request.Form.Files.Count == 0)
+                return StatusCode(400, Keys.fileIsValid);
             hL7Facility.Rooms = new List<HL7Room>();
             if (request.Form.Files.Count > 0)
             {

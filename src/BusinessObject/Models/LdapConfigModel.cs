@@ -114,6 +114,8 @@ namespace ValraNix.API.Models
             item.Id = id;
 
             var currentItem = this.GetLdapConfig(id);
+            if (currentItem == null)
+                return false;
 
             //If User doesn't have same tenantId don't update... they are using the wrong token to make the update
             if (currentItem.TenantId != null && currentItem.TenantId != tenantId)

@@ -106,12 +106,16 @@ namespace ValraNix.API.Controllers
 		{
 			cfg.Debug("Controllers->>DirectorySourceController->Get "+id);
 
+			Token token = this.GetTokenFromHeader();
+
 			DirectorySource ds = null;
 			DirectorySourceView dsView = null;
 
 			try
 			{
 				ds = DirectorySourceModel.GetInstance().GetDirectorySource(id);
+				// a source of another tenant is answered as a missing one
+				if (ds != null && ds.TenantId != token.TenantId) ds = null;
 				dsView = new DirectorySourceView(ds);
 			}
 			catch (Exception ex)
@@ -528,7 +532,14 @@ namespace ValraNix.API.Controllers
 		{
 			cfg.Debug("Controllers->>DirectorySourceController->Delete "+id);
 
+			Token token = this.GetTokenFromHeader();
+
 			DirectorySource ds = DirectorySourceModel.GetInstance().GetDirectorySource(id);
+			if (ds != null && ds.TenantId != token.TenantId)
+			{
+				// a source of another tenant is answered as a missing one
+				return this.StatusCode(409);
+			}
 			
 			IList<Group> groups = GroupModel.GetInstance().GetGroupsFromDSId(id);
 			if ( (groups != null) && groups.Count > 0 ) 

@@ -23,12 +23,16 @@ namespace ValraNix.API.Controllers
         public IActionResult Get(string id)
         {
             logger.Debug("Get LDAP Config started" + id);
+            Token token = GetTokenFromHeader();
             LdapConfig ldapConfig = null;
             try
             {
                 //Get LDAP
                 LdapConfigModel ldapModel = LdapConfigModel.GetInstance();
                 ldapConfig = ldapModel.GetLdapConfig(id);
+                //A config of another tenant is answered as a missing one
+                if (ldapConfig?.TenantId != null && ldapConfig.TenantId != token?.TenantId)
+                    ldapConfig = null;
             }
             catch (Exception ex)
             {
@@ -145,7 +149,10 @@ namespace ValraNix.API.Controllers
         public IActionResult Delete(string id)
         {
             logger.Debug("Delete LDAP Config started" + id);
-            if (LdapConfigModel.GetInstance().RemoveLdapConfig(id))
+            Token token = GetTokenFromHeader();
+            LdapConfig ldapConfig = LdapConfigModel.GetInstance().GetLdapConfig(id);
+            //A config of another tenant is not removed
+            if ((ldapConfig?.TenantId == null || ldapConfig.TenantId == token?.TenantId) && LdapConfigModel.GetInstance().RemoveLdapConfig(id))
             {
                 return Ok();
             }
@@ -162,11 +169,12 @@ namespace ValraNix.API.Controllers
             try
             {
                 string m_password = ldapSetting.ldappassword;
-                //get the password from setting if user not change the password
+                //get the password from setting if user not change the password, nor the server and port it is sent to
                 if (ldapSetting.Id != null)
                 {
                     LdapConfig savedconfig = LdapConfigModel.GetInstance().GetLdapConfig(ldapSetting.Id);
-                    if (savedconfig.ldappassword == ldapSetting.ldappassword)
+                    if (savedconfig.ldappassword == ldapSetting.ldappassword
+                        && savedconfig.ldapserver == ldapSetting.ldapserver && savedconfig.ldapport == ldapSetting.ldapport)
                         m_password = EncryptProxy.Decrypt(ldapSetting.ldappassword);
 
                 }

@@ -124,7 +124,7 @@ namespace ValraNix.API.Models
 			List<HL7Facility> _items = null;
 			try
 			{
-				_items = _ctx.HL7Facility.Find(_filter.Eq("name", name)).ToList();				
+				_items = _ctx.HL7Facility.Find(_filter.Eq("Name", name)).ToList();				
 			}
 			catch
 			{

@@ -23,9 +23,10 @@ namespace ValraNix.API.Tests.Directory
             BaseAddress = TestHost.Client.BaseAddress
         };
 
-        public static (HttpStatusCode Status, string Body) Send(HttpMethod method, string path, object body = null)
+        // token: another caller's token (default: the super admin's)
+        public static (HttpStatusCode Status, string Body) Send(HttpMethod method, string path, object body = null, string token = null)
         {
-            HttpRequestMessage request = TestHost.Request(method, path, TestHost.SuperAdminToken());
+            HttpRequestMessage request = TestHost.Request(method, path, token ?? TestHost.SuperAdminToken());
             if (body != null)
             {
                 request.Content = body as HttpContent ?? new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json");

@@ -61,6 +61,10 @@ namespace ValraNix.API.Tests.Directory
             Assert.Equal("pending", TestHost.Db.Groups.Find(g => g.Id == group.Id).Single().SyncStatus);
 
             TestHost.Db.Groups.DeleteOne(g => g.Id == group.Id);
+            // a caller of another tenant neither reads nor deletes it
+            string other = new TenantCaller().Token;
+            Assert.Equal(HttpStatusCode.NoContent, Send(HttpMethod.Get, "api/directorySource/" + id, token: other).Status);
+            Assert.Equal(HttpStatusCode.Conflict, Send(HttpMethod.Delete, "api/directorySource/" + id, token: other).Status);
             Assert.Equal(HttpStatusCode.OK, Send(HttpMethod.Delete, "api/directorySource/" + id).Status);
             Assert.Equal(HttpStatusCode.Conflict, Send(HttpMethod.Delete, "api/directorySource/" + id).Status);
         }

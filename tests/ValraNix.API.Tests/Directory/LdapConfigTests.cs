@@ -40,6 +40,10 @@ namespace ValraNix.API.Tests.Directory
             JToken listed = JArray.Parse(Send(HttpMethod.Get, "api/ldap").Body).SelectToken("[?(@.Id == '" + id + "')]");
             Assert.Equal(name + " renamed", (string)listed["Name"]);
             Assert.Equal(stored, (string)JObject.Parse(Send(HttpMethod.Get, "api/ldap/" + id).Body)["ldappassword"]);
+            // a caller of another tenant neither reads nor deletes it
+            string other = new TenantCaller().Token;
+            Assert.Equal(HttpStatusCode.NoContent, Send(HttpMethod.Get, "api/ldap/" + id, token: other).Status);
+            Assert.Equal(HttpStatusCode.NotFound, Send(HttpMethod.Delete, "api/ldap/" + id, token: other).Status);
 
             Assert.Equal(HttpStatusCode.OK, Send(HttpMethod.Delete, "api/ldap/" + id).Status);
             Assert.Equal(HttpStatusCode.NotFound, Send(HttpMethod.Delete, "api/ldap/" + id).Status);

@@ -93,6 +93,9 @@ namespace ValraNix.API.Tests.HL7
             string template = Body(Send(HttpMethod.Get, "api/hl7/facility/template"));
 
             Assert.Equal(HttpStatusCode.OK, Import(id, template + "2,5551002,102\n").StatusCode);
+            // an import without a file keeps the rooms
+            var noFile = Send(HttpMethod.Post, "api/hl7/facility/import/" + id, content: new MultipartFormDataContent { { new StringContent("x"), "note" } });
+            Assert.Equal(HttpStatusCode.BadRequest, noFile.StatusCode);
 
             List<HL7Room> rooms = TestHost.Db.HL7Facility.Find(f => f.Id == id).Single().Rooms;
             Assert.Equal(new[] { "101", "102" }, rooms.Select(r => r.RoomNumber));

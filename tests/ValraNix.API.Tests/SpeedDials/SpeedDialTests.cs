@@ -50,6 +50,8 @@ namespace ValraNix.API.Tests.SpeedDials
 
             Assert.Contains(JObject.Parse(Body(Send(HttpMethod.Get, "api/speedDial/0/100")))["Items"], s => (string)s["Id"] == id);
             Assert.Single(JObject.Parse(Body(Send(HttpMethod.Post, "api/speedDial/search/0/10", "\"round tr\"")))["Items"]);
+            Add(new { Name = "Ward (east)+1" });
+            Assert.Single(JObject.Parse(Body(Send(HttpMethod.Post, "api/speedDial/search/0/10", "\"ward (east)+1\"")))["Items"]);
             Assert.Equal(id + "_0", (string)JObject.Parse(Body(Send(HttpMethod.Get, "api/speedDial/" + id)))["SpeedDialDirectoryUsers"][0]["Id"]);
             Assert.Equal(id, (string)JArray.Parse(Body(Send(HttpMethod.Get, "api/speedDial/group/" + group))).Single()["Id"]);
             Assert.Contains(JArray.Parse(Body(Send(HttpMethod.Get, "api/vs2/speedDial/group/" + group, token: operatorToken))), s => (string)s["Id"] == id);
@@ -57,6 +59,7 @@ namespace ValraNix.API.Tests.SpeedDials
             Assert.Equal(HttpStatusCode.OK, Send(HttpMethod.Put, "api/speedDial/" + id, new { Id = id, Name = "Round trip 2", SpeedDialDirectoryUsers = new[] { Entry("ICU", "5002") } }).StatusCode);
             Assert.Equal(("Round trip 2", "5002"), (Stored(id).Name, Stored(id).SpeedDialDirectoryUsers.Single().Number));
 
+            Assert.Equal(HttpStatusCode.BadRequest, Send(HttpMethod.Delete, "api/speedDial/" + id, token: new TenantCaller().Token).StatusCode);
             Assert.Equal(HttpStatusCode.OK, Send(HttpMethod.Delete, "api/speedDial/" + id).StatusCode);
             Assert.Null(Stored(id));
             Assert.Equal(HttpStatusCode.BadRequest, Send(HttpMethod.Delete, "api/speedDial/" + id).StatusCode);
@@ -97,13 +100,16 @@ namespace ValraNix.API.Tests.SpeedDials
         [Fact]
         public void AnOperatorsPrivateSpeedDialsAreListedChangedByTheOwnerOnlyAndDeleted()
         {
-            string owner = MongoDB.Bson.ObjectId.GenerateNewId().ToString();
+            Operator op = TestHost.Db.Operators.Find(o => o.email == "admin@email.com").Single();
+            string owner = op.Id, ownerToken = TokenService.GenerateToken(new Token { LoginId = op.email, UserName = op.email, TenantId = op.TenantId });
             string id = Add(new { Name = "Mine", IsPrivate = true, Owner = owner });
             Add(new { Name = "Everyone's" });
 
             Assert.Equal(new[] { id }, JArray.Parse(Body(Send(HttpMethod.Get, "api/speedDial/operator/" + owner))).Select(s => (string)s["Id"]));
-            Assert.Equal(HttpStatusCode.OK, Send(HttpMethod.Put, "api/privatespeedDial/" + owner, new { Id = id, Name = "Mine renamed", IsPrivate = true, Owner = owner }).StatusCode);
-            Assert.Equal(HttpStatusCode.BadRequest, Send(HttpMethod.Put, "api/privatespeedDial/" + owner, new { Id = id, Name = "Mine renamed", IsPrivate = true, Owner = "someone else" }).StatusCode);
+            Assert.Equal(HttpStatusCode.OK, Send(HttpMethod.Put, "api/privatespeedDial/" + owner, new { Id = id, Name = "Mine renamed", IsPrivate = true, Owner = owner }, token: ownerToken).StatusCode);
+            Assert.Equal(HttpStatusCode.BadRequest, Send(HttpMethod.Put, "api/privatespeedDial/" + owner, new { Id = id, Name = "Mine renamed", IsPrivate = true, Owner = "someone else" }, token: ownerToken).StatusCode);
+            // a caller of the tenant who is not the owner, naming the owner in the body
+            Assert.Equal(HttpStatusCode.BadRequest, Send(HttpMethod.Put, "api/privatespeedDial/" + owner, new { Id = id, Name = "Not mine", IsPrivate = true, Owner = owner }).StatusCode);
             Assert.Equal("Mine renamed", Stored(id).Name);
 
             Assert.Equal(HttpStatusCode.OK, Send(HttpMethod.Delete, "api/privatespeedDial/" + id).StatusCode);
@@ -126,6 +132,10 @@ namespace ValraNix.API.Tests.SpeedDials
             Assert.StartsWith("Error adding in line = Nome já cadastrado", log[^1]);
             Assert.Equal(new[] { "5001", "5002" }, Stored(id).SpeedDialDirectoryUsers.Select(e => e.Number));
             Assert.Equal("INSERT", TestHost.Db.Groups.Find(g => g.Id == group).Single().SyncStatus);
+            // a second import answers its own lines only
+            string[] again = Body(Send(HttpMethod.Post, "api/speedDial/import/" + id, content: new MultipartFormDataContent { { new StringContent(csv), "file", "dials.csv" } })).Split('\n', System.StringSplitOptions.RemoveEmptyEntries);
+            Assert.Equal(2, again.Length);
+            Assert.EndsWith("ao importar linha = 3", again[0]);
         }
     }
 }

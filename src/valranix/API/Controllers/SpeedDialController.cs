@@ -453,7 +453,7 @@ namespace ValraNix.API.Controllers
                    }
                 }
 
-                if (speedDialResult.Owner != value.Owner)
+                if (speedDialResult.Owner != value.Owner || value.Owner != OperatorModel.GetInstance().GetOperatorByEmail(token.LoginId)?.Id)
                 {
                     logger.Error("Token do operador nao corresponde ao dono da speedDial, nao eh possivel alterar");
 		    return BadRequest("Error updating speedDial");
@@ -479,7 +479,10 @@ namespace ValraNix.API.Controllers
         {
             logger.Debug("SpeedDialController.Delete() " + id);
 
-            if (!SpeedDialModel.GetInstance().RemoveSpeedDial(id))
+            Token token = GetTokenFromHeader();
+            SpeedDial speedDialResult = SpeedDialModel.GetInstance().GetSpeedDial(id);
+            // as in UpdateSpeedDial, a speed dial of another tenant is not removed
+            if (speedDialResult?.TenantId == null || speedDialResult.TenantId != token?.TenantId || !SpeedDialModel.GetInstance().RemoveSpeedDial(id))
             {
                 logger.Error("Error speedDial " + id + " not found");
                 return BadRequest(HttpStatusCode.NotFound);
@@ -493,7 +496,10 @@ namespace ValraNix.API.Controllers
         {
             logger.Debug("SpeedDialController.Delete() " + id);
 
-            if (!SpeedDialModel.GetInstance().RemoveSpeedDial(id))
+            Token token = GetTokenFromHeader();
+            SpeedDial speedDialResult = SpeedDialModel.GetInstance().GetSpeedDial(id);
+            // as in UpdateSpeedDial, a speed dial of another tenant is not removed
+            if (speedDialResult?.TenantId == null || speedDialResult.TenantId != token?.TenantId || !SpeedDialModel.GetInstance().RemoveSpeedDial(id))
             {
                 logger.Error("Error speedDial " + id + " not found");
                 return BadRequest(HttpStatusCode.NotFound);
@@ -524,6 +530,7 @@ namespace ValraNix.API.Controllers
             ResponseData<SpeedDial> responseData = new ResponseData<SpeedDial>();
             responseData.Message = "";
             string destination = "";
+            long logStart = 0;
 
             speedDilResult = SpeedDialModel.GetInstance().GetSpeedDial(id);
             speedDilResult.SpeedDialDirectoryUsers = new List<SpeedDialDirectoryUser>();
@@ -661,6 +668,7 @@ namespace ValraNix.API.Controllers
                 using (FileStream logStream = new FileStream(destination, FileMode.Append, FileAccess.Write))
                 using (StreamWriter fstream2 = new StreamWriter(logStream))
                 {
+                    logStart = logStream.Length;
                     foreach (var s in csvLog)
                     {
                         fstream2.WriteLine(s);
@@ -677,13 +685,14 @@ namespace ValraNix.API.Controllers
 
             using (FileStream fstream = new FileStream(destination, FileMode.Open))
             {
-                fstream.Position = 0;
+                // the lines of this import only, not those of the day's earlier imports
+                fstream.Position = logStart;
 
-                byte[] byteArrayIn = new byte[fstream.Length];
+                byte[] byteArrayIn = new byte[fstream.Length - logStart];
                 int read = 0;
 
-                while (read < fstream.Length)
-                    read += fstream.Read(byteArrayIn, read, Convert.ToInt32(fstream.Length) - read);
+                while (read < byteArrayIn.Length)
+                    read += fstream.Read(byteArrayIn, read, byteArrayIn.Length - read);
 
                 FileContentResult result = new FileContentResult(byteArrayIn, "text/csv");
                 result.FileDownloadName = "Result" + dateDescr;

@@ -289,7 +289,8 @@ namespace ValraNix.API.Models
                     {
                         try
                         {
-                            foreach (JToken item in rss["endUsers"]["endUser"])
+                            // one end user is converted to an object, several to an array
+                            foreach (JToken item in rss["endUsers"]["endUser"] as JArray ?? new JArray(rss["endUsers"]["endUser"]))
                             {
                                 JObject obj = (JObject)item;
                                 string xmlDepartmentText = obj[departmentName].ToString();

@@ -120,7 +120,7 @@ namespace ValraNix.API.Models
             if (DateService.isDate(query))
             {
                 DateTime date = DateService.string2DateTime(query);
-                BsonRegularExpression regex = BsonRegularExpression.Create(new Regex("^.*" + query + ".*$", RegexOptions.IgnoreCase));
+                BsonRegularExpression regex = BsonRegularExpression.Create(new Regex("^.*" + Regex.Escape(query) + ".*$", RegexOptions.IgnoreCase));
                 count = db.SpeedDial.Find(Builders<SpeedDial>.Filter.And(
                     Builders<SpeedDial>.Filter.Or(
                         // Match SpeedDialUsers that do not exist or is false
@@ -148,7 +148,7 @@ namespace ValraNix.API.Models
             }
             else
             {
-                BsonRegularExpression regex = BsonRegularExpression.Create(new Regex("^.*" + query + ".*$", RegexOptions.IgnoreCase));
+                BsonRegularExpression regex = BsonRegularExpression.Create(new Regex("^.*" + Regex.Escape(query ?? "") + ".*$", RegexOptions.IgnoreCase));
 
                 count = db.SpeedDial.Find(Builders<SpeedDial>.Filter.And(
                     Builders<SpeedDial>.Filter.Or(
