@@ -251,7 +251,7 @@ namespace ValraNix.API.Services
                 }
                 catch (Exception)
                 {
-                    page.Items = callByOperators.GetRange(offset, callByOperators.Count - offset);
+                    page.Items = callByOperators.Skip(offset).ToList();
                 }
             }
             else

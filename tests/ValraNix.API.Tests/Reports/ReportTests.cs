@@ -95,6 +95,8 @@ namespace ValraNix.API.Tests.Reports
             Assert.Equal(new[] { "Incoming:120", "Missed:0", "Outgoing:65", "Ringing:0" }, page["Items"].Select(c => c["Direction"] + ":" + c["Duration"]).OrderBy(c => c));
             Assert.All(page["Items"], c => Assert.Equal(r.Ana, (string)c["OperatorId"]));
             Assert.Equal(4, r.Post($"api/report/callsbyoperator/vs2/{r.Ana}/0/2/-1/true", Filter)["Items"].Count());
+            // a page past the end is empty
+            Assert.Empty(r.Post($"api/report/callsbyoperator/vs2/{r.Ana}/10/10/-1/false", Filter)["Items"]);
 
             JToken history = r.Post($"api/report/callhistory/{r.Ben}/0/10/-1", null);
             Assert.Equal(new[] { "Incoming:120", "Incoming:126", "Missed:0", "Outgoing:180" }, history["Items"].Select(c => c["Direction"] + ":" + c["Duration"]).OrderBy(c => c));
