@@ -58,7 +58,8 @@ def answer(message):
 
 class Handler(socketserver.BaseRequestHandler):
     def handle(self):
-        self.request.settimeout(0.5)
+        # the message may come late (a busy sender); once it has begun, a pause of 0.5 s ends it
+        self.request.settimeout(10)
         data = b""
         while not data.endswith(b"\n"):
             try:
@@ -68,6 +69,7 @@ class Handler(socketserver.BaseRequestHandler):
             if not chunk:
                 break
             data += chunk
+            self.request.settimeout(0.5)
         if not data:
             return
         message = data.decode("utf-8", errors="replace")
