@@ -1,7 +1,6 @@
 using System.Reflection;
 using System.Threading.Tasks;
 using log4net;
-using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.SignalR;
 using ValraNix.API.Entities;
 using ValraNix.API.Models;
@@ -17,13 +16,7 @@ namespace ValraNix.API.Socket
 
         public async Task JoinGroup(string groupId)
         {
-            HttpContext http = Context.GetHttpContext();
-            string value = http?.Request.Headers["Authorization"];
-            if (string.IsNullOrEmpty(value))
-            {
-                value = http?.Request.Query["access_token"];
-            }
-            Operator requestOperator = OperatorModel.GetInstance().GetOperatorByEmail(TokenService.LoadFromToken(value).LoginId);
+            Operator requestOperator = OperatorModel.GetInstance().GetOperatorByEmail(TokenService.LoadFromToken(UserConnectionHub.TokenValue(Context)).LoginId);
             if (requestOperator == null || requestOperator.GroupId != groupId)
             {
                 throw new HubException("Not an operator of group " + groupId);

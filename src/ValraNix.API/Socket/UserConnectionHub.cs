@@ -19,14 +19,9 @@ namespace ValraNix.API.Socket
         public override async Task OnConnectedAsync()
         {
             HttpContext http = Context.GetHttpContext();
-            string value = http?.Request.Headers["Authorization"];
-            if (string.IsNullOrEmpty(value))
-            {
-                value = http?.Request.Query["access_token"];
-            }
             try
             {
-                Token token = TokenService.LoadFromToken(value);
+                Token token = TokenService.LoadFromToken(TokenValue(Context));
                 Context.Items[TOKEN_KEY] = token;
                 TenantLoggedUserAmount.Login(OperatorId(token), token.TenantId, token.LoginId, http.Connection.RemoteIpAddress?.ToString());
             }
@@ -46,6 +41,18 @@ namespace ValraNix.API.Socket
                     Context.GetHttpContext()?.Connection.RemoteIpAddress?.ToString());
             }
             await base.OnDisconnectedAsync(exception);
+        }
+
+        // The connection's token: the Authorization header, else the access_token query value (/sharenote takes it too).
+        internal static string TokenValue(HubCallerContext context)
+        {
+            HttpContext http = context.GetHttpContext();
+            string value = http?.Request.Headers["Authorization"];
+            if (string.IsNullOrEmpty(value))
+            {
+                value = http?.Request.Query["access_token"];
+            }
+            return value;
         }
 
         // The token's LoginId is the user's e-mail; the events name the operator of that e-mail.
