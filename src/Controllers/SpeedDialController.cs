@@ -557,7 +557,7 @@ namespace ValraNix.API.Controllers
                         CsvReader csv = new CsvReader(reader);
 
                         csv.Configuration.HeaderValidated = null;
-                        csv.Configuration.RegisterClassMap<MyCSVClassMap>();
+                        csv.Configuration.RegisterClassMap<SpeedDialCSVClassMap>();
 
                         string message = "";
 

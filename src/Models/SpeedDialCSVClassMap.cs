@@ -8,9 +8,9 @@ namespace ValraNix.API.Models
     /// (SpeedDialController.GetTemplate) writes them: "Name, DisplayName, Number, Email, Partition".
     /// The template puts a space after each comma, so each column also answers to its name with a leading space.
     /// </summary>
-    public sealed class MyCSVClassMap : ClassMap<SpeedDialDirectoryUser>
+    public sealed class SpeedDialCSVClassMap : ClassMap<SpeedDialDirectoryUser>
     {
-        public MyCSVClassMap()
+        public SpeedDialCSVClassMap()
         {
             Map(m => m.Name).Name("Name", " Name");
             Map(m => m.DisplayName).Name("DisplayName", " DisplayName");
