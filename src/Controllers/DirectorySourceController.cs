@@ -230,7 +230,7 @@ namespace ValraNix.API.Controllers
 						}
 						value.Password = pwd;
 					}
-					StringBuilder response = LDAPService.getSearchFilter(value);
+					StringBuilder response = LDAPService.getSampleData(value);
 					result = JsonConvert.DeserializeObject(response.ToString());
 				}
 				catch (Exception e)

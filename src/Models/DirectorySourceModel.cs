@@ -163,7 +163,7 @@ namespace ValraNix.API.Models
                     string[] data = null;
                     if (record.ConnectionString != null && !record.ConnectionString.Equals(""))
                     {
-                        data = LDAPService.parserData(record);
+                        data = LDAPService.parseConnectionString(record);
                     }
                     if (((record.ldapserver == null) || record.ldapserver.Equals("")) && ((record.ldapport == null) || record.ldapport.Equals("")) && ((record.ldapbasedn == null) || record.ldapbasedn.Equals("")))
                     {

@@ -35,7 +35,7 @@ namespace ValraNix.API.Services
         /// <summary>appSettings key: folder where GetCertificateAndUpload stores the LDAPS server certificates it trusts.</summary>
         public const string CertificatesPathKey = "LdapCertificatesPath";
 
-        /// <summary>Entries shown by the sample routes (getSearchFilter, getDataMappedFields).</summary>
+        /// <summary>Entries shown by the sample routes (getSampleData, getDataMappedFields).</summary>
         private const int SampleEntries = 10;
 
         /// <summary>Milliseconds to wait for an LDAP server.</summary>
@@ -146,7 +146,7 @@ namespace ValraNix.API.Services
         /// [5] base DN, [6] root (the trailing dc= part of the base DN, or the base DN when it has none).
         /// Null when there is no ConnectionString.
         /// </summary>
-        public static string[] parserData(DirectorySource ds)
+        public static string[] parseConnectionString(DirectorySource ds)
         {
             if (ds == null || string.IsNullOrWhiteSpace(ds.ConnectionString))
             {
@@ -248,7 +248,7 @@ namespace ValraNix.API.Services
         /// of objects: "dn" and every attribute (a string, or an array when it has several values); passwords left out.
         /// Throws when the connection or the search fails.
         /// </summary>
-        public static StringBuilder getSearchFilter(DirectorySource ds)
+        public static StringBuilder getSampleData(DirectorySource ds)
         {
             string[] endpoint = Endpoint(ds);
             LdapConnection conn = Connect(endpoint[0], endpoint[1], endpoint[2], ds.Username, ds.Password);
@@ -459,7 +459,7 @@ namespace ValraNix.API.Services
             string basedn = ds.ldapbasedn;
             if (string.IsNullOrWhiteSpace(server))
             {
-                string[] data = parserData(ds);
+                string[] data = parseConnectionString(ds);
                 if (data != null)
                 {
                     protocol = data[0];
