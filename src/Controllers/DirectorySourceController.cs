@@ -30,7 +30,7 @@ namespace ValraNix.API.Controllers
 		{
 			Token token = this.GetTokenFromHeader();
 
-			DirectorySourceController.cfg.Debug("Controllers->>DirectorySourceController->Get");
+			DirectorySourceController.log.Debug("Controllers->>DirectorySourceController->Get");
 
 
 			Page<DirectorySourceView> result = null;
@@ -41,7 +41,7 @@ namespace ValraNix.API.Controllers
 			}
 			catch (Exception ex)
 			{
-				DirectorySourceController.cfg.Error("Controllers->>DirectorySourceController->Get>>Exception detail: " + ex.ToString());
+				DirectorySourceController.log.Error("Controllers->>DirectorySourceController->Get>>Exception detail: " + ex.ToString());
 			}
 			return this.Ok(result);
 		}
@@ -52,7 +52,7 @@ namespace ValraNix.API.Controllers
 		{
 			Token token = this.GetTokenFromHeader();
 
-			DirectorySourceController.cfg.Debug("Controllers->>DirectorySourceController->Get");
+			DirectorySourceController.log.Debug("Controllers->>DirectorySourceController->Get");
 
 			List<DirectorySource> result = DirectorySourceModel.GetInstance().GetDirectorySourceListByTypeAndTenantId(type, token.TenantId);
 			return this.Ok(result);
@@ -62,7 +62,7 @@ namespace ValraNix.API.Controllers
 		[HttpPost]
 		public IActionResult SearchLocal([FromBody] String query, int offset, int max)
 		{
-			cfg.Debug("Controllers->DirectorySourceController->Local->Search");
+			log.Debug("Controllers->DirectorySourceController->Local->Search");
 			Token token = this.GetTokenFromHeader();
 			
 			Page<DirectorySourceView> result = null;
@@ -73,7 +73,7 @@ namespace ValraNix.API.Controllers
 			}
 			catch (Exception ex)
 			{
-				DirectorySourceController.cfg.Error("Controllers->>DirectorySourceController->GetLocal>>Exception detail: " + ex.ToString());
+				DirectorySourceController.log.Error("Controllers->>DirectorySourceController->GetLocal>>Exception detail: " + ex.ToString());
 			}
 			return this.Ok(result);
 		}
@@ -82,7 +82,7 @@ namespace ValraNix.API.Controllers
 		[HttpPost]
 		public IActionResult SearchHL7([FromBody] String query, int offset, int max)
 		{
-			cfg.Debug("Controllers->DirectorySourceController->HL7->Search");
+			log.Debug("Controllers->DirectorySourceController->HL7->Search");
 			Token token = this.GetTokenFromHeader();
 			
 			Page<DirectorySourceView> result = null;
@@ -93,7 +93,7 @@ namespace ValraNix.API.Controllers
 			}
 			catch (Exception ex)
 			{
-				DirectorySourceController.cfg.Error("Controllers->>DirectorySourceController->GetHL7>>Exception detail: " + ex.ToString());
+				DirectorySourceController.log.Error("Controllers->>DirectorySourceController->GetHL7>>Exception detail: " + ex.ToString());
 			}
 			return this.Ok(result);
 		}
@@ -104,7 +104,7 @@ namespace ValraNix.API.Controllers
 		[HttpGet]
 		public IActionResult GetDirectorySource(string id)
 		{
-			cfg.Debug("Controllers->>DirectorySourceController->Get "+id);
+			log.Debug("Controllers->>DirectorySourceController->Get "+id);
 
 			Token token = this.GetTokenFromHeader();
 
@@ -120,7 +120,7 @@ namespace ValraNix.API.Controllers
 			}
 			catch (Exception ex)
 			{
-				DirectorySourceController.cfg.Error("Controllers->>DirectorySourceController->Get " + id + ">>Exception detail: " + ex.ToString());
+				DirectorySourceController.log.Error("Controllers->>DirectorySourceController->Get " + id + ">>Exception detail: " + ex.ToString());
 			}
 
 			return this.Ok(dsView);
@@ -130,7 +130,7 @@ namespace ValraNix.API.Controllers
 		[HttpGet]
 		public IActionResult GetDirectorySourceByConfig(string id)
 		{
-			cfg.Debug("Controllers->>DirectorySourceController->GetDirectorySourceByConfig "+ id);
+			log.Debug("Controllers->>DirectorySourceController->GetDirectorySourceByConfig "+ id);
 
 			List<DirectorySource> dsView = DirectorySourceModel.GetInstance().GetDirectorySourceByConfig(id);
 
@@ -161,7 +161,7 @@ namespace ValraNix.API.Controllers
 				}
 				catch(Exception e)
 				{
-					cfg.Error("Controllers->>DirectorySourceController->Validate>>Exception detail: " + e.ToString());
+					log.Error("Controllers->>DirectorySourceController->Validate>>Exception detail: " + e.ToString());
 					return this.BadRequest(e.Message);
 				}
 			}
@@ -175,7 +175,7 @@ namespace ValraNix.API.Controllers
 		{
 			Token token = this.GetTokenFromHeader();
 			
-			cfg.Debug("Controllers->>DirectorySourceController->GetHL7");
+			log.Debug("Controllers->>DirectorySourceController->GetHL7");
 			Page<DirectorySourceView> result = null;
 
 			try
@@ -184,7 +184,7 @@ namespace ValraNix.API.Controllers
 			}
 			catch (Exception ex)
 			{
-				DirectorySourceController.cfg.Error("Controllers->>DirectorySourceController->GetHL7>>Exception detail: " + ex.ToString());
+				DirectorySourceController.log.Error("Controllers->>DirectorySourceController->GetHL7>>Exception detail: " + ex.ToString());
 			}
 
 			return this.Ok(result);
@@ -196,7 +196,7 @@ namespace ValraNix.API.Controllers
 		{
 			Token token = this.GetTokenFromHeader();
 			
-			cfg.Debug("Controllers->>DirectorySourceController->GetLocal");
+			log.Debug("Controllers->>DirectorySourceController->GetLocal");
 			Page<DirectorySourceView> result = null;
 
 			try
@@ -205,7 +205,7 @@ namespace ValraNix.API.Controllers
 			}
 			catch (Exception ex)
 			{
-				DirectorySourceController.cfg.Error("Controllers->>DirectorySourceController->GetLocal>>Exception detail: " + ex.ToString());
+				DirectorySourceController.log.Error("Controllers->>DirectorySourceController->GetLocal>>Exception detail: " + ex.ToString());
 			}
 
 			return this.Ok(result);
@@ -235,7 +235,7 @@ namespace ValraNix.API.Controllers
 				}
 				catch (Exception e)
 				{
-					cfg.Error("Controllers->>DirectorySourceController->Post>>Exception detail: " + e.ToString());
+					log.Error("Controllers->>DirectorySourceController->Post>>Exception detail: " + e.ToString());
 					return this.BadRequest(e.Message);
 				}
 			}
@@ -283,7 +283,7 @@ namespace ValraNix.API.Controllers
 				}
 				catch (Exception e)
 				{
-					cfg.Error("Controllers->>DirectorySourceController->GetSampleDataMappedFields>>Exception detail: " + e.ToString());
+					log.Error("Controllers->>DirectorySourceController->GetSampleDataMappedFields>>Exception detail: " + e.ToString());
 					return this.BadRequest(e.Message);
 				}
 			}
@@ -300,7 +300,7 @@ namespace ValraNix.API.Controllers
 		[HttpPost]
 		public IActionResult Post([FromBody] DirectorySource value)
 		{
-			cfg.Debug("Controllers->>DirectorySourceController->Post");
+			log.Debug("Controllers->>DirectorySourceController->Post");
 
 			Token token = this.GetTokenFromHeader();
 
@@ -342,7 +342,7 @@ namespace ValraNix.API.Controllers
 			{
 				if (value.ldapprotocol == "ldaps")
 				{
-					cfg.Debug("Controllers->>DirectorySourceController-> uploading certificate from LDAPs : " + value.ldapserver + " on port " + value.ldapport);
+					log.Debug("Controllers->>DirectorySourceController-> uploading certificate from LDAPs : " + value.ldapserver + " on port " + value.ldapport);
 					LDAPService.GetCertificateAndUpload(value.ldapserver, value.ldapport, value.Name);
 				}
 			    Thread.Sleep(5 * 1000);
@@ -352,7 +352,7 @@ namespace ValraNix.API.Controllers
 				}
 				catch(Exception e)
 				{
-					cfg.Error("Controllers->>DirectorySourceController->Post>>Exception detail: " + e.ToString());
+					log.Error("Controllers->>DirectorySourceController->Post>>Exception detail: " + e.ToString());
 					return this.BadRequest(e.Message);
 				}
 			}
@@ -364,7 +364,7 @@ namespace ValraNix.API.Controllers
 				}
 				catch(Exception e)
 				{
-					cfg.Error("Controllers->>DirectorySourceController->Post>>Exception detail: " + e.ToString());
+					log.Error("Controllers->>DirectorySourceController->Post>>Exception detail: " + e.ToString());
 					return this.BadRequest(e.Message);
 				}
 			}
@@ -390,7 +390,7 @@ namespace ValraNix.API.Controllers
 		[HttpPut]
 		public IActionResult Put(string id, [FromBody] DirectorySource value)
 		{
-			cfg.Debug("Controllers->>DirectorySourceController->Put "+id);
+			log.Debug("Controllers->>DirectorySourceController->Put "+id);
 
 			Token token = this.GetTokenFromHeader();
 			
@@ -427,7 +427,7 @@ namespace ValraNix.API.Controllers
 			DirectorySource checkName = DirectorySourceModel.GetInstance().GetDirectorySourceByNameAndTenantId(value.Name, token.TenantId);
 			if (currentDS.Name != value.Name && checkName != null)
 			{
-				cfg.Error("Controllers->>DirectorySourceController->Post New Name Exists. " + value.Name);
+				log.Error("Controllers->>DirectorySourceController->Post New Name Exists. " + value.Name);
 				return this.BadRequest("A Data Source with the same name already exists");
 			}
 
@@ -443,7 +443,7 @@ namespace ValraNix.API.Controllers
 				}
 				try {
 					if (value.ldapprotocol == "ldaps") {
-						cfg.Debug("Controllers->>DirectorySourceController-> uploading certificate from LDAPs : " + value.ldapserver + " on port " + value.ldapport);
+						log.Debug("Controllers->>DirectorySourceController-> uploading certificate from LDAPs : " + value.ldapserver + " on port " + value.ldapport);
 						LDAPService.GetCertificateAndUpload(value.ldapserver, value.ldapport, value.Name);
 					}
 					Thread.Sleep(5 * 1000);
@@ -452,7 +452,7 @@ namespace ValraNix.API.Controllers
 				}
 				catch(Exception e)
 				{
-					cfg.Error("Controllers->>DirectorySourceController->Post>>Exception detail: " + e.ToString());
+					log.Error("Controllers->>DirectorySourceController->Post>>Exception detail: " + e.ToString());
 					return this.BadRequest(e.Message);
 				}
 			}
@@ -470,7 +470,7 @@ namespace ValraNix.API.Controllers
 				}
 				catch(Exception e)
 				{
-					cfg.Error("Controllers->>DirectorySourceController->Post>>Exception detail: " + e.ToString());
+					log.Error("Controllers->>DirectorySourceController->Post>>Exception detail: " + e.ToString());
 					return this.BadRequest(e.Message);
 				}
 			}
@@ -511,7 +511,7 @@ namespace ValraNix.API.Controllers
 			}
 			catch(Exception e)
 			{
-				cfg.Error("Controllers->>DirectorySourceController->Put "+id + ">>Exception detail: " + e.ToString());
+				log.Error("Controllers->>DirectorySourceController->Put "+id + ">>Exception detail: " + e.ToString());
 				return this.BadRequest(e.Message);
 			}
 
@@ -530,7 +530,7 @@ namespace ValraNix.API.Controllers
 		[HttpDelete]
 		public IActionResult Delete(string id)
 		{
-			cfg.Debug("Controllers->>DirectorySourceController->Delete "+id);
+			log.Debug("Controllers->>DirectorySourceController->Delete "+id);
 
 			Token token = this.GetTokenFromHeader();
 
@@ -544,14 +544,14 @@ namespace ValraNix.API.Controllers
 			IList<Group> groups = GroupModel.GetInstance().GetGroupsFromDSId(id);
 			if ( (groups != null) && groups.Count > 0 ) 
 			{
-				cfg.Error("Controllers->>DirectorySourceController->Delete>> Conflict. DirectorySource does not exist. " + id);
+				log.Error("Controllers->>DirectorySourceController->Delete>> Conflict. DirectorySource does not exist. " + id);
 				return this.StatusCode(409);
 			}
 
 			bool res = DirectorySourceModel.GetInstance().RemoveDirectorySource(id);
 			if(!res)
 			{
-				cfg.Error("Controllers->>DirectorySourceController->Delete>> Conflict. DirectorySource does not exist. " + id);
+				log.Error("Controllers->>DirectorySourceController->Delete>> Conflict. DirectorySource does not exist. " + id);
 				return this.StatusCode(409);
 			}
 			return this.Ok();
@@ -561,28 +561,28 @@ namespace ValraNix.API.Controllers
 		[HttpGet]
 		public IActionResult isEnable()
 		{
-			cfg.Debug("Controllers->>DirectorySourceController->getMultiDirLicense");
+			log.Debug("Controllers->>DirectorySourceController->getMultiDirLicense");
 
 			try
 			{
 				string license = LicenseService.Current().GetValueFor("multidir");
-				cfg.Debug("Controllers->>DirectorySourceController->isEnable>> license value: " + license);
+				log.Debug("Controllers->>DirectorySourceController->isEnable>> license value: " + license);
 				JObject json = JObject.Parse(license);
 				if (json["enabled"] == null)
 				{
 					return this.Ok(false);
 				}
-				cfg.Debug("Controllers->>DirectorySourceController->isEnable>> enabled: " + json["enabled"].Value<bool>().ToString());
+				log.Debug("Controllers->>DirectorySourceController->isEnable>> enabled: " + json["enabled"].Value<bool>().ToString());
 				return this.Ok(json["enabled"]);
 			}
 			catch (Exception e)
 			{
-				cfg.Debug("Controllers->>DirectorySourceController->isEnable>>Exception detail: " + e?.ToString());
+				log.Debug("Controllers->>DirectorySourceController->isEnable>>Exception detail: " + e?.ToString());
 				return this.Ok(false);
 			}
 		} 
           
 
-		private static readonly ILog cfg = LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
+		private static readonly ILog log = LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
 	}
 }
