@@ -5,12 +5,12 @@ namespace Mirovik.HL7FeedService
 {
     internal static class Hex
     {
-        internal static string ToHex(this byte[] bytesion)
+        internal static string ToHex(this byte[] bytes)
         {
             StringBuilder builder = new StringBuilder();
-            for (int iterator = 0; iterator < bytesion.Length; iterator += 1)
+            for (int iterator = 0; iterator < bytes.Length; iterator += 1)
             {
-                builder.Append(bytesion[iterator].ToString("x2"));
+                builder.Append(bytes[iterator].ToString("x2"));
             }
 
             return builder.ToString();
