@@ -59,18 +59,18 @@ namespace Mirovik.HL7FeedService.Controllers
             IActionResult actionResult;
             try
             {
-                String test = "";
+                String feedText = "";
                 using (StreamReader sr = new StreamReader(this.Request.Body, System.Text.Encoding.UTF8))
                 {
-                    test = sr.ReadToEnd();
+                    feedText = sr.ReadToEnd();
                 }
 
-                log.Debug("FEED BEING PROCESSED AS THE FOLLOWING\r\n" + test);
+                log.Debug("FEED BEING PROCESSED AS THE FOLLOWING\r\n" + feedText);
 
-                var Request = new Message(test);
-                bool Valid = Request.ParseMessage();
+                var hl7Message = new Message(feedText);
+                bool isParsed = hl7Message.ParseMessage();
 
-                if (Valid == false)
+                if (isParsed == false)
                 {
                     log.Debug("Improper HL7 Feed : Message did not follow the HL7 standards of messaging.");
                     actionResult = BadRequest();
@@ -78,43 +78,43 @@ namespace Mirovik.HL7FeedService.Controllers
                 else
                 {
                     // Let us process the HL7 Feed for meaning data
-                    List<Segment> lstSegment = Request.Segments();
+                    List<Segment> lstSegment = hl7Message.Segments();
 
-                    switch (Request.MessageControlID)
+                    switch (hl7Message.MessageControlID)
                     {
                         case "medicarefeed":
-                            if (Request.MessageStructure == "ADT_A08" || Request.MessageStructure == "ADT_A11")
+                            if (hl7Message.MessageStructure == "ADT_A08" || hl7Message.MessageStructure == "ADT_A11")
                             {
-                                string FacilityCode = Request.GetValue("EVN/6");
-                                string DispositionCode = Request.GetValue("PV2/36");
-                                string MessageTime = Request.MessageDate;
+                                string facilityCode = hl7Message.GetValue("EVN/6");
+                                string DispositionCode = hl7Message.GetValue("PV2/36");
+                                string MessageTime = hl7Message.MessageDate;
 
                                 // We then need to find out if this facility communicating is actually managed
-                                HL7Facility getFacility = HL7FacilityModel.GetInstance().GetFacilityByCode(FacilityCode);
-                                if (getFacility != null)
+                                HL7Facility facility = HL7FacilityModel.GetInstance().GetFacilityByCode(facilityCode);
+                                if (facility != null)
                                 {
                                 }
                                 else
                                 {
-                                    log.Error("No facility found associated with" + FacilityCode);
+                                    log.Error("No facility found associated with" + facilityCode);
                                     actionResult = NotFound(new valranix.Entities.FeedResponse()
                                     {
                                         code = "FACILITY NOT FOUND",
-                                        message = "No Facility " + FacilityCode + " found associated"
+                                        message = "No Facility " + facilityCode + " found associated"
                                     });
                                     break;
                                 }
 
                                 ValraNix.API.Entities.HL7Feed hl7Feed = new ValraNix.API.Entities.HL7Feed();
-                                hl7Feed.firstName = Request.GetValue("PID/5/2");
-                                hl7Feed.lastName = Request.GetValue("PID/5/1");
-                                hl7Feed.id = Request.GetValue("PID/3.1");
-                                hl7Feed.facility = Request.GetValue("EVN/6");
-                                hl7Feed.hospital = Request.GetValue("PV1/39");
+                                hl7Feed.firstName = hl7Message.GetValue("PID/5/2");
+                                hl7Feed.lastName = hl7Message.GetValue("PID/5/1");
+                                hl7Feed.id = hl7Message.GetValue("PID/3.1");
+                                hl7Feed.facility = hl7Message.GetValue("EVN/6");
+                                hl7Feed.hospital = hl7Message.GetValue("PV1/39");
                                 hl7Feed.fromHospital = "";
-                                hl7Feed.type = Request.GetValue("PV1/2");
-                                hl7Feed.room = Request.GetValue("PV1/3/1");
-                                hl7Feed.bed = Request.GetValue("PV1/3/3");
+                                hl7Feed.type = hl7Message.GetValue("PV1/2");
+                                hl7Feed.room = hl7Message.GetValue("PV1/3/1");
+                                hl7Feed.bed = hl7Message.GetValue("PV1/3/3");
                                 hl7Feed.fromBed = "";
                                 hl7Feed.fromFacility = "";
                                 hl7Feed.fromRoom = "";
@@ -123,21 +123,21 @@ namespace Mirovik.HL7FeedService.Controllers
                                 {
                                     if (hl7Feed.type != "EL")
                                     {
-                                        hl7Feed.fromRoom = Request.GetValue("PV1/6/1");
-                                        hl7Feed.fromBed = Request.GetValue("PV1/6/3");
-                                        hl7Feed.fromHospital = Request.GetValue("PV1/6/4");
-                                        hl7Feed.fromFacility = Request.GetValue("PV1/6/5");
+                                        hl7Feed.fromRoom = hl7Message.GetValue("PV1/6/1");
+                                        hl7Feed.fromBed = hl7Message.GetValue("PV1/6/3");
+                                        hl7Feed.fromHospital = hl7Message.GetValue("PV1/6/4");
+                                        hl7Feed.fromFacility = hl7Message.GetValue("PV1/6/5");
                                     }
                                 }
-                                hl7Feed.type = Request.GetValue("MSH/9/2"); // the trigger event (A08, A11) Hl7PatientModel switches on
+                                hl7Feed.type = hl7Message.GetValue("MSH/9/2"); // the trigger event (A08, A11) Hl7PatientModel switches on
 
                                 try
                                 {
-                                    bool FeedUpdated = Hl7PatientModel.GetInstance().UpdatePatientBasedOnFeedandLogFeed(hl7Feed);
+                                    Hl7PatientModel.GetInstance().UpdatePatientBasedOnFeedandLogFeed(hl7Feed);
                                     actionResult = Ok();
-                                    String DispositionFeed = "USEDHFRE@" + hl7Feed.facility + "@REFERRING_MEMBER_CONTROL_NUM^" + hl7Feed.id + "^";
-                                    log.Debug("IPF HTTP FEED BEING SENT TO AUTH: " + DispositionFeed);
-                                    GetSocket.SocketSendReceive("127.0.0.1", 6789, DispositionFeed);
+                                    String dispositionFeed = "USEDHFRE@" + hl7Feed.facility + "@REFERRING_MEMBER_CONTROL_NUM^" + hl7Feed.id + "^";
+                                    log.Debug("IPF HTTP FEED BEING SENT TO AUTH: " + dispositionFeed);
+                                    GetSocket.SocketSendReceive("127.0.0.1", 6789, dispositionFeed);
 
                                 }
                                 catch (Exception tryProcessException)
