@@ -307,7 +307,7 @@ namespace ValraNix.API.Controllers
                     return BadRequest("Error updating speedDial me");
                 }
                 speedDialResult.SpeedDialDirectoryUsers.Remove(speedDialEntryToRemove);
-                SpeedDialDirectoryUser sdn = new SpeedDialDirectoryUser()
+                SpeedDialDirectoryUser updatedEntry = new SpeedDialDirectoryUser()
                 {
                     Name = speedDialEntry.Name,
                     Number = speedDialEntry.Number,
@@ -318,7 +318,7 @@ namespace ValraNix.API.Controllers
                     Partition = speedDialEntry.Partition,
                     ExchangeStatus = speedDialEntry.ExchangeStatus
                 };
-                speedDialResult.SpeedDialDirectoryUsers.Add(sdn);
+                speedDialResult.SpeedDialDirectoryUsers.Add(updatedEntry);
                 result = SpeedDialModel.GetInstance().UpdateSpeedDial(id, speedDialResult, token.TenantId);
             }
             catch (Exception ex)
@@ -396,24 +396,24 @@ namespace ValraNix.API.Controllers
             try
             {
                 SpeedDial speedDialResult = SpeedDialModel.GetInstance().GetSpeedDial(id);
-                SpeedDial temp = SpeedDialModel.GetInstance().GetSpeedDialByNameAndTenantIdAndPublic(value.Name, token.TenantId);
+                SpeedDial publicNamesake = SpeedDialModel.GetInstance().GetSpeedDialByNameAndTenantIdAndPublic(value.Name, token.TenantId);
        
                 if (!value.IsPrivate)
                 {
-                    if (speedDialResult.Name != value.Name && temp != null)
+                    if (speedDialResult.Name != value.Name && publicNamesake != null)
                     {
                         logger.Error("Error updating speedDial " + value.Name);
                         return BadRequest("Error updating speedDial");
                     }
                 }
 
-                SpeedDial teste = null;
+                SpeedDial privateNamesake = null;
                 if (value.Owner != null)
                 {
-                    teste = SpeedDialModel.GetInstance().GetSpeedDialByNameAndOwnerTenantId(value.Name, token.TenantId, value.Owner);
+                    privateNamesake = SpeedDialModel.GetInstance().GetSpeedDialByNameAndOwnerTenantId(value.Name, token.TenantId, value.Owner);
                 }
 
-                if (speedDialResult.Name != value.Name && teste != null)
+                if (speedDialResult.Name != value.Name && privateNamesake != null)
                 {
                     logger.Error("Error updating speedDial " + value.Name);
                     return BadRequest("Error updating speedDial");
@@ -442,11 +442,11 @@ namespace ValraNix.API.Controllers
             try
             {
                 SpeedDial speedDialResult = SpeedDialModel.GetInstance().GetSpeedDial(value.Id);
-                SpeedDial temp = SpeedDialModel.GetInstance().GetSpeedDialByNameAndOwnerTenantId(value.Name, token.TenantId, value.Owner);
+                SpeedDial privateNamesake = SpeedDialModel.GetInstance().GetSpeedDialByNameAndOwnerTenantId(value.Name, token.TenantId, value.Owner);
 
 		if (speedDialResult.Name != value.Name)
                 {
-                   if (temp != null)
+                   if (privateNamesake != null)
                    {
                        logger.Error("Error updating speedDial " + value.Name);
                        return BadRequest("Error updating speedDial");
@@ -545,14 +545,14 @@ namespace ValraNix.API.Controllers
                 foreach (var file in request.Form.Files)
                 {
                     var filename = Path.GetFileNameWithoutExtension(file.FileName);
-                    var dados = url + filename;
+                    var uploadPath = url + filename;
 
-                    using (var fileStream = new FileStream(dados, FileMode.Create))
+                    using (var fileStream = new FileStream(uploadPath, FileMode.Create))
                     {
                         file.CopyTo(fileStream);
                     }
 
-                    using (StreamReader reader = new StreamReader(dados))
+                    using (StreamReader reader = new StreamReader(uploadPath))
                     {
                         CsvReader csv = new CsvReader(reader);
 
@@ -587,7 +587,7 @@ namespace ValraNix.API.Controllers
                         try
                         {
                             var records = csv.GetRecords<SpeedDialDirectoryUser>();
-                            int linha = 1;
+                            int lineNumber = 1;
 
                             foreach (var item in records)
                             {
@@ -597,12 +597,12 @@ namespace ValraNix.API.Controllers
                                 else
                                 {
                                     error = true;
-                                    message = "Error adding in line = " + line.message + ", ao importar linha = " + linha.ToString();
+                                    message = "Error adding in line = " + line.message + ", ao importar linha = " + lineNumber.ToString();
                                     logger.Debug(message);
                                     csvLog.Add(message);
                                 }
 
-                                linha++;
+                                lineNumber++;
                             }
                         }
                         catch (CsvHelper.MissingFieldException ex)
@@ -617,7 +617,7 @@ namespace ValraNix.API.Controllers
                         }
                     }
 
-                    FileInfo finfo = new System.IO.FileInfo(dados);
+                    FileInfo finfo = new System.IO.FileInfo(uploadPath);
                     finfo.Delete();
 
                     logger.Debug("ChatController.UploadFile() File deleted");
@@ -666,12 +666,12 @@ namespace ValraNix.API.Controllers
             try
             {
                 using (FileStream logStream = new FileStream(destination, FileMode.Append, FileAccess.Write))
-                using (StreamWriter fstream2 = new StreamWriter(logStream))
+                using (StreamWriter logWriter = new StreamWriter(logStream))
                 {
                     logStart = logStream.Length;
                     foreach (var s in csvLog)
                     {
-                        fstream2.WriteLine(s);
+                        logWriter.WriteLine(s);
                     }
                 }
             }
@@ -717,11 +717,11 @@ namespace ValraNix.API.Controllers
             fileName = "\\SpeedDialEntries.csv";
             file = path + fileName;
 
-            using (StreamWriter swl = new StreamWriter(file, false))
+            using (StreamWriter writer = new StreamWriter(file, false))
             {
-                swl.WriteLine("Name, DisplayName, Number, Email, Partition");
-                swl.WriteLine("0100,USUARIO DE TESTE1, 0100, Partição USA");
-                swl.Close();
+                writer.WriteLine("Name, DisplayName, Number, Email, Partition");
+                writer.WriteLine("0100,USUARIO DE TESTE1, 0100, Partição USA");
+                writer.Close();
             }
 
             logger.Debug("ChatController.GetTemplate()  Csv file construído com sucesso!!!");
