@@ -67,14 +67,14 @@ namespace ValraNix.API.Models
 
         public Page<SpeedDialView> GetPublicSpeedDial(int offset, int max, string tenantId)
         {
-            List<SpeedDial> mlsLst;
+            List<SpeedDial> speedDials;
             List<SpeedDialView> res;
             var count = db.SpeedDial.Find(Builders<SpeedDial>.Filter.And(
                 Builders<SpeedDial>.Filter.Eq("TenantId", tenantId),
                 Builders<SpeedDial>.Filter.Or(Builders<SpeedDial>.Filter.Not(Builders<SpeedDial>.Filter.Exists("HasSpeedDialUsers", true)),Builders<SpeedDial>.Filter.Eq("HasSpeedDialUsers", false))
                 )).Count();
 
-            mlsLst =
+            speedDials =
                 db.SpeedDial.Find(Builders<SpeedDial>.Filter.And(
                 Builders<SpeedDial>.Filter.Eq("TenantId", tenantId),
                 // Match SpeedDialUsers that do not exist or is false
@@ -84,7 +84,7 @@ namespace ValraNix.API.Models
                 .Skip(offset)
                 .ToList();
 
-            res = ToListView(mlsLst);
+            res = ToListView(speedDials);
 
             var page = new Page<SpeedDialView>();
             page.Items = res;
@@ -95,11 +95,11 @@ namespace ValraNix.API.Models
             return page;
         }
 
-        private static List<SpeedDialView> ToListView(List<SpeedDial> mlsLst)
+        private static List<SpeedDialView> ToListView(List<SpeedDial> speedDials)
         {
             List<SpeedDialView> res;
             res = new List<SpeedDialView>();
-            foreach (var item in mlsLst)
+            foreach (var item in speedDials)
             {
                 var speedDialSet = new SpeedDialView();
                 speedDialSet.Name = item.Name;
@@ -115,7 +115,7 @@ namespace ValraNix.API.Models
 
         public Page<SpeedDialView> Search(string query, int offset, int max, string tenantId)
         {
-            List<SpeedDial> mlsLst = new List<SpeedDial>();
+            List<SpeedDial> speedDials = new List<SpeedDial>();
             long count = 0;
             if (DateService.isDate(query))
             {
@@ -132,7 +132,7 @@ namespace ValraNix.API.Models
 
                 )).Count();
 
-                mlsLst =
+                speedDials =
                     db.SpeedDial.Find(Builders<SpeedDial>.Filter.And(
                     Builders<SpeedDial>.Filter.Or(
                         // Match SpeedDialUsers that do not exist or is false
@@ -141,7 +141,7 @@ namespace ValraNix.API.Models
                         ), Builders<SpeedDial>.Filter.Or(Builders<SpeedDial>.Filter.Regex("Name", regex), Builders<SpeedDial>.Filter.Regex("Description", regex), Builders<SpeedDial>.Filter.Gt("LastModified", date))
                     , Builders<SpeedDial>.Filter.Eq("TenantId", tenantId)
 
-                    )).SortByDescending(x => (object)x.LastModified)
+                    )).SortByDescending(x => x.LastModified)
                     .Limit(max)
                     .Skip(offset)
                     .ToList();
@@ -163,7 +163,7 @@ namespace ValraNix.API.Models
 
                 )).Count();
 
-                mlsLst =
+                speedDials =
                     db.SpeedDial.Find(Builders<SpeedDial>.Filter.And(
                     Builders<SpeedDial>.Filter.Or(
                         // Match SpeedDialUsers that do not exist or is false
@@ -175,13 +175,13 @@ namespace ValraNix.API.Models
                     )
                     , Builders<SpeedDial>.Filter.Eq("TenantId", tenantId)
 
-                    )).SortByDescending(x => (object)x.LastModified)
+                    )).SortByDescending(x => x.LastModified)
                     .Limit(max)
                     .Skip(offset)
                     .ToList();
             }
 
-            if (mlsLst.Count == 0)
+            if (speedDials.Count == 0)
             {
                 var rgx = SearchService.TuneUpSearchString(ref query);
 
@@ -197,7 +197,7 @@ namespace ValraNix.API.Models
 
                 )).Count();
 
-                mlsLst =
+                speedDials =
                     db.SpeedDial.Find(Builders<SpeedDial>.Filter.And(
                     Builders<SpeedDial>.Filter.Or(
                         // Match SpeedDialUsers that do not exist or is false
@@ -207,12 +207,12 @@ namespace ValraNix.API.Models
                         ),
                     Builders<SpeedDial>.Filter.Or(Builders<SpeedDial>.Filter.Regex("Name", rgx), Builders<SpeedDial>.Filter.Regex("Description", rgx))
                     , Builders<SpeedDial>.Filter.Eq("TenantId", tenantId)
-                    )).SortByDescending(x => (object)x.LastModified)
+                    )).SortByDescending(x => x.LastModified)
                     .Limit(max)
                     .Skip(offset)
                     .ToList();
             }
-            var res = ToListView(mlsLst);
+            var res = ToListView(speedDials);
 
             var page = new Page<SpeedDialView>();
             page.Items = res;
@@ -267,12 +267,12 @@ namespace ValraNix.API.Models
         {
             var speedDialMemList = new List<SpeedDial>();
 
-            var speedDialMemList2 = db.SpeedDial.Find(Builders<SpeedDial>.Filter.Eq("Owner", id)).ToList();
+            var ownedSpeedDials = db.SpeedDial.Find(Builders<SpeedDial>.Filter.Eq("Owner", id)).ToList();
 
 
-            if (speedDialMemList2 != null)
+            if (ownedSpeedDials != null)
             {
-                foreach (var speedDial in speedDialMemList2)
+                foreach (var speedDial in ownedSpeedDials)
                 { 
                     speedDialMemList.Add(speedDial);
                 }
