@@ -21,7 +21,7 @@ namespace ValraNix.API.Models
         private static readonly ILog log = LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
 
         private static DepartmentModel Instance = null;
-        private Dictionary<String, List<Department>> dict = new Dictionary<string, List<Department>>();
+        private Dictionary<String, List<Department>> departmentCache = new Dictionary<string, List<Department>>();
 
         private DepartmentModel(){}
         public static DepartmentModel GetInstance()
@@ -33,15 +33,15 @@ namespace ValraNix.API.Models
 
         public void clearDepartmentCache(String idDirectorySource)
         {
-            if (dict.ContainsKey(idDirectorySource))
+            if (departmentCache.ContainsKey(idDirectorySource))
             {
-                dict.Remove(idDirectorySource);
+                departmentCache.Remove(idDirectorySource);
             }
         }
 
         public void clearAllDepartmentCache()
         {
-            dict.Clear();
+            departmentCache.Clear();
         }
 
         /**
@@ -100,7 +100,6 @@ namespace ValraNix.API.Models
                 case DirectorySourceType.CSV:
                     String csvUploadPath = ConfigurationManager.AppSettings["RouteCSVRemote"];
                     String remoteCSVPath = csvUploadPath + directorySource.RemoteCSVPath + ".csv";
-                    String remoteCSVPathPart2 = directorySource.RemoteCSVPath + ".csv";
                     CsvReader csv = null;
 
                     departments = new List<Department>();
@@ -109,11 +108,11 @@ namespace ValraNix.API.Models
                         using (StreamReader sr = new StreamReader(remoteCSVPath))
                         {
                             csv = new CsvReader(sr);
-                            IEnumerable<DirectoryEntryCSV> myDsCsv = csv.GetRecords<DirectoryEntryCSV>();
+                            IEnumerable<DirectoryEntryCSV> entries = csv.GetRecords<DirectoryEntryCSV>();
 
                             try 
                             {
-                                foreach (DirectoryEntryCSV directoryEntryCSV in myDsCsv)
+                                foreach (DirectoryEntryCSV directoryEntryCSV in entries)
                                 {
                                     /* validate that the department doesn't exists and
                                      * this if the department isn't blank 
@@ -283,17 +282,17 @@ namespace ValraNix.API.Models
                     String xmlString = HttpService.Request(url, "GET", null);
                     XmlDocument root = new XmlDocument();
                     root.LoadXml(xmlString);
-                    String daoJosn = JsonConvert.SerializeXmlNode(root);
-                    JObject rss = JObject.Parse(daoJosn);
-                    if (rss != null && rss["endUsers"] != null && rss["endUsers"]["endUser"] != null)
+                    String endUsersJson = JsonConvert.SerializeXmlNode(root);
+                    JObject endUsersDocument = JObject.Parse(endUsersJson);
+                    if (endUsersDocument != null && endUsersDocument["endUsers"] != null && endUsersDocument["endUsers"]["endUser"] != null)
                     {
                         try
                         {
                             // one end user is converted to an object, several to an array
-                            foreach (JToken item in rss["endUsers"]["endUser"] as JArray ?? new JArray(rss["endUsers"]["endUser"]))
+                            foreach (JToken item in endUsersDocument["endUsers"]["endUser"] as JArray ?? new JArray(endUsersDocument["endUsers"]["endUser"]))
                             {
-                                JObject obj = (JObject)item;
-                                string xmlDepartmentText = obj[departmentName].ToString();
+                                JObject endUser = (JObject)item;
+                                string xmlDepartmentText = endUser[departmentName].ToString();
 
                                 if (xmlDepartmentText != null && !xmlDepartmentText.Trim().Equals(""))
                                 {
