@@ -58,8 +58,8 @@ namespace ValraNix.API.Controllers
         public IActionResult Get()
         {
             List<HL7Facility> facilities = null;
-            Token tk = GetTokenFromHeader();
-            User u = UserModel.GetInstance().GetUserByEmail(tk.LoginId);
+            Token token = GetTokenFromHeader();
+            User u = UserModel.GetInstance().GetUserByEmail(token.LoginId);
             facilities = HL7FacilityModel.GetInstance().GetFacilities();
             log.Debug(Keys.UserNotFound);
             return Ok(facilities);
@@ -77,8 +77,8 @@ namespace ValraNix.API.Controllers
         [HttpGet]
         public IActionResult Get(int offset, int max)
         {
-            Token tk = GetTokenFromHeader();
-            Page<HL7Facility> page = HL7FacilityModel.GetInstance().GetFacilities(offset, max, tk.TenantId);
+            Token token = GetTokenFromHeader();
+            Page<HL7Facility> page = HL7FacilityModel.GetInstance().GetFacilities(offset, max, token.TenantId);
             return Ok(page);
         }
 
@@ -102,18 +102,18 @@ namespace ValraNix.API.Controllers
         public IActionResult UpdateFacility(string id, [FromBody] HL7Facility facility)
         {
             log.Debug(Keys.UpdateFacilityEmpty + id);
-            HL7Facility db = HL7FacilityModel.GetInstance().GetFacility(id);
-            if(db != null && facility.Name!=db.Name){
+            HL7Facility storedFacility = HL7FacilityModel.GetInstance().GetFacility(id);
+            if(storedFacility != null && facility.Name!=storedFacility.Name){
                 if(HL7FacilityModel.GetInstance().ValidateFacilityName(facility.Name)){
                     log.Debug(Keys.ValidateFacilityEmpty + facility.Name);
                     return BadRequest(Keys.ValidateFacilityNameEmpty);
                 }
             }
             bool facilityChange = false;
-            if(  ( db != null )
+            if(  ( storedFacility != null )
                 && ( facility != null )
-                && ( ( !db.Name.Equals(facility.Name) )
-                    || ( !db.Hospital.Equals(facility.Hospital) ) ) )
+                && ( ( !storedFacility.Name.Equals(facility.Name) )
+                    || ( !storedFacility.Hospital.Equals(facility.Hospital) ) ) )
             {
                 for(int i = 0;i < (facility.Rooms?.Count ?? 0);i++)
                 {
@@ -144,7 +144,7 @@ namespace ValraNix.API.Controllers
         public IActionResult AddFacility([FromBody] HL7Facility facility)
         {
             log.Debug(Keys.AddFacilityEmpty);
-            Token tk = GetTokenFromHeader();
+            Token token = GetTokenFromHeader();
             if(HL7FacilityModel.GetInstance().ValidateFacilityName(facility.Name)){
                 log.Error(Keys.ValidateFacilityEmpty + facility.Name);
                 return BadRequest(Keys.ValidateFacilityNameEmpty);
@@ -159,7 +159,7 @@ namespace ValraNix.API.Controllers
                     facility.Rooms[i].Hospital = facility.Hospital;
                 }
             }
-            HL7Facility result = HL7FacilityModel.GetInstance().AddFacility(facility, tk.TenantId);
+            HL7Facility result = HL7FacilityModel.GetInstance().AddFacility(facility, token.TenantId);
             return Ok(result);
         }
 
@@ -250,7 +250,7 @@ namespace ValraNix.API.Controllers
         [HttpPost]
         public async Task<IActionResult> importDataFromCsv(string id)
         {
-            Token tk = GetTokenFromHeader();
+            Token token = GetTokenFromHeader();
             string user = "";
             Microsoft.AspNetCore.Http.HttpRequest request = this.HttpContext.Request;
             bool isInvalid = false;
@@ -274,7 +274,7 @@ namespace ValraNix.API.Controllers
                     responseMsg = "";
                     using (System.IO.StreamReader sr = new System.IO.StreamReader(file.OpenReadStream()))
                     {
-                        ProcessCsvResponse res = new ProcessCsvResponse();
+                        ProcessCsvResponse headerResult = new ProcessCsvResponse();
                         var csv = new CsvReader(sr);
                         csv.Configuration.HeaderValidated = null;
                         csv.Configuration.RegisterClassMap<HL7RoomCSVClassMap>();
@@ -283,8 +283,8 @@ namespace ValraNix.API.Controllers
                             if(headerNames.Count() != 10)
                             {
                                 log.Debug(Keys.lenghtNotMatch);
-                                res.message = Keys.thereIsNoMatchingRow;
-                                res.isValid=false;
+                                headerResult.message = Keys.thereIsNoMatchingRow;
+                                headerResult.isValid=false;
                             }
                             if(!(headerNames.Contains(Keys.Bed)
                             || headerNames.Contains(Keys.PhoneNumber)
@@ -293,8 +293,8 @@ namespace ValraNix.API.Controllers
                                 log.Debug(Keys.fileIsValid);
                                 string joinedHeaders = string.Join(Keys.semicolon, headerNames);
                                 responseMsg = joinedHeaders + Keys.thereIsNoMatchingRow + index.ToString() + ")";
-                                res.message = Keys.thereIsNoMatchingRow;
-                                res.isValid=false;
+                                headerResult.message = Keys.thereIsNoMatchingRow;
+                                headerResult.isValid=false;
                             }
                         };
                         var records = csv.GetRecords<HL7Room>();
@@ -302,18 +302,18 @@ namespace ValraNix.API.Controllers
                             int count = 1;
                             foreach (HL7Room record in records)
                             {
-                                ProcessCsvResponse p = processCSV(record, hL7Facility.Rooms);
+                                ProcessCsvResponse rowResult = processCSV(record, hL7Facility.Rooms);
 
-                                if (p.room != null)
+                                if (rowResult.room != null)
                                 {
-                                    p.room.FacilityCode = hL7Facility.Name;
-                                    hL7Facility.Rooms.Add(p.room);
-                                    p.room.Hospital = hL7Facility.Hospital;
+                                    rowResult.room.FacilityCode = hL7Facility.Name;
+                                    hL7Facility.Rooms.Add(rowResult.room);
+                                    rowResult.room.Hospital = hL7Facility.Hospital;
                                 }
                                 else
                                 {
                                     isInvalid=true;
-                                    responseMsg = p.message+" (registro "+count.ToString();
+                                    responseMsg = rowResult.message+" (registro "+count.ToString();
                                     log.Debug(responseMsg);
                                 }
 
@@ -376,29 +376,29 @@ namespace ValraNix.API.Controllers
         }
 
         private ProcessCsvResponse processCSV(HL7Room room, List<HL7Room> rooms) {
-            HL7Controller.ProcessCsvResponse p= new HL7Controller.ProcessCsvResponse();
+            HL7Controller.ProcessCsvResponse rowResult= new HL7Controller.ProcessCsvResponse();
             if (room.Bed == null || room.PhoneNumber == null || room.RoomNumber == null) {
                 log.Debug(REQUIRED);
-                p.room = null;
-                p.message=REQUIRED;
-                return p;
+                rowResult.room = null;
+                rowResult.message=REQUIRED;
+                return rowResult;
             }else{
                 foreach (HL7Room r in rooms) {
                     if(r.Bed == room.Bed && r.PhoneNumber == room.PhoneNumber && r.RoomNumber == room.RoomNumber)
                     {
                         log.Debug(DUPLICATED + Keys.Comma + Keys.Bed +room.Bed +']'+ Keys.Comma + Keys.PhoneNumber +room.PhoneNumber +']'+ Keys.Comma + Keys.RoomNumber +room.RoomNumber+']');
-                        p.room = null;
-                        p.message=Keys.Duplicated + Keys.Comma + Keys.Bed +room.Bed +']'+ Keys.Comma + Keys.PhoneNumber +room.PhoneNumber +']'+ Keys.Comma + Keys.RoomNumber +room.RoomNumber+']';
-                        return p;
+                        rowResult.room = null;
+                        rowResult.message=Keys.Duplicated + Keys.Comma + Keys.Bed +room.Bed +']'+ Keys.Comma + Keys.PhoneNumber +room.PhoneNumber +']'+ Keys.Comma + Keys.RoomNumber +room.RoomNumber+']';
+                        return rowResult;
                     }
                 }
             }
             room.Bed = room.Bed.Replace("\"","");
             room.PhoneNumber = room.PhoneNumber.Replace("\"","");
             room.RoomNumber = room.RoomNumber.Replace("\"","");
-            p.message=Keys.completeCSVImport;
-            p.room = room;
-            return p; //Ok
+            rowResult.message=Keys.completeCSVImport;
+            rowResult.room = room;
+            return rowResult; //Ok
         }
 
         public class HL7RoomComparer : IEqualityComparer<HL7Room>

@@ -52,9 +52,9 @@ namespace ValraNix.API.Models
                 var savedPatient = GetPatientByExternalId(patient.ExternalId);
                 LogData(feedInfo);
                 var fromFacilityCode = feedInfo.fromFacility;
-                var facode = feedInfo.facility;
-                var faclist = HL7FacilityModel.GetInstance().GetFacilities();
-                var fac = HL7FacilityModel.GetInstance().GetFacilityByCode(facode);
+                var facilityCode = feedInfo.facility;
+                var facilities = HL7FacilityModel.GetInstance().GetFacilities();
+                var facility = HL7FacilityModel.GetInstance().GetFacilityByCode(facilityCode);
                 var messageType = feedInfo.type;
 
                 switch (messageType)
@@ -66,12 +66,12 @@ namespace ValraNix.API.Models
 
                     case "A02":
                     case "A06":
-                        if (savedPatient != null && fromFacilityCode == savedPatient.FacilityCode && !faclist.Contains(fac))
+                        if (savedPatient != null && fromFacilityCode == savedPatient.FacilityCode && !facilities.Contains(facility))
                         {
                             return Remove(savedPatient.ExternalId);
                         }
 
-                        if (savedPatient != null && fromFacilityCode == savedPatient.FacilityCode && faclist.Contains(fac))
+                        if (savedPatient != null && fromFacilityCode == savedPatient.FacilityCode && facilities.Contains(facility))
                         {
                             return Update(patient);
                         }
@@ -100,12 +100,12 @@ namespace ValraNix.API.Models
                         return false;
 
                     case "A12":
-                        if (savedPatient != null && fromFacilityCode == savedPatient.FacilityCode && !faclist.Contains(fac))
+                        if (savedPatient != null && fromFacilityCode == savedPatient.FacilityCode && !facilities.Contains(facility))
                         {
                             return Remove(savedPatient.ExternalId);
                         }
 
-                        if (savedPatient != null && fromFacilityCode == savedPatient.FacilityCode && faclist.Contains(fac))
+                        if (savedPatient != null && fromFacilityCode == savedPatient.FacilityCode && facilities.Contains(facility))
                         {
                             return Update(patient);
                         }
@@ -161,10 +161,10 @@ namespace ValraNix.API.Models
         {
             try
             {
-                var Log = new HL7FeedLog { timestamp = DateTime.Now.Ticks, pid = feed.id, facility = feed.facility, type = feed.type, feedJson = JsonConvert.SerializeObject(feed) };
+                var feedLog = new HL7FeedLog { timestamp = DateTime.Now.Ticks, pid = feed.id, facility = feed.facility, type = feed.type, feedJson = JsonConvert.SerializeObject(feed) };
                 try
                 {
-                    var newLog = HL7FeedLogModel.GetInstance().Add(Log);
+                    var newLog = HL7FeedLogModel.GetInstance().Add(feedLog);
                     return newLog != null;
                 }
                 catch (MongoWriteConcernException ex)
@@ -212,17 +212,17 @@ namespace ValraNix.API.Models
 
         }
 
-        public bool Update(HL7Patient p)
+        public bool Update(HL7Patient patient)
         {
             ReplaceOneResult actionResult;
             try
             {
-                var savedPatient = GetPatientByExternalId(p.ExternalId);
+                var savedPatient = GetPatientByExternalId(patient.ExternalId);
                 if (savedPatient != null)
-                    p.Id = savedPatient.Id;
+                    patient.Id = savedPatient.Id;
 
                 actionResult = _context.HL7Patient
-                    .ReplaceOne(n => n.Id.Equals(savedPatient.Id), p, new UpdateOptions { IsUpsert = true });
+                    .ReplaceOne(n => n.Id.Equals(savedPatient.Id), patient, new UpdateOptions { IsUpsert = true });
             }
             catch (Exception)
             {
