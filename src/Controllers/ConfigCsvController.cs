@@ -24,9 +24,7 @@ namespace ValraNix.API.Controllers
         public async Task<IActionResult> UploadCsv(string id)
 #pragma warning restore 1998
         {
-            IActionResult iar;
-
-            var t = GetTokenFromHeader();
+            GetTokenFromHeader();
 
             var request = HttpContext.Request;
             var date = DateTime.Now.ToString("yyyyMMddHHmmss");
@@ -39,10 +37,10 @@ namespace ValraNix.API.Controllers
                 log.Debug("[ConfigCsvController][uploadCSV] upload CSV files ");
                 foreach (IFormFile file in request.Form.Files)
                 {
-                    var jobname = Path.GetFileNameWithoutExtension(file.FileName);
-                    var path = uploadDirctionaryPath + jobname + "_" + date + ".csv";
+                    var uploadName = Path.GetFileNameWithoutExtension(file.FileName);
+                    var path = uploadDirctionaryPath + uploadName + "_" + date + ".csv";
                     var configCsv = new ConfigCSVService();
-                    fileName = jobname + "_" + date;
+                    fileName = uploadName + "_" + date;
                     try
                     {
                         using (var fileStream = new FileStream(path, FileMode.Create))
@@ -57,7 +55,7 @@ namespace ValraNix.API.Controllers
 
                     var response = configCsv.ValidateCSV(file);
 
-                    if (response.code != (int) StatusCodes.Status200OK)
+                    if (response.code != StatusCodes.Status200OK)
                     {
                         log.Debug("[ConfigCsvController][UploadCsv] Validate csv file error code: " +
                                   response.code);
@@ -75,9 +73,7 @@ namespace ValraNix.API.Controllers
                 }
             }
 
-            iar = Ok(fileName);
-
-            return iar;
+            return Ok(fileName);
         }
 
         [Route("api/getDirectoryCSV/{id}/{isCsvTemplate}"), HttpGet, Produces("application/csv")]
