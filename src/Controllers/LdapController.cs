@@ -168,19 +168,19 @@ namespace ValraNix.API.Controllers
             logger.Debug("Validate LDAP connection");
             try
             {
-                string m_password = ldapSetting.ldappassword;
+                string password = ldapSetting.ldappassword;
                 //get the password from setting if user not change the password, nor the server and port it is sent to
                 if (ldapSetting.Id != null)
                 {
-                    LdapConfig savedconfig = LdapConfigModel.GetInstance().GetLdapConfig(ldapSetting.Id);
-                    if (savedconfig.ldappassword == ldapSetting.ldappassword
-                        && savedconfig.ldapserver == ldapSetting.ldapserver && savedconfig.ldapport == ldapSetting.ldapport)
-                        m_password = EncryptProxy.Decrypt(ldapSetting.ldappassword);
+                    LdapConfig savedConfig = LdapConfigModel.GetInstance().GetLdapConfig(ldapSetting.Id);
+                    if (savedConfig.ldappassword == ldapSetting.ldappassword
+                        && savedConfig.ldapserver == ldapSetting.ldapserver && savedConfig.ldapport == ldapSetting.ldapport)
+                        password = EncryptProxy.Decrypt(ldapSetting.ldappassword);
 
                 }
 
                 if (LDAPService.IsValidConnection(ldapSetting.ldapprotocol, ldapSetting.ldapserver, ldapSetting.ldapport,
-                    ldapSetting.ldapbasedn, ldapSetting.ldapuser, m_password, ldapSetting.ldapfilter))
+                    ldapSetting.ldapbasedn, ldapSetting.ldapuser, password, ldapSetting.ldapfilter))
                 {
                     return Ok(true);
                 }

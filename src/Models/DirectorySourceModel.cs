@@ -22,7 +22,7 @@ namespace ValraNix.API.Models
     {
         static readonly log4net.ILog log = log4net.LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
         private IMongoContext database;
-        private static DirectorySourceModel context;
+        private static DirectorySourceModel instance;
         static FilterDefinitionBuilder<DirectorySource> builder = Builders<DirectorySource>.Filter;
 
         private DirectorySourceModel()
@@ -32,11 +32,11 @@ namespace ValraNix.API.Models
 
         public static DirectorySourceModel GetInstance()
         {
-            if (context == null)
+            if (instance == null)
             {
-                context = new DirectorySourceModel();
+                instance = new DirectorySourceModel();
             }
-            return context;
+            return instance;
         }
 
         public List<DirectorySource> GetDirectorySources()

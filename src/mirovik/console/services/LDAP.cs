@@ -104,16 +104,16 @@ namespace mirovik.console.services {
         
         public Task<bool> IsUserValid(string userName, string Password) {
             return Task.Run(() => {
-                LdapConnection lc = LDAPService.GetLDAPConnection("ldap", this.ldapServer, this.ldapPort, this.ldapUserName, this.ldapPassword);
-                if (lc == null) {
+                LdapConnection serviceConnection = LDAPService.GetLDAPConnection("ldap", this.ldapServer, this.ldapPort, this.ldapUserName, this.ldapPassword);
+                if (serviceConnection == null) {
                     return false;
                 }
                 try {
                     string name = SecurityService.EscapeLdapFilterValue(userName);
                     string query = string.IsNullOrEmpty(this.ldapFilter) ? string.Format("(cn={0})", name) : string.Format(this.ldapFilter + "(cn={0}))", name);
-                    LdapSearchResults lsc = lc.Search(this.ldapBaseDN, LdapConnection.ScopeSub, query, null, true);
-                    while (lsc.HasMore()) {
-                        LdapConnection userConn = LDAPService.GetLDAPConnection("ldap", this.ldapServer, this.ldapPort, lsc.Next().Dn, Password);
+                    LdapSearchResults results = serviceConnection.Search(this.ldapBaseDN, LdapConnection.ScopeSub, query, null, true);
+                    while (results.HasMore()) {
+                        LdapConnection userConn = LDAPService.GetLDAPConnection("ldap", this.ldapServer, this.ldapPort, results.Next().Dn, Password);
                         if (userConn != null) {
                             userConn.Disconnect();
                             return true;
@@ -121,7 +121,7 @@ namespace mirovik.console.services {
                     }
                     return false;
                 } finally {
-                    lc.Disconnect();
+                    serviceConnection.Disconnect();
                 }
             });
         }
