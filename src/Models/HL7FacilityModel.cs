@@ -46,15 +46,15 @@ namespace ValraNix.API.Models
 		/// <returns></returns>
 		public Page<HL7Facility> GetFacilities(Int32 offset, Int32 max, string tenantId)
 		{
-			List<HL7Facility> _list = null;
-			Page<HL7Facility> _page = new Page<HL7Facility>();
+			List<HL7Facility> facilities = null;
+			Page<HL7Facility> page = new Page<HL7Facility>();
 			Int64 total = _ctx.HL7Facility.Find(_filter.Eq("TenantId", tenantId)).Count();
-			_list = _ctx.HL7Facility.Find(_filter.Eq("TenantId", tenantId)).Limit(max).Skip(offset).ToList();
-			_page.TotalItems = (Int32)total;
-			_page.CurrentOffset = offset;
-			_page.CurrentMax = max;
-			_page.Items = _list;
-			return _page;
+			facilities = _ctx.HL7Facility.Find(_filter.Eq("TenantId", tenantId)).Limit(max).Skip(offset).ToList();
+			page.TotalItems = (Int32)total;
+			page.CurrentOffset = offset;
+			page.CurrentMax = max;
+			page.Items = facilities;
+			return page;
 		}
 
 		/// <summary>
@@ -66,8 +66,8 @@ namespace ValraNix.API.Models
 		{
 			try
 			{
-				HL7Facility _item = _ctx.HL7Facility.Find(_filter.Eq("Id",id)).First();
-				return _item;
+				HL7Facility facility = _ctx.HL7Facility.Find(_filter.Eq("Id",id)).First();
+				return facility;
 			}
 			catch
 			{
@@ -85,8 +85,8 @@ namespace ValraNix.API.Models
 		{
 			try
 			{
-				HL7Facility _item = _ctx.HL7Facility.Find(_filter.Eq("HostCode", code)).First();
-				return _item;
+				HL7Facility facility = _ctx.HL7Facility.Find(_filter.Eq("HostCode", code)).First();
+				return facility;
 			}
 			catch
 			{
@@ -104,8 +104,8 @@ namespace ValraNix.API.Models
 		{
 			try
 			{
-				HL7Facility _item = _ctx.HL7Facility.Find(_filter.Eq("Name", name)).First();
-				return _item;
+				HL7Facility facility = _ctx.HL7Facility.Find(_filter.Eq("Name", name)).First();
+				return facility;
 			}
 			catch
 			{
@@ -121,16 +121,16 @@ namespace ValraNix.API.Models
 		/// <returns></returns>
 		public Int32 GetAmountOfFacilitiesByName(String name)
 		{
-			List<HL7Facility> _items = null;
+			List<HL7Facility> facilities = null;
 			try
 			{
-				_items = _ctx.HL7Facility.Find(_filter.Eq("Name", name)).ToList();				
+				facilities = _ctx.HL7Facility.Find(_filter.Eq("Name", name)).ToList();				
 			}
 			catch
 			{
 				return -1;
 			}
-			return _items.Count;
+			return facilities.Count;
 		}
 
 		/// <summary>
@@ -220,8 +220,8 @@ namespace ValraNix.API.Models
 		public Page<HL7Facility> Search(string query, Int32 offset, Int32 max)
 		{
 			Int64 count = 0;
-			List<HL7Facility> _list = null;
-			Page<HL7Facility> _pages = new Page<HL7Facility>();
+			List<HL7Facility> facilities = null;
+			Page<HL7Facility> page = new Page<HL7Facility>();
 			var regex = SearchService.TuneUpSearchString(ref query);
 
 			count =  _ctx.HL7Facility.Find(
@@ -232,16 +232,16 @@ namespace ValraNix.API.Models
 						)
 					)
 				).Count();
-			_list = _ctx.HL7Facility.Find(
+			facilities = _ctx.HL7Facility.Find(
 				_filter.And(_filter.Or(
 					_filter.Regex("Name", regex),
 					_filter.Regex("HostCode", regex))
 					)
 				).Limit(max).Skip(offset).ToList();
 
-			_pages.TotalItems = (Int32)count;
-			_pages.Items = _list;
-			return _pages;
+			page.TotalItems = (Int32)count;
+			page.Items = facilities;
+			return page;
 		}
 
 		/// <summary>
@@ -252,7 +252,7 @@ namespace ValraNix.API.Models
 		public List<HL7Facility> SearchNoPage(string query)
 		{
 			Int64 count = 0;
-			List<HL7Facility> _list = null;
+			List<HL7Facility> facilities = null;
 			var regex = SearchService.TuneUpSearchString(ref query);
 
 			count = _ctx.HL7Facility.Find(
@@ -263,13 +263,13 @@ namespace ValraNix.API.Models
 						)
 					)
 				).Count();
-			_list = _ctx.HL7Facility.Find(
+			facilities = _ctx.HL7Facility.Find(
 				_filter.And(_filter.Or(
 					_filter.Regex("Name", regex),
 					_filter.Regex("HostCode", regex))
 					)
 				).ToList();
-			return _list;
+			return facilities;
 		}
 	}
 }

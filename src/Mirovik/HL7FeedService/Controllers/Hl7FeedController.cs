@@ -78,7 +78,7 @@ namespace Mirovik.HL7FeedService.Controllers
                 else
                 {
                     // Let us process the HL7 Feed for meaning data
-                    List<Segment> lstSegment = hl7Message.Segments();
+                    List<Segment> segments = hl7Message.Segments();
 
                     switch (hl7Message.MessageControlID)
                     {
@@ -86,8 +86,8 @@ namespace Mirovik.HL7FeedService.Controllers
                             if (hl7Message.MessageStructure == "ADT_A08" || hl7Message.MessageStructure == "ADT_A11")
                             {
                                 string facilityCode = hl7Message.GetValue("EVN/6");
-                                string DispositionCode = hl7Message.GetValue("PV2/36");
-                                string MessageTime = hl7Message.MessageDate;
+                                string dispositionCode = hl7Message.GetValue("PV2/36");
+                                string messageTime = hl7Message.MessageDate;
 
                                 // We then need to find out if this facility communicating is actually managed
                                 HL7Facility facility = HL7FacilityModel.GetInstance().GetFacilityByCode(facilityCode);
