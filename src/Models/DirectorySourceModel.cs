@@ -189,18 +189,18 @@ namespace ValraNix.API.Models
 
         public List<DirectorySource> GetDirectorySourceByConfig(string id)
         {
-            Configuration data = ConfigurationModel.GetInstance().GetConfiguration(id);//contiene ids de directory soures
+            Configuration configuration = ConfigurationModel.GetInstance().GetConfiguration(id);//contiene ids de directory soures
 
             List<DirectorySource> result = null;
 
-            if (data != null)
+            if (configuration != null)
             {
-                List<ConfigurationDS> dataDS = data.listConfigurationDS;
-                if (dataDS != null)
+                List<ConfigurationDS> configurationSources = configuration.listConfigurationDS;
+                if (configurationSources != null)
                 {
-                    for (int i = 0; i < data.listConfigurationDS.Count; i++)
+                    for (int i = 0; i < configuration.listConfigurationDS.Count; i++)
                     {
-                        DirectorySource dsource = this.GetDirectorySource(data.listConfigurationDS[i].DirectorySourceId);
+                        DirectorySource dsource = this.GetDirectorySource(configuration.listConfigurationDS[i].DirectorySourceId);
                         if (result == null)
                         {
                             result = new List<DirectorySource>();
