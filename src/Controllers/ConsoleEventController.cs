@@ -80,8 +80,6 @@ namespace ValraNix.API.Controllers
                 return BadRequest(HttpStatusCode.BadRequest);
             }
 
-            var request = HttpContext.Request;
-
             return Ok(consoleEvent);
         }
 

@@ -52,7 +52,7 @@ namespace ValraNix.API.Controllers
             }
             catch (Exception e)
             {
-                log.Error("Erreur dans GET ConsoleEv7nt '" + id + "': " + e.ToString());
+                log.Error("Erreur dans GET ConsoleEvent '" + id + "': " + e.ToString());
                 return BadRequest(HttpStatusCode.BadRequest);
             }
 

@@ -90,12 +90,12 @@ namespace ValraNix.API.Models
 
         public List<ConsoleEvent> GetConsoleEvents()
         {
-            return (List<ConsoleEvent>)_context.ConsoleEvent.Find(x => true).ToList();
+            return _context.ConsoleEvent.Find(x => true).ToList();
         }
 
         public List<ConsoleEvent> GetConsoleEventsByStartAndEndDate(DateTime start, DateTime end)
         {
-            return (List<ConsoleEvent>)_context.ConsoleEvent.Find(
+            return _context.ConsoleEvent.Find(
                 filter.And(
                     filter.Gte(x => x.StartTime, start),
                     filter.Lte(x => x.StartTime, end))).ToList();
@@ -104,8 +104,7 @@ namespace ValraNix.API.Models
 
         public List<ConsoleEvent> GetCallsBetweenByStatusAndCaller(String caller, CallStatus status, DateTime start, DateTime end)
         {
-            var con = _context.ConsoleEvent;
-            List<ConsoleEvent> llamadas =(List<ConsoleEvent>) con.Find(
+            List<ConsoleEvent> llamadas = _context.ConsoleEvent.Find(
                 filter.And(
                 filter.Eq(x => x.CallerIdNumber, caller),
                 filter.Eq(x => x.Status, status),
@@ -120,7 +119,7 @@ namespace ValraNix.API.Models
         {
             ReportServiceBase filters = new ReportServiceBase(tenantId, operatorFilter, groupFilter, start, end);
 
-            var login =(List<ConsoleEvent>) _context.ConsoleEvent.Find(
+            var login = _context.ConsoleEvent.Find(
                 filter.And(
                     filter.Eq(x => x.EventName, EventName.LOGIN.ToString()),
                     filters.baseFilter))
@@ -130,7 +129,7 @@ namespace ValraNix.API.Models
         }
         public ConsoleEvent GetLogoutUsers(string operatorId,DateTime start,string ip)
         {
-            var logout = (List<ConsoleEvent>)_context.ConsoleEvent.Find(
+            var logout = _context.ConsoleEvent.Find(
                 filter.And(
                     filter.Eq(x => x.EventName, EventName.LOGOUT.ToString()),
                     filter.Gt(x => x.StartTime, start),
@@ -147,13 +146,13 @@ namespace ValraNix.API.Models
         }
         public void LogoutHangUsers()
         {
-            var login = (List<ConsoleEvent>)_context.ConsoleEvent.Find(
+            var login = _context.ConsoleEvent.Find(
                 filter.And(
                     filter.Eq(x => x.EventName, EventName.LOGIN.ToString()),
                     filter.Gt(x => x.StartTime, DateTime.Today)))
                     .SortBy(x => x.StartTime).ToList();
 
-            var logout = (List<ConsoleEvent>)_context.ConsoleEvent.Find(
+            var logout = _context.ConsoleEvent.Find(
                 filter.And(
                     filter.Eq(x => x.EventName, EventName.LOGOUT.ToString()),
                     filter.Gt(x => x.StartTime, DateTime.Today)))
@@ -214,7 +213,7 @@ namespace ValraNix.API.Models
             }
             
 
-            var login = (List<ConsoleEvent>)_context.ConsoleEvent.Find(
+            var login = _context.ConsoleEvent.Find(
                 filter.And(
                     filter.Or(filter.Eq("EventName", EventName.LOGIN.ToString()), filter.Eq("EventName", EventName.LOGOUT.ToString())),
                     filter.Gte("StartTime", DateTime.Today),
