@@ -38,7 +38,7 @@ namespace ValraNix.API.Models
         {
             try
             {
-                return _context.ConsoleEventWeb.Find(_filter.Eq(p => p.Id, id)).First();;
+                return _context.ConsoleEventWeb.Find(_filter.Eq(p => p.Id, id)).First();
             }
             catch (Exception)
             {
@@ -50,7 +50,7 @@ namespace ValraNix.API.Models
         {
             try
             {
-                return _context.ConsoleEventWeb.Find(_filter.And(_filter.Eq(p => p.CiscoCallId, callId), _filter.Eq(p => p.OperatorId, op),_filter.Eq(p => p.EventName, eventName))).ToList();;
+                return _context.ConsoleEventWeb.Find(_filter.And(_filter.Eq(p => p.CiscoCallId, callId), _filter.Eq(p => p.OperatorId, op),_filter.Eq(p => p.EventName, eventName))).ToList();
             }
             catch (Exception)
             {
@@ -62,7 +62,7 @@ namespace ValraNix.API.Models
         {
             try
             {
-                return _context.ConsoleEventWeb.Find(_filter.Eq(p => p.CiscoCallId, id)).First();;
+                return _context.ConsoleEventWeb.Find(_filter.Eq(p => p.CiscoCallId, id)).First();
             }
             catch (Exception)
             {
@@ -74,7 +74,7 @@ namespace ValraNix.API.Models
         {
             try
             {
-                return _context.ConsoleEventWeb.Find(_filter.And(_filter.Eq(p => p.CiscoCallId, id), _filter.Eq(p => p.OperatorId, operatorId), _filter.Eq(p => p.EventName, eventName))).First();;
+                return _context.ConsoleEventWeb.Find(_filter.And(_filter.Eq(p => p.CiscoCallId, id), _filter.Eq(p => p.OperatorId, operatorId), _filter.Eq(p => p.EventName, eventName))).First();
             }
             catch (Exception)
             {

@@ -29,7 +29,7 @@ namespace ValraNix.API.Models
         {
             try
             {
-                return operatorId == "all" ? _context.NumberOfCallsDone.Find(doc => true).SortByDescending(dd => dd.Day).First() : _context.NumberOfCallsDone.Find(Builders.Eq("OperatorId", operatorId)).SortByDescending(dd => dd.Day).First();
+                return operatorId == "all" ? _context.NumberOfCallsDone.Find(doc => true).SortByDescending(dd => dd.Day).First() : _context.NumberOfCallsDone.Find(filter.Eq("OperatorId", operatorId)).SortByDescending(dd => dd.Day).First();
             }
             catch (Exception ex)
             {
@@ -41,7 +41,7 @@ namespace ValraNix.API.Models
         {
             var match = new BsonDocument();
 
-            var projectation = new BsonDocument
+            var groupStage = new BsonDocument
             {
                 {"_id", new BsonDocument
                         {
@@ -63,18 +63,18 @@ namespace ValraNix.API.Models
             var result = new List<NumberOfCallsByTime>();
             try
             {
-                var items = _context.NumberOfCallsDone.Aggregate().Match(match).Group(projectation).ToList();
+                var items = _context.NumberOfCallsDone.Aggregate().Match(match).Group(groupStage).ToList();
                 foreach (var item in items)
                 {
                     result.Add(new NumberOfCallsByTime
                     {
                         Time = $"{item["_id"]["Day"]}.{item["_id"]["Month"]}.{item["_id"]["Year"]}",
-                        AmountOfCalls = ((BsonValue)item["CallsDone"]).AsInt32,
-                        AmountOfParked = ((BsonValue)item["Parked"]).AsInt32,
-                        AmountOfHold = ((BsonValue)item["Hold"]).AsInt32,
-                        AmountOfTransferred = ((BsonValue)item["Transferred"]).AsInt32,
-                        AmountOfConsultTransferred = ((BsonValue)item["ConsultTransferred"]).AsInt32,
-                        AvgHold = ((BsonValue)item["AvgHold"]).AsDouble
+                        AmountOfCalls = item["CallsDone"].AsInt32,
+                        AmountOfParked = item["Parked"].AsInt32,
+                        AmountOfHold = item["Hold"].AsInt32,
+                        AmountOfTransferred = item["Transferred"].AsInt32,
+                        AmountOfConsultTransferred = item["ConsultTransferred"].AsInt32,
+                        AvgHold = item["AvgHold"].AsDouble
                     });
                 }
             }
@@ -85,10 +85,10 @@ namespace ValraNix.API.Models
             return result;
         }
 
-        private static BsonDocument CreateMongoCondition(string opetatorId, string groupId, DateTime start, DateTime end)
+        private static BsonDocument CreateMongoCondition(string operatorId, string groupId, DateTime start, DateTime end)
         {
             var match = new BsonDocument();
-            if (opetatorId != "-1")
+            if (operatorId != "-1")
             {
                 match = new BsonDocument
                 {
@@ -105,7 +105,7 @@ namespace ValraNix.API.Models
                             },
                             new BsonDocument
                             {
-                                { "OperatorId", opetatorId}
+                                { "OperatorId", operatorId}
                             }
                         }
                     }
@@ -165,7 +165,7 @@ namespace ValraNix.API.Models
         {
             var match = new BsonDocument();
 
-            var projectation = new BsonDocument
+            var groupStage = new BsonDocument
             {
                 {"_id", new BsonDocument
                         {
@@ -189,18 +189,18 @@ namespace ValraNix.API.Models
             var result = new List<NumberOfCallsByTime>();
             try
             {
-                var items = _context.NumberOfCallsDone.Aggregate().Match(match).Group(projectation).ToList();
+                var items = _context.NumberOfCallsDone.Aggregate().Match(match).Group(groupStage).ToList();
                 foreach (var item in items)
                 {
                     result.Add(new NumberOfCallsByTime
                     {
                         Time = $"{item["_id"]["Day"]}.{item["_id"]["Month"]}.{item["_id"]["Year"]}-{item["_id"]["Hour"]}:00",
-                        AmountOfCalls = ((BsonValue)item["CallsDone"]).AsInt32,
-                        AmountOfParked = ((BsonValue)item["Parked"]).AsInt32,
-                        AmountOfHold = ((BsonValue)item["Hold"]).AsInt32,
-                        AmountOfTransferred = ((BsonValue)item["Transferred"]).AsInt32,
-                        AmountOfConsultTransferred = ((BsonValue)item["ConsultTransferred"]).AsInt32,
-                        AvgHold = ((BsonValue)item["AvgHold"]).AsDouble
+                        AmountOfCalls = item["CallsDone"].AsInt32,
+                        AmountOfParked = item["Parked"].AsInt32,
+                        AmountOfHold = item["Hold"].AsInt32,
+                        AmountOfTransferred = item["Transferred"].AsInt32,
+                        AmountOfConsultTransferred = item["ConsultTransferred"].AsInt32,
+                        AvgHold = item["AvgHold"].AsDouble
                     });
                 }
             }
@@ -215,7 +215,7 @@ namespace ValraNix.API.Models
         {
             var match = new BsonDocument();
 
-            var projectation = new BsonDocument
+            var groupStage = new BsonDocument
             {
                 {"_id", new BsonDocument
                         {
@@ -238,18 +238,18 @@ namespace ValraNix.API.Models
             var result = new List<NumberOfCallsByTime>();
             try
             {
-                var items = _context.NumberOfCallsDone.Aggregate().Match(match).Group(projectation).ToList();
+                var items = _context.NumberOfCallsDone.Aggregate().Match(match).Group(groupStage).ToList();
                 foreach (var item in items)
                 {
                     result.Add(new NumberOfCallsByTime
                     {
                         Time = $"{item["_id"]["Week"]} - {item["_id"]["Month"]} - {item["_id"]["Year"]}",
-                        AmountOfCalls = ((BsonValue)item["CallsDone"]).AsInt32,
-                        AmountOfParked = ((BsonValue)item["Parked"]).AsInt32,
-                        AmountOfHold = ((BsonValue)item["Hold"]).AsInt32,
-                        AmountOfTransferred = ((BsonValue)item["Transferred"]).AsInt32,
-                        AmountOfConsultTransferred = ((BsonValue)item["ConsultTransferred"]).AsInt32,
-                        AvgHold = ((BsonValue)item["AvgHold"]).AsDouble
+                        AmountOfCalls = item["CallsDone"].AsInt32,
+                        AmountOfParked = item["Parked"].AsInt32,
+                        AmountOfHold = item["Hold"].AsInt32,
+                        AmountOfTransferred = item["Transferred"].AsInt32,
+                        AmountOfConsultTransferred = item["ConsultTransferred"].AsInt32,
+                        AvgHold = item["AvgHold"].AsDouble
                     });
                 }
             }
@@ -266,7 +266,7 @@ namespace ValraNix.API.Models
         {
             var match = new BsonDocument();
 
-            var projectation = new BsonDocument
+            var groupStage = new BsonDocument
             {
                 {"_id", new BsonDocument
                         {
@@ -288,18 +288,18 @@ namespace ValraNix.API.Models
             var result = new List<NumberOfCallsByTime>();
             try
             {
-                var items = _context.NumberOfCallsDone.Aggregate().Match(match).Group(projectation).ToList();
+                var items = _context.NumberOfCallsDone.Aggregate().Match(match).Group(groupStage).ToList();
                 foreach (var item in items)
                 {
                     result.Add(new NumberOfCallsByTime
                     {
                         Time = $"{item["_id"]["Month"]}" + "." + $"{item["_id"]["Year"]}",
-                        AmountOfCalls = ((BsonValue)item["CallsDone"]).AsInt32,
-                        AmountOfParked = ((BsonValue)item["Parked"]).AsInt32,
-                        AmountOfHold = ((BsonValue)item["Hold"]).AsInt32,
-                        AmountOfTransferred = ((BsonValue)item["Transferred"]).AsInt32,
-                        AmountOfConsultTransferred = ((BsonValue)item["ConsultTransferred"]).AsInt32,
-                        AvgHold = ((BsonValue)item["AvgHold"]).AsDouble
+                        AmountOfCalls = item["CallsDone"].AsInt32,
+                        AmountOfParked = item["Parked"].AsInt32,
+                        AmountOfHold = item["Hold"].AsInt32,
+                        AmountOfTransferred = item["Transferred"].AsInt32,
+                        AmountOfConsultTransferred = item["ConsultTransferred"].AsInt32,
+                        AvgHold = item["AvgHold"].AsDouble
                     });
                 }
             }
@@ -313,18 +313,13 @@ namespace ValraNix.API.Models
 
         public bool RemoveFirstDayLastThreeMonths()
         {
-            var result = _context.NumberOfCallsDone.DeleteMany(Builders.Lte(dd => dd.Day, DateTime.Today.AddMonths(-1)));
+            var result = _context.NumberOfCallsDone.DeleteMany(filter.Lte(dd => dd.Day, DateTime.Today.AddMonths(-1)));
             return result.DeletedCount >= 1;
         }
 
         public NumberOfCallsDone Add(NumberOfCallsDone item)
         {
-            while (true)
-            {
-                var id = ObjectId.GenerateNewId().ToString();
-                item.Id = id;
-                break;
-            }
+            item.Id = ObjectId.GenerateNewId().ToString();
             _context.NumberOfCallsDone.InsertOne(item);
             return item;
         }
@@ -333,6 +328,6 @@ namespace ValraNix.API.Models
         LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
         private readonly IMongoContext _context;
         private static NumberOfCallsDoneModel _instance = null;
-        private static FilterDefinitionBuilder<NumberOfCallsDone> Builders = new FilterDefinitionBuilder<NumberOfCallsDone>();
+        private static FilterDefinitionBuilder<NumberOfCallsDone> filter = new FilterDefinitionBuilder<NumberOfCallsDone>();
     }
 }
