@@ -138,14 +138,14 @@ namespace ValraNix.API.Services
 
             if (finalReport.TrafficAnalysis.Any(d => d.Date.Equals(trafficAnalysis.Date)))
             {
-                var tf = finalReport.TrafficAnalysis.Find(c => c.Date.Equals(trafficAnalysis.Date));
-                tf.IncomingCalls = trafficAnalysis.IncomingCalls;
-                tf.IncomingPeakHour = trafficAnalysis.IncomingPeakHour;
-                tf.IncomingCallDurationAvg = trafficAnalysis.IncomingCallDurationAvg;
-                tf.IncomingCallsAvg = trafficAnalysis.IncomingCallsAvg;
-                tf.IncomingCallDurationMax = trafficAnalysis.IncomingCallDurationMax;
-                tf.IncomingCallDurationMin = trafficAnalysis.IncomingCallDurationMin;
-                tf.IncomingCallsInPeak = trafficAnalysis.IncomingCallsInPeak;
+                var existing = finalReport.TrafficAnalysis.Find(c => c.Date.Equals(trafficAnalysis.Date));
+                existing.IncomingCalls = trafficAnalysis.IncomingCalls;
+                existing.IncomingPeakHour = trafficAnalysis.IncomingPeakHour;
+                existing.IncomingCallDurationAvg = trafficAnalysis.IncomingCallDurationAvg;
+                existing.IncomingCallsAvg = trafficAnalysis.IncomingCallsAvg;
+                existing.IncomingCallDurationMax = trafficAnalysis.IncomingCallDurationMax;
+                existing.IncomingCallDurationMin = trafficAnalysis.IncomingCallDurationMin;
+                existing.IncomingCallsInPeak = trafficAnalysis.IncomingCallsInPeak;
             }
             else
             {
@@ -220,7 +220,7 @@ namespace ValraNix.API.Services
             }
             else if (granularity.Equals(ReportHelper.Granularity.Week))
             {
-                start = GetDateFromSnapshot(int.Parse(year), int.Parse(week));
+                start = GetFirstDayOfWeek(int.Parse(year), int.Parse(week));
                 end = start.AddDays(7);
             }
             else if (granularity.Equals(ReportHelper.Granularity.Month))
@@ -309,7 +309,7 @@ namespace ValraNix.API.Services
             }
         }
 
-        private static DateTime GetDateFromSnapshot(int year, int weekOfYear)
+        private static DateTime GetFirstDayOfWeek(int year, int weekOfYear)
         {
             DateTime jan1 = new DateTime(year, 1, 1);
             int daysOffset = DayOfWeek.Thursday - jan1.DayOfWeek;
@@ -353,9 +353,9 @@ namespace ValraNix.API.Services
 
             if (!granularity.Equals(ReportHelper.Granularity.Week))
                 return date;
-            CultureInfo ciCurr = CultureInfo.CurrentCulture;
-            int weekNum = ciCurr.Calendar.GetWeekOfYear(call.StartTime, ciCurr.DateTimeFormat.CalendarWeekRule,
-                ciCurr.DateTimeFormat.FirstDayOfWeek);
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            int weekNum = culture.Calendar.GetWeekOfYear(call.StartTime, culture.DateTimeFormat.CalendarWeekRule,
+                culture.DateTimeFormat.FirstDayOfWeek);
             date = call.StartTime.Year + "-" + call.StartTime.Month + "-" + "week" + weekNum;
             return date;
         }
@@ -382,9 +382,9 @@ namespace ValraNix.API.Services
 
             if (!granularity.Equals(ReportHelper.Granularity.Week))
                 return date;
-            CultureInfo ciCurr = CultureInfo.CurrentCulture;
-            int weekNum = ciCurr.Calendar.GetWeekOfYear(call.Start, ciCurr.DateTimeFormat.CalendarWeekRule,
-                ciCurr.DateTimeFormat.FirstDayOfWeek);
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            int weekNum = culture.Calendar.GetWeekOfYear(call.Start, culture.DateTimeFormat.CalendarWeekRule,
+                culture.DateTimeFormat.FirstDayOfWeek);
             date = call.Start.Year + "/" + call.Start.Month + "/" + "week" + weekNum;
             return date;
         }
@@ -650,11 +650,11 @@ namespace ValraNix.API.Services
                 eventTypeFilter = builder.Eq(x => x.EventType, startEvents[0].ToString());
             }
 
-            FilterDefinition<ConsoleEvent> colletionFirstHoldEvents;
+            FilterDefinition<ConsoleEvent> robinConnection;
 
             var reportServiceBase = new ReportServiceBase(tenantId, operatorFilter, groupFilter, start, end);
 
-            colletionFirstHoldEvents = startEvents[0].ToString().Equals(CallType.EvtCallActive.ToString())
+            robinConnection = startEvents[0].ToString().Equals(CallType.EvtCallActive.ToString())
                 ? builder.Ne<string>("StartRobinConnectionId", null)
                 : builder.Type(x => x.StartRobinConnectionId, BsonType.String);
 
@@ -662,7 +662,7 @@ namespace ValraNix.API.Services
                     builder.And(
                         reportServiceBase.baseFilter,
                         eventTypeFilter,
-                        colletionFirstHoldEvents))
+                        robinConnection))
                 .SortBy(e => e.StartTime).ToList();
             var resultEnd = db.ConsoleEvent.Find(
                     builder.And(
@@ -671,43 +671,43 @@ namespace ValraNix.API.Services
                 .SortBy(e => e.StartTime).ToList();
             List<double> times = new List<double>();
             double avg = 0;
-            foreach (var result_ in result)
+            foreach (var startedEvent in result)
             {
-                var resultEnd_ = resultEnd.FindAll(c =>
-                    c.CallId == result_.CallId && c.MonitoredNumber == result_.MonitoredNumber &&
-                    c.StartTime > result_.StartTime);
-                if (resultEnd_.Count == 0)
+                var endedEvents = resultEnd.FindAll(c =>
+                    c.CallId == startedEvent.CallId && c.MonitoredNumber == startedEvent.MonitoredNumber &&
+                    c.StartTime > startedEvent.StartTime);
+                if (endedEvents.Count == 0)
                 {
                     var resultRemoved = db.ConsoleEvent
                         .Find(builder.And(
-                            builder.Gte(x => x.StartTime, result_.StartTime),
+                            builder.Gte(x => x.StartTime, startedEvent.StartTime),
                             builder.Lt(x => x.StartTime, end),
-                            builder.Eq(x => x.CallId, result_.CallId),
-                            builder.Eq(x => x.OperatorId, result_.OperatorId),
+                            builder.Eq(x => x.CallId, startedEvent.CallId),
+                            builder.Eq(x => x.OperatorId, startedEvent.OperatorId),
                             builder.Or(builder.Eq(x => x.EventType, CallType.EvtConnRemoved.ToString()),
                                 builder.Eq(x => x.EventType, CallType.EvtConnDisconnected.ToString()),
                                 builder.Eq(x => x.EventType, CallType.EvtCallInvalid.ToString())
                             ))).SortBy(e => e.StartTime).ToList();
                     if (resultRemoved.Count == 0)
                     {
-                        resultEnd_ = db.ConsoleEvent
+                        endedEvents = db.ConsoleEvent
                             .Find(builder.And(
-                                builder.Gte(x => x.StartTime, result_.StartTime),
+                                builder.Gte(x => x.StartTime, startedEvent.StartTime),
                                 builder.Lt(x => x.StartTime, end),
-                                builder.Eq(x => x.CallId, result_.CallId),
-                                builder.Eq(x => x.OperatorId, result_.OperatorId),
+                                builder.Eq(x => x.CallId, startedEvent.CallId),
+                                builder.Eq(x => x.OperatorId, startedEvent.OperatorId),
                                 builder.Or(builder.Eq(x => x.EventType, CallType.EvtCallEnded.ToString()),
                                     builder.Eq(x => x.EventType, CallType.EvtCallInvalid.ToString())
                                 ))).SortBy(e => e.StartTime).ToList();
                     }
                 }
 
-                foreach (var resultEnd__ in resultEnd_)
+                foreach (var endedEvent in endedEvents)
                 {
-                    if (resultEnd__.StartTime > result_.StartTime)
+                    if (endedEvent.StartTime > startedEvent.StartTime)
                     {
-                        DateTime startTime = resultEnd__.StartTime;
-                        TimeSpan timeSpan = startTime - result_.StartTime;
+                        DateTime startTime = endedEvent.StartTime;
+                        TimeSpan timeSpan = startTime - startedEvent.StartTime;
                         double holdingsecs = timeSpan.TotalSeconds;
                         times.Add(holdingsecs);
                         avg += holdingsecs;
@@ -739,38 +739,38 @@ namespace ValraNix.API.Services
                 .SortBy(e => e.Start).ToList();
             List<double> times = new List<double>();
             double avg = 0;
-            foreach (var result_ in result)
+            foreach (var startedEvent in result)
             {
-                var resultEnd_ = resultEnd.FindAll(c => c.CiscoCallId == result_.CiscoCallId &&
-                                                        c.OperatorId == result_.OperatorId &&
-                                                        c.Start > result_.Start);
-                if (resultEnd_.Count == 0)
+                var endedEvents = resultEnd.FindAll(c => c.CiscoCallId == startedEvent.CiscoCallId &&
+                                                        c.OperatorId == startedEvent.OperatorId &&
+                                                        c.Start > startedEvent.Start);
+                if (endedEvents.Count == 0)
                 {
                     var resultHeld = db.ConsoleEventWeb
                         .Find(builder.And(
-                            builder.Gte(x => x.Start, result_.Start),
+                            builder.Gte(x => x.Start, startedEvent.Start),
                             builder.Lt(x => x.Start, end),
-                            builder.Eq(x => x.CiscoCallId, result_.CiscoCallId),
+                            builder.Eq(x => x.CiscoCallId, startedEvent.CiscoCallId),
                             builder.Eq(x => x.EventType, CallType.CALL_HELD.ToString()),
-                            builder.Eq(x => x.OperatorId, result_.OperatorId))).SortBy(e => e.Start).ToList();
+                            builder.Eq(x => x.OperatorId, startedEvent.OperatorId))).SortBy(e => e.Start).ToList();
                     if (resultHeld.Count == 0)
                     {
-                        resultEnd_ = db.ConsoleEventWeb
+                        endedEvents = db.ConsoleEventWeb
                             .Find(builder.And(
-                                builder.Gte(x => x.Start, result_.Start),
+                                builder.Gte(x => x.Start, startedEvent.Start),
                                 builder.Lt(x => x.Start, end),
                                 builder.Eq(x => x.EventType, CallType.CALL_ENDED.ToString()),
-                                builder.Eq(x => x.CiscoCallId, result_.CiscoCallId),
-                                builder.Eq(x => x.OperatorId, result_.OperatorId))).SortBy(e => e.Start).ToList();
+                                builder.Eq(x => x.CiscoCallId, startedEvent.CiscoCallId),
+                                builder.Eq(x => x.OperatorId, startedEvent.OperatorId))).SortBy(e => e.Start).ToList();
                     }
                 }
 
-                foreach (var resultEnd__ in resultEnd_)
+                foreach (var endedEvent in endedEvents)
                 {
-                    if (resultEnd__.Start > result_.Start)
+                    if (endedEvent.Start > startedEvent.Start)
                     {
-                        DateTime startTime = resultEnd__.Start;
-                        TimeSpan timeSpan = startTime - result_.Start;
+                        DateTime startTime = endedEvent.Start;
+                        TimeSpan timeSpan = startTime - startedEvent.Start;
                         var holdingsecs = timeSpan.TotalSeconds;
                         times.Add(holdingsecs);
                         avg += holdingsecs;
@@ -788,15 +788,15 @@ namespace ValraNix.API.Services
 
         public static void AmountOfTransferred(List<ConsoleEvent> transTransResult, ref int amountOfTransferred,
             List<ConsoleEvent> consultTrans, List<ConsoleEvent> transTermConnSelectChanged,
-            List<ConsoleEvent> transferredByTermConnSelectChanged, List<ConsoleEvent> hol,
+            List<ConsoleEvent> transferredByTermConnSelectChanged, List<ConsoleEvent> hold,
             ref int amountOfConsultTransferred, ref int amountOfHold)
         {
             int operatorSize;
             int size = transTransResult.Count;
             if (size > 0)
             {
-                var mm = transTransResult.Select(c => c.MonitoredNumber).Distinct();
-                operatorSize = transTransResult.Count / mm.Count();
+                var monitoredNumbers = transTransResult.Select(c => c.MonitoredNumber).Distinct();
+                operatorSize = transTransResult.Count / monitoredNumbers.Count();
                 amountOfTransferred = amountOfTransferred + operatorSize;
                 return;
             }
@@ -810,7 +810,7 @@ namespace ValraNix.API.Services
                 amountOfTransferred = amountOfTransferred + 1;
             }
         }
-        public static bool VariableAlreadyProcessedByWeb(List<CallTypeInGranularity> processedCalls, int callId)
+        public static bool CallAlreadyProcessedByWeb(List<CallTypeInGranularity> processedCalls, int callId)
         {
             return processedCalls.Any(c => c.Id.Equals(callId));
         }

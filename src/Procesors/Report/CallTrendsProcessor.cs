@@ -34,7 +34,7 @@ namespace ValraNix.API.Procesors.Report
                     continue;
                 }
                 bool consultCall = false;
-                if (ReportHelper.VariableAlreadyProcessedByWeb(callsProcessedDueWeb, call.CallId))
+                if (ReportHelper.CallAlreadyProcessedByWeb(callsProcessedDueWeb, call.CallId))
                 {
                     consultCall = true;
                 }
