@@ -15,9 +15,9 @@ namespace ValraNix.API.Procesors.Report
             string callGranularity;
             TimeSpan durationOfEvent;
 
-            int totalCalls;
-            int answeredCall;
-            int abandeonedCall;
+            int answeredCalls;
+            int abandonedCalls;
+            int abandonedAfterLimit;
             double totalDurationTime;
             double totalWaitTimeBeforeAnswered;
             double totalWaitTimeBeforeAbandoned;
@@ -25,9 +25,9 @@ namespace ValraNix.API.Procesors.Report
             double maxWaitTimeBeforeAbandoned;
             double maxDurationTime;
             
-            ReportHelper.InitializeCountersForPerformanceReport(out totalCalls,
-                                                                out answeredCall,
-                                                                out abandeonedCall,
+            ReportHelper.InitializeCountersForPerformanceReport(out answeredCalls,
+                                                                out abandonedCalls,
+                                                                out abandonedAfterLimit,
                                                                 out totalDurationTime,
                                                                 out totalWaitTimeBeforeAbandoned,
                                                                 out totalWaitTimeBeforeAnswered,
@@ -49,18 +49,18 @@ namespace ValraNix.API.Procesors.Report
                                                    callGranularityBefore,
                                                    maxWaitTimeBeforeAbandoned,
                                                    totalWaitTimeBeforeAbandoned,
-                                                   answeredCall,
-                                                   abandeonedCall,
-                                                   totalCalls,
+                                                   abandonedCalls,
+                                                   abandonedAfterLimit,
+                                                   answeredCalls,
                                                    maxWaitTimeBeforeAnswered,
                                                    maxDurationTime,
                                                    totalDurationTime,
                                                    totalWaitTimeBeforeAnswered,
                                                    finalReport);
 
-                    ReportHelper.InitializeCountersForPerformanceReport(out totalCalls,
-                                                                        out answeredCall,
-                                                                        out abandeonedCall,
+                    ReportHelper.InitializeCountersForPerformanceReport(out answeredCalls,
+                                                                        out abandonedCalls,
+                                                                        out abandonedAfterLimit,
                                                                         out totalDurationTime,
                                                                         out totalWaitTimeBeforeAbandoned,
                                                                         out totalWaitTimeBeforeAnswered,
@@ -74,25 +74,25 @@ namespace ValraNix.API.Procesors.Report
 
                 ConsoleEvent answer = answered.Find(c => c.CallId == init.CallId && c.MonitoredNumber == init.MonitoredNumber);
 
-                ConsoleEvent time = established.Find(c => c.CallId == init.CallId && c.MonitoredNumber == init.MonitoredNumber);
+                ConsoleEvent establishedEvent = established.Find(c => c.CallId == init.CallId && c.MonitoredNumber == init.MonitoredNumber);
 
-                ConsoleEvent abandoned = ringing.Find(c => c.CallId == init.CallId && c.MonitoredNumber == init.MonitoredNumber);
+                ConsoleEvent ringingEvent = ringing.Find(c => c.CallId == init.CallId && c.MonitoredNumber == init.MonitoredNumber);
 
                 ConsoleEvent end = ended.Find(c => c.CallId == init.CallId && c.MonitoredNumber == init.MonitoredNumber);
 
                 if (answer != null)
                 {
-                    if (time != null)
+                    if (establishedEvent != null)
                     {
                         if (end != null)
                         {
                             var processedReport = new ReportCallByOperator();
 
-                            ReportHelper.CalculateStatus(abandoned, answer, processedReport, end, init);
+                            ReportHelper.CalculateStatus(ringingEvent, answer, processedReport, end, init);
 
                             if ("Incoming".Equals(processedReport.Direction))
                             {
-                                totalCalls++;
+                                answeredCalls++;
 
                                 if (processedReport.Duration > 0.5) totalDurationTime += processedReport.Duration;
                                 
@@ -100,11 +100,11 @@ namespace ValraNix.API.Procesors.Report
 
                                 durationOfEvent = callStart.Subtract(init.StartTime);
 
-                                double begun = durationOfEvent.TotalSeconds;
+                                double waitBeforeAnswer = durationOfEvent.TotalSeconds;
 
-                                if (begun > 0.5)
+                                if (waitBeforeAnswer > 0.5)
                                 {
-                                    totalWaitTimeBeforeAnswered += begun;
+                                    totalWaitTimeBeforeAnswered += waitBeforeAnswer;
                                 }
 
 
@@ -139,19 +139,19 @@ namespace ValraNix.API.Procesors.Report
                 {
                     if (end != null)
                     {
-                        if (time != null)
+                        if (establishedEvent != null)
                         {
-                            answeredCall++;
+                            abandonedCalls++;
 
                             DateTime callStart = end.StartTime;
 
                             durationOfEvent = callStart.Subtract(init.StartTime);
 
-                            double hold = durationOfEvent.TotalSeconds;
+                            double waitBeforeAbandon = durationOfEvent.TotalSeconds;
 
-                            if (hold > 0.5)
+                            if (waitBeforeAbandon > 0.5)
                             {
-                                totalWaitTimeBeforeAbandoned += hold;
+                                totalWaitTimeBeforeAbandoned += waitBeforeAbandon;
                             }
 
                             callStart = end.StartTime;
@@ -159,7 +159,7 @@ namespace ValraNix.API.Procesors.Report
 
                             if (durationOfEvent.TotalSeconds > int.Parse(abandonedAfter))
                             {
-                                abandeonedCall++;
+                                abandonedAfterLimit++;
                             }
 
                             callStart = end.StartTime;
@@ -185,9 +185,9 @@ namespace ValraNix.API.Procesors.Report
                                            callGranularityBefore,
                                            maxWaitTimeBeforeAbandoned,
                                            totalWaitTimeBeforeAbandoned,
-                                           answeredCall,
-                                           abandeonedCall,
-                                           totalCalls,
+                                           abandonedCalls,
+                                           abandonedAfterLimit,
+                                           answeredCalls,
                                            maxWaitTimeBeforeAnswered,
                                            maxDurationTime,
                                            totalDurationTime,
@@ -203,9 +203,9 @@ namespace ValraNix.API.Procesors.Report
             string callGranularity;
             TimeSpan durationOfEvent;
 
-            int totalCalls;
-            int answeredCall;
-            int abandeonedCall;
+            int answeredCalls;
+            int abandonedCalls;
+            int abandonedAfterLimit;
             double totalDurationTime;
             double totalWaitTimeBeforeAnswered;
             double totalWaitTimeBeforeAbandoned;
@@ -213,9 +213,9 @@ namespace ValraNix.API.Procesors.Report
             double maxWaitTimeBeforeAbandoned;
             double maxDurationTime;
 
-            ReportHelper.InitializeCountersForPerformanceReport(out totalCalls,
-                                                                out answeredCall,
-                                                                out abandeonedCall,
+            ReportHelper.InitializeCountersForPerformanceReport(out answeredCalls,
+                                                                out abandonedCalls,
+                                                                out abandonedAfterLimit,
                                                                 out totalDurationTime,
                                                                 out totalWaitTimeBeforeAbandoned,
                                                                 out totalWaitTimeBeforeAnswered,
@@ -237,18 +237,18 @@ namespace ValraNix.API.Procesors.Report
                                                    callGranularityBefore,
                                                    maxWaitTimeBeforeAbandoned,
                                                    totalWaitTimeBeforeAbandoned,
-                                                   answeredCall,
-                                                   abandeonedCall,
-                                                   totalCalls,
+                                                   abandonedCalls,
+                                                   abandonedAfterLimit,
+                                                   answeredCalls,
                                                    maxWaitTimeBeforeAnswered,
                                                    maxDurationTime,
                                                    totalDurationTime,
                                                    totalWaitTimeBeforeAnswered,
                                                    finalReport);
 
-                    ReportHelper.InitializeCountersForPerformanceReport(out totalCalls,
-                                                                        out answeredCall,
-                                                                        out abandeonedCall,
+                    ReportHelper.InitializeCountersForPerformanceReport(out answeredCalls,
+                                                                        out abandonedCalls,
+                                                                        out abandonedAfterLimit,
                                                                         out totalDurationTime,
                                                                         out totalWaitTimeBeforeAbandoned,
                                                                         out totalWaitTimeBeforeAnswered,
@@ -271,7 +271,7 @@ namespace ValraNix.API.Procesors.Report
                     {
                         if (ConnectionDirection.INCOMING.Equals(init.Direction))
                         {
-                            totalCalls++;
+                            answeredCalls++;
 
                             DateTime callStart = end.Start;
 
@@ -285,11 +285,11 @@ namespace ValraNix.API.Procesors.Report
 
                             durationOfEvent = callStart.Subtract(init.Start);
 
-                            double begun = durationOfEvent.TotalSeconds;
+                            double waitBeforeAnswer = durationOfEvent.TotalSeconds;
 
-                            if (begun > 0.5)
+                            if (waitBeforeAnswer > 0.5)
                             {
-                                totalWaitTimeBeforeAnswered += begun;
+                                totalWaitTimeBeforeAnswered += waitBeforeAnswer;
                             }
 
                             callStart = end.Start;
@@ -324,17 +324,17 @@ namespace ValraNix.API.Procesors.Report
                 {
                     if (end != null)
                     {
-                        answeredCall++;
+                        abandonedCalls++;
 
                         DateTime callStart = end.Start;
 
                         durationOfEvent = callStart.Subtract(init.Start);
 
-                        double hold = durationOfEvent.TotalSeconds;
+                        double waitBeforeAbandon = durationOfEvent.TotalSeconds;
 
-                        if (hold > 0.5)
+                        if (waitBeforeAbandon > 0.5)
                         {
-                            totalWaitTimeBeforeAbandoned += hold;
+                            totalWaitTimeBeforeAbandoned += waitBeforeAbandon;
                         }
 
                         callStart = end.Start;
@@ -342,7 +342,7 @@ namespace ValraNix.API.Procesors.Report
 
                         if (durationOfEvent.TotalSeconds > int.Parse(abandonedAfter))
                         {
-                            abandeonedCall++;
+                            abandonedAfterLimit++;
                         }
 
                         callStart = end.Start;
@@ -369,9 +369,9 @@ namespace ValraNix.API.Procesors.Report
                                            callGranularityBefore,
                                            maxWaitTimeBeforeAbandoned,
                                            totalWaitTimeBeforeAbandoned,
-                                           answeredCall,
-                                           abandeonedCall,
-                                           totalCalls,
+                                           abandonedCalls,
+                                           abandonedAfterLimit,
+                                           answeredCalls,
                                            maxWaitTimeBeforeAnswered,
                                            maxDurationTime,
                                            totalDurationTime,
