@@ -114,31 +114,31 @@ namespace ValraNix.API.Entities
         {
             // Periods the reports write as dates, hours or weeks ("yyyy-M-d", "yyyy/M/d Hh", "yyyy-M-weekN", ...) compare by the period they name.
             if (!System.Text.RegularExpressions.Regex.IsMatch(Date, @"^\d+\s*-\s*\d+\s*/\s*\d+$")) return new valranix.Entities.Reporting.NumberOfCallsByTime { Time = Date }.CompareTo(new valranix.Entities.Reporting.NumberOfCallsByTime { Time = that.Date });
-            int iy, ix, ibig, @is;
+            int thisHour, thatHour, thisStartMinute, thisEndMinute;
 
             if(Date.Contains("-"))
             {
-                string[] xt = Date.Split(new Char[] { '-' });
-                iy = Int32.Parse(xt[0]);
-                string[] part = xt[1].Split(new Char[] { '/' });
-                ibig = Int32.Parse(part[0].Trim());
-                @is = Int32.Parse(part[1].Trim());
-                string[] buddy = that.Date.Split(new Char[] { '-' });
-                ix = Int32.Parse(buddy[0]);
-                string[] partt = buddy[1].Split(new Char[] { '/' });
-                int iss = Int32.Parse(partt[0].Trim());
-                int issi = Int32.Parse(partt[1].Trim());
-                if(iy > ix)
+                string[] thisTimes = Date.Split(new Char[] { '-' });
+                thisHour = Int32.Parse(thisTimes[0]);
+                string[] thisMinutes = thisTimes[1].Split(new Char[] { '/' });
+                thisStartMinute = Int32.Parse(thisMinutes[0].Trim());
+                thisEndMinute = Int32.Parse(thisMinutes[1].Trim());
+                string[] thatTimes = that.Date.Split(new Char[] { '-' });
+                thatHour = Int32.Parse(thatTimes[0]);
+                string[] thatMinutes = thatTimes[1].Split(new Char[] { '/' });
+                int thatStartMinute = Int32.Parse(thatMinutes[0].Trim());
+                int thatEndMinute = Int32.Parse(thatMinutes[1].Trim());
+                if(thisHour > thatHour)
                     return 1;
-                else if(iy == ix)
+                else if(thisHour == thatHour)
                 {
-                    if(ibig > iss)
+                    if(thisStartMinute > thatStartMinute)
                         return 1;
-                    else if(ibig == iss)
+                    else if(thisStartMinute == thatStartMinute)
                     {
-                        if(@is > issi)
+                        if(thisEndMinute > thatEndMinute)
                             return 1;
-                        else if (@is == issi)
+                        else if (thisEndMinute == thatEndMinute)
                             return 0;
                         else
                             return -1;
