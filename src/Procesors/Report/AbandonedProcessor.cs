@@ -15,32 +15,32 @@ namespace ValraNix.API.Procesors.Report
             foreach (var c in initialized.Where(c => !callIdProcessedList.Contains(c.CallId)))
             {
                 callIdProcessedList.Add(c.CallId);
-                ConsoleEvent a = answered.Find(c1 => c1.CallId == c.CallId && c1.MonitoredNumber == c.MonitoredNumber);
-                ConsoleEvent e = established.Find(c1 => c1.CallId == c.CallId && c1.MonitoredNumber == c.MonitoredNumber);
-                ConsoleEvent r = ringing.Find(c1 => c1.CallId == c.CallId && c1.MonitoredNumber == c.MonitoredNumber);
-                ConsoleEvent d = ended.Find(c1 => c1.CallId == c.CallId && c1.MonitoredNumber == c.MonitoredNumber);
-                if (a == null && d != null && e != null)
+                ConsoleEvent answeredEvent = answered.Find(c1 => c1.CallId == c.CallId && c1.MonitoredNumber == c.MonitoredNumber);
+                ConsoleEvent establishedEvent = established.Find(c1 => c1.CallId == c.CallId && c1.MonitoredNumber == c.MonitoredNumber);
+                ConsoleEvent ringingEvent = ringing.Find(c1 => c1.CallId == c.CallId && c1.MonitoredNumber == c.MonitoredNumber);
+                ConsoleEvent endedEvent = ended.Find(c1 => c1.CallId == c.CallId && c1.MonitoredNumber == c.MonitoredNumber);
+                if (answeredEvent == null && endedEvent != null && establishedEvent != null)
                 {
                     ReportCallByOperator report = new ReportCallByOperator();
-                    ReportHelper.CalculateStatus(r, a, report, d, c);// llena los datos del reporte de acuerdo a la metrica que se midio
+                    ReportHelper.CalculateStatus(ringingEvent, answeredEvent, report, endedEvent, c);// llena los datos del reporte de acuerdo a la metrica que se midio
                     if ("Outgoing".Equals(report.Direction))
                         continue;
 
-                    Operator operatorAsoc = OperatorModel.GetInstance().GetOperator(e.OperatorId);
+                    Operator operatorAsoc = OperatorModel.GetInstance().GetOperator(establishedEvent.OperatorId);
 
-                    DateTime end = d.StartTime;
-                    TimeSpan time = end.Subtract(e.StartTime);
-                    double dif = (double) time.TotalSeconds;
+                    DateTime end = endedEvent.StartTime;
+                    TimeSpan time = end.Subtract(establishedEvent.StartTime);
+                    double dif = time.TotalSeconds;
 
                     if (dif > 0.5)
                     {
                         finalReport.AbandonedCalls.Add(new AbandonedCall
                         {
                             StartDate = c.StartTime,
-                            CalledNumber = e.CalledNumber ?? "Unavailable",
-                            CallANI = e.CallingNumber ?? c.RemoteNumber ?? "unavailable",
+                            CalledNumber = establishedEvent.CalledNumber ?? "Unavailable",
+                            CallANI = establishedEvent.CallingNumber ?? c.RemoteNumber ?? "unavailable",
                             OperatorName = operatorAsoc.firstName + " " + operatorAsoc.lastName,
-                            CallAbandonedTime = d.StartTime,
+                            CallAbandonedTime = endedEvent.StartTime,
                             CallTimeToAbandonAvg = dif
                         });
                     }
@@ -53,34 +53,34 @@ namespace ValraNix.API.Procesors.Report
             foreach (var c in initialized.Where(c => !callIdProcessedList.Contains(c.CiscoCallId)))
             {
                 callIdProcessedList.Add(c.CiscoCallId);
-                ConsoleEventWeb a = inProgress.Find(c1 => c1.CiscoCallId == c.CiscoCallId && c1.OperatorId == c.OperatorId);
-                ConsoleEventWeb e = alerting.Find(c1 => c1.CiscoCallId == c.CiscoCallId && c1.OperatorId == c.OperatorId);
-                ConsoleEventWeb r = talking.Find(c1 => c1.CiscoCallId == c.CiscoCallId && c1.OperatorId == c.OperatorId);
-                ConsoleEventWeb d = ended.Find(c1 => c1.CiscoCallId == c.CiscoCallId && c1.OperatorId == c.OperatorId);
-                if (a != null)
+                ConsoleEventWeb inProgressEvent = inProgress.Find(c1 => c1.CiscoCallId == c.CiscoCallId && c1.OperatorId == c.OperatorId);
+                ConsoleEventWeb alertingEvent = alerting.Find(c1 => c1.CiscoCallId == c.CiscoCallId && c1.OperatorId == c.OperatorId);
+                ConsoleEventWeb talkingEvent = talking.Find(c1 => c1.CiscoCallId == c.CiscoCallId && c1.OperatorId == c.OperatorId);
+                ConsoleEventWeb endedEvent = ended.Find(c1 => c1.CiscoCallId == c.CiscoCallId && c1.OperatorId == c.OperatorId);
+                if (inProgressEvent != null)
                 {
-                    if (e != null && r != null && d != null)
+                    if (alertingEvent != null && talkingEvent != null && endedEvent != null)
                         continue;
-                    if (e != null && d != null)
+                    if (alertingEvent != null && endedEvent != null)
                     {
                         ReportCallByOperator report = new ReportCallByOperator();
                         Operator operatorAsoc = OperatorModel.GetInstance().GetOperator(c.OperatorId);
 
-                        DateTime end = d.Start;
-                        TimeSpan time = end.Subtract(e.Start);
-                        double dif = (double) time.TotalSeconds;
+                        DateTime end = endedEvent.Start;
+                        TimeSpan time = end.Subtract(alertingEvent.Start);
+                        double dif = time.TotalSeconds;
 
                         if (dif > 0.5)
                         {
                             finalReport.AbandonedCalls.Add(new AbandonedCall
                             {
                                 StartDate = c.Start,
-                                CalledNumber = a.CalledAddress ?? "Unavailable",
-                                CallANI = a.CallingAddress ?? "unavailable",
+                                CalledNumber = inProgressEvent.CalledAddress ?? "Unavailable",
+                                CallANI = inProgressEvent.CallingAddress ?? "unavailable",
                                 OperatorName = operatorAsoc.firstName + " " + operatorAsoc.lastName,
-                                CallAbandonedTime = d.Start,
+                                CallAbandonedTime = endedEvent.Start,
                                 CallTimeToAbandonAvg = dif,
-                                Id = a.CiscoCallId
+                                Id = inProgressEvent.CiscoCallId
                             });
                         }
                     }
