@@ -25,24 +25,24 @@ namespace ValraNix.API.Services
 
         public List<CallTypeInGranularity> GetNumberOfCalls(string tenantId, ReportHelper.Granularity granularity, DateTime start, DateTime end, string operatorFilter, string groupFilter, ReportServiceBase reportServiceBase)
         {
-            List<ConsoleEventWeb> initializedWeb = (reportServiceBase).initializedWeb;
+            List<ConsoleEventWeb> initializedWeb = reportServiceBase.initializedWeb;
             if (initializedWeb.Count == 0)
             {
                 return new List<CallTypeInGranularity>();
             }
-            List<ConsoleEventWeb> answered = (reportServiceBase).answeredWeb;
-            List<ConsoleEventWeb> ringing = (reportServiceBase).ringingWeb;
-            List<ConsoleEventWeb> ended = (reportServiceBase).endedWeb;
+            List<ConsoleEventWeb> answered = reportServiceBase.answeredWeb;
+            List<ConsoleEventWeb> ringing = reportServiceBase.ringingWeb;
+            List<ConsoleEventWeb> ended = reportServiceBase.endedWeb;
             List<CallTypeInGranularity> callTypeList = new List<CallTypeInGranularity>();
 
-            FilterDefinitionBuilder<ConsoleEventWeb> b = Builders<ConsoleEventWeb>.Filter;
-            FilterDefinition<ConsoleEventWeb> filterParked = reportServiceBase.baseFilterWeb & b.Eq(foo => foo.CallEventType, ConnectionStateWeb.ConnectionState_Parked);
+            FilterDefinitionBuilder<ConsoleEventWeb> builder = Builders<ConsoleEventWeb>.Filter;
+            FilterDefinition<ConsoleEventWeb> filterParked = reportServiceBase.baseFilterWeb & builder.Eq(x => x.CallEventType, ConnectionStateWeb.ConnectionState_Parked);
             List<ConsoleEventWeb> listParked = _mongoContext.ConsoleEventWeb.Find(filterParked).ToList();
-            FilterDefinition<ConsoleEventWeb> filterConsult = reportServiceBase.baseFilterWeb & b.Eq(foo => foo.CallEventType, ConnectionStateWeb.ConnectionState_Partially_Connected);
+            FilterDefinition<ConsoleEventWeb> filterConsult = reportServiceBase.baseFilterWeb & builder.Eq(x => x.CallEventType, ConnectionStateWeb.ConnectionState_Partially_Connected);
             List<ConsoleEventWeb> listConsult = _mongoContext.ConsoleEventWeb.Find(filterConsult).ToList();
-            FilterDefinition<ConsoleEventWeb> filterHoldResume = reportServiceBase.baseFilterWeb & b.Eq(foo => foo.CallEventType, ConnectionStateWeb.ConnectionState_Held);
+            FilterDefinition<ConsoleEventWeb> filterHoldResume = reportServiceBase.baseFilterWeb & builder.Eq(x => x.CallEventType, ConnectionStateWeb.ConnectionState_Held);
             List<ConsoleEventWeb> listHold = _mongoContext.ConsoleEventWeb.Find(filterHoldResume).ToList();
-            FilterDefinition<ConsoleEventWeb> filterTransfer = reportServiceBase.baseFilterWeb & b.Eq(foo => foo.CallEventType, ConnectionStateWeb.ConnectionState_Transferred);
+            FilterDefinition<ConsoleEventWeb> filterTransfer = reportServiceBase.baseFilterWeb & builder.Eq(x => x.CallEventType, ConnectionStateWeb.ConnectionState_Transferred);
             List<ConsoleEventWeb> listTransfer = _mongoContext.ConsoleEventWeb.Find(filterTransfer).ToList();
             string time = "";
             if (initializedWeb.Count <= 0)
@@ -53,8 +53,8 @@ namespace ValraNix.API.Services
             List<int> idList = new List<int>();
             DateTime timeStart = new DateTime();
             DateTime timeEnd = new DateTime();
-            ConsoleEventWeb de = initializedWeb.First();
-            time = ReportHelper.CallDateBaseOnGranularityWeb(granularity, de);
+            ConsoleEventWeb firstCall = initializedWeb.First();
+            time = ReportHelper.CallDateBaseOnGranularityWeb(granularity, firstCall);
 
             callTypeList = CallTrendsProcessor.ProcessCallTrendsWeb(tenantId, granularity, operatorFilter, groupFilter, idList, time, timeStart, timeEnd, initializedWeb, answered, ringing, listTransfer, listHold, listConsult, listParked, ended);
             return callTypeList;
@@ -83,14 +83,14 @@ namespace ValraNix.API.Services
             return finalList;
         }
 
-        public List<NumberOfCallsByTime> MergeWebAndDesktop(List<NumberOfCallsByTime> web, List<NumberOfCallsByTime> desk)
+        public List<NumberOfCallsByTime> MergeWebAndDesktop(List<NumberOfCallsByTime> web, List<NumberOfCallsByTime> desktop)
         {
             List<NumberOfCallsByTime> toRemove = new List<NumberOfCallsByTime> { };
             List<NumberOfCallsByTime> toRemoveW = new List<NumberOfCallsByTime> { };
-            List<NumberOfCallsByTime> argh = new List<NumberOfCallsByTime>();
+            List<NumberOfCallsByTime> result = new List<NumberOfCallsByTime>();
             foreach (NumberOfCallsByTime c in web)
             {
-                foreach (NumberOfCallsByTime p in desk)
+                foreach (NumberOfCallsByTime p in desktop)
                 {
                     if (c.CompareTo(p) == 0)
                     {
@@ -100,12 +100,12 @@ namespace ValraNix.API.Services
                         merged.AmountOfHold = c.AmountOfHold + p.AmountOfHold;
                         merged.AmountOfParked = c.AmountOfParked + p.AmountOfParked;
                         merged.AmountOfTransferred = c.AmountOfTransferred + p.AmountOfTransferred;
-                        merged.AvgHold = (double)(c.AvgHold + p.AvgHold) / 2;
+                        merged.AvgHold = (c.AvgHold + p.AvgHold) / 2;
                         merged.Time = c.Time;
 
                         toRemove.Add(c);
                         toRemoveW.Add(p);
-                        argh.Add(merged);
+                        result.Add(merged);
                         break;
                     }
                 }
@@ -117,21 +117,21 @@ namespace ValraNix.API.Services
             }
             foreach (NumberOfCallsByTime n in toRemoveW)
             {
-                desk.Remove(n);
+                desktop.Remove(n);
             }
-            argh = argh.Concat(web).Concat(desk).ToList();
-            argh.Sort();
-            return argh;
+            result = result.Concat(web).Concat(desktop).ToList();
+            result.Sort();
+            return result;
         }
 
-        public List<ReportSummaryByNumberOutbound> MergeWebAndDesktopSummaryByNumbers(List<ReportSummaryByNumberOutbound> web, List<ReportSummaryByNumberOutbound> desk)
+        public List<ReportSummaryByNumberOutbound> MergeWebAndDesktopSummaryByNumbers(List<ReportSummaryByNumberOutbound> web, List<ReportSummaryByNumberOutbound> desktop)
         {
             List<ReportSummaryByNumberOutbound> toRemove = new List<ReportSummaryByNumberOutbound>();
             List<ReportSummaryByNumberOutbound> toRemoveW = new List<ReportSummaryByNumberOutbound>();
-            List<ReportSummaryByNumberOutbound> argh = new List<ReportSummaryByNumberOutbound>();
+            List<ReportSummaryByNumberOutbound> result = new List<ReportSummaryByNumberOutbound>();
             foreach (ReportSummaryByNumberOutbound c in web)
             {
-                foreach (ReportSummaryByNumberOutbound p in desk)
+                foreach (ReportSummaryByNumberOutbound p in desktop)
                 {
                     if (c.CalledNumber.Equals(p.CalledNumber))
                     {
@@ -139,15 +139,15 @@ namespace ValraNix.API.Services
                         {
                             ReportSummaryByNumberOutbound merged = new ReportSummaryByNumberOutbound();
                             merged.TotalCallDuration = p.TotalCallDuration + c.TotalCallDuration;
-                            merged.AvgCallsDuration = (double)(p.AvgCallsDuration + c.AvgCallsDuration) / 2;
-                            merged.AvgCallsPerRange = (double)(p.AvgCallsPerRange + c.AvgCallsPerRange) / 2;
+                            merged.AvgCallsDuration = (p.AvgCallsDuration + c.AvgCallsDuration) / 2;
+                            merged.AvgCallsPerRange = (p.AvgCallsPerRange + c.AvgCallsPerRange) / 2;
                             merged.CallType = p.CallType;
                             merged.TotalCalls = p.TotalCalls + c.TotalCalls;
                             merged.CalledNumber = p.CalledNumber;
 
                             toRemove.Add(c);
                             toRemoveW.Add(p);
-                            argh.Add(merged);
+                            result.Add(merged);
                             break;
                         }
                     }
@@ -160,11 +160,11 @@ namespace ValraNix.API.Services
             }
             foreach (ReportSummaryByNumberOutbound n in toRemoveW)
             {
-                desk.Remove(n);
+                desktop.Remove(n);
             }
-            IEnumerable<ReportSummaryByNumberOutbound> combined = argh.Concat(web).Concat(desk);
-            argh = combined.OrderBy(c => c.CalledNumber).ToList();
-            return argh;
+            IEnumerable<ReportSummaryByNumberOutbound> combined = result.Concat(web).Concat(desktop);
+            result = combined.OrderBy(c => c.CalledNumber).ToList();
+            return result;
         }
 
         public List<ReportSummaryByNumberOutbound> GetSummaryReportByNumberWeb(DateTime start, DateTime endTime, string operatorFilter, string tenantId, string groupFilter, Range range)
@@ -179,9 +179,9 @@ namespace ValraNix.API.Services
             foreach (ConsoleEventWeb c in initialized.Where(c => !idList.Contains(c.CiscoCallId)))
             {
                 idList.Add(c.CiscoCallId);
-                ConsoleEventWeb endedCall = ended.Find(foo => foo.CiscoCallId == c.CiscoCallId && foo.OperatorId == c.OperatorId);
-                ConsoleEventWeb answer = ringing.Find(foo => foo.CiscoCallId == c.CiscoCallId && foo.OperatorId == c.OperatorId);
-                ConsoleEventWeb answerCom = answered.Find(foo => foo.CiscoCallId == c.CiscoCallId && foo.OperatorId == c.OperatorId);
+                ConsoleEventWeb endedCall = ended.Find(x => x.CiscoCallId == c.CiscoCallId && x.OperatorId == c.OperatorId);
+                ConsoleEventWeb ringingCall = ringing.Find(x => x.CiscoCallId == c.CiscoCallId && x.OperatorId == c.OperatorId);
+                ConsoleEventWeb answeredCall = answered.Find(x => x.CiscoCallId == c.CiscoCallId && x.OperatorId == c.OperatorId);
                 if (endedCall != null)
                 {
                     ReportSummaryByNumberOutbound temp = new ReportSummaryByNumberOutbound();
@@ -194,16 +194,16 @@ namespace ValraNix.API.Services
                         if (connectionDirection.Equals(c.Direction))
                             temp.CallType = "Entrant";
                     }
-                    if (answer != null && answerCom == null)
+                    if (ringingCall != null && answeredCall == null)
                         temp.CallType = "Manqué";
                     temp.CalledNumber = c.CalledAddress ?? "inconnu";
-                    DateTime ha = endedCall.Start;
-                    TimeSpan time = ha.Subtract(c.Start);
+                    DateTime endedAt = endedCall.Start;
+                    TimeSpan time = endedAt.Subtract(c.Start);
                     double timeD = time.TotalSeconds;
-                    var b = finalReport.FirstOrDefault(g => g.CalledNumber.Equals(temp.CalledNumber) && temp.CallType.Equals(g.CallType));
-                    if (b != null)
+                    var summary = finalReport.FirstOrDefault(g => g.CalledNumber.Equals(temp.CalledNumber) && temp.CallType.Equals(g.CallType));
+                    if (summary != null)
                     {
-                        b.TotalCalls = b.TotalCalls + 1;
+                        summary.TotalCalls = summary.TotalCalls + 1;
                         int rangeQ = 0;
                         if (range.Equals(Range.Last30Days))
                             rangeQ = 30;
@@ -213,9 +213,9 @@ namespace ValraNix.API.Services
                             rangeQ = 28;
                         if (range.Equals(Range.Last24Hours))
                             rangeQ = 1;
-                        b.AvgCallsPerRange = (double)b.TotalCalls / rangeQ;
-                        b.TotalCallDuration = b.TotalCallDuration + timeD;
-                        b.AvgCallsDuration = (((double)b.AvgCallsDuration * (b.TotalCalls - 1)) / b.TotalCalls) + timeD / b.TotalCalls;
+                        summary.AvgCallsPerRange = (double)summary.TotalCalls / rangeQ;
+                        summary.TotalCallDuration = summary.TotalCallDuration + timeD;
+                        summary.AvgCallsDuration = ((summary.AvgCallsDuration * (summary.TotalCalls - 1)) / summary.TotalCalls) + timeD / summary.TotalCalls;
                     }
                     else
                     {
