@@ -21,7 +21,6 @@ namespace ValraNix.API.Jobs
             DateTime nowDate = DateTime.Now;
             DateTime fromDate = nowDate.AddMonths(-3);
             DateTime toDate = DateTime.Now;
-            var list = new List<ReportCallByOperator>();
             NumberOfCallsDone lastCalculation = NumberOfCallsDoneModel.GetInstance().FindTheLastestOneForThisOperator("all");
             if (lastCalculation != null)
             {
@@ -34,27 +33,25 @@ namespace ValraNix.API.Jobs
                 NumberOfCallsDoneModel.GetInstance().RemoveFirstDayLastThreeMonths();
             }
             toDate = toDate.Date.AddHours(toDate.Hour);
-            String granularity = "Hour";
-
-            Services.ReportHelper.Granularity grTime = (Services.ReportHelper.Granularity)Enum.Parse(typeof(Services.ReportHelper.Granularity), granularity, true);
+            ReportHelper.Granularity granularity = ReportHelper.Granularity.Hour;
             var operators = OperatorModel.GetInstance().GetOperators();
-            foreach (var operatorengine in operators)
+            foreach (var @operator in operators)
             {
-                var amount = service.GetCallTrends("-1", grTime, fromDate, toDate, operatorengine.Id, "-1");
-                List<NumberOfCallsByTime> calls = amount.ReportCallTrendses;
-                foreach (var agt in calls)
+                var callTrends = service.GetCallTrends("-1", granularity, fromDate, toDate, @operator.Id, "-1");
+                List<NumberOfCallsByTime> calls = callTrends.ReportCallTrendses;
+                foreach (var callsByTime in calls)
                 {
                     NumberOfCallsDoneModel.GetInstance().Add(new NumberOfCallsDone()
                     {
-                        Day = Convert.ToDateTime(agt.Time.Replace(":", " ").Replace("h", ":00")),
-                        OperatorId = operatorengine.Id,
-                        GroupId = operatorengine.GroupId,
-                        Calls = agt.AmountOfCalls,
-                        Parked = agt.AmountOfParked,
-                        Hold = agt.AmountOfHold,
-                        Transferred = agt.AmountOfTransferred,
-                        Consult = agt.AmountOfConsultTransferred,
-                        AvgHold = agt.AvgHold
+                        Day = Convert.ToDateTime(callsByTime.Time.Replace(":", " ").Replace("h", ":00")),
+                        OperatorId = @operator.Id,
+                        GroupId = @operator.GroupId,
+                        Calls = callsByTime.AmountOfCalls,
+                        Parked = callsByTime.AmountOfParked,
+                        Hold = callsByTime.AmountOfHold,
+                        Transferred = callsByTime.AmountOfTransferred,
+                        Consult = callsByTime.AmountOfConsultTransferred,
+                        AvgHold = callsByTime.AvgHold
                     });
                 }
             }

@@ -33,9 +33,9 @@ namespace ValraNix.API.Jobs
             }
 
             list = service.GetCallsByOperatorId("-1", fromDate, toDate, "-1", "-1");
-            foreach (var sevEvent in list)
+            foreach (var callByOperator in list)
             {
-                OperatorCallModel.GetInstance().Add(sevEvent);
+                OperatorCallModel.GetInstance().Add(callByOperator);
             }
 
             return Task.CompletedTask;
