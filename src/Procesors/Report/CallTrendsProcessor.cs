@@ -39,12 +39,12 @@ namespace ValraNix.API.Procesors.Report
                     consultCall = true;
                 }
 
-                List<string> workingOnCalllist = initialized.FindAll(c => c.CallId == call.CallId)
+                List<string> monitoredNumbers = initialized.FindAll(c => c.CallId == call.CallId)
                     .Select(c => c.MonitoredNumber).ToList();
-                var start = ReportHelper.CallDateBaseOnGranularity(granularity, call);
+                var callGranularity = ReportHelper.CallDateBaseOnGranularity(granularity, call);
                 callIdProcessedList.Add(call.CallId);
 
-                if (!start.Equals(callGranularityBefore))
+                if (!callGranularity.Equals(callGranularityBefore))
                 {
                     NumberOfCallsByTime item = ReportHelper.GenerateCallTrendsReportElement(reportServiceBase,
                         granularity, start_, end_, callGranularityBefore, tenantId, operatorFilter, groupFilter,
@@ -57,7 +57,7 @@ namespace ValraNix.API.Procesors.Report
                     amountOfTransferred = 0;
                     amountOfConsultTransferred = 0;
 
-                    callGranularityBefore = start;
+                    callGranularityBefore = callGranularity;
                 }
 
                 ConsoleEvent establishCall =
@@ -80,17 +80,17 @@ namespace ValraNix.API.Procesors.Report
                         hold.FindAll(c => c.CallId == call.CallId && c.MonitoredNumber == call.MonitoredNumber);
 
                     List<ConsoleEvent> transferredByTransferResultList = transferredByTransferResult.FindAll(c =>
-                        c.CallId == call.CallId && workingOnCalllist.Contains(c.MonitoredNumber));
+                        c.CallId == call.CallId && monitoredNumbers.Contains(c.MonitoredNumber));
 
-                    List<ConsoleEvent> TransferredByTermConnSelectChangedList =
+                    List<ConsoleEvent> transferredByTermConnSelectChangedList =
                         transferredByTermConnSelectChanged.FindAll(c =>
-                            c.CallId == call.CallId && workingOnCalllist.Contains(c.MonitoredNumber));
+                            c.CallId == call.CallId && monitoredNumbers.Contains(c.MonitoredNumber));
 
                     if (consultCall)
                     {
                         amountOfConsultTransferred = amountOfConsultTransferred + consultTransferredList.Count;
                         ReportHelper.AmountOfTransferred(transferredByTransferResultList, ref amountOfTransferred, consultTransferredList,
-                            TransferredByTermConnSelectChangedList, transferredByTermConnSelectChanged, holdList,
+                            transferredByTermConnSelectChangedList, transferredByTermConnSelectChanged, holdList,
                             ref amountOfConsultTransferred, ref amountOfHold);
                     }
                     else
@@ -111,7 +111,7 @@ namespace ValraNix.API.Procesors.Report
 
                         amountOfConsultTransferred = amountOfConsultTransferred + consultTransferredList.Count;
                         ReportHelper.AmountOfTransferred(transferredByTransferResultList, ref amountOfTransferred, consultTransferredList,
-                            TransferredByTermConnSelectChangedList, transferredByTermConnSelectChanged, holdList,
+                            transferredByTermConnSelectChangedList, transferredByTermConnSelectChanged, holdList,
                             ref amountOfConsultTransferred, ref amountOfHold);
                     }
                 }
@@ -140,14 +140,14 @@ namespace ValraNix.API.Procesors.Report
             foreach (ConsoleEventWeb call in initialized)
             {
                 if (callIdProcessedList.Contains(call.CiscoCallId)) continue;
-                List<string> workingOnCalllist =
+                List<string> operatorIds =
                     initialized.FindAll(c => c.CiscoCallId == call.CiscoCallId).Select(c => c.OperatorId).ToList();
-                var start = ReportHelper.CallDateBaseOnGranularityWeb(granularity, call);
+                var callGranularity = ReportHelper.CallDateBaseOnGranularityWeb(granularity, call);
                 callIdProcessedList.Add(call.CiscoCallId);
 
-                if (!start.Equals(callGranularityBefore))
+                if (!callGranularity.Equals(callGranularityBefore))
                 {
-                    callGranularityBefore = start;
+                    callGranularityBefore = callGranularity;
                 }
 
                 List<ConsoleEventWeb> eventAnswered =
