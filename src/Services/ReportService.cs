@@ -513,24 +513,24 @@ namespace ValraNix.API.Services
                             // Update the call
                             summaryByNumber.TotalCalls++;
                             summaryByNumber.TotalCallDuration = summaryByNumber.TotalCallDuration + convertedDuration;
-                            int i = 0;
+                            int daysInRange = 0;
                             if (range.Equals(Range.Last30Days))
                             {
-                                i = 30;
+                                daysInRange = 30;
                             }
                             else if (range.Equals(Range.Last3Month))
                             {
-                                i = 90;
+                                daysInRange = 90;
                             }
                             else if (range.Equals(Range.Last4Weeks))
                             {
-                                i = 28;
+                                daysInRange = 28;
                             }
                             else if (range.Equals(Range.Last24Hours))
                             {
-                                i = 1;
+                                daysInRange = 1;
                             }
-                            summaryByNumber.AvgCallsPerRange = Convert.ToDouble(summaryByNumber.TotalCalls) / Convert.ToDouble(i);
+                            summaryByNumber.AvgCallsPerRange = Convert.ToDouble(summaryByNumber.TotalCalls) / Convert.ToDouble(daysInRange);
                             summaryByNumber.AvgCallsDuration = summaryByNumber.AvgCallsDuration * (summaryByNumber.TotalCalls - 1) / (summaryByNumber.TotalCalls) + convertedDuration / (summaryByNumber.TotalCalls);
                         }
                         else
@@ -622,22 +622,21 @@ namespace ValraNix.API.Services
             ReportServiceBase service = new ReportServiceBase(tenantId, operatorId, groupFilter, start, end);
            
             List<ReportCallByOperator> result = new List<ReportCallByOperator>();
-            var log = logger;
 
 
-            log.Debug("Getting desktop info about user calls");
+            logger.Debug("Getting desktop info about user calls");
             ValraNix.API.Procesors.Report.CallsByOperatorProcessor.ProcessCallsByOperator(service, end, service.initialized, service.established,
                 service.answered, service.ringing, service.ended.FindAll(c => c.EventName == CallType.EvtCallEnded.ToString()), result, service.ended.FindAll(c => c.EventName == CallType.CmdEndCall.ToString()),
                 mongoContext);
 
 
-            List<ConsoleEventWeb> initlalizedWeb = service.initializedWeb;
+            List<ConsoleEventWeb> initializedWeb = service.initializedWeb;
             List<ConsoleEventWeb> answeredWeb = service.answeredWeb;
             List<ConsoleEventWeb> ringingWeb = service.ringingWeb;
             List<ConsoleEventWeb> endWeb = service.endedWeb;
 
             logger.Debug("Getting web info about user calls");
-            ValraNix.API.Procesors.Report.CallsByOperatorProcessor.ProcessCallsByOperatorWeb(initlalizedWeb, answeredWeb, ringingWeb, endWeb, result);
+            CallsByOperatorProcessor.ProcessCallsByOperatorWeb(initializedWeb, answeredWeb, ringingWeb, endWeb, result);
             
             return result;
 
