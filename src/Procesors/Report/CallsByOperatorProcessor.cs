@@ -21,11 +21,11 @@ namespace ValraNix.API.Procesors.Report
             for (var i = 0; i < active.Count; i++)
             {
                 ConsoleEvent activeCall = active[i];
-                var operatorCreatePojo = OperatorModel.GetInstance().GetOperator(activeCall.OperatorId);
+                var @operator = OperatorModel.GetInstance().GetOperator(activeCall.OperatorId);
                 var callByOperator = new ReportCallByOperator();
-                if (operatorCreatePojo != null)
+                if (@operator != null)
                 {
-                    callByOperator.Operator = operatorCreatePojo.firstName + " " + operatorCreatePojo.lastName;
+                    callByOperator.Operator = @operator.firstName + " " + @operator.lastName;
                     callByOperator.OperatorId = activeCall.OperatorId;
                 }
                 else
@@ -80,11 +80,11 @@ namespace ValraNix.API.Procesors.Report
             for (var i = 0; i < active.Count; i++)
             {
                 ConsoleEventWeb activeCall = active[i];
-                var operatorCreatePojo = OperatorModel.GetInstance().GetOperator(activeCall.OperatorId);
+                var @operator = OperatorModel.GetInstance().GetOperator(activeCall.OperatorId);
                 var callByOperator = new ReportCallByOperator();
-                if (operatorCreatePojo != null)
+                if (@operator != null)
                 {
-                    callByOperator.Operator = operatorCreatePojo.firstName + " " + operatorCreatePojo.lastName;
+                    callByOperator.Operator = @operator.firstName + " " + @operator.lastName;
                     callByOperator.OperatorId = activeCall.OperatorId;
                 }
                 else

@@ -37,22 +37,22 @@ namespace ValraNix.API.Procesors.Report
                     callIdProcessedList.Add(console.CallId);
                 }
 
-                ConsoleEvent established1;
-                ConsoleEvent talking1;
-                ConsoleEvent ringing1;
-                ConsoleEvent ended1;
-                ConsoleEvent transferred1;
-                ConsoleEvent held1;
+                ConsoleEvent establishedEvent;
+                ConsoleEvent talkingEvent;
+                ConsoleEvent ringingEvent;
+                ConsoleEvent endedEvent;
+                ConsoleEvent transferredEvent;
+                ConsoleEvent heldEvent;
                 ReportDumpCalls dumpCall = new ReportDumpCalls();
                 OperatorView operatorView;
                 string receiver;
 
-                established1 = established.Find(c => c.CallId == console.CallId && c.MonitoredNumber == console.MonitoredNumber && c.OperatorId == console.OperatorId);
-                talking1 = talking.Find(c => c.CallId == console.CallId && c.MonitoredNumber == console.MonitoredNumber && c.OperatorId == console.OperatorId);
-                ringing1 = ringing.Find(c => c.CallId == console.CallId && c.MonitoredNumber == console.MonitoredNumber && c.OperatorId == console.OperatorId);
-                ended1 = ended.Find(c => c.CallId == console.CallId && c.MonitoredNumber == console.MonitoredNumber && c.OperatorId == console.OperatorId);
-                transferred1 = transferred.Find(c => c.CallId == console.CallId && c.MonitoredNumber == console.MonitoredNumber && c.OperatorId == console.OperatorId);
-                held1 = held.Find(c => c.CallId == console.CallId && c.MonitoredNumber == console.MonitoredNumber && c.OperatorId == console.OperatorId);
+                establishedEvent = established.Find(c => c.CallId == console.CallId && c.MonitoredNumber == console.MonitoredNumber && c.OperatorId == console.OperatorId);
+                talkingEvent = talking.Find(c => c.CallId == console.CallId && c.MonitoredNumber == console.MonitoredNumber && c.OperatorId == console.OperatorId);
+                ringingEvent = ringing.Find(c => c.CallId == console.CallId && c.MonitoredNumber == console.MonitoredNumber && c.OperatorId == console.OperatorId);
+                endedEvent = ended.Find(c => c.CallId == console.CallId && c.MonitoredNumber == console.MonitoredNumber && c.OperatorId == console.OperatorId);
+                transferredEvent = transferred.Find(c => c.CallId == console.CallId && c.MonitoredNumber == console.MonitoredNumber && c.OperatorId == console.OperatorId);
+                heldEvent = held.Find(c => c.CallId == console.CallId && c.MonitoredNumber == console.MonitoredNumber && c.OperatorId == console.OperatorId);
                 operatorView = OperatorModel.GetInstance().GetOperatorViewForReportGetLoggedUser(console.OperatorId);
 
                 if (operatorView != null)
@@ -67,13 +67,13 @@ namespace ValraNix.API.Procesors.Report
                 string caller;
                 if (string.IsNullOrEmpty(console.RemoteNumber))
                 {
-                    if (established1 == null || string.IsNullOrEmpty(established1.RemoteNumber))
+                    if (establishedEvent == null || string.IsNullOrEmpty(establishedEvent.RemoteNumber))
                     {
                         caller = "External";
                     }
                     else
                     {
-                        caller = established1.RemoteNumber;
+                        caller = establishedEvent.RemoteNumber;
                     }
                 }
                 else
@@ -83,14 +83,14 @@ namespace ValraNix.API.Procesors.Report
 
                 dumpCall.StartTime = console.StartTime;
 
-                if (established1 != null && ended1 != null)
+                if (establishedEvent != null && endedEvent != null)
                 {
-                    if (ringing1 != null)
+                    if (ringingEvent != null)
                     {
-                        if (talking1 != null)
+                        if (talkingEvent != null)
                         {
                             CallDirection direction =
-                                ringing1.StartTime.Ticks < talking1.StartTime.Ticks ? CallDirection.Incoming : CallDirection.Outgoing;
+                                ringingEvent.StartTime.Ticks < talkingEvent.StartTime.Ticks ? CallDirection.Incoming : CallDirection.Outgoing;
                             if (direction.Equals(CallDirection.Incoming))
                             {
                                 dumpCall.Caller = caller;
@@ -101,7 +101,7 @@ namespace ValraNix.API.Procesors.Report
                                 dumpCall.Caller = receiver;
                                 dumpCall.Receiver = caller;
                             }
-                            dumpCall.EndTime = ended1.StartTime;
+                            dumpCall.EndTime = endedEvent.StartTime;
                         }
                         else
                         {
@@ -114,36 +114,36 @@ namespace ValraNix.API.Procesors.Report
                     {
                         dumpCall.Caller = receiver;
                         dumpCall.Receiver = caller;
-                        dumpCall.EndTime = ended1.StartTime;
+                        dumpCall.EndTime = endedEvent.StartTime;
                     }
 
-                    if (held1 != null)
+                    if (heldEvent != null)
                     {
                         dumpCall.WasHeld = true;
-                        dumpCall.HoldStartTime = held1.StartTime;
+                        dumpCall.HoldStartTime = heldEvent.StartTime;
                     }
 
-                    if (transferred1 != null)
+                    if (transferredEvent != null)
                     {
                         dumpCall.WasTransferred = true;
-                        dumpCall.TransferredStartTime = transferred1.StartTime;
+                        dumpCall.TransferredStartTime = transferredEvent.StartTime;
                     }
 
                     dumpCalls.Add(dumpCall);
 
                 } // CALL END AFTER CMD END REQUEST
-                else if (established1 != null)
+                else if (establishedEvent != null)
                 {
 
                     ConsoleEvent endCmdEvent = endedByCmd.Find(c => c.CallId == console.CallId);
                     if (endCmdEvent != null)
                     {
-                        if (ringing1 != null)
+                        if (ringingEvent != null)
                         {
-                            if (talking1 != null)
+                            if (talkingEvent != null)
                             {
                                 CallDirection direction =
-                               ringing1.StartTime.Ticks < talking1.StartTime.Ticks ? CallDirection.Incoming : CallDirection.Outgoing;
+                               ringingEvent.StartTime.Ticks < talkingEvent.StartTime.Ticks ? CallDirection.Incoming : CallDirection.Outgoing;
                                 if (direction.Equals(CallDirection.Incoming))
                                 {
                                     dumpCall.Caller = caller;
@@ -200,21 +200,21 @@ namespace ValraNix.API.Procesors.Report
                     callIdProcessedList.Add(consoleEvent.CiscoCallId);
                 }
                 ReportDumpCalls dumpCall = new ReportDumpCalls();
-                ConsoleEventWeb talking1;
-                ConsoleEventWeb ringing1;
-                ConsoleEventWeb ended1;
-                ConsoleEventWeb transferred1;
-                ConsoleEventWeb held1;
+                ConsoleEventWeb talkingEvent;
+                ConsoleEventWeb ringingEvent;
+                ConsoleEventWeb endedEvent;
+                ConsoleEventWeb transferredEvent;
+                ConsoleEventWeb heldEvent;
 
-                talking1 = talking.Find(c => c.CiscoCallId == consoleEvent.CiscoCallId && c.OperatorId == consoleEvent.OperatorId);
-                ringing1 = ringing.Find(c => c.CiscoCallId == consoleEvent.CiscoCallId && c.OperatorId == consoleEvent.OperatorId);
-                ended1 = ended.Find(c => c.CiscoCallId == consoleEvent.CiscoCallId && c.OperatorId == consoleEvent.OperatorId);
-                transferred1 = transferred.Find(c => c.CiscoCallId == consoleEvent.CiscoCallId && c.OperatorId == consoleEvent.OperatorId);
-                held1 = held.Find(c => c.CiscoCallId == consoleEvent.CiscoCallId && c.OperatorId == consoleEvent.OperatorId);
+                talkingEvent = talking.Find(c => c.CiscoCallId == consoleEvent.CiscoCallId && c.OperatorId == consoleEvent.OperatorId);
+                ringingEvent = ringing.Find(c => c.CiscoCallId == consoleEvent.CiscoCallId && c.OperatorId == consoleEvent.OperatorId);
+                endedEvent = ended.Find(c => c.CiscoCallId == consoleEvent.CiscoCallId && c.OperatorId == consoleEvent.OperatorId);
+                transferredEvent = transferred.Find(c => c.CiscoCallId == consoleEvent.CiscoCallId && c.OperatorId == consoleEvent.OperatorId);
+                heldEvent = held.Find(c => c.CiscoCallId == consoleEvent.CiscoCallId && c.OperatorId == consoleEvent.OperatorId);
                 
                 Operator @operator = OperatorModel.GetInstance().GetOperator(consoleEvent.OperatorId);
 
-                if (ended1 == null)
+                if (endedEvent == null)
                 {
                     continue;
                 }
@@ -222,18 +222,18 @@ namespace ValraNix.API.Procesors.Report
                 dumpCall.StartTime = consoleEvent.Start;
                 dumpCall.Caller = consoleEvent.CallingAddress;
                 dumpCall.Receiver = consoleEvent.CalledAddress;
-                dumpCall.EndTime = ended1.Start;
+                dumpCall.EndTime = endedEvent.Start;
 
-                if (held1 != null)
+                if (heldEvent != null)
                 {
                     dumpCall.WasHeld = true;
-                    dumpCall.HoldStartTime = held1.Start;
+                    dumpCall.HoldStartTime = heldEvent.Start;
                 }
 
-                if (transferred1 != null)
+                if (transferredEvent != null)
                 {
                     dumpCall.WasTransferred = true;
-                    dumpCall.TransferredStartTime = transferred1.Start;
+                    dumpCall.TransferredStartTime = transferredEvent.Start;
                 }
 
                 dumpCalls.Add(dumpCall);                
