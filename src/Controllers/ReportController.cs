@@ -45,12 +45,11 @@ namespace ValraNix.API.Controllers {
         public IActionResult GetLoggedUsers() {
             log.Debug("obteniendo datos: Entro en api/report/GetLoggedUsers/");
             Token token = GetTokenFromHeader();
-            Token tenant = token;
 
             int amount = 0;
 
             try {
-                amount = ConsoleEventModel.GetInstance().GetLoggedUsers(tenant.TenantId);
+                amount = ConsoleEventModel.GetInstance().GetLoggedUsers(token.TenantId);
             } catch (Exception e) {
                 log.Error("Error getting login users in console event model: " + e.ToString());
                 return BadRequest("Internal Server Error");
@@ -448,15 +447,15 @@ namespace ValraNix.API.Controllers {
 
 
                 var json = new List<ReportCallByOperator>();       
-                var firstCallDoneByThisOperator = OperatorCallModel.GetInstance().FindTheLastestOne(operatorId);
+                var lastStoredCall = OperatorCallModel.GetInstance().FindTheLastestOne(operatorId);
 
-                if (firstCallDoneByThisOperator != null)
+                if (lastStoredCall != null)
                 {
-                    DateTime dateLastOneRegister = firstCallDoneByThisOperator.StartAtTime;
+                    DateTime dateLastOneRegister = lastStoredCall.StartAtTime;
                     if (dateLastOneRegister < DateTime.Now.AddMinutes(-10))
                     {
                         ReportService rs = new ReportService();
-                        json = rs.GetCallsByOperatorId(token.TenantId, firstCallDoneByThisOperator.StartAtTime.AddSeconds(1), toDate, operatorId, groupFilter);
+                        json = rs.GetCallsByOperatorId(token.TenantId, lastStoredCall.StartAtTime.AddSeconds(1), toDate, operatorId, groupFilter);
                         foreach (var item in json)
                         {
                             OperatorCallModel.GetInstance().Add(item);
@@ -465,7 +464,7 @@ namespace ValraNix.API.Controllers {
                 }
 
                 
-                if (firstCallDoneByThisOperator == null)
+                if (lastStoredCall == null)
                 {
                     ReportService rs = new ReportService();
                     json = rs.GetCallsByOperatorId(token.TenantId, fromDate, toDate, operatorId, groupFilter);
