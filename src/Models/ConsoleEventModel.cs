@@ -301,11 +301,10 @@ namespace ValraNix.API.Models
 
         public ConsoleEvent UpdateConsoleEvent(string id, ConsoleEvent item)
         {
-            String itemId = id;
             item.Id = id;
 
             ReplaceOneResult actionResult = _context.ConsoleEvent.ReplaceOne(
-                 filter: g => g.Id.Equals(itemId),
+                 filter: g => g.Id.Equals(id),
                  replacement: item,
                  options: new UpdateOptions { IsUpsert = true });
             return item;

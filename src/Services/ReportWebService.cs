@@ -204,16 +204,16 @@ namespace ValraNix.API.Services
                     if (summary != null)
                     {
                         summary.TotalCalls = summary.TotalCalls + 1;
-                        int rangeQ = 0;
+                        int daysInRange = 0;
                         if (range.Equals(Range.Last30Days))
-                            rangeQ = 30;
+                            daysInRange = 30;
                         if (range.Equals(Range.Last3Month))
-                            rangeQ = 90;
+                            daysInRange = 90;
                         if (range.Equals(Range.Last4Weeks))
-                            rangeQ = 28;
+                            daysInRange = 28;
                         if (range.Equals(Range.Last24Hours))
-                            rangeQ = 1;
-                        summary.AvgCallsPerRange = (double)summary.TotalCalls / rangeQ;
+                            daysInRange = 1;
+                        summary.AvgCallsPerRange = (double)summary.TotalCalls / daysInRange;
                         summary.TotalCallDuration = summary.TotalCallDuration + timeD;
                         summary.AvgCallsDuration = ((summary.AvgCallsDuration * (summary.TotalCalls - 1)) / summary.TotalCalls) + timeD / summary.TotalCalls;
                     }

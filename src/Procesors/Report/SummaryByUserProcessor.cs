@@ -155,7 +155,7 @@ namespace ValraNix.API.Procesors.Report
                 var endedFound = ended.Find(c => c.CiscoCallId == callInitialized.CiscoCallId && c.OperatorId == callInitialized.OperatorId);
                 var transferedFound = transferred.FindAll(c => c.CiscoCallId == callInitialized.CiscoCallId && c.OperatorId == callInitialized.OperatorId);
                 var consultTransfered = consultTransferred.FindAll(c => c.CiscoCallId == callInitialized.CiscoCallId && c.OperatorId == callInitialized.OperatorId);
-                var holdsTransferred = hold.FindAll(c => c.CiscoCallId == callInitialized.CiscoCallId && c.OperatorId == callInitialized.OperatorId);
+                var holdsFound = hold.FindAll(c => c.CiscoCallId == callInitialized.CiscoCallId && c.OperatorId == callInitialized.OperatorId);
 
                 if (endedFound == null
                     || ringingFound != null && answeredFound == null) continue;
@@ -220,9 +220,9 @@ namespace ValraNix.API.Procesors.Report
                 var holdCount = 0;
                 var totalHoldSeconds = 0.0;
 
-                if (holdsTransferred.Count > 0)
+                if (holdsFound.Count > 0)
                 {
-                    foreach (var actualHoldEvent in holdsTransferred)
+                    foreach (var actualHoldEvent in holdsFound)
                     {
                         var heldPhoneCall =
                             answered.Find(c => c.Start > actualHoldEvent.Start && c.CiscoCallId == actualHoldEvent.CiscoCallId && c.OperatorId == actualHoldEvent.OperatorId);
