@@ -24,7 +24,7 @@ internal sealed class PoorHuffmanEntryStack
         this.values = new int[16];
     }
 
-    public int CreateKey(int value)
+    public int Push(int value)
     {
         if (this.valuesCount == this.values.Length)
         {

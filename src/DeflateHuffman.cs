@@ -209,9 +209,9 @@ internal sealed class DeflateHuffman
 
 
 
-    internal static int DecompressInt(int c)
+    internal static int CodeLengthExtraBits(int symbol)
     {
-        switch (c)
+        switch (symbol)
         {
             case 16:
                 return 2;
@@ -246,19 +246,19 @@ internal sealed class DeflateHuffman
                 if (f < 3)
                 {
                     if (f >= 1)
-                        symbols.CreateKey(0);
+                        symbols.Push(0);
                     if (f >= 2)
-                        symbols.CreateKey(0);
+                        symbols.Push(0);
                 }
                 else if (f < 11)
                 {
-                    symbols.CreateKey(17);
-                    symbols.CreateKey(f - 3);
+                    symbols.Push(17);
+                    symbols.Push(f - 3);
                 }
                 else
                 {
-                    symbols.CreateKey(18);
-                    symbols.CreateKey(f - 11);
+                    symbols.Push(18);
+                    symbols.Push(f - 11);
                 }
 
                 i += f;
@@ -266,7 +266,7 @@ internal sealed class DeflateHuffman
             else
             {
                 int cod = huffmanCodes[offset + i++];
-                symbols.CreateKey(cod);
+                symbols.Push(cod);
 
                 /* count how much is repeated */
                 int repeat = 0;
@@ -275,8 +275,8 @@ internal sealed class DeflateHuffman
 
                 if (repeat >= 3)
                 {
-                    symbols.CreateKey(16);
-                    symbols.CreateKey(repeat - 3);
+                    symbols.Push(16);
+                    symbols.Push(repeat - 3);
                     i += repeat;
                 }
             }
