@@ -1,4 +1,4 @@
-// String table of the obfuscated build: configuration.GetString(id) gives the header, feature and setting
+// String table: configuration.GetString(id) gives the header, feature and setting
 // names that BaseController and BrandingController read.
 public class configuration
 {

@@ -1,6 +1,5 @@
-// String table of the obfuscated build: kt.dmx(id) gives the SOAP operations, AXL SQL texts, XML tag names,
-// header names, setting keys, separators and messages that the callers below read. The values were worked out
-// from their use; log texts are plain descriptions.
+// String table: kt.dmx(id) gives the SOAP operations, AXL SQL texts, XML tag names, header names, setting keys,
+// separators and messages that the callers below read.
 public static class kt
 {
     // AXL SQL (MonitoredLineService): the devices that have the line {0} (a directory number) as one of
@@ -52,7 +51,7 @@ public static class kt
     {
         switch (id)
         {
-            // ---- valranix/ValraNix.API/Controllers/ClientVersionController.cs
+            // ---- Controllers/ClientVersionController.cs
             case 8680: return "GET api/clientversion";
             case 8590: return "Error reading the client versions: ";
             case 8627: return "Error reading the client versions";
@@ -78,7 +77,7 @@ public static class kt
             case 55569: return ": not removed";
             case 55571: return "The client version could not be removed";
 
-            // ---- valranix/ValraNix.API/Controllers/ClientPackageGeneratorController.cs
+            // ---- Controllers/ClientPackageGeneratorController.cs
             case 60851: return "GET api/getClientPackage";
             case 60708: return "/";                       // "HTTP/1.1" -> "HTTP"
             case 60571: return "HTTPS";
@@ -121,7 +120,7 @@ public static class kt
             case 83036: return "Name";
             case 83043: return "IpAddress";
 
-            // ---- valranix/Security/jm.cs (RSA key as .NET XML)
+            // ---- RsaXmlExtensions.cs (RSA key as .NET XML)
             case 123279: return "RSAKeyValue";
             case 123218: return "Invalid XML RSA key.";
             case 123298: return "Modulus";
@@ -135,7 +134,7 @@ public static class kt
             case 123006: return "<RSAKeyValue><Modulus>{0}</Modulus><Exponent>{1}</Exponent><P>{2}</P><Q>{3}</Q>" +
                                 "<DP>{4}</DP><DQ>{5}</DQ><InverseQ>{6}</InverseQ><D>{7}</D></RSAKeyValue>";
 
-            // ---- valranix/Services/AxlService.cs
+            // ---- mirovik/console/services/AxlService.cs
             case 117157: return "5000";                   // request timeout, ms
             case 116485: return "true";                   // ignore the proxy
             case 116637: return "executeSQLQuery";
@@ -159,7 +158,7 @@ public static class kt
             case 130440: return "applyPhone";
             case 129112: return NAME_CLOSE;
 
-            // ---- backend/console/services/MonitoredLineService.cs
+            // ---- mirovik/console/services/MonitoredLineService.cs
             case 130454: return LINE_DEVICES_SQL;
             case 129821: return BUTTON_DEVICES_SQL;
             case 130789:
