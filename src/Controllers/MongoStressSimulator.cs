@@ -26,12 +26,12 @@ namespace ValraNix.API.Controllers
                 {
                     log.Debug("开始 第 " + i + "次循环");
 
-                    Thread th1 = new Thread(MelvoNiaOperator.DoingCalls);
+                    Thread th1 = new Thread(StressSimulationTasks.DoingCalls);
                     th1.Start();
 
                     log.Debug("结束 第 " + i + "次循环");
 
-                    Thread th3 = new Thread(MelvoNiaOperator.SearchingMysql);
+                    Thread th3 = new Thread(StressSimulationTasks.SearchingMysql);
                     th3.Start();
                 }
             }

@@ -12,7 +12,7 @@ namespace valranix.Services
 {
     /// <summary>
     /// A MySQL (or MariaDB) database through MySql.Data: the departments of a MYSQL directory source
-    /// (DepartmentModel) and plain queries on one connection (MelvoNiaOperator: OpenConnection, executeQuery,
+    /// (DepartmentModel) and plain queries on one connection (StressSimulationTasks: OpenConnection, executeQuery,
     /// CloseConnection). See DBService for how a SQL directory source is described.
     ///
     /// The connection string is an ADO.NET one ("server=127.0.0.1;port=3307;database=directory") or a URL

@@ -8,7 +8,7 @@ using System.Threading;
 
 namespace ValraNix.API.Controllers
 {
-    public static class MelvoNiaOperator
+    public static class StressSimulationTasks
     {
         private static readonly ILog log = LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
         private static string conStr;
@@ -22,7 +22,7 @@ namespace ValraNix.API.Controllers
         private static string conString;
         private static string all = "";
 
-        static MelvoNiaOperator()
+        static StressSimulationTasks()
         {
             conDb = "database_name";
             conHost = "db.example";
@@ -40,15 +40,10 @@ namespace ValraNix.API.Controllers
         {
                         lock (all)//适用于中对 同一个对象进行操作的线程
             {
-                ConsoleEventWeb model = null;
-                Random r = null;
-                int ciscoCallId;
                 int count = 0;//运行次数
 
-                model = new ConsoleEventWeb();
-                r = new Random();
-                ciscoCallId = r.Next(100000, 1000000); //随机整数
-                model.CiscoCallId = ciscoCallId;
+                ConsoleEventWeb model = new ConsoleEventWeb();
+                model.CiscoCallId = new Random().Next(100000, 1000000); //随机整数
                 model.OperatorId = Guid.NewGuid().ToString();
                 model.CalledAddress = "900";  // 默认被叫号码坐席号码
                 model.CallingAddress = "900";
