@@ -14,7 +14,7 @@ namespace ValraNix.API.Entities
         public const bool EC_EMERGENGY_CALL = true;
 
         // Name recorded by ConfigsToGroupsMigration.MigrateMultiDirectory, the migration Startup runs when it is absent.
-        public const string RE_ENCRYPTION_MIGRATION_ID = "MultiDirectoryMigration";
+        public const string MULTI_DIRECTORY_MIGRATION_ID = "MultiDirectoryMigration";
 
         // Command run once at start through SOProcessExecutor (Startup): prints the working directory.
         public const string SO_COMMAND = "sh";

@@ -54,7 +54,7 @@ namespace ValraNix.API.Jobs
             GroupModel.GetInstance().MigrationMultiDirectory();
             Migration migration = new Migration
             {
-                Name = "MultiDirectoryMigration"
+                Name = Constants.MULTI_DIRECTORY_MIGRATION_ID
             };
             MigrationsModel.GetInstance().Add(migration);
         }

@@ -65,8 +65,6 @@ namespace valranix
                 options.SerializerSettings.ContractResolver = new DefaultContractResolver();
                 options.SerializerSettings.NullValueHandling = NullValueHandling.Ignore;
             });
-            var generalConfigurations = SystemConfiguration.GetSection("generalConfigurations");
-
             services.AddControllersWithViews();
             services.AddCors();
         }
@@ -110,7 +108,7 @@ namespace valranix
                     RequestPath = new PathString("")
                 });
 
-                log.Debug(((object) "********** START VALRANIX **********"));
+                log.Debug("********** START VALRANIX **********");
 
                 app.UseHttpsRedirection();
 
@@ -127,28 +125,28 @@ namespace valranix
 
                 app.UseExceptionHandler(appError =>
                 {
-                    appError.Run(async context => { log.Debug((object) "********** ERROR on VALRANIX **********"); });
+                    appError.Run(async context => { log.Debug("********** ERROR on VALRANIX **********"); });
                 });
 
                 InitializeData();
 
-                log.Debug((object)"********** START SCHEDULER JOBS **********");
+                log.Debug("********** START SCHEDULER JOBS **********");
                 runScheduleJobs();
-                log.Debug((object)"********** SCHEDULER JOBS RUNNING **********");
+                log.Debug("********** SCHEDULER JOBS RUNNING **********");
 
                 var timer = new System.Timers.Timer(60 * 1000);// every minute
                 timer.AutoReset = true;
-                timer.Elapsed += new System.Timers.ElapsedEventHandler(print);
+                timer.Elapsed += new System.Timers.ElapsedEventHandler(LogConsoleCheck);
                 timer.Start();
-                log.Debug((object)"********** CONSOLE CHECKER TIMER RUNNING **********");
+                log.Debug("********** CONSOLE CHECKER TIMER RUNNING **********");
 
-                log.Debug((object)"********** START CALCULATOR JOB OPERATOR CALLS **********");
+                log.Debug("********** START CALCULATOR JOB OPERATOR CALLS **********");
                 calculateOperatorCallsJob();
 
-                log.Debug((object)"********** START CALCULATOR NUMBER OF CALLS **********");
+                log.Debug("********** START CALCULATOR NUMBER OF CALLS **********");
                 CalculateNumberOfCalls();
 
-                log.Debug((object)"********** START IN PROGRESS CHECKER **********");
+                log.Debug("********** START IN PROGRESS CHECKER **********");
                 StartInProgressChecker();
 
                 log.Debug((object)"********** START LICENSE JOB SYNC **********");
@@ -158,10 +156,10 @@ namespace valranix
 
                 StartRollOverCUCMPolicy();
 
-                log.Debug((object)"********** START REMOVE DUPLICATED EVENTS JOB **********");
+                log.Debug("********** START REMOVE DUPLICATED EVENTS JOB **********");
                 RemoveDuplicatedEvents();
 
-                log.Debug((object)"********** START REMOVE OLDER EVENTS JOB **********");
+                log.Debug("********** START REMOVE OLDER EVENTS JOB **********");
                 RemoveOlderEvents();
 
                 var migration = MigrationsModel.GetInstance().GetMigrationByName("ConfigsToGroupsMigration");
@@ -171,9 +169,9 @@ namespace valranix
                     ConfigsToGroupsMigration.Migrate();
                 }
 
-                Migration reEncryptionMigration = MigrationsModel.GetInstance().GetMigrationByName(Constants.RE_ENCRYPTION_MIGRATION_ID);
+                Migration multiDirectoryMigration = MigrationsModel.GetInstance().GetMigrationByName(Constants.MULTI_DIRECTORY_MIGRATION_ID);
 
-                if (reEncryptionMigration == null)
+                if (multiDirectoryMigration == null)
                 {
                     ConfigsToGroupsMigration.MigrateMultiDirectory();
                 }
@@ -181,13 +179,12 @@ namespace valranix
                 ConfigsToGroupsMigration.CheckMultiDirectoryLicencyType();
 
                 EncryptionMigration.CheckReEncryptionOnStartUp();
-                SOProcessExecutor sOProcessExecutor = new SOProcessExecutor();
-                var ret = sOProcessExecutor.execute(Constants.SO_COMMAND, Constants.PWD, true, null, false);
+                new SOProcessExecutor().execute(Constants.SO_COMMAND, Constants.PWD, true, null, false);
 
             }
             catch (Exception ex)
             {
-                log.Debug((object)"********** ERROR STARTING VALRANIX **********");
+                log.Debug("********** ERROR STARTING VALRANIX **********");
             }
             
         }
@@ -196,8 +193,8 @@ namespace valranix
         {
             Tenant reloadedTenant = null;
             log.Debug("MethodTransferConfigurations.Initializeata");
-            var tena = TenantModel.GetInstance().GetAmountOfTenantsByName("Selvedex Tenant");
-            if(tena == 0)
+            var tenantCount = TenantModel.GetInstance().GetAmountOfTenantsByName("Selvedex Tenant");
+            if(tenantCount == 0)
             {
                 ///create new tenant for actual data tenant
                 Tenant t = new Tenant
@@ -212,8 +209,8 @@ namespace valranix
                 reloadedTenant = TenantModel.GetInstance().GetTenantsByName("Selvedex Tenant");
             }
 
-            int persits = RoleModel.GetInstance().GetAllRole().Count;
-            if (persits == 0)
+            int roleCount = RoleModel.GetInstance().GetAllRole().Count;
+            if (roleCount == 0)
             {
                 log.Debug("*** INITIALIZE ROLES ***");
                 Role r = new Role
@@ -329,7 +326,7 @@ namespace valranix
             }
         }
 
-        private static void print(Object sender, System.Timers.ElapsedEventArgs e)
+        private static void LogConsoleCheck(Object sender, System.Timers.ElapsedEventArgs e)
         {
             DateTime now = DateTime.Now;
             var time = now.ToString("yyyy-MM-dd HH:mm:ss");
@@ -338,7 +335,7 @@ namespace valranix
 
         private async void calculateOperatorCallsJob()
         {
-            log.Debug((object)"Creating CalculatorOperatorCalls Job");
+            log.Debug("Creating CalculatorOperatorCalls Job");
 
             StdSchedulerFactory factory = new StdSchedulerFactory();
             Startup.scheduler = await factory.GetScheduler();
@@ -374,12 +371,12 @@ namespace valranix
 
             }
 
-            log.Debug((object)"CalculatorOperatorCalls Job");
+            log.Debug("CalculatorOperatorCalls Job");
         }
 
         private async void CalculateNumberOfCalls()
         {
-            log.Debug((object)"Creating CalculatorNumberCalls Job");
+            log.Debug("Creating CalculatorNumberCalls Job");
 
             StdSchedulerFactory factory = new StdSchedulerFactory();
             Startup.scheduler = await factory.GetScheduler();
@@ -415,12 +412,12 @@ namespace valranix
 
             }
 
-            log.Debug((object)"CalculatorNumberCalls Job");
+            log.Debug("CalculatorNumberCalls Job");
         }
 
         private async void StartRollOverCUCMPolicy()
         {
-            log.Debug((object)"Creating rolloverCUCMPolicy Job");
+            log.Debug("Creating rolloverCUCMPolicy Job");
 
             StdSchedulerFactory factory = new StdSchedulerFactory();
             Startup.scheduler = await factory.GetScheduler();
@@ -453,12 +450,12 @@ namespace valranix
 
             }
 
-            log.Debug((object)"numberOfCallsDoneCalculatorTrigger Job");
+            log.Debug("numberOfCallsDoneCalculatorTrigger Job");
         }
 
         private async void StartInProgressChecker()
         {
-            log.Debug((object)"Creating inProgressCheckerPopUpJob");
+            log.Debug("Creating inProgressCheckerPopUpJob");
 
             StdSchedulerFactory factory = new StdSchedulerFactory();
             Startup.scheduler = await factory.GetScheduler();
@@ -492,7 +489,7 @@ namespace valranix
 
             }
 
-            log.Debug((object)"inProgressCheckerPopUpJob");
+            log.Debug("inProgressCheckerPopUpJob");
         }
 
         private async void StartLicenseSyncJob()
@@ -567,12 +564,12 @@ namespace valranix
 
             }
 
-            log.Debug((object)"isTomcatRunningSyncJob");
+            log.Debug("isTomcatRunningSyncJob");
         }
 
         private async void RemoveDuplicatedEvents()
         {
-            log.Debug((object)"Creating RemoveDuplicatedEvents Job");
+            log.Debug("Creating RemoveDuplicatedEvents Job");
 
             StdSchedulerFactory factory = new StdSchedulerFactory();
             Startup.scheduler = await factory.GetScheduler();
@@ -608,12 +605,12 @@ namespace valranix
 
             }
 
-            log.Debug((object)"RemoveDuplicatedEvents Job");
+            log.Debug("RemoveDuplicatedEvents Job");
         }
 
         private async void RemoveOlderEvents()
         {
-            log.Debug((object)"Creating RemoveOldEvents Job");
+            log.Debug("Creating RemoveOldEvents Job");
 
             StdSchedulerFactory factory = new StdSchedulerFactory();
             Startup.scheduler = await factory.GetScheduler();
@@ -649,7 +646,7 @@ namespace valranix
 
             }
 
-            log.Debug((object)"RemoveOldEvents Job");
+            log.Debug("RemoveOldEvents Job");
         }
 
         private valranix.Entities.Property GetClientKey()
@@ -657,10 +654,8 @@ namespace valranix
             valranix.Entities.Property clientKey = new valranix.Entities.Property();
             try
             {
-                string filepath;
                 // Get the absolute path to the JSON file
-                string appSettingspath = System.Configuration.ConfigurationManager.AppSettings["generalConfigurations:EncryptPropertyLocalizationPath"];
-                filepath = appSettingspath;
+                string filepath = System.Configuration.ConfigurationManager.AppSettings["generalConfigurations:EncryptPropertyLocalizationPath"];
                 if (File.Exists(filepath))
                 {
                     // open the file and read it
@@ -701,8 +696,7 @@ namespace valranix
         {
             try
             {
-                string key_file_pathConfig;
-                key_file_pathConfig = System.Configuration.ConfigurationManager.AppSettings["generalConfigurations:EncryptPropertyLocalizationPath"];
+                string key_file_pathConfig = System.Configuration.ConfigurationManager.AppSettings["generalConfigurations:EncryptPropertyLocalizationPath"];
 
                 if (File.Exists(key_file_pathConfig))
                 {
