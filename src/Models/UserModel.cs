@@ -39,9 +39,6 @@ namespace ValraNix.API.Models
 
        public Page<User> GetManagedUsers(int offset, int max, User user)
        {
-           var count = default(long);
-           var returnResult = default(List<User>);
-           var result = default(Page<User>);
         var managedTenantList = new BsonArray();
 
             if (user.ManagedTenantList != null)
@@ -56,11 +53,11 @@ namespace ValraNix.API.Models
                    Filter.Eq("Deleted", false)),
                 Filter.Ne("Role.Authority", Authority.SuperAdmin.ToString()),
                 systemTenantFilter);
-           count = mongoContext.Users.Find(filter).Count();
+           long count = mongoContext.Users.Find(filter).Count();
 
-            returnResult = mongoContext.Users.Find(filter).SortByDescending(p => p.LastModified).Limit(max).Skip(offset).ToList();
+            List<User> returnResult = mongoContext.Users.Find(filter).SortByDescending(p => p.LastModified).Limit(max).Skip(offset).ToList();
 
-            result = new Page<User>();
+            Page<User> result = new Page<User>();
 
            result.CurrentOffset = offset;
            result.TotalItems = (int)count;
@@ -71,19 +68,15 @@ namespace ValraNix.API.Models
 
         public Page<User> GetUsersNotSuperAdmin(int offset, int max, string tenantId)
         {
-            long count = default(long);
-            List<User> returnResult = default(List<User>);
-            var result = default(Page<User>);
-
             var filter = Filter.And(
                 Filter.Or(Filter.Not(Filter.Exists("Deleted")), Filter.Eq("Deleted", false)),
                 Filter.Ne("Role.Authority", Authority.SuperAdmin.ToString()),
                 Filter.Or(Filter.Eq("Role.ManagedTenantList", tenantId), Filter.Eq("TenantId", tenantId)));
-            count = mongoContext.Users.Find(filter).Count();
+            long count = mongoContext.Users.Find(filter).Count();
 
-            returnResult = mongoContext.Users.Find(filter).SortByDescending(p => p.LastModified).Limit(max).Skip(offset).ToList();
+            List<User> returnResult = mongoContext.Users.Find(filter).SortByDescending(p => p.LastModified).Limit(max).Skip(offset).ToList();
 
-            result = new Page<User>();
+            Page<User> result = new Page<User>();
 
             result.CurrentOffset = offset;
             result.TotalItems = (int)count;
@@ -94,16 +87,11 @@ namespace ValraNix.API.Models
 
         public List<User> GetUsersAccountAdmin()
         {
-            var returnResult = default(List<User>);
-            returnResult = mongoContext.Users.Find(Filter.And(Filter.Or(Filter.Not(Filter.Exists("Deleted")), Filter.Eq("Deleted", false)), Filter.Eq("Role.Authority", Authority.AccountAdmin.ToString()))).ToList();
-            return returnResult;
+            return mongoContext.Users.Find(Filter.And(Filter.Or(Filter.Not(Filter.Exists("Deleted")), Filter.Eq("Deleted", false)), Filter.Eq("Role.Authority", Authority.AccountAdmin.ToString()))).ToList();
         }
 
         public Page<User> GetUsersAccountAdmin(int offset, int max,  string tenantId, User user)
         {
-            var count = default(long);
-            var returnResult = default(List<User>);
-            var result = default(Page<User>);
             var adminList = GetUsersAccountAdmin();
 
             var filterAdmin = new List<User>();
@@ -129,7 +117,7 @@ namespace ValraNix.API.Models
                                 filterAdmin.Add(item);
             }
 
-            result = new Page<User>();
+            Page<User> result = new Page<User>();
 
             try { result.Items = filterAdmin.GetRange(offset, max);}
             catch (SystemException ex) { result.Items = filterAdmin.Skip(offset).ToList(); }
@@ -140,20 +128,16 @@ namespace ValraNix.API.Models
 
         public Page<User> GetUsersConsoleAdmin(int offset, int max, string tenantId)
         {
-            var count = default(long);
-            var returnResult = default(List<User>);
-            var result = default(Page<User>);
-
             var filter = Filter.And(
                 Filter.Or(Filter.Not(Filter.Exists("Deleted")), Filter.Eq("Deleted", false)),
                 Filter.Eq("Role.Authority", Authority.ConsoleAdmin.ToString()),
                 Filter.Or(Filter.Eq("Role.ManagedTenantList", tenantId), Filter.Eq("TenantId", tenantId)));
 
-            count = mongoContext.Users.Find(filter).Count();
+            long count = mongoContext.Users.Find(filter).Count();
 
-        returnResult = mongoContext.Users.Find(filter).SortByDescending(p => p.LastModified).Limit(max).Skip(offset).ToList();
+        List<User> returnResult = mongoContext.Users.Find(filter).SortByDescending(p => p.LastModified).Limit(max).Skip(offset).ToList();
 
-            result = new Page<User>();
+            Page<User> result = new Page<User>();
 
             result.CurrentOffset = offset;
             result.TotalItems = (int)count;
@@ -190,20 +174,15 @@ namespace ValraNix.API.Models
 
         public BaseEntity GetUserForGenericView(string id)
         {
-            var baseEntity = default(BaseEntity);
-            var result = default(BaseEntity);
-
             try
             {
                 var returnResult = mongoContext.Users.Find(Filter.And(Filter.Or(Filter.Not(Filter.Exists("Deleted")), Filter.Eq("Deleted", false)), Filter.Eq("Id", id))).Single();
-                baseEntity = new BaseEntity();
+                BaseEntity baseEntity = new BaseEntity();
                 baseEntity.Id = returnResult.Id;
                 baseEntity.Name = returnResult.UserName;
-                result = baseEntity;
+                return baseEntity;
             }
-            catch { result = null; }
-
-            return result;
+            catch { return null; }
         }
 
         public User GetUserByEmail(string email)
@@ -262,32 +241,23 @@ namespace ValraNix.API.Models
 
         public User GetUserByUserNameAndTenantName(string username, string tenantName)
         {
-            var returnResult = default(User);
-            var result = default(User);
             try
             {
                 Tenant tenant = TenantModel.GetInstance().GetTenantsByName(tenantName);
 
-                returnResult = mongoContext.Users.Find(Filter.And(Filter.Or(Filter.Not(Filter.Exists("Deleted")), 
+                return mongoContext.Users.Find(Filter.And(Filter.Or(Filter.Not(Filter.Exists("Deleted")), 
                     Filter.Eq("Deleted", false)), Filter.Eq("TenantId", tenant.Id), Filter.Regex("UserName", BsonRegularExpression.Create(new Regex("^" + Regex.Escape(username ?? string.Empty) + "$", RegexOptions.IgnoreCase))))).First();
-
-                result = returnResult;
             }
             catch
             {
-                result = null;
+                return null;
             }
-            return result;
 
         }
 
         public Page<User> SearchManaged(string query, int offset, int max, User user)
         {
             var regex = BsonRegularExpression.Create(new Regex(".*" + Regex.Escape(query ?? string.Empty) + ".*", RegexOptions.IgnoreCase));
-
-            var count = default(long);
-            var returnResult = default(List<User>);
-            var result = default(Page<User>);
 
             var managedTenantList = new BsonArray();
 
@@ -310,11 +280,11 @@ namespace ValraNix.API.Models
                 Filter.Ne("Role.Authority", Authority.SuperAdmin.ToString()),
                 systemTenantFilter);
 
-            count = mongoContext.Users.Find(filter).Count();
+            long count = mongoContext.Users.Find(filter).Count();
 
-            returnResult = mongoContext.Users.Find(filter).SortByDescending(p => p.LastModified).Limit(max).Skip(offset).ToList();
+            List<User> returnResult = mongoContext.Users.Find(filter).SortByDescending(p => p.LastModified).Limit(max).Skip(offset).ToList();
 
-            result = new Page<User>();
+            Page<User> result = new Page<User>();
 
             result.TotalItems = (int)count;
             result.Items = returnResult;
@@ -325,9 +295,6 @@ namespace ValraNix.API.Models
         public Page<User> Search(string query, int offset, int max, string tenantId)
         {
             var regex = BsonRegularExpression.Create(new Regex(".*" + Regex.Escape(query ?? string.Empty) + ".*", RegexOptions.IgnoreCase));
-            var count = default(long);
-            var returnResult = default(List<User>);
-            var result = default(Page<User>);
 
      
 
@@ -344,11 +311,11 @@ namespace ValraNix.API.Models
                 Filter.Eq("Role.Authority", Authority.ConsoleAdmin.ToString()),
                 Filter.Or(Filter.Eq("Role.ManagedTenantList", tenantId), Filter.Eq("TenantId", tenantId)));
 
-            count = mongoContext.Users.Find(filter).Count();
+            long count = mongoContext.Users.Find(filter).Count();
 
-            returnResult = mongoContext.Users.Find(filter).SortByDescending(p => p.LastModified).Limit(max).Skip(offset).ToList();
+            List<User> returnResult = mongoContext.Users.Find(filter).SortByDescending(p => p.LastModified).Limit(max).Skip(offset).ToList();
 
-            result = new Page<User>();
+            Page<User> result = new Page<User>();
 
             result.TotalItems = (int)count;
             result.Items = returnResult;
@@ -389,7 +356,6 @@ namespace ValraNix.API.Models
 
             item.LastModified = DateTime.UtcNow;
 
-            string pw = item.Password;
             if (item.Password != null)
                 item.Password = EncryptProxy.Encrypt(item.Password);
 
@@ -407,18 +373,13 @@ namespace ValraNix.API.Models
 
         public bool RemoveUser(string id, string tenantId)
         {
-            var filter = Filter.Eq("Id", id);
-
         User user = GetUser(id);
 
             if (user == null)
                 return false;
 
-            var result = default(bool);
         user.Deleted = true;
-            result = UpdateUser(id, user, tenantId);
-
-            return result;
+            return UpdateUser(id, user, tenantId);
         }
 
        public bool UpdateUser(string id, User item, string tenantId)
@@ -489,18 +450,17 @@ namespace ValraNix.API.Models
         public bool UpdateUserFromMigration(string id, User item)
         {
 
-            var ReplaceResult = default(MongoDB.Driver.ReplaceOneResult);
-            var result = default(bool);
+            bool result = false;
             try
             {
                 item.Id = id;
 
                 DeleteAuthority(item);
-                ReplaceResult = mongoContext.Users.ReplaceOne(
+                var replaceResult = mongoContext.Users.ReplaceOne(
                     filter: p => p.Id.Equals(id),
                     item, new UpdateOptions { IsUpsert = true });
 
-                result = ReplaceResult.ModifiedCount >= 1;
+                result = replaceResult.ModifiedCount >= 1;
             }
             catch
             {
