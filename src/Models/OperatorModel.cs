@@ -71,13 +71,12 @@ namespace ValraNix.API.Models
         public Page<OperatorView> GetSelectedOperators(int offset, int max, string tenantId)
         {
             Page<OperatorView> page = new Page<OperatorView>();
-            FilterDefinitionBuilder<Operator> fd = new FilterDefinitionBuilder<Operator>();
-            FilterDefinition<Operator> fdd = fd.Type(d => d.ownerType, BsonType.String);
-            if(!tenantId.Equals(TenantModel.SuperAdministradorTenantId)) fdd = fd.Eq(d => d.ownerType, tenantId);
-            long totalCounted = _context.Operators.Find(filter.And(filter.Or(filter.Not(filter.Exists(d => d.Deleted)), filter.Eq(d => d.Deleted, false)), filter.Ne(d => d.Description, OperatorService.CMIOPERATORSYSTEM), fdd)).CountDocuments();
+            FilterDefinition<Operator> ownerFilter = filter.Type(d => d.ownerType, BsonType.String);
+            if(!tenantId.Equals(TenantModel.SuperAdministradorTenantId)) ownerFilter = filter.Eq(d => d.ownerType, tenantId);
+            long totalCounted = _context.Operators.Find(filter.And(filter.Or(filter.Not(filter.Exists(d => d.Deleted)), filter.Eq(d => d.Deleted, false)), filter.Ne(d => d.Description, OperatorService.CMIOPERATORSYSTEM), ownerFilter)).CountDocuments();
             page.TotalItems = (int)totalCounted;
 
-            var ent = _context.Operators.Find(filter.And(filter.Or(filter.Not(filter.Exists(d => d.Deleted)), filter.Eq(d => d.Deleted, false)), filter.Ne(d => d.Description, OperatorService.CMIOPERATORSYSTEM), fdd)).SortBy(d => d.firstName).Limit(max).Skip(offset);
+            var ent = _context.Operators.Find(filter.And(filter.Or(filter.Not(filter.Exists(d => d.Deleted)), filter.Eq(d => d.Deleted, false)), filter.Ne(d => d.Description, OperatorService.CMIOPERATORSYSTEM), ownerFilter)).SortBy(d => d.firstName).Limit(max).Skip(offset);
             List<Operator> ents = ent.ToList();
             List<OperatorView> vents = GetOperatorViewList(ents);
 
@@ -134,10 +133,9 @@ namespace ValraNix.API.Models
             List<Operator> _items = _context.Operators.Find(filter.And(filter.Or(filter.Not(filter.Exists(d => d.Deleted)), filter.Eq(d => d.Deleted, false)), filter.Eq(d => d.id, id))).ToList();
             if (_items != null)
             {
-                List<Operator> list1 = _items;
-                if (list1.Count() > 0)
+                if (_items.Count() > 0)
                 {
-                    Operator _operator = list1.First();
+                    Operator _operator = _items.First();
 
 
 
@@ -168,10 +166,9 @@ namespace ValraNix.API.Models
             List<Operator> _items = _context.Operators.Find(filter.Eq(d => d.id, id)).ToList();
             if (_items != null)
             {
-                List<Operator> list1 = _items;
-                if (list1.Count() > 0)
+                if (_items.Count() > 0)
                 {
-                    Operator _operator = list1.First();
+                    Operator _operator = _items.First();
 
 
 
@@ -292,7 +289,6 @@ namespace ValraNix.API.Models
 
 		public bool RemoveOperator(string id, string tenantId)
 		{
-			FilterDefinition<Operator> filter = Builders<Operator>.Filter.Eq("_id", id);
 			Operator _operator = GetOperator(id);
 			_operator.Deleted = true;
 			bool result = UpdateOperator(id, _operator, tenantId);

@@ -119,8 +119,7 @@ namespace ValraNix.API.Models
         }
         public Tenant AddTenant(Tenant item)
         {
-            Tenant t = item;
-            t.Id = ObjectId.GenerateNewId().ToString();
+            item.Id = ObjectId.GenerateNewId().ToString();
             db.Tenant.InsertOne(item);
             return item;
         }
