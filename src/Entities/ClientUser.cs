@@ -100,13 +100,11 @@ namespace ValraNix.API.Entities
             this.Phone = user.Phone;
             this.Password = user.Password;
 
-            var lastModified = user.LastModified;
-            this.LastModified = lastModified.ToString(CultureInfo.InvariantCulture);
+            this.LastModified = user.LastModified.ToString(CultureInfo.InvariantCulture);
             this.UserType = user.UserType;
             this.AuthToken = user.AuthToken;
             this.Version = user.Version;
-            Authority roleAuthority = user.Role.Authority;
-            this.Role = roleAuthority.ToString();
+            this.Role = user.Role.Authority.ToString();
         }
     }
 }

@@ -31,7 +31,7 @@ namespace ValraNix.API.Jobs
                 try
                 {
                     //Try to Reencrypt Users
-                    verifyUsers();
+                    reencryptUsers();
 
                     //Reencrypt LDAP CONFIGS
                     reencryptLdapConfigs();
@@ -72,7 +72,7 @@ namespace ValraNix.API.Jobs
 
             try
             {
-                verifyUsers();
+                reencryptUsers();
 
                 //Reencrypt LDAP CONFIGS
                 reencryptLdapConfigs();
@@ -109,7 +109,7 @@ namespace ValraNix.API.Jobs
             try
             {
                 // Load generator key
-                Property encrykeySetting = PropertyModel.GetInstance().Get("generatorKey");
+                Property generatorKeySetting = PropertyModel.GetInstance().Get("generatorKey");
 
                 AESKey generatorKey = null;
                 try
@@ -127,7 +127,7 @@ namespace ValraNix.API.Jobs
                 if (generatorKey == null)
                 {
                     // A newly created private key cannot decrypt a previously stored generator key
-                    encrykeySetting = null;
+                    generatorKeySetting = null;
                 }
 
                 if (key == null)
@@ -136,7 +136,7 @@ namespace ValraNix.API.Jobs
                 }
                 else
                 {
-                    if (encrykeySetting == null)
+                    if (generatorKeySetting == null)
                     {
                         log.Debug("First time execution, generatoryKey not found, generating... ");
 
@@ -155,24 +155,24 @@ namespace ValraNix.API.Jobs
                         //Constant setting
                         ObjectId id = ObjectId.GenerateNewId();
                         string generatedKey = id.ToString() + RandomString(40);
-                        encrykeySetting = new Property()
+                        generatorKeySetting = new Property()
                         {
                             Key = "generatorKey",
                             Value = EncryptProvider.AESEncrypt(generatedKey, key.Key, key.IV)
                         };
 
-                        PropertyModel.GetInstance().Add(encrykeySetting);
-                        encrykeySetting.Value = generatedKey;
+                        PropertyModel.GetInstance().Add(generatorKeySetting);
+                        generatorKeySetting.Value = generatedKey;
                         log.Debug("generatoryKey generated ");
                     }
                     else
                     {
                         // The key is stored in the database encrypted with Aes and the private key
-                        string generatedKey = EncryptProvider.AESDecrypt(encrykeySetting.Value, key.Key, key.IV);
-                        encrykeySetting.Value = generatedKey;
+                        string generatedKey = EncryptProvider.AESDecrypt(generatorKeySetting.Value, key.Key, key.IV);
+                        generatorKeySetting.Value = generatedKey;
                     }
 
-                    EncryptProxy.ProviderKey.Add("generatorKey", encrykeySetting);
+                    EncryptProxy.ProviderKey.Add("generatorKey", generatorKeySetting);
                 }
             }
             catch (Exception e)
@@ -184,7 +184,7 @@ namespace ValraNix.API.Jobs
         /*
          * User Passwords Migration
          */
-        private static bool verifyUsers()
+        private static bool reencryptUsers()
         {
             string decryptPhrase = getCurrentPhrase();
             bool failOnProcess = false;

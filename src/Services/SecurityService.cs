@@ -27,8 +27,8 @@ namespace ValraNix.API.Services
             {
                 tenantId = user.TenantId;
             }
-            Token obj = new Token { UserIp = "127.0.0.1", LoginId = email, UserName = user.UserName, TenantId = tenantId };
-            user.AuthToken = TokenService.GenerateToken(obj);
+            Token token = new Token { UserIp = "127.0.0.1", LoginId = email, UserName = user.UserName, TenantId = tenantId };
+            user.AuthToken = TokenService.GenerateToken(token);
             log.Debug("Token generated");
         }
         public static User LDAPUserAuthenticationProcess(User user, string password, string email)
@@ -80,9 +80,9 @@ namespace ValraNix.API.Services
                     tenantId = user.TenantId;
                 }
                 log.Debug("Generating token");
-                Token obj = new Token { UserIp = "127.0.0.1", LoginId = email, UserName = user.UserName, TenantId = tenantId };
+                Token token = new Token { UserIp = "127.0.0.1", LoginId = email, UserName = user.UserName, TenantId = tenantId };
 
-                user.AuthToken = TokenService.GenerateToken(obj);
+                user.AuthToken = TokenService.GenerateToken(token);
                 log.Debug("Token generated");
             }
             else
