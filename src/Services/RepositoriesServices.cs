@@ -22,8 +22,8 @@ namespace ValraNix.API.Services
         }
         public static bool IsAccessToMirovikRepositories()
         {
-            string vlt = ConfigurationManager.AppSettings["mirovik.vault.url"];
-            return IsAccessToMirovik(vlt, "Mirovik Vault");
+            string vaultUrl = ConfigurationManager.AppSettings["mirovik.vault.url"];
+            return IsAccessToMirovik(vaultUrl, "Mirovik Vault");
         }
         public static bool IsAccessToMongoRepositories()
         {
@@ -31,36 +31,36 @@ namespace ValraNix.API.Services
             string ematestcenter = ConfigurationManager.AppSettings["ematestcenter.url"];
             return IsAccessToMirovik(url, "Historical DB", ematestcenter);
         }
-        private static bool IsAccessToMirovik(string url, string value, string value2 = null)
+        private static bool IsAccessToMirovik(string url, string repositoryName, string vaultHost = null)
         {
             bool result = false;
-            string pfsValue = "";
+            string vaultCheckResults = "";
             if (Directory.Exists(url))
             {
-                PropertyFileService pfs = new PropertyFileService();
+                PropertyFileService propertyFile = new PropertyFileService();
                 bool internetConnection = NetworkService.IsInternetConnection();
                 foreach (var fileName in Directory.EnumerateFiles(url, "*.properties"))
                 {
-                    pfs.reload(fileName);
-                    string envProxy = pfs.get("env.proxy");
-                    string mirovikVault = pfs.get("vault.rest.uri");
-                    string ematestcenterUrl = pfs.get("ematestcenter.url");
+                    propertyFile.reload(fileName);
+                    string envProxy = propertyFile.get("env.proxy");
+                    string mirovikVault = propertyFile.get("vault.rest.uri");
+                    string ematestcenterUrl = propertyFile.get("ematestcenter.url");
 
                     if (mirovikVault != null)
                     {
-                        if (value2 != null)
+                        if (vaultHost != null)
                         {
-                            mirovikVault = mirovikVault.Replace("VAULT", value2);
+                            mirovikVault = mirovikVault.Replace("VAULT", vaultHost);
                         }
                         bool isAccess = NetworkService.IsAccessToRepository(mirovikVault, internetConnection);
                         if (isAccess != true)
                         {
                             log.Error("Error accessing it from Configuration File:"+ fileName +" , Value of mirovik.vault.url: " +mirovikVault+ " Please check...");
-                            pfsValue = pfsValue + "Error";
+                            vaultCheckResults = vaultCheckResults + "Error";
                         }
                         else
                         {
-                            pfsValue = pfsValue + "No";
+                            vaultCheckResults = vaultCheckResults + "No";
                         }
 
                     }
@@ -83,17 +83,17 @@ namespace ValraNix.API.Services
                 }
             }
 
-            if ("".Equals(pfsValue))
+            if ("".Equals(vaultCheckResults))
             {
-                log.Info(value + " is accessible through file: " + url);
+                log.Info(repositoryName + " is accessible through file: " + url);
             }
-            else if (pfsValue.Contains("Error"))
+            else if (vaultCheckResults.Contains("Error"))
             {
-                log.Info("There is no access to " + value + ", please check the configuration.");
+                log.Info("There is no access to " + repositoryName + ", please check the configuration.");
             }
             else
             {
-                log.Info("Access to " + value + " is correct.");
+                log.Info("Access to " + repositoryName + " is correct.");
                 result = true;
             }
 
