@@ -153,8 +153,7 @@ namespace ValraNix.API.Jobs
                         }
 
                         //Constant setting
-                        ObjectId id = ObjectId.GenerateNewId();
-                        string generatedKey = id.ToString() + RandomString(40);
+                        string generatedKey = ObjectId.GenerateNewId().ToString() + RandomString(40);
                         generatorKeySetting = new Property()
                         {
                             Key = "generatorKey",
@@ -585,18 +584,18 @@ namespace ValraNix.API.Jobs
 
                 if (File.Exists(configPath))
                 {
-                    using (StreamReader sr = File.OpenText(configPath))
+                    using (StreamReader reader = File.OpenText(configPath))
                     {
                         string line = "";
-                        while ((line = sr.ReadLine()) != null)
+                        while ((line = reader.ReadLine()) != null)
                         {
                             if (line.StartsWith("Key="))
                             {
-                                string[] prop = line.Split("Key=", StringSplitOptions.None);
-                                string[] pkey = prop[1].Split(" IV=", StringSplitOptions.None);
+                                string[] keyParts = line.Split("Key=", StringSplitOptions.None);
+                                string[] keyAndIv = keyParts[1].Split(" IV=", StringSplitOptions.None);
                                 key = new AESKey();
-                                key.Key = pkey[0];
-                                key.IV = pkey[1];
+                                key.Key = keyAndIv[0];
+                                key.IV = keyAndIv[1];
                             }
                         }
                     }

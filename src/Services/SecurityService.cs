@@ -41,19 +41,19 @@ namespace ValraNix.API.Services
                 {
                     config.ldapprotocol = "ldap";
                 }
-                LdapConnection lc = LDAPService.GetLDAPConnection(config.ldapprotocol, config.ldapserver, config.ldapport, config.ldapuser, EncryptProxy.Decrypt(config.ldappassword));
-                if (lc == null)
+                LdapConnection serviceConnection = LDAPService.GetLDAPConnection(config.ldapprotocol, config.ldapserver, config.ldapport, config.ldapuser, EncryptProxy.Decrypt(config.ldappassword));
+                if (serviceConnection == null)
                     throw new System.UnauthorizedAccessException("Could not authenticate the service provider against the LDAP");
                 string query = (string.IsNullOrEmpty(config.ldapfilter)) ? string.Format("(cn={0})", EscapeLdapFilterValue(user.UserName)) : string.Format(config.ldapfilter + "(cn={0}))", EscapeLdapFilterValue(user.UserName));
-                LdapSearchResults lsc = (LdapSearchResults)lc.Search(config.ldapbasedn, LdapConnection.ScopeSub, query, null, true);
+                LdapSearchResults searchResults = (LdapSearchResults)serviceConnection.Search(config.ldapbasedn, LdapConnection.ScopeSub, query, null, true);
                 LdapConnection connUserChecker = null;
                 String dnUser = "";
-                while (lsc.HasMore())
+                while (searchResults.HasMore())
                 {
                     LdapEntry nextEntry = null;
                     try
                     {
-                        nextEntry = lsc.Next();
+                        nextEntry = searchResults.Next();
                     }
                     catch (LdapException e)
                     {
@@ -70,7 +70,7 @@ namespace ValraNix.API.Services
                         break;
                     }
                 }
-                lc.Disconnect();
+                serviceConnection.Disconnect();
                 if (!isCorrectUserLdap)
                     throw new System.UnauthorizedAccessException("Check your user against the ldap account " + user.UserName);
                 log.Debug("LDAP Authentication Succesfully Done");

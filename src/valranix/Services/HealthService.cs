@@ -38,14 +38,14 @@ namespace valranix.Services
                 log.Error("status server regular fail:" + result);
             }
 
-            var datas = new List<Info>();
-            datas.Add(new Info("Memory", memory + "%"));
-            datas.Add(new Info("Disk Used Size", diskUsedSize + "%"));
-            datas.Add(new Info("Disk Remaining Size", diskRemainingSize + "%"));
-            datas.Add(new Info("Disk Used Percent", diskUsedPer + "%"));
-            datas.Add(new Info("Average Load", loadavg + "%"));
-            datas.Add(new Info("Disk Capacity", totalSizeGb + "%"));
-            return datas;
+            var infos = new List<Info>();
+            infos.Add(new Info("Memory", memory + "%"));
+            infos.Add(new Info("Disk Used Size", diskUsedSize + "%"));
+            infos.Add(new Info("Disk Remaining Size", diskRemainingSize + "%"));
+            infos.Add(new Info("Disk Used Percent", diskUsedPer + "%"));
+            infos.Add(new Info("Average Load", loadavg + "%"));
+            infos.Add(new Info("Disk Capacity", totalSizeGb + "%"));
+            return infos;
         }
 
         public Boolean IsTomcatAtBoot() {

@@ -14,7 +14,7 @@ namespace valranix.Services
 
         public static String Request(String URL, String method, String postData)
         {
-            String echoStr = "";
+            String responseText = "";
             HttpWebResponse response = null;
             try
             {
@@ -30,11 +30,11 @@ namespace valranix.Services
                 {
                     request.ContentType ="application/x-www-form-urlencoded" ;
                     // 指定数据
-                    byte[] bs = Encoding.ASCII.GetBytes(postData);
-                    request.ContentLength = bs.Length;
+                    byte[] body = Encoding.ASCII.GetBytes(postData);
+                    request.ContentLength = body.Length;
                     // 写入数据
                     Stream reqStream = request.GetRequestStream();
-                    reqStream.Write(bs, 0, bs.Length);
+                    reqStream.Write(body, 0, body.Length);
                     reqStream.Close();
                 }
                
@@ -43,7 +43,7 @@ namespace valranix.Services
                 {
                     Stream responseStream = response.GetResponseStream();
                     StreamReader reader = new StreamReader(responseStream);
-                    echoStr = reader.ReadToEnd();
+                    responseText = reader.ReadToEnd();
                 }
 
                 response.Close();
@@ -59,7 +59,7 @@ namespace valranix.Services
                 }
 
             }
-            return echoStr;
+            return responseText;
         }
     }
 }

@@ -78,7 +78,7 @@ namespace Sytanex.TORTEDOR.Services.Serialization
 			}
 			finally
 			{
-				((IDisposable)des).Dispose();
+				des.Dispose();
 			}
 
 			return (Convert.ToBase64String(result));
@@ -155,7 +155,7 @@ namespace Sytanex.TORTEDOR.Services.Serialization
 			// Write type of the value
 			writer.WriteAttributeString("type", typeof(string).AssemblyQualifiedName);
 			XmlSerializer serializer = new XmlSerializer(typeof(string));
-			serializer.Serialize(writer, (object)Encrypt(Value, "<PASSPHRASE>"));
+			serializer.Serialize(writer, Encrypt(Value, "<PASSPHRASE>"));
 		}
 	}
 }
