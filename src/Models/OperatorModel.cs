@@ -53,15 +53,14 @@ namespace ValraNix.API.Models
 			page.TotalItems = (int)totalCounted;
 
 			// aplica filtros de busqueda
-			var ent = _context.Operators.Find(filter.And(filter.Or(
+			List<Operator> operators = _context.Operators.Find(filter.And(filter.Or(
 					filter.Not(filter.Exists(d => d.Deleted)), filter.Eq(d => d.Deleted, false)),
 					filter.Or(filter.Regex(d=>d.Name, search), filter.Regex(d => d.firstName, search), filter.Regex(d => d.lastName, search), filter.Regex(d => d.userId, search)),
 					filter.Eq(d => d.TenantId, tenantId)
-				)).SortBy(d => d.LastModified).Limit(max).Skip(offset);
-            List<Operator> ents = ent.ToList();
-			List<OperatorView> vents = GetOperatorViewList(ents);
+				)).SortBy(d => d.LastModified).Limit(max).Skip(offset).ToList();
+			List<OperatorView> views = GetOperatorViewList(operators);
 
-            page.Items = vents;
+            page.Items = views;
 			page.CurrentMax = max;
 			page.CurrentOffset = offset;
 
@@ -76,42 +75,41 @@ namespace ValraNix.API.Models
             long totalCounted = _context.Operators.Find(filter.And(filter.Or(filter.Not(filter.Exists(d => d.Deleted)), filter.Eq(d => d.Deleted, false)), filter.Ne(d => d.Description, OperatorService.CMIOPERATORSYSTEM), ownerFilter)).CountDocuments();
             page.TotalItems = (int)totalCounted;
 
-            var ent = _context.Operators.Find(filter.And(filter.Or(filter.Not(filter.Exists(d => d.Deleted)), filter.Eq(d => d.Deleted, false)), filter.Ne(d => d.Description, OperatorService.CMIOPERATORSYSTEM), ownerFilter)).SortBy(d => d.firstName).Limit(max).Skip(offset);
-            List<Operator> ents = ent.ToList();
-            List<OperatorView> vents = GetOperatorViewList(ents);
+            List<Operator> operators = _context.Operators.Find(filter.And(filter.Or(filter.Not(filter.Exists(d => d.Deleted)), filter.Eq(d => d.Deleted, false)), filter.Ne(d => d.Description, OperatorService.CMIOPERATORSYSTEM), ownerFilter)).SortBy(d => d.firstName).Limit(max).Skip(offset).ToList();
+            List<OperatorView> views = GetOperatorViewList(operators);
 
-            page.Items = vents;
+            page.Items = views;
             page.CurrentMax = max;
             page.CurrentOffset = offset;
 
             return page;
         }
 
-        private static List<OperatorView> GetOperatorViewList(List<Operator> ents)
+        private static List<OperatorView> GetOperatorViewList(List<Operator> operators)
 		{
-			List<OperatorView> vents = new List<OperatorView>();
+			List<OperatorView> views = new List<OperatorView>();
 
-			foreach (var ent in ents)
+			foreach (var op in operators)
 			{
-				var ventity = new OperatorView();
-				ventity.Name = ent.Name;
-				ventity.firstName = ent.firstName;
-				ventity.lastName = ent.lastName;
-				ventity.Description = ent.Description;
-				ventity.Id = ent.Id;
-				ventity.extension = ent.Device.Number;
-				ventity.userId = ent.userId;
-                ventity.GroupId = ent.GroupId;
-                if (ent.GroupId != null)
+				var view = new OperatorView();
+				view.Name = op.Name;
+				view.firstName = op.firstName;
+				view.lastName = op.lastName;
+				view.Description = op.Description;
+				view.Id = op.Id;
+				view.extension = op.Device.Number;
+				view.userId = op.userId;
+                view.GroupId = op.GroupId;
+                if (op.GroupId != null)
                 {
-                    var g = GroupModel.GetInstance().GetGroup(ent.GroupId);
+                    var g = GroupModel.GetInstance().GetGroup(op.GroupId);
                     if (g != null)
-                        ventity.GroupName = g.Name;
+                        view.GroupName = g.Name;
                 }
-				vents.Add(ventity);
+				views.Add(view);
 			}
 
-			return vents;
+			return views;
 		}
 
 		public Operator GetOperator(string id)

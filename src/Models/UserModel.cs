@@ -176,10 +176,10 @@ namespace ValraNix.API.Models
         {
             try
             {
-                var returnResult = mongoContext.Users.Find(Filter.And(Filter.Or(Filter.Not(Filter.Exists("Deleted")), Filter.Eq("Deleted", false)), Filter.Eq("Id", id))).Single();
+                var user = mongoContext.Users.Find(Filter.And(Filter.Or(Filter.Not(Filter.Exists("Deleted")), Filter.Eq("Deleted", false)), Filter.Eq("Id", id))).Single();
                 BaseEntity baseEntity = new BaseEntity();
-                baseEntity.Id = returnResult.Id;
-                baseEntity.Name = returnResult.UserName;
+                baseEntity.Id = user.Id;
+                baseEntity.Name = user.UserName;
                 return baseEntity;
             }
             catch { return null; }
@@ -190,13 +190,13 @@ namespace ValraNix.API.Models
             try
             {
                 log.Debug("Getting user from userModel by email : " + email);
-                var returnResult = mongoContext.Users.Find(Filter.And(Filter.Or(Filter.Not(Filter.Exists("Deleted")),Filter.Eq("Deleted",false)),
+                var user = mongoContext.Users.Find(Filter.And(Filter.Or(Filter.Not(Filter.Exists("Deleted")),Filter.Eq("Deleted",false)),
                     Filter.Regex("Email", BsonRegularExpression.Create(new Regex("^" + Regex.Escape(email ?? string.Empty) + "$", RegexOptions.IgnoreCase))))).First();
 
-                if (returnResult != null)
-                    log.Debug("User found: " + returnResult.Id);
+                if (user != null)
+                    log.Debug("User found: " + user.Id);
                 
-                return returnResult;
+                return user;
             }
             catch
             {
