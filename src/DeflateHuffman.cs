@@ -227,50 +227,50 @@ internal sealed class DeflateHuffman
 
 
     /// Run-length encodes code lengths into code-length symbols (16, 17, 18 followed by their repeat value).
-    internal static int[] EncodeCodeLengths(int[] huffmanCodes, int offset, int count)
+    internal static int[] EncodeCodeLengths(int[] codeLengths, int offset, int count)
     {
         PoorHuffmanEntryStack symbols = new PoorHuffmanEntryStack();
         int i = 0;
         while (i < count)
         {
-            if (huffmanCodes[offset + i] == 0)
+            if (codeLengths[offset + i] == 0)
             {
                 /* count how much zero lengths we have */
-                int f = 0;
+                int zeroes = 0;
                 do
                 {
-                    f++;
+                    zeroes++;
                 }
-                while (i + f < count && f < 138 && huffmanCodes[offset + i + f] == 0);
+                while (i + zeroes < count && zeroes < 138 && codeLengths[offset + i + zeroes] == 0);
 
-                if (f < 3)
+                if (zeroes < 3)
                 {
-                    if (f >= 1)
+                    if (zeroes >= 1)
                         symbols.Push(0);
-                    if (f >= 2)
+                    if (zeroes >= 2)
                         symbols.Push(0);
                 }
-                else if (f < 11)
+                else if (zeroes < 11)
                 {
                     symbols.Push(17);
-                    symbols.Push(f - 3);
+                    symbols.Push(zeroes - 3);
                 }
                 else
                 {
                     symbols.Push(18);
-                    symbols.Push(f - 11);
+                    symbols.Push(zeroes - 11);
                 }
 
-                i += f;
+                i += zeroes;
             }
             else
             {
-                int cod = huffmanCodes[offset + i++];
-                symbols.Push(cod);
+                int length = codeLengths[offset + i++];
+                symbols.Push(length);
 
                 /* count how much is repeated */
                 int repeat = 0;
-                while (i + repeat < count && repeat < 6 && huffmanCodes[offset + i + repeat] == cod)
+                while (i + repeat < count && repeat < 6 && codeLengths[offset + i + repeat] == length)
                     repeat++;
 
                 if (repeat >= 3)

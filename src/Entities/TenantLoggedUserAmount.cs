@@ -23,9 +23,9 @@ namespace ValraNix.API.Entities {
             if (current != null)
             {
                 log.Debug("FOUND");
-                var founded = current.Users.Find(u => u.Equals(email));
+                var found = current.Users.Find(u => u.Equals(email));
 
-                if (founded == null)
+                if (found == null)
                 {
                     current.Users.Add(email);
                     // SAVING Login event

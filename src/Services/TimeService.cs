@@ -9,9 +9,9 @@ namespace ValraNix.API.Services
         public static Dictionary<string, string> CentralToLocal(string hour, string type)
         {
             TimeSpan offset= TimeZoneInfo.Local.GetUtcOffset(DateTime.UtcNow);
-            string[] result = offset.ToString().Split(':');
-            double diff= double.Parse(result[0].Replace("-", "-"));
-            double hh = int.Parse(hour) + diff;
+            string[] offsetParts = offset.ToString().Split(':');
+            double offsetHours= double.Parse(offsetParts[0]);
+            double hh = int.Parse(hour) + offsetHours;
             Dictionary<string, string> ret = new Dictionary<string, string>();
             string am_pm="";
 

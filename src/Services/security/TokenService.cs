@@ -14,12 +14,12 @@ namespace ValraNix.API.Services.security
 
         public static string ToXml(Token token)
         {
-            XmlSerializer _xmlserializer;
+            XmlSerializer xmlSerializer;
             StringWriter stringWriter = new StringWriter();
             try
             {
-                _xmlserializer = new XmlSerializer(token.GetType());
-                _xmlserializer.Serialize(stringWriter, token);
+                xmlSerializer = new XmlSerializer(token.GetType());
+                xmlSerializer.Serialize(stringWriter, token);
                 return stringWriter.ToString();
             }
             catch
