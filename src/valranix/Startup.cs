@@ -696,15 +696,15 @@ namespace valranix
         {
             try
             {
-                string key_file_pathConfig = System.Configuration.ConfigurationManager.AppSettings["generalConfigurations:EncryptPropertyLocalizationPath"];
+                string keyFilePath = System.Configuration.ConfigurationManager.AppSettings["generalConfigurations:EncryptPropertyLocalizationPath"];
 
-                if (File.Exists(key_file_pathConfig))
+                if (File.Exists(keyFilePath))
                 {
                     return;
                 }
                 if (File.Exists("Parameters.txt"))
                 {
-                    File.Copy("Parameters.txt", key_file_pathConfig);
+                    File.Copy("Parameters.txt", keyFilePath);
                     File.Delete("Parameters.txt");
                 }
 
