@@ -661,7 +661,7 @@ namespace ValraNix.API.Controllers
                     {
                         log.Debug("Multiple nodes case :--> the request will be sent to all nodes in the cluster to be proceded");
 
-                        GetSocket.SocketSendReceive(receiver, 6789, rbody + "\n");
+                        ConsoleServerClient.SocketSendReceive(receiver, 6789, rbody + "\n");
                         log.Debug("Request sent to the current node, now sending it to the other nodes in the cluster");
 
                         existingNodeIPs.RemoveAll(x => x.Equals(sender, StringComparison.OrdinalIgnoreCase) || x.Equals(receiver, StringComparison.OrdinalIgnoreCase));
@@ -675,7 +675,7 @@ namespace ValraNix.API.Controllers
                             int delay = timerSendSocketToWen * 1000 * 60;
                             string body = "{\"receiver\":" + delay + ", \"payload\":" + rbody + "}";
 
-                            GetSocket.SocketSendReceive(ip, 6789, body + "\n");
+                            ConsoleServerClient.SocketSendReceive(ip, 6789, body + "\n");
 
                             log.Debug("-------------Here I'm trying sending subsequently my request to other nodes existing after timer by 5mn -------------" + ip + ", sent from: " + sender + ".");
                         }
@@ -685,7 +685,7 @@ namespace ValraNix.API.Controllers
                         int timerSendSocketToWen = 0;
                         string body = "{\"receiver\":" + timerSendSocketToWen + ", \"payload\":" + rbody + "}";
 
-                        GetSocket.SocketSendReceive(receiver, 6789, body + "\n");
+                        ConsoleServerClient.SocketSendReceive(receiver, 6789, body + "\n");
                         log.Debug("Here I'm trying sending my request to myself as current node ------------->" + sender + ".");
                     }
                 }

@@ -197,7 +197,7 @@ namespace ValraNix.API.Controllers
         private string GetSOServerLogLevel()
         {
             string command = "<ConfigServerRQ request=\"GetConfigInfoRQ\" param=\"GetLogInfoRQ\"/>";
-            string logLevel = GetSocket.SocketSendReceive("127.0.0.1", 6789, command + "\n");
+            string logLevel = ConsoleServerClient.SocketSendReceive("127.0.0.1", 6789, command + "\n");
 
             return logLevel;
         }
@@ -205,7 +205,7 @@ namespace ValraNix.API.Controllers
         private void SetSOServerLogLevel(string level)
         {
             string command = "<ConfigServerRQ request=\"SetConfigInfoRQ\" param=\"SetLogInfoRQ\" level=\"" + SecurityElement.Escape(level) + "\" />";
-            GetSocket.SocketSendReceive("127.0.0.1", 6789, command + "\n");
+            ConsoleServerClient.SocketSendReceive("127.0.0.1", 6789, command + "\n");
         }
     }
 }

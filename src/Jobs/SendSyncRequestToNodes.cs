@@ -15,7 +15,7 @@ namespace ValraNix.API.Jobs
             string serverHash = dataMap.GetString("serverHash");
             Logger.Debug("MiddleLayerAddress: " + MiddleLayerAddress + ", serverHash: " + serverHash);
             Logger.Debug("SocketSendReceive to: " + MiddleLayerAddress + ", serverHash: " + serverHash);
-            GetSocket.SocketSendReceive(MiddleLayerAddress, 6789, serverHash + ";");
+            ConsoleServerClient.SocketSendReceive(MiddleLayerAddress, 6789, serverHash + ";");
             return Task.CompletedTask;
         }
     }

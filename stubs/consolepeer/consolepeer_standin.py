@@ -1,6 +1,6 @@
 #!/usr/bin/env python3
 """Stand-in for the console server peer: the ValraNix console server (SO server) of a node, which listens on
-TCP 6789 for the messages the ValraNix API sends it with GetSocket.SocketSendReceive, for trying and testing.
+TCP 6789 for the messages the ValraNix API sends it with ConsoleServerClient.SocketSendReceive, for trying and testing.
 
 One message a connection, ended by "\n" (or by a pause of 0.5 s: the HL7 disposition has no "\n");
 each is answered with one line:

@@ -137,7 +137,7 @@ namespace Mirovik.HL7FeedService.Controllers
                                     actionResult = Ok();
                                     String dispositionFeed = "USEDHFRE@" + hl7Feed.facility + "@REFERRING_MEMBER_CONTROL_NUM^" + hl7Feed.id + "^";
                                     log.Debug("IPF HTTP FEED BEING SENT TO AUTH: " + dispositionFeed);
-                                    GetSocket.SocketSendReceive("127.0.0.1", 6789, dispositionFeed);
+                                    ConsoleServerClient.SocketSendReceive("127.0.0.1", 6789, dispositionFeed);
 
                                 }
                                 catch (Exception tryProcessException)

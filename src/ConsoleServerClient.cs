@@ -5,7 +5,7 @@ using System.Text;
 using log4net;
 
 // Sends one message over TCP to the console server peer and returns its answer.
-public class GetSocket
+public class ConsoleServerClient
 {
     private static readonly ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
     private const int TIMEOUT_MS = 5000;
