@@ -15,10 +15,10 @@ namespace ValraNix.API.Models
 {
     public class ConfigurationModel
     {
-        private static readonly log4net.ILog l = log4net.LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
+        private static readonly log4net.ILog log = log4net.LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
         private IMongoContext _context;
         private static ConfigurationModel _instance;
-        private static FilterDefinitionBuilder<Configuration> f = Builders<Configuration>.Filter;
+        private static FilterDefinitionBuilder<Configuration> filterBuilder = Builders<Configuration>.Filter;
 
 
         private ConfigurationModel()
@@ -218,11 +218,11 @@ namespace ValraNix.API.Models
                     }
                     catch (Exception e)
                     {
-                        l.Error("Error getting configurations from db in MigrationMultiDirectory()" + e.Message + " - " + e.Source);
+                        log.Error("Error getting configurations from db in MigrationMultiDirectory()" + e.Message + " - " + e.Source);
                     }
                     if (!success)
                     {
-                        l.Error("The configuration setting for multidirectory couldnt be set in the DB for the server " + c.Id + ".");
+                        log.Error("The configuration setting for multidirectory couldnt be set in the DB for the server " + c.Id + ".");
                     }
                 }
             }
@@ -357,7 +357,7 @@ namespace ValraNix.API.Models
             FilterDefinition<Configuration> filter2 = Builders<Configuration>.Filter.Regex("description", new BsonRegularExpression(r));
             FilterDefinition<Configuration> filter3 = Builders<Configuration>.Filter.Eq("tenantId", tenantId);
 
-            List<Configuration> config = _context.Configurations.Find(f.And(f.Or(filter1, filter2), filter3)).SortBy(conf => conf.LastModified).Limit(max).Skip(offset).ToList();
+            List<Configuration> config = _context.Configurations.Find(filterBuilder.And(filterBuilder.Or(filter1, filter2), filter3)).SortBy(conf => conf.LastModified).Limit(max).Skip(offset).ToList();
 
             int totalItems = config.Count();
 
@@ -386,7 +386,7 @@ namespace ValraNix.API.Models
             Configuration configuration = new Configuration();
             try
             {
-                configuration = _context.Configurations.Find(f.And(f.Eq("ipToUseForAxlCUCM", axlServer), f.Eq("ipToUseForCUCMCalls", cucmServer), f.Eq("listConfigurationDS.directorySourceId", directorySourceId), f.Eq("tenantId", tenantId))).First();
+                configuration = _context.Configurations.Find(filterBuilder.And(filterBuilder.Eq("ipToUseForAxlCUCM", axlServer), filterBuilder.Eq("ipToUseForCUCMCalls", cucmServer), filterBuilder.Eq("listConfigurationDS.directorySourceId", directorySourceId), filterBuilder.Eq("tenantId", tenantId))).First();
             }
             catch
             {
@@ -408,7 +408,7 @@ namespace ValraNix.API.Models
             Configuration conf = null;
             try
             {
-                conf = _context.Configurations.Find(f.And(f.Eq("name", name), f.Eq("tenantId", tenantId))).First();
+                conf = _context.Configurations.Find(filterBuilder.And(filterBuilder.Eq("name", name), filterBuilder.Eq("tenantId", tenantId))).First();
             }
             catch
             {
@@ -642,7 +642,7 @@ namespace ValraNix.API.Models
                 var result = _context.Configurations.ReplaceOne(x => x.Id.Equals(id), item, new UpdateOptions { IsUpsert = true });
                 return result.ModifiedCount == 1;
             }
-            l.Debug("tenantId must be same");
+            log.Debug("tenantId must be same");
             return false;
         }
 
