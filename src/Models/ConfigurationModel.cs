@@ -351,13 +351,13 @@ namespace ValraNix.API.Models
         /// <returns>Returns a configuration. </returns>
         public Page<ConfigurationView> Search(String query, int offset, int max, string tenantId)
         {
-            Regex r = SearchService.TuneUpSearchString(ref query);
+            Regex regex = SearchService.TuneUpSearchString(ref query);
 
-            FilterDefinition<Configuration> filter1 = Builders<Configuration>.Filter.Regex("name", new BsonRegularExpression(r));
-            FilterDefinition<Configuration> filter2 = Builders<Configuration>.Filter.Regex("description", new BsonRegularExpression(r));
-            FilterDefinition<Configuration> filter3 = Builders<Configuration>.Filter.Eq("tenantId", tenantId);
+            FilterDefinition<Configuration> nameFilter = Builders<Configuration>.Filter.Regex("name", new BsonRegularExpression(regex));
+            FilterDefinition<Configuration> descriptionFilter = Builders<Configuration>.Filter.Regex("description", new BsonRegularExpression(regex));
+            FilterDefinition<Configuration> tenantFilter = Builders<Configuration>.Filter.Eq("tenantId", tenantId);
 
-            List<Configuration> config = _context.Configurations.Find(filterBuilder.And(filterBuilder.Or(filter1, filter2), filter3)).SortBy(conf => conf.LastModified).Limit(max).Skip(offset).ToList();
+            List<Configuration> config = _context.Configurations.Find(filterBuilder.And(filterBuilder.Or(nameFilter, descriptionFilter), tenantFilter)).SortBy(conf => conf.LastModified).Limit(max).Skip(offset).ToList();
 
             int totalItems = config.Count();
 
@@ -524,22 +524,22 @@ namespace ValraNix.API.Models
         /// Encrypt all the passwords of the configuration before update it to mongodb if necessary
         /// </summary>
         /// <param name="c">The configuration.</param>
-        /// <param name="e">The old configuration.</param> 
-        private static void EncryptPassword(Configuration c, Configuration e)
+        /// <param name="oldConfig">The old configuration.</param> 
+        private static void EncryptPassword(Configuration c, Configuration oldConfig)
         {
             // Encrypt the passwords.
-            if (c.CucmApplicationPassword != null && c.CucmApplicationPassword != e.CucmApplicationPassword)
+            if (c.CucmApplicationPassword != null && c.CucmApplicationPassword != oldConfig.CucmApplicationPassword)
                 c.CucmApplicationPassword = EncryptProxy.Encrypt(c.CucmApplicationPassword);
-            if (c.AxlServicePassword != null && c.AxlServicePassword != e.AxlServicePassword)
+            if (c.AxlServicePassword != null && c.AxlServicePassword != oldConfig.AxlServicePassword)
                 c.AxlServicePassword = EncryptProxy.Encrypt(c.AxlServicePassword);
             if (c.listConfigurationDS != null && c.listConfigurationDS.Count > 0)
             {
                 for (int x = 0; x < c.listConfigurationDS.Count; x++)
                 {
                     int idx = -1;
-                    for (int i = 0; e.listConfigurationDS != null && i < e.listConfigurationDS.Count; i++)
+                    for (int i = 0; oldConfig.listConfigurationDS != null && i < oldConfig.listConfigurationDS.Count; i++)
                     {
-                        if (c.listConfigurationDS[x].DirectorySourceId != e.listConfigurationDS[i].DirectorySourceId)
+                        if (c.listConfigurationDS[x].DirectorySourceId != oldConfig.listConfigurationDS[i].DirectorySourceId)
                         {
                             continue;
                         }
@@ -551,7 +551,7 @@ namespace ValraNix.API.Models
                     if (idx != -1)
                     {
                         if (c.listConfigurationDS[x].DirectorySourceLDAPPassword != null)
-                            if (c.listConfigurationDS[x].DirectorySourceLDAPPassword != e.listConfigurationDS[idx].DirectorySourceLDAPPassword)
+                            if (c.listConfigurationDS[x].DirectorySourceLDAPPassword != oldConfig.listConfigurationDS[idx].DirectorySourceLDAPPassword)
                             {
                                 c.listConfigurationDS[x].DirectorySourceLDAPPassword = EncryptProxy.Encrypt(c.listConfigurationDS[x].DirectorySourceLDAPPassword);
                             }
@@ -562,13 +562,13 @@ namespace ValraNix.API.Models
                 }
             }
             if (c.ExchangePassword != null)
-                if (c.ExchangePassword != e.ExchangePassword)
+                if (c.ExchangePassword != oldConfig.ExchangePassword)
                     c.ExchangePassword = EncryptProxy.Encrypt(c.ExchangePassword);
             if (c.QueuePassword != null)
-                if (c.QueuePassword != e.QueuePassword)
+                if (c.QueuePassword != oldConfig.QueuePassword)
                     c.QueuePassword = EncryptProxy.Encrypt(c.QueuePassword);
             if (c.SettingsNewPassword != null)
-                if (c.SettingsNewPassword != e.SettingsNewPassword)
+                if (c.SettingsNewPassword != oldConfig.SettingsNewPassword)
                     c.SettingsNewPassword = EncryptProxy.Encrypt(c.SettingsNewPassword);
         }
 
