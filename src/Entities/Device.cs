@@ -16,9 +16,6 @@ namespace ValraNix.API.Entities
         public const string KeyHardwareID = "HardwareID";
         public const string KeyTenantId = "TenantId";
         public const string KeyGroupId = "GroupId";
-        // DeviceModel.GetDevicesByLimit filters the tenant under this name (any tenant for the super tenant, else the
-        // caller's); no member holds a creation date, so it names the tenant field.
-        public const string KeyDateCreated = "TenantId";
 
         private string _number;
         private string _model;

@@ -15,11 +15,11 @@ namespace ValraNix.API.Models
     {
         private static DeviceModel _DeviceModelInstance = null;
         private static FilterDefinitionBuilder<Device> Builder = Builders<Device>.Filter;
-        IMongoContext amo = null;
+        IMongoContext context = null;
 
         private DeviceModel()
         {
-            amo = new MongoContext();
+            context = new MongoContext();
         }
 
         public static DeviceModel GetInstance()
@@ -37,7 +37,7 @@ namespace ValraNix.API.Models
         /// <returns>device info list</returns>
         public IList<Device> GetDevices()
         {
-            return amo.Device.Find<Device>(m => true).SortBy(m => m.LastModified).ToList();
+            return context.Device.Find<Device>(m => true).SortBy(m => m.LastModified).ToList();
         }
 
         /// <summary>
@@ -52,7 +52,7 @@ namespace ValraNix.API.Models
         {
             Page<Device> result = new Page<Device>();
             var regex = SearchService.TuneUpSearchString(ref query);
-            long count = amo.Device.Find(Builder.And(
+            long count = context.Device.Find(Builder.And(
                     Builder.Or(
                         Builder.Regex(Device.KeyName, regex),
                         Builder.Regex(Device.KeyDescription, regex),
@@ -63,7 +63,7 @@ namespace ValraNix.API.Models
             result.TotalItems = (int)count;
             result.CurrentOffset = offset;
             result.CurrentMax = max;
-            List<Device> items = amo.Device.Find(Builder.And(
+            List<Device> items = context.Device.Find(Builder.And(
                        Builder.Or(
                            Builder.Regex(Device.KeyName, regex),
                            Builder.Regex(Device.KeyDescription, regex),
@@ -86,21 +86,21 @@ namespace ValraNix.API.Models
         public Page<Device> GetDevicesByLimit(int offset, int max,string tenantId)
         {
             var builder = Builders<Device>.Filter;
-            var filter1 = builder.Type(Device.KeyDateCreated, BsonType.String);
-            var super_admin = "000000000000000000000000";
-            bool is_administrator = tenantId.Equals(super_admin);
+            var anyTenantFilter = builder.Type(Device.KeyTenantId, BsonType.String);
+            var superTenantId = "000000000000000000000000";
+            bool isSuperTenant = tenantId.Equals(superTenantId);
             FilterDefinition<Device> filter;
             //only super tenant has admin rights
-            if (is_administrator)
+            if (isSuperTenant)
             {
-                filter = filter1;
+                filter = anyTenantFilter;
             }
             else
             {
-                filter = builder.Eq(Device.KeyDateCreated, tenantId);
+                filter = builder.Eq(Device.KeyTenantId, tenantId);
             }
-            long count = amo.Device.Find(Builder.And(filter)).Count();
-            List<Device> items = amo.Device.Find(Builder.And(filter)).SortBy(m => m.Name).Limit(max).Skip(offset).ToList();
+            long count = context.Device.Find(Builder.And(filter)).Count();
+            List<Device> items = context.Device.Find(Builder.And(filter)).SortBy(m => m.Name).Limit(max).Skip(offset).ToList();
             foreach (var d in items)
             {
                 if (d.GroupId != null)
@@ -128,7 +128,7 @@ namespace ValraNix.API.Models
         {
             try
             {
-                return amo.Device.Find(Builder.Eq(Device.KeyId, id)).First();
+                return context.Device.Find(Builder.Eq(Device.KeyId, id)).First();
             }
             catch (Exception)
             {
@@ -137,7 +137,7 @@ namespace ValraNix.API.Models
         }
         public List<Device> GetDevicesByGroupId(string groupId)
         {
-            List<Device> items = amo.Device.Find(Builder.Eq(Device.KeyGroupId, groupId)).ToList();
+            List<Device> items = context.Device.Find(Builder.Eq(Device.KeyGroupId, groupId)).ToList();
             return items;
         }
 
@@ -157,7 +157,7 @@ namespace ValraNix.API.Models
                 {
                     return false;
                 }
-                Device d = amo.Device.Find(
+                Device d = context.Device.Find(
                     Builder.And(
                         Builder.Eq(Device.KeyGroupId, groupId),
                         Builder.Regex(Device.KeyName, new BsonRegularExpression(new Regex("^" + Regex.Escape(name) + "$", RegexOptions.IgnoreCase))),
@@ -189,7 +189,7 @@ namespace ValraNix.API.Models
             item.LastModified = DateTime.UtcNow;
             item.TenantId = tenantId;
 
-            amo.Device.InsertOne(item);
+            context.Device.InsertOne(item);
 
             return item;
         }
@@ -204,7 +204,7 @@ namespace ValraNix.API.Models
         {
             FilterDefinition<Device> filter = Builder.And(Builders<Device>.Filter.Eq(m => m.Id, id), Builder.Eq(Device.KeyTenantId, tenantId));
 
-            var result = amo.Device.DeleteOne(filter);
+            var result = context.Device.DeleteOne(filter);
             return result.DeletedCount == 1;
         }
 
@@ -220,7 +220,7 @@ namespace ValraNix.API.Models
             if (old != null && old.TenantId != tenantId) return false;
             item.LastModified = DateTime.UtcNow;
             item.TenantId = tenantId;
-            ReplaceOneResult UpdateResult = amo.Device.ReplaceOne(d => d.Id.Equals(id), item, new UpdateOptions { IsUpsert = true });
+            ReplaceOneResult UpdateResult = context.Device.ReplaceOne(d => d.Id.Equals(id), item, new UpdateOptions { IsUpsert = true });
             return UpdateResult.ModifiedCount >= 1;
         }
 
@@ -235,7 +235,7 @@ namespace ValraNix.API.Models
             {
                 if (name == null)
                     return null;
-                Device d = amo.Device.Find(
+                Device d = context.Device.Find(
                     Builder.And(
                         Builder.Regex(Device.KeyName, new BsonRegularExpression(new Regex("^" + Regex.Escape(name) + "$", RegexOptions.IgnoreCase)))
                     )
