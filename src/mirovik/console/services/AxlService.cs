@@ -26,11 +26,11 @@ namespace mirovik.console.services
         {
             get
             {
-                string dbw = kt.dmx(117157);
-                int id;
-                if (int.TryParse(dbw, out id))
+                string setting = kt.dmx(117157);
+                int timeout;
+                if (int.TryParse(setting, out timeout))
                 {
-                    return id;
+                    return timeout;
                 }
                 else
                 {
@@ -68,13 +68,11 @@ namespace mirovik.console.services
 
         private System.Xml.XmlDocument SendAxlRequestVs2(AXLAPI.AXLRequest req, string cmd, string data, string url)
         {
-            System.Xml.XmlDocument doc = new XmlDocument();
             try
             {
                 req.Server = url;
                 req.IgnoreProxy = true;
-                doc = req.SendRequest(cmd, data);
-                return doc;
+                return req.SendRequest(cmd, data);
             }
             catch (AXLAPI.AXLWebException ex)
             {
@@ -86,10 +84,8 @@ namespace mirovik.console.services
         {
             try
             {
-                System.Xml.XmlDocument doc = new XmlDocument();
                 req.IgnoreProxy = true;
-                doc = req.SendRequest(username, password);
-                return doc;
+                return req.SendRequest(username, password);
             }
             catch (AXLAPI.AXLWebException ex)
             {
@@ -229,11 +225,11 @@ namespace mirovik.console.services
                         }
                         else if (cucmIp.Equals(tertiaryCucm) && attempnum == 3)
                         {
-                            string em = kt.dmx(116057);
-                            em += kt.dmx(115998);
-                            em += kt.dmx(115924);
-                            em += kt.dmx(115850);
-                            throw new Exception(em);
+                            string errorMessage = kt.dmx(116057);
+                            errorMessage += kt.dmx(115998);
+                            errorMessage += kt.dmx(115924);
+                            errorMessage += kt.dmx(115850);
+                            throw new Exception(errorMessage);
                         }
                     }
                 }
