@@ -17,8 +17,7 @@ namespace mirovik.console.services
             get
             {
                 MonitoredLineService current = instance;
-                bool exists = (current != null);
-                if (exists == false)
+                if (current == null)
                 {
                     current = new MonitoredLineService();
                     instance = current;
@@ -40,10 +39,10 @@ namespace mirovik.console.services
             {
                 return null;
             }
-            var sqlQuery = string.Format(elementsQueryFormat, EscapeSqlValue(extension));
-            var xmlDocumentForElements = AxlService.Instance.ExecuteSqlQuery(axlIp, axlUser, axlPassword, sqlQuery);
-            var sqlQuery2 = string.Format(buttonQueryFormat, EscapeSqlValue(extension));
-            var xmlDocumentForButton = AxlService.Instance.ExecuteSqlQuery(axlIp, axlUser, axlPassword, sqlQuery2);
+            var elementsSqlQuery = string.Format(elementsQueryFormat, EscapeSqlValue(extension));
+            var xmlDocumentForElements = AxlService.Instance.ExecuteSqlQuery(axlIp, axlUser, axlPassword, elementsSqlQuery);
+            var buttonSqlQuery = string.Format(buttonQueryFormat, EscapeSqlValue(extension));
+            var xmlDocumentForButton = AxlService.Instance.ExecuteSqlQuery(axlIp, axlUser, axlPassword, buttonSqlQuery);
             var result = new List<string>();
             if (xmlDocumentForElements != null)
             {
@@ -64,10 +63,10 @@ namespace mirovik.console.services
             var rows = doc.GetElementsByTagName(kt.dmx(130789));
             if (rows.Count > 0)
             {
-                var unGeneratedRows = rows.Cast<XmlElement>().Select(d => string.Format(kt.dmx(129068),
+                var newRowStrings = rows.Cast<XmlElement>().Select(d => string.Format(kt.dmx(129068),
                 d.GetElementsByTagName(kt.dmx(129072))[0].InnerText))
                 .Where(d => !result.Contains(d) && !devicesForLine.Contains(d));
-                foreach (var s in unGeneratedRows)
+                foreach (var s in newRowStrings)
                 {
                     result.Add(s);
                 }
@@ -87,14 +86,14 @@ namespace mirovik.console.services
             }
 
 
-            var sqlQuery = string.Format(elementsQueryFormat, EscapeSqlValue(extension));
+            var elementsSqlQuery = string.Format(elementsQueryFormat, EscapeSqlValue(extension));
             var xmlDocumentForElements = AxlService.Instance.ExecuteSqlQuery(axlIp, axlUser, axlPassword,
-            sqlQuery);
+            elementsSqlQuery);
 
 
-            var sqlQuery2 = string.Format(buttonQueryFormat, EscapeSqlValue(extension));
+            var buttonSqlQuery = string.Format(buttonQueryFormat, EscapeSqlValue(extension));
             var xmlDocumentForButton = AxlService.Instance.ExecuteSqlQuery(axlIp, axlUser, axlPassword,
-            sqlQuery2);
+            buttonSqlQuery);
             var result = new List<DeviceInfo>();
             if (xmlDocumentForElements != null)
             {
