@@ -118,14 +118,12 @@ namespace ValraNix.API.Controllers
             value.TenantId = token.TenantId;
             if (ConfigurationModel.GetInstance().ValidateConfigurationName(value.Name, token.TenantId))
             {
-                HttpResponseMessage msg = new HttpResponseMessage(System.Net.HttpStatusCode.BadRequest);
                 return StatusCode(400, "Configuration with matching Name already exists, please choose another Configuration Name");
             }
             //We're now validating that the rules for 2 configs do not share the same axl url and/or cucm url as this is bad with wen sync and how it does keep_alive service to connect to CUCM
             if (ConfigurationModel.GetInstance().AreThereTwoConfigsSameAxlUrlOrCucmUrl(value) > 0)
             {
                 log.Debug("Entity already exists");
-                HttpResponseMessage msg = new HttpResponseMessage(System.Net.HttpStatusCode.BadRequest);
                 return StatusCode(400, "A configuration with same AXL url or CUCM url is already present in database !!");
             }
             CallManagerService svc = new CallManagerService();
@@ -155,13 +153,11 @@ namespace ValraNix.API.Controllers
         [Microsoft.AspNetCore.Mvc.HttpPut]
         public async System.Threading.Tasks.Task<Microsoft.AspNetCore.Mvc.IActionResult> Put(string id, [FromBody] Configuration value)
         {
-            Token token = null;
-            token = this.GetTokenFromHeader();
+            Token token = this.GetTokenFromHeader();
 
 
             if (token == null)
             {
-                HttpResponseMessage msg = new HttpResponseMessage(System.Net.HttpStatusCode.NotFound);
                 return StatusCode(400);
             }
             else {
@@ -173,7 +169,6 @@ namespace ValraNix.API.Controllers
                     //means the rule we're changing is already present in database but not yet updated with new value, if equal 1, then it's fine as it is OK to update the same entry
                     //return error in this case as we cannot have 2 configs with the same axl url or cucm url, double check in wen that rules for a config are unique from other configurations
                     log.Debug("A configuration with same AXL url or CUCM url is already present");
-                    HttpResponseMessage msg = new HttpResponseMessage(System.Net.HttpStatusCode.BadRequest);
                     return StatusCode(400, "A configuration with same AXL url or CUCM url is already present in database !!");
 
 
@@ -183,11 +178,11 @@ namespace ValraNix.API.Controllers
 
                 bool isUpdateFromDB = false;
 
-                string axlPass = originalConfig.CucmApplicationPassword == value.CucmApplicationPassword ? value.CucmApplicationPassword : value.CucmApplicationPassword == null ? null : valranix.Services.security.EncryptProxy.Encrypt(value.CucmApplicationPassword);
+                string cucmApplicationPassword = originalConfig.CucmApplicationPassword == value.CucmApplicationPassword ? value.CucmApplicationPassword : value.CucmApplicationPassword == null ? null : valranix.Services.security.EncryptProxy.Encrypt(value.CucmApplicationPassword);
                 //json string crypting in db then we decrypt on get 
 
 
-                if (originalConfig.CucmApplicationUsername != value.CucmApplicationUsername || originalConfig.CucmApplicationPassword != axlPass)
+                if (originalConfig.CucmApplicationUsername != value.CucmApplicationUsername || originalConfig.CucmApplicationPassword != cucmApplicationPassword)
                 {
                     isUpdateFromDB = true;
                 }
@@ -195,11 +190,11 @@ namespace ValraNix.API.Controllers
                 {
                     isUpdateFromDB = true;
                 }
-                string axlpass = originalConfig.AxlServicePassword == value.AxlServicePassword ? value.AxlServicePassword : value.AxlServicePassword == null ? null : valranix.Services.security.EncryptProxy.Encrypt(value.AxlServicePassword);
+                string axlServicePassword = originalConfig.AxlServicePassword == value.AxlServicePassword ? value.AxlServicePassword : value.AxlServicePassword == null ? null : valranix.Services.security.EncryptProxy.Encrypt(value.AxlServicePassword);
                 //json string crypting in db then we decrypt on get 
 
 
-                if (originalConfig.AxlServiceUsername != value.AxlServiceUsername || originalConfig.AxlServicePassword != axlpass)
+                if (originalConfig.AxlServiceUsername != value.AxlServiceUsername || originalConfig.AxlServicePassword != axlServicePassword)
                 {
                     isUpdateFromDB = true;
                 }
@@ -746,9 +741,8 @@ namespace ValraNix.API.Controllers
         [Microsoft.AspNetCore.Mvc.HttpPost]
         public Microsoft.AspNetCore.Mvc.IActionResult logAppender([FromBody]  object value)
         {
-            string strLine = "";
 
-            strLine = JsonConvert.SerializeObject(value);
+            string strLine = JsonConvert.SerializeObject(value);
             Console.WriteLine(strLine);
             log.Debug(strLine);
 
@@ -762,9 +756,8 @@ namespace ValraNix.API.Controllers
         [Microsoft.AspNetCore.Mvc.HttpPost]
         public Microsoft.AspNetCore.Mvc.IActionResult systemAppender([FromBody]  object value)
         {
-            string strLine = "";
 
-            strLine = JsonConvert.SerializeObject(value);
+            string strLine = JsonConvert.SerializeObject(value);
             Console.WriteLine(strLine);
             log.Debug(strLine);
 
