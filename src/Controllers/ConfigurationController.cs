@@ -312,21 +312,21 @@ namespace ValraNix.API.Controllers
         public Page<valranix.Entities.Department> GetDepartmentFromGroup(string directorySourceId, string configurationId)
         {
             List<DirectorySource> directorySources = null;
-            List<valranix.Entities.Department> dl = null;
+            List<valranix.Entities.Department> departments = null;
             List<string> directorySourceNames = null;
 
-            string[] d = directorySourceId.Split(',');
+            string[] directorySourceIds = directorySourceId.Split(',');
 
-            directorySources = DirectorySourceModel.GetInstance().GetDirectorySourceByIds(d);
-            dl = new List<valranix.Entities.Department>();
+            directorySources = DirectorySourceModel.GetInstance().GetDirectorySourceByIds(directorySourceIds);
+            departments = new List<valranix.Entities.Department>();
             directorySourceNames = new List<string>();
             for (int i = 0; i < directorySources.Count; i++)
             {
-                List<valranix.Entities.Department> dl2 = null;
+                List<valranix.Entities.Department> sourceDepartments = null;
 
                 try
                 {
-                    dl2 = DepartmentModel.GetInstance().getDepartmentByConfigAndDS(configurationId, directorySources[i]);
+                    sourceDepartments = DepartmentModel.GetInstance().getDepartmentByConfigAndDS(configurationId, directorySources[i]);
                     directorySourceNames.Add(directorySources[i].Name);
                 }
                 catch (Exception e)
@@ -334,19 +334,19 @@ namespace ValraNix.API.Controllers
                     log.Error("Could not get department data from Directory Source" + directorySources[i].Name + ", " + e.Message + ".[" + e.ToString() + "]");
                 }
 
-                for (int j = 0; dl2 != null && j < dl2.Count; j++)
+                for (int j = 0; sourceDepartments != null && j < sourceDepartments.Count; j++)
                 {
-                    if (!dl.Contains(dl2[j]))
+                    if (!departments.Contains(sourceDepartments[j]))
                     {
-                        dl.Add(dl2[j]);
+                        departments.Add(sourceDepartments[j]);
                     }
                 }
 
             }
 
             Page<valranix.Entities.Department> page = new Page<valranix.Entities.Department>();
-            page.Items = dl != null ? dl : new List<valranix.Entities.Department>();
-            page.TotalItems = dl != null ? dl.Count : 0;
+            page.Items = departments != null ? departments : new List<valranix.Entities.Department>();
+            page.TotalItems = departments != null ? departments.Count : 0;
             page.CurrentOffset = 1000;
             page.CurrentMax = 0;
             page.ExtraInfo = String.Join(",", directorySourceNames);
@@ -359,17 +359,17 @@ namespace ValraNix.API.Controllers
         public Page<valranix.Entities.Department> GetDepartmentFromGroupQuery(string directorySourceId, string configurationId, string query)
         {
             List<DirectorySource> directorySources = null;
-            string s = "";
-            List<valranix.Entities.Department> dl = null;
-            List<valranix.Entities.Department> dl2 = null;
+            string errorMessage = "";
+            List<valranix.Entities.Department> departments = null;
+            List<valranix.Entities.Department> sourceDepartments = null;
             List<string> directorySourceNames = null;
 
-            string[] d = directorySourceId.Split(',');
+            string[] directorySourceIds = directorySourceId.Split(',');
 
             query = query.Equals("") ? null : query; //make sure we don't send "" as a query but rather null
 
-            directorySources = DirectorySourceModel.GetInstance().GetDirectorySourceByIds(d);
-            dl = new List<valranix.Entities.Department>();
+            directorySources = DirectorySourceModel.GetInstance().GetDirectorySourceByIds(directorySourceIds);
+            departments = new List<valranix.Entities.Department>();
             directorySourceNames = new List<string>();
             try
             {
@@ -377,26 +377,26 @@ namespace ValraNix.API.Controllers
                 {
 
                     directorySourceNames.Add(directorySources[i].Name);
-                    dl2 = DepartmentModel.GetInstance().getDepartmentByConfigAndDS(configurationId, directorySources[i], query);
-                    for (int j = 0; j < dl2.Count; j++)
+                    sourceDepartments = DepartmentModel.GetInstance().getDepartmentByConfigAndDS(configurationId, directorySources[i], query);
+                    for (int j = 0; j < sourceDepartments.Count; j++)
                     {
-                        if (!dl.Contains(dl2[j]))
+                        if (!departments.Contains(sourceDepartments[j]))
                         {
-                            dl.Add(dl2[j]);
+                            departments.Add(sourceDepartments[j]);
                         }
                     }
                 }
             }
             catch (Exception e)
             {
-                s = "Could not get department data from Directory Source, " + e.Message;
+                errorMessage = "Could not get department data from Directory Source, " + e.Message;
             }
 
 
             Page<valranix.Entities.Department> page = new Page<valranix.Entities.Department>();
-            page.Items = dl != null ? dl : new List<valranix.Entities.Department>();
-            page.TotalItems = dl != null ? dl.Count : 0;
-            page.ExtraInfo = String.Join(",", directorySourceNames) + s;
+            page.Items = departments != null ? departments : new List<valranix.Entities.Department>();
+            page.TotalItems = departments != null ? departments.Count : 0;
+            page.ExtraInfo = String.Join(",", directorySourceNames) + errorMessage;
             page.CurrentMax = 0;
             page.CurrentOffset = 1000;
             return page;
@@ -444,9 +444,9 @@ namespace ValraNix.API.Controllers
             string curlResponseVersion = executor.execute("curl", "-k https://localhost:1111/getRestVersion", true, null, false);
 
             string pattern = @"<restVersion>(.*?)<\/restVersion>";
-            System.Text.RegularExpressions.Regex rg = new System.Text.RegularExpressions.Regex(pattern);
+            System.Text.RegularExpressions.Regex restVersionRegex = new System.Text.RegularExpressions.Regex(pattern);
 
-            System.Text.RegularExpressions.Match match = rg.Match(curlResponseVersion);
+            System.Text.RegularExpressions.Match match = restVersionRegex.Match(curlResponseVersion);
             string restVersion = "";
             if (match.Success)
                 restVersion = match.Groups[1].Value;
@@ -458,33 +458,33 @@ namespace ValraNix.API.Controllers
 
             string differenceMessage = "There are differences between CUCM API REST version and ApplicationKit version, please verify CUCM version to find out the required ApplicationKit version. ApplicationKit version: " + restVersion + ", CUCM version: " + responseVersion;
 
-            string[] s = restVersion.Split('.');
-            string[] d = responseVersion.Split('.');
+            string[] restVersionParts = restVersion.Split('.');
+            string[] cucmVersionParts = responseVersion.Split('.');
             bool canContinue = true;
 
-            if (s.Length <= 2 || d.Length <= 2)
+            if (restVersionParts.Length <= 2 || cucmVersionParts.Length <= 2)
             {
                 log.Error("Unable to compare ApplicationKit version " + restVersion + " with CUCM version " + responseVersion);
                 return BadRequest(differenceMessage);
             }
 
             int restMajor = 0, cucmMajor = 0;
-            int.TryParse(s[0], out restMajor);
-            int.TryParse(d[0], out cucmMajor);
+            int.TryParse(restVersionParts[0], out restMajor);
+            int.TryParse(cucmVersionParts[0], out cucmMajor);
             if (restMajor > cucmMajor)
                 canContinue = false;
             else if (restMajor == cucmMajor)
             {
                 int restMinor = 0, cucmMinor = 0;
-                int.TryParse(s[1], out restMinor);
-                int.TryParse(d[1], out cucmMinor);
+                int.TryParse(restVersionParts[1], out restMinor);
+                int.TryParse(cucmVersionParts[1], out cucmMinor);
                 if (restMinor > cucmMinor)
                     canContinue = false;
                 else if (restMinor == cucmMinor)
                 {
                     int restPatch = 0, cucmPatch = 0;
-                    int.TryParse(s[2], out restPatch);
-                    int.TryParse(d[2], out cucmPatch);
+                    int.TryParse(restVersionParts[2], out restPatch);
+                    int.TryParse(cucmVersionParts[2], out cucmPatch);
                     if (restPatch > cucmPatch)
                         canContinue = false;
                 }
@@ -596,38 +596,36 @@ namespace ValraNix.API.Controllers
         public IActionResult TriggerWebSyncUpByConfig([FromBody] SyncConfigRequest req)
         {
 
-            string ret = "Wen Sync Up has been triggered successfully";
-            IActionResult r;
+            string message = "Wen Sync Up has been triggered successfully";
             try
             {
                 List<string> configs = req.Configs;
 
                 if (configs == null || configs.Count == 0)
                 {
-                    r = this.BadRequest();
-                    return r;
+                    return this.BadRequest();
                 }
 
                 SyncGroupInfoEvent groupInfoEvent = new SyncGroupInfoEvent();
-                List<string> w = new List<string>();
-                List<string> nw = new List<string>();
-                foreach (string s in configs)
+                List<string> configsInSync = new List<string>();
+                List<string> configsToSync = new List<string>();
+                foreach (string configId in configs)
                 {
-                    Configuration conf = ConfigurationModel.GetInstance().GetConfiguration(s);
+                    Configuration conf = ConfigurationModel.GetInstance().GetConfiguration(configId);
                     List<Group> groups = GroupModel.GetInstance().GetGroupsFromConfigId(conf.Id);
                     List<Group> inSync = groups.FindAll(x => x.SyncStatus.StartsWith(valranix.Entities.Schedule.SYNC_STATUS_WAINTING)
                         || x.SyncStatus.StartsWith(valranix.Entities.Schedule.SYNC_STATUS_IN_PROGRESS)
                         || x.SyncStatus.StartsWith(valranix.Entities.Schedule.SYNC_STATUS_SYNCHING) || x.SyncStatus.StartsWith(valranix.Entities.Schedule.SYNC_STATUS_INIT));
                     if (inSync.Count > 0)
-                        w.Add(conf.Id);
+                        configsInSync.Add(conf.Id);
                     else
-                        nw.Add(conf.Id);
+                        configsToSync.Add(conf.Id);
                 }
-                if (nw.Count > 0)
+                if (configsToSync.Count > 0)
                 {
-                    ret = "Sync request will be performed on all configs but the those that are currently in sync";
+                    message = "Sync request will be performed on all configs but the those that are currently in sync";
                 }
-                groupInfoEvent.configs = nw;
+                groupInfoEvent.configs = configsToSync;
 
                 groupInfoEvent.Name = (groupInfoEvent.GetType().Name);
                 log.Debug("Sync request prepared for the requested configurations");
@@ -690,11 +688,10 @@ namespace ValraNix.API.Controllers
             catch (Exception e)
             {
                 log.Error("Exception whilt trying to send fullsync signal to acorest: ", e);
-                r = this.StatusCode(500);
-                return r;
+                return this.StatusCode(500);
             }
 
-            return this.Ok(ret);
+            return this.Ok(message);
 
         }
 
