@@ -31,7 +31,7 @@ namespace ValraNix.API.Controllers
 			{
 				Group group = GroupModel.GetInstance().GetGroup(groupid);
 				if (group != null && group.TenantId != null && group.TenantId != token.TenantId) return Ok(configuration);
-				configuration = _GetConfiguration(groupid);
+				configuration = GetGroupConfiguration(groupid);
 			}
 			catch (System.Exception ex)
 			{
@@ -41,7 +41,7 @@ namespace ValraNix.API.Controllers
 			return Ok(configuration);
 		}
 
-		private static Configuration _GetConfiguration(string groupId)
+		private static Configuration GetGroupConfiguration(string groupId)
 		{
 			Group group = GroupModel.GetInstance().GetGroup(groupId);
 			Configuration conf = ConfigurationModel.GetInstance().GetConfiguration(group.ConfigurationId);
@@ -65,13 +65,13 @@ namespace ValraNix.API.Controllers
 			return conf;
 		}
 
-		private async Task<List<HuntPilot>> _GetHuntPilots(string groupId)
+		private async Task<List<HuntPilot>> GetHuntPilots(string groupId)
 		{
 			log.Debug("get hunt pilots");
 
-			Dictionary<string, Dictionary<string, int>> ddata = new Dictionary<string, Dictionary<string, int>>();
+			Dictionary<string, Dictionary<string, int>> counterData = new Dictionary<string, Dictionary<string, int>>();
 			Group group = GroupModel.GetInstance().GetGroup(groupId);
-			List<HuntPilot> hlmoSummaryApi = new List<HuntPilot>();
+			List<HuntPilot> huntPilots = new List<HuntPilot>();
 			Configuration conf = ConfigurationModel.GetInstance().GetConfiguration(group.ConfigurationId);
 
 			if (!group.QueueHuntPilotNumbers.IsNullOrWhiteSpace() &&
@@ -87,24 +87,24 @@ namespace ValraNix.API.Controllers
 
 			if (!conf.QueueServerURL.IsNullOrWhiteSpace())
 			{
-				List<string> hpilots = conf.QueueHuntPilotNumbers.Split(',').ToList();
+				List<string> huntPilotNumbers = conf.QueueHuntPilotNumbers.Split(',').ToList();
 
 				SoapServiceClient.GetInstance().SetParams(conf.QueueServerURL, conf.QueueUsername, conf.QueuePassword);
 
-				ddata = Sytanex.TORTEDOR.Services.Config.SoapServiceClient.GetInstance().GetPerformCounterData(hpilots);
+				counterData = Sytanex.TORTEDOR.Services.Config.SoapServiceClient.GetInstance().GetPerformCounterData(huntPilotNumbers);
 			}
 
-			foreach (var row in ddata)
+			foreach (var row in counterData)
 			{
 				try
 				{
-					HuntPilot h = new HuntPilot() { Number = row.Key };
-					Dictionary<string, int> sdata = row.Value;
-					h.CallsQueued = sdata.ContainsKey("lineCallsInQueue") ? sdata["lineCallsInQueue"] : 0;
-					h.LineGroupMembersAvailable = sdata.ContainsKey("lineAgentsAvail") ? sdata["lineAgentsAvail"] : 0;
-					h.LongestCallWaitingInQueue = sdata.ContainsKey("lineWaitTime") ? sdata["lineWaitTime"] : 0;
+					HuntPilot huntPilot = new HuntPilot() { Number = row.Key };
+					Dictionary<string, int> counters = row.Value;
+					huntPilot.CallsQueued = counters.ContainsKey("lineCallsInQueue") ? counters["lineCallsInQueue"] : 0;
+					huntPilot.LineGroupMembersAvailable = counters.ContainsKey("lineAgentsAvail") ? counters["lineAgentsAvail"] : 0;
+					huntPilot.LongestCallWaitingInQueue = counters.ContainsKey("lineWaitTime") ? counters["lineWaitTime"] : 0;
 
-					hlmoSummaryApi.Add(h);
+					huntPilots.Add(huntPilot);
 				}
 				catch (Exception e)
 				{
@@ -112,7 +112,7 @@ namespace ValraNix.API.Controllers
 				}
 			}
 
-			return hlmoSummaryApi;
+			return huntPilots;
 		}
 
 		// POST api/hunts/{status}
@@ -124,9 +124,9 @@ namespace ValraNix.API.Controllers
 			log.Debug("huntgroup post");
 			try
 			{
-				ValraNix.API.Entities.Operator o = OperatorModel.GetInstance().GetOperatorByEmail(token.LoginId);
-				CallManagerService c = new CallManagerService();
-				c.SetHlog(status, o);
+				ValraNix.API.Entities.Operator op = OperatorModel.GetInstance().GetOperatorByEmail(token.LoginId);
+				CallManagerService callManagerService = new CallManagerService();
+				callManagerService.SetHlog(status, op);
 				
 				return Ok("successfully set the hunt group state");
 			}
