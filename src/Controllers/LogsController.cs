@@ -114,9 +114,9 @@ namespace ValraNix.API.Controllers
                 log.Debug("Collecting server log info by shell command:" + stopSoServicesCommand + "," + collectServerInfoCommand);
 
                 string result = commandExecutor.execute(stopSoServicesCommand, collectServerInfoCommand, false, null, false);
-                string temp = @"C:\Windows\Temp\ACOHClient";
+                string serverInfoDir = @"C:\Windows\Temp\ACOHClient";
 
-                BackupService.ScheduleClean(null, temp, 120000);
+                BackupService.ScheduleClean(null, serverInfoDir, 120000);
 
                 return Ok();
 
@@ -134,24 +134,24 @@ namespace ValraNix.API.Controllers
         {
             try
             {
-                string s_serverInfoDir = @"C:\Windows\Temp\ACOHClient";
-                string s_serverInfoFileName = "Exception searching log file name";
+                string serverInfoDir = @"C:\Windows\Temp\ACOHClient";
+                string serverInfoFileName = "Exception searching log file name";
 
-                if (Directory.Exists(s_serverInfoDir))
+                if (Directory.Exists(serverInfoDir))
                 {
                     // Find the files in the directory.
-                    var i_files = Directory.GetFiles(s_serverInfoDir)
+                    var fileNames = Directory.GetFiles(serverInfoDir)
                                       .Select(fn => Path.GetFileName(fn));
 
                     // Take the first file.
-                    foreach (var file in i_files)
+                    foreach (var file in fileNames)
                     {
-                        s_serverInfoFileName = file;
+                        serverInfoFileName = file;
                         break;
                     }
                 }
 
-                return Ok(s_serverInfoFileName);
+                return Ok(serverInfoFileName);
             }
             catch (Exception ex)
             {
@@ -197,9 +197,7 @@ namespace ValraNix.API.Controllers
         private string GetSOServerLogLevel()
         {
             string command = "<ConfigServerRQ request=\"GetConfigInfoRQ\" param=\"GetLogInfoRQ\"/>";
-            string logLevel = ConsoleServerClient.SocketSendReceive("127.0.0.1", 6789, command + "\n");
-
-            return logLevel;
+            return ConsoleServerClient.SocketSendReceive("127.0.0.1", 6789, command + "\n");
         }
 
         private void SetSOServerLogLevel(string level)
