@@ -120,22 +120,22 @@ namespace ValraNix.API.Models
         {
             Page<GroupView> resultPage = new Page<GroupView>();
             List<GroupView> lResult = new List<GroupView>();
-            long lGroups = 0;
+            long groupCount = 0;
             List<Group> lGroupsDb = new List<Group>();
             if (tenantId.Equals("1"))
             {
-                lGroups = this.context.Groups.Find(g => true).Count();
+                groupCount = this.context.Groups.Find(g => true).Count();
                 lGroupsDb= this.context.Groups.Find(g => true).SortByDescending(g => g.LastModified).Limit(max).Skip(offset).ToList();
             }
             else
             {
-                 lGroups = this.context.Groups.Find(filterBuilder.Eq("TenantId", tenantId)).Count();
+                 groupCount = this.context.Groups.Find(filterBuilder.Eq("TenantId", tenantId)).Count();
                  lGroupsDb = this.context.Groups.Find(filterBuilder.Eq("TenantId", tenantId)).SortByDescending(g => g.LastModified).Limit(max).Skip(offset).ToList();
             }
             
 
             resultPage.CurrentOffset = offset;
-            resultPage.TotalItems = (int)lGroups;
+            resultPage.TotalItems = (int)groupCount;
 
            
             buildGroups(lGroupsDb, lResult);
@@ -170,15 +170,15 @@ namespace ValraNix.API.Models
 
         public Page<GroupView> Search(string query, int offset, int max, String tenantId)
         {
-            var ignoreCase = SearchService.TuneUpSearchString(ref query);
+            var regex = SearchService.TuneUpSearchString(ref query);
             
             List<GroupView> lResult = new List<GroupView>();
             int lGroupsSize = 0;
             
             var lGroupsDb = this.context.Groups.Find(filterBuilder.And(
                 filterBuilder.Or(
-                    filterBuilder.Regex("Name", ignoreCase),
-                    filterBuilder.Regex("TenantId", ignoreCase)
+                    filterBuilder.Regex("Name", regex),
+                    filterBuilder.Regex("TenantId", regex)
                     ),
                 filterBuilder.Eq("TenantId", tenantId)
                 )).SortByDescending(g => g.LastModified).Limit(max).Skip(offset).ToList();
@@ -230,19 +230,19 @@ namespace ValraNix.API.Models
 
         public IList<BaseEntity> GetGroupsFromConfig(string confId, string tenantId)
         {            
-            var runGroups = this.context.Groups.Find(filterBuilder.And(
+            var groups = this.context.Groups.Find(filterBuilder.And(
                 filterBuilder.Eq("ConfigurationId", confId),
                 filterBuilder.Eq("TenantId", tenantId)
                 )).ToList();
-            BaseEntity bE;
+            BaseEntity groupEntity;
             List<BaseEntity> lResult = new List<BaseEntity>();
-            foreach (var run in runGroups)
+            foreach (var group in groups)
             {
-                bE = new BaseEntity();
-                bE.Name = run.Name;
-                bE.Description = run.Description;
-                bE.Id = run.Id;
-                lResult.Add(bE);
+                groupEntity = new BaseEntity();
+                groupEntity.Name = group.Name;
+                groupEntity.Description = group.Description;
+                groupEntity.Id = group.Id;
+                lResult.Add(groupEntity);
             }
             return lResult;
         }
@@ -260,15 +260,15 @@ namespace ValraNix.API.Models
         public IList<BaseEntity> GetGroupsByUpdate(string updateId)
         {
             var groups = this.context.Groups.Find(filterBuilder.Eq("UpdateId", updateId)).ToList();
-            BaseEntity bE;
+            BaseEntity groupEntity;
             List<BaseEntity> lResult = new List<BaseEntity>();
             foreach (var group in groups)
             {
-                bE = new BaseEntity();
-                bE.Name = group.Name;
-                bE.Description = group.Description;
-                bE.Id = group.Id;
-                lResult.Add(bE);
+                groupEntity = new BaseEntity();
+                groupEntity.Name = group.Name;
+                groupEntity.Description = group.Description;
+                groupEntity.Id = group.Id;
+                lResult.Add(groupEntity);
             }
             return lResult;
         }
@@ -281,8 +281,8 @@ namespace ValraNix.API.Models
 
         public List<Operator> GetOperatorsInGroupId(string groupId)
         {
-            var groups = this.context.Operators.Find(filterBuilderOp.Eq("GroupId", groupId)).ToList();
-            return groups;
+            var operators = this.context.Operators.Find(filterBuilderOp.Eq("GroupId", groupId)).ToList();
+            return operators;
         }
 
         public bool ValidateGroupName(string name, String tenantId)
@@ -313,16 +313,16 @@ namespace ValraNix.API.Models
             return groups;
         }
 
-        public IList<Group> GetGroupsFromFacilityId(string ds)
+        public IList<Group> GetGroupsFromFacilityId(string facilityId)
         {
-            var groups = this.context.Groups.Find(filterBuilder.AnyEq((fac) => fac.HL7Facilities, ds)).ToList();
+            var groups = this.context.Groups.Find(filterBuilder.AnyEq((fac) => fac.HL7Facilities, facilityId)).ToList();
             return groups;
         }
 
         public Group AddGroup(Group item, String tenantId)
         {
             item.Id = ObjectId.GenerateNewId().ToString();
-            encryptQueuePassword(item);
+            EncryptPasswords(item);
             item.LastModified = DateTime.UtcNow;
             item.TenantId = tenantId;
             this.context.Groups.InsertOne(item);
@@ -365,24 +365,23 @@ namespace ValraNix.API.Models
 
         public bool UpdateGroup(string id, Group item, String tenantId)
         {
-                FilterDefinition<Group> filter = filterBuilder.Eq("Id", id);
-                var lIdGroupItem = GetGroup(id);
+                var storedGroup = GetGroup(id);
                 item.TenantId = tenantId;
-                if (lIdGroupItem != null && lIdGroupItem.TenantId != null)
+                if (storedGroup != null && storedGroup.TenantId != null)
             {
-                if (!lIdGroupItem.TenantId.Equals(tenantId))
+                if (!storedGroup.TenantId.Equals(tenantId))
                 {
                     log.Debug("Operator trying to update a group tha isn't his.");
                     return false;
                 }
             }
-            if (lIdGroupItem != null)
+            if (storedGroup != null)
             {
-                reencryptPasswordIfNeeded(item, lIdGroupItem);
+                reencryptPasswordIfNeeded(item, storedGroup);
             }
             else
             {
-                encryptQueuePassword(item);
+                EncryptPasswords(item);
             }
             item.LastModified = DateTime.UtcNow;
             var res = this.context.Groups.ReplaceOne(g => g.Id.Equals(id), item, new UpdateOptions { IsUpsert = true });
@@ -391,7 +390,6 @@ namespace ValraNix.API.Models
 
         public bool UpdateGroupFromMigration(string id, Group item)
         {
-            FilterDefinition<Group> filter = filterBuilder.Eq("Id", id);
             var res = this.context.Groups.ReplaceOne(g => g.Id.Equals(id), item, new UpdateOptions { IsUpsert = true });
             item.LastModified = DateTime.UtcNow;
             return res.ModifiedCount >= 1;
@@ -399,11 +397,10 @@ namespace ValraNix.API.Models
 
         public bool UpdateGroupWithoutEncryptPwd(string id, Group item, String tenantId)
         {
-            FilterDefinition<Group> filter = filterBuilder.Eq("Id", id);
-            var lIdGroupItem = GetGroup(id);
+            var storedGroup = GetGroup(id);
             item.TenantId = tenantId;
-            if (lIdGroupItem.TenantId == null ||
-                !lIdGroupItem.TenantId.Equals(tenantId))
+            if (storedGroup.TenantId == null ||
+                !storedGroup.TenantId.Equals(tenantId))
             {
                 log.Debug("Operator trying to update a group tha isn't his.");
                 return false;
@@ -413,16 +410,16 @@ namespace ValraNix.API.Models
             return res.ModifiedCount >= 1;
         }
 
-        private static void encryptQueuePassword(Group c)
+        private static void EncryptPasswords(Group group)
         {
-            if(c.QueuePassword != null)
+            if(group.QueuePassword != null)
             {
-                c.QueuePassword = EncryptProxy.Encrypt(c.QueuePassword);
+                group.QueuePassword = EncryptProxy.Encrypt(group.QueuePassword);
             }
 
-            if(c.ExchangePassword != null)
+            if(group.ExchangePassword != null)
             {
-                c.ExchangePassword = EncryptProxy.Encrypt(c.ExchangePassword);
+                group.ExchangePassword = EncryptProxy.Encrypt(group.ExchangePassword);
             }
         }
 
@@ -461,7 +458,7 @@ namespace ValraNix.API.Models
 
         public List<string> getNodesIfReplicaEnable()
         {
-            List<string> lServers = new List<string>();
+            List<string> servers = new List<string>();
             try
             {
 
@@ -473,7 +470,7 @@ namespace ValraNix.API.Models
                     log.Debug("Server Info >>" + contents);
                     if (!string.IsNullOrEmpty(contents))
                     {
-                        lServers = contents.Split("\"").ToList();
+                        servers = contents.Split("\"").ToList();
                     }
 
                 }
@@ -482,30 +479,29 @@ namespace ValraNix.API.Models
             {
                 log.Debug("File doesn't exist. Is not enable Replica");
             }
-            return lServers;
+            return servers;
         }
         public bool ResetDepartmentOfGroup(string id, String tenantId)
         {
-            FilterDefinition<Group> filter = filterBuilder.Eq("Id", id);
-            var lIdGroupItem = GetGroup(id);
-            if (lIdGroupItem == null)
+            var storedGroup = GetGroup(id);
+            if (storedGroup == null)
             {
                 return false;
             }
-            if (lIdGroupItem.TenantId == null ||
-                !lIdGroupItem.TenantId.Equals(tenantId))
+            if (storedGroup.TenantId == null ||
+                !storedGroup.TenantId.Equals(tenantId))
             {
                 log.Debug("Operator trying to update a group tha isn't his.");
                 return false;
             }
-            if (lIdGroupItem != null)
+            if (storedGroup != null)
             {
-                lIdGroupItem.DepartmentFilter = null;
-                lIdGroupItem.DepartmentFilterFrom = null;
+                storedGroup.DepartmentFilter = null;
+                storedGroup.DepartmentFilterFrom = null;
             }
 
-            lIdGroupItem.LastModified = DateTime.UtcNow;
-            var res = this.context.Groups.ReplaceOne(g => g.Id.Equals(id), lIdGroupItem, new UpdateOptions { IsUpsert = true });
+            storedGroup.LastModified = DateTime.UtcNow;
+            var res = this.context.Groups.ReplaceOne(g => g.Id.Equals(id), storedGroup, new UpdateOptions { IsUpsert = true });
             return res.ModifiedCount >= 1;
         }
 
@@ -539,9 +535,9 @@ namespace ValraNix.API.Models
             List<Group> lGroupsInConfig = new List<Group>();
             try
             {
-                DirectorySource newForTest = DirectorySourceModel.GetInstance().GetDirectorySource(directorySourceId);
+                DirectorySource directorySource = DirectorySourceModel.GetInstance().GetDirectorySource(directorySourceId);
 
-                if(newForTest.DirectorySourceType.Equals(DirectorySourceType.CUCM)){
+                if(directorySource.DirectorySourceType.Equals(DirectorySourceType.CUCM)){
                     //Get group from config
                         lGroupsInConfig = this.context.Groups.Find(filterBuilder.And(
                             filterBuilder.Eq("ConfigurationId", configurationId),
