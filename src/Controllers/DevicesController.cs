@@ -27,10 +27,8 @@ namespace ValraNix.API.Controllers
 
                 var serverIp = config.AxlServer1;
                 var username = config.AxlServiceUsername;
-                string password = null;
+                string password = valranix.Services.security.EncryptProxy.Decrypt(config.AxlServicePassword);
                 string cucmIp;
-
-                password = valranix.Services.security.EncryptProxy.Decrypt(config.AxlServicePassword);
 
                 if (serverIp == null || username == null || password == null) return BadRequest();
 
@@ -98,10 +96,8 @@ namespace ValraNix.API.Controllers
 
                 var serverIp = config.AxlServer1;
                 var username = config.AxlServiceUsername;
-                string password = null;
+                string password = valranix.Services.security.EncryptProxy.Decrypt(config.AxlServicePassword);
                 string cucmIp;
-
-                password = valranix.Services.security.EncryptProxy.Decrypt(config.AxlServicePassword);
 
                 if (serverIp == null || username == null || password == null) return BadRequest();
 

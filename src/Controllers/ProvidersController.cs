@@ -559,14 +559,9 @@ namespace ValraNix.API.Controllers
         private string ValidateAxlServerAccess(Configuration c)
         {
             CallManagerService validation = new CallManagerService();
-            string validationResult = "";
-
-            validationResult = validation.validateAxlAndCUCMConfig(c.AxlServer1, c.AxlServer2, c.AxlServer3,
+            return validation.validateAxlAndCUCMConfig(c.AxlServer1, c.AxlServer2, c.AxlServer3,
                                                                     c.AxlServiceUsername, c.AxlServicePassword,
                                                                     c.CucmNatAddress,c.CucmNatAddress2,c.CucmNatAddress3,c.Id);
-
-
-            return validationResult;
         }
     }
 }

@@ -22,7 +22,6 @@ namespace ValraNix.API.Jobs
             foreach (Configuration config in configurations)
             {
                 callManagerService = new CallManagerService();
-                ipToUseForAxlCUCM = "";
                 ipToUseForAxlCUCM = callManagerService.validateAxlAndCUCMConfig(
                     config.AxlServer1,
                     config.AxlServer2,
