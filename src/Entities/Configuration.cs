@@ -20,7 +20,7 @@ namespace ValraNix.API.Entities
             UserParamCallHoldTimeWarningAfter = 60;
             UserParamCallHoldTimeErrorAfter = 120;
             UserParamEnableDebugLogging = false;
-            SyncStatus = "In sync";
+            SyncStatus = valranix.Entities.Schedule.SYNC_STATUS_SYNC;
         }
 
         #endregion
