@@ -631,7 +631,7 @@ namespace ValraNix.API.Controllers
                 log.Debug("Sync request prepared for the requested configurations");
 
                 //request body without the "receiver" value.
-                string rbody = JSONService.ToJSON(groupInfoEvent);
+                string payload = JSONService.ToJSON(groupInfoEvent);
 
                 if (groupInfoEvent.configs.Count > 0)
                 {
@@ -654,7 +654,7 @@ namespace ValraNix.API.Controllers
                     {
                         log.Debug("Multiple nodes case :--> the request will be sent to all nodes in the cluster to be proceded");
 
-                        ConsoleServerClient.SocketSendReceive(receiver, 6789, rbody + "\n");
+                        ConsoleServerClient.SocketSendReceive(receiver, 6789, payload + "\n");
                         log.Debug("Request sent to the current node, now sending it to the other nodes in the cluster");
 
                         existingNodeIPs.RemoveAll(x => x.Equals(sender, StringComparison.OrdinalIgnoreCase) || x.Equals(receiver, StringComparison.OrdinalIgnoreCase));
@@ -666,7 +666,7 @@ namespace ValraNix.API.Controllers
                             //wait 5 minutes each time before send to the next node
                             timerSendSocketToWen += 5;
                             int delay = timerSendSocketToWen * 1000 * 60;
-                            string body = "{\"receiver\":" + delay + ", \"payload\":" + rbody + "}";
+                            string body = "{\"receiver\":" + delay + ", \"payload\":" + payload + "}";
 
                             ConsoleServerClient.SocketSendReceive(ip, 6789, body + "\n");
 
@@ -676,7 +676,7 @@ namespace ValraNix.API.Controllers
                     else
                     {
                         int timerSendSocketToWen = 0;
-                        string body = "{\"receiver\":" + timerSendSocketToWen + ", \"payload\":" + rbody + "}";
+                        string body = "{\"receiver\":" + timerSendSocketToWen + ", \"payload\":" + payload + "}";
 
                         ConsoleServerClient.SocketSendReceive(receiver, 6789, body + "\n");
                         log.Debug("Here I'm trying sending my request to myself as current node ------------->" + sender + ".");

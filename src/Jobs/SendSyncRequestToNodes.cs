@@ -11,11 +11,11 @@ namespace ValraNix.API.Jobs
         public Task Execute(IJobExecutionContext context)
         {
             JobDataMap dataMap = context.JobDetail.JobDataMap;
-            string MiddleLayerAddress = dataMap.GetString("MiddleLayerAddress");
+            string middleLayerAddress = dataMap.GetString("MiddleLayerAddress");
             string serverHash = dataMap.GetString("serverHash");
-            Logger.Debug("MiddleLayerAddress: " + MiddleLayerAddress + ", serverHash: " + serverHash);
-            Logger.Debug("SocketSendReceive to: " + MiddleLayerAddress + ", serverHash: " + serverHash);
-            ConsoleServerClient.SocketSendReceive(MiddleLayerAddress, 6789, serverHash + ";");
+            Logger.Debug("MiddleLayerAddress: " + middleLayerAddress + ", serverHash: " + serverHash);
+            Logger.Debug("SocketSendReceive to: " + middleLayerAddress + ", serverHash: " + serverHash);
+            ConsoleServerClient.SocketSendReceive(middleLayerAddress, 6789, serverHash + ";");
             return Task.CompletedTask;
         }
     }

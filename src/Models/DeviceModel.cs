@@ -220,8 +220,8 @@ namespace ValraNix.API.Models
             if (old != null && old.TenantId != tenantId) return false;
             item.LastModified = DateTime.UtcNow;
             item.TenantId = tenantId;
-            ReplaceOneResult UpdateResult = context.Device.ReplaceOne(d => d.Id.Equals(id), item, new UpdateOptions { IsUpsert = true });
-            return UpdateResult.ModifiedCount >= 1;
+            ReplaceOneResult updateResult = context.Device.ReplaceOne(d => d.Id.Equals(id), item, new UpdateOptions { IsUpsert = true });
+            return updateResult.ModifiedCount >= 1;
         }
 
         /// <summary>
