@@ -4,7 +4,7 @@ namespace ValraNix.API.Entities
 	{
 		string tenantid;
 		string configid;
-		string ittouse;
+		string ipToUse;
 
 		public string TenantId
 		{
@@ -28,15 +28,15 @@ namespace ValraNix.API.Entities
 				configid = value;
 			}
 		}
-		public string ItToUse
+		public string IpToUse
 		{
 			get
 			{
-				return ittouse;
+				return ipToUse;
 			}
 			set
 			{
-				ittouse = value;
+				ipToUse = value;
 			}
 		}
 
