@@ -45,9 +45,9 @@ namespace mirovik.console.services
             {
                 AXLAPI.ExecuteSQLRequest req = new AXLAPI.ExecuteSQLRequest(axlIp, axlUser, axlPassword);
                 req.Server = axlIp;
-                string value = kt.dmx(116485);
+                string ignoreProxySetting = kt.dmx(116485);
                 bool ignoreProxy;
-                if ((!Boolean.TryParse(value, out ignoreProxy)) || ignoreProxy)
+                if ((!Boolean.TryParse(ignoreProxySetting, out ignoreProxy)) || ignoreProxy)
                 {
                     ignoreProxy = true;
                 }
