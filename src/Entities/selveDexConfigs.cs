@@ -4,37 +4,37 @@ namespace ValraNix.API.Entities
 {
     public class selveDexConfigs: BaseEntity
     {
-        private string acoonfigsmailServerIp;
-        private int acoonfigsmailServerPort;
-        private string acoonfigsmailFrom;  
-        private string acoonfigsmailName;
-        private string acoonfigsmailPassword;
+        private string _mailServerIp;
+        private int _mailServerPort;
+        private string _mailFrom;  
+        private string _mailName;
+        private string _mailPassword;
 
 
         public string MailServerIp
         {
-            get => acoonfigsmailServerIp;
-            set => acoonfigsmailServerIp = value;
+            get => _mailServerIp;
+            set => _mailServerIp = value;
         }        
         public int MailServerPort
         {
-            get => acoonfigsmailServerPort;
-            set => acoonfigsmailServerPort = value;
+            get => _mailServerPort;
+            set => _mailServerPort = value;
         }        
         public string MailFrom
         {
-            get => acoonfigsmailFrom;
-            set => acoonfigsmailFrom = value;
+            get => _mailFrom;
+            set => _mailFrom = value;
         }        
         public string MailName
         {
-            get => acoonfigsmailName;
-            set => acoonfigsmailName = value;
+            get => _mailName;
+            set => _mailName = value;
         }        
         public string MailPassword
         {
-            get => acoonfigsmailPassword;
-            set => acoonfigsmailPassword = value;
+            get => _mailPassword;
+            set => _mailPassword = value;
         }
     }
 }

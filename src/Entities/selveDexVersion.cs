@@ -4,12 +4,12 @@ namespace ValraNix.API.Entities
 {
     public class selveDexVersion : BaseEntity
     {
-        private string aCOversion;
+        private string _version;
 
         public string version
         {
-            get => aCOversion;
-            set => aCOversion = value;
+            get => _version;
+            set => _version = value;
         }
     }
 }
