@@ -73,7 +73,6 @@ namespace ValraNix.API.Controllers
         public IActionResult Post([FromBody] SSO value)
         {
             log.Debug("SAVE SSO");
-            IActionResult response = null;
             Token authToken = GetTokenFromHeader();
             SSO newSSO = null;
             try
@@ -81,8 +80,7 @@ namespace ValraNix.API.Controllers
 
                 if (SSOModel.GetInstance().ValidateSSOName(value.Name,authToken.TenantId))
                 {
-                    response = BadRequest(HttpStatusCode.BadRequest);
-                    return response;
+                    return BadRequest(HttpStatusCode.BadRequest);
                 }
 
                 if (!string.IsNullOrEmpty(value.Name) &&
@@ -99,8 +97,7 @@ namespace ValraNix.API.Controllers
                 {
                     if (!ValidateCertificate(value.CertificateX509))
                     {
-                        response = StatusCode(400, "Certificate not valid");
-                        return response;
+                        return StatusCode(400, "Certificate not valid");
                     }
 
                     value.CertificateX509Signing = value.CertificateX509;
@@ -108,16 +105,14 @@ namespace ValraNix.API.Controllers
                     newSSO = SSOModel.GetInstance().AddSSO(value, authToken.TenantId);
                 }
                 else {
-                    response = StatusCode(400, "Fields not valid!");
-                    return response;
+                    return StatusCode(400, "Fields not valid!");
                 }
 
 
             }catch(Exception ex)
             {
                 log.Error("ERROR on post sso " + value.Name + "," + ex.ToString());
-                response = BadRequest("ERROR on add SSO!");
-                return response;
+                return BadRequest("ERROR on add SSO!");
             }
            
             if (ShellServices.RestartTomcat())
@@ -136,7 +131,6 @@ namespace ValraNix.API.Controllers
         [Route("api/sso/{id}")]
         public IActionResult Put(string id, [FromBody] SSO value)
         {
-            IActionResult response = null;
             Token authToken = GetTokenFromHeader();
             SSO old = SSOModel.GetInstance().GetSSO(id);
             
@@ -145,8 +139,7 @@ namespace ValraNix.API.Controllers
                 if (old.Name != value.Name && SSOModel.GetInstance().ValidateSSOName(value.Name, authToken.TenantId))
                 {
                     log.Error("Name sso duplicated " + value.Name);
-                    response = BadRequest("SSO name duplicated!");
-                    return response;
+                    return BadRequest("SSO name duplicated!");
                 }
 
                 if (   !string.IsNullOrEmpty(value.Name) &&
@@ -164,29 +157,25 @@ namespace ValraNix.API.Controllers
                 {
                     if (!ValidateCertificate(value.CertificateX509))
                     {
-                        response = StatusCode(400, "Certificate not valid");
-                        return response;
+                        return StatusCode(400, "Certificate not valid");
                     }
 
                     value.CertificateX509Signing = value.CertificateX509;
                     value.CertificateX509Encrytion = value.CertificateX509;
                     if (!SSOModel.GetInstance().UpdateSSO(id, value, authToken.TenantId))
                     {
-                        response = BadRequest("ERROR on update SSO!");
-                        return response;
+                        return BadRequest("ERROR on update SSO!");
                     }
                 }
                 else {
-                    response = StatusCode(400, "Fields not valid!");
-                    return response;
+                    return StatusCode(400, "Fields not valid!");
                 }
 
 
             }catch( Exception ex)
             {
                 log.Error("ERROR on update sso!" + value.Name + "," + ex.ToString());
-                response = BadRequest("ERROR on update!");
-                return response;
+                return BadRequest("ERROR on update!");
             }
          
             if (ShellServices.RestartTomcat())
@@ -240,7 +229,7 @@ namespace ValraNix.API.Controllers
             log.Debug("CONTENT TYPE" );
             string postStringData = "";
 
-            HttpRequest hrequest = HttpContext.Request;
+            HttpRequest request = HttpContext.Request;
             // nos llega un file?
             bool isFile = false;
             SSO currentSSO = SSOModel.GetInstance().GetSSO(id);
@@ -256,11 +245,11 @@ namespace ValraNix.API.Controllers
 
             List<String> reportProps = new List<string>();
 
-            if (hrequest.Form.Files.Count > 0)
+            if (request.Form.Files.Count > 0)
             {
                
                 log.Debug("REEEQUEST IMPORT IDP! ");
-                foreach (var file in hrequest.Form.Files)
+                foreach (var file in request.Form.Files)
                 {
                     var filename = Path.GetFileName(file.FileName);
                     string full_file_path = directory + filename;
@@ -272,11 +261,11 @@ namespace ValraNix.API.Controllers
                 
 
 
-                    System.Xml.XmlDocument oSAMLMetadata = new System.Xml.XmlDocument();
-                    oSAMLMetadata.XmlResolver = null;
-                    oSAMLMetadata.Load(full_file_path);
+                    System.Xml.XmlDocument metadataDocument = new System.Xml.XmlDocument();
+                    metadataDocument.XmlResolver = null;
+                    metadataDocument.Load(full_file_path);
 
-                    Dictionary<string, Object> metadata = IdPMetadataParser.parseXML(oSAMLMetadata);
+                    Dictionary<string, Object> metadata = IdPMetadataParser.parseXML(metadataDocument);
                     if (metadata == null || metadata.Count == 0)
                     {
                         return StatusCode(400, " Error on parser metadata confgiration.");
@@ -330,14 +319,14 @@ namespace ValraNix.API.Controllers
                 }
 
 
-                currentSSO.Name = (String)hrequest.Form["name"];
-                currentSSO.SPEntityID = (String)hrequest.Form["spentity"];
-                currentSSO.SPMetadaURL = (String)hrequest.Form["spmetadataurl"];
-                currentSSO.SPAssertionConsumerURL = (String)hrequest.Form["spassertionurl"];
-                currentSSO.SPSingleLogoutURL = (String)hrequest.Form["spsingleLogout"];
+                currentSSO.Name = request.Form["name"];
+                currentSSO.SPEntityID = request.Form["spentity"];
+                currentSSO.SPMetadaURL = request.Form["spmetadataurl"];
+                currentSSO.SPAssertionConsumerURL = request.Form["spassertionurl"];
+                currentSSO.SPSingleLogoutURL = request.Form["spsingleLogout"];
                 currentSSO.TypeConfiguration = "OTHER";
-                currentSSO.Type = (String)hrequest.Form["id"];
-                currentSSO.Enabled = !String.IsNullOrEmpty((String)hrequest.Form["enabled"]) && "true".Equals(((String)hrequest.Form["enabled"]).ToLower());
+                currentSSO.Type = request.Form["id"];
+                currentSSO.Enabled = !String.IsNullOrEmpty(request.Form["enabled"]) && "true".Equals(((String)request.Form["enabled"]).ToLower());
 
                 if (String.IsNullOrEmpty(currentSSO.Name) ||
                     String.IsNullOrEmpty(currentSSO.TypeConfiguration) ||
@@ -362,10 +351,10 @@ namespace ValraNix.API.Controllers
 
                 currentSSO.Groups = new List<string>();
 
-                foreach(var part in hrequest.Form)
+                foreach(var part in request.Form)
                 {
                     if (part.Key.StartsWith("group_")) {
-                        currentSSO.Groups.Add((string)part.Value);
+                        currentSSO.Groups.Add(part.Value);
                     }
                 }
 
@@ -410,7 +399,7 @@ namespace ValraNix.API.Controllers
             // lemos tenant
             Token authToken = GetTokenFromHeader();
             string tenantId = authToken.TenantId;
-            SSO oSSO = null;
+            SSO sso = null;
             Dictionary<String, Object> settings = null;
 
             String strMetadata = null;
@@ -418,7 +407,7 @@ namespace ValraNix.API.Controllers
             try
             {
                 
-                oSSO = SSOModel.GetInstance().GetSSOByTenant(tenantId);
+                sso = SSOModel.GetInstance().GetSSOByTenant(tenantId);
 
             }
             catch (Exception ex)
@@ -426,15 +415,14 @@ namespace ValraNix.API.Controllers
                 log.Error("ERROR on get sso  tenant " + tenantId + "," + ex.ToString());
             }
 
-            if (oSSO != null)
+            if (sso != null)
             {
 
-                Saml2Settings oSaml2Settings = new Saml2Settings();
-                settings = IdPMetadataParser.parserMongoEntity(oSSO);
-                oSaml2Settings = IdPMetadataParser.injectIntoSettings(settings);
+                settings = IdPMetadataParser.parserMongoEntity(sso);
+                Saml2Settings samlSettings = IdPMetadataParser.injectIntoSettings(settings);
 
 
-                strMetadata = oSaml2Settings.getSPMetadata();
+                strMetadata = samlSettings.getSPMetadata();
 
             }
             else {
@@ -444,7 +432,7 @@ namespace ValraNix.API.Controllers
             {
                 var stream = Encoding.UTF8.GetBytes(strMetadata);
                 result = new FileContentResult(stream, "application/xml");
-                result.FileDownloadName = "SSOConfiguration-"+oSSO.Name+".xml";
+                result.FileDownloadName = "SSOConfiguration-"+sso.Name+".xml";
                 return result;
             }
             else
