@@ -23,7 +23,7 @@ namespace ValraNix.API.Models
         private static string FREQUENCY_DAILY = "frequencyDaily";
         private static string FREQUENCY_WEEKLY = "frequencyWeekly";
         private static string FREQUENCY_MONTHLY = "frequencyMonthly";
-        private static FilterDefinitionBuilder<BackupSchedule> b = Builders<BackupSchedule>.Filter;
+        private static FilterDefinitionBuilder<BackupSchedule> filter = Builders<BackupSchedule>.Filter;
 
         private BackupScheduleModel()
         {
@@ -44,15 +44,15 @@ namespace ValraNix.API.Models
         /// </summary>
         public IList<BackupScheduleView> GetScheduleList()
         {
-            var t = db.BackupSchedules.Find(b.Ne(s => s.createdBy, Authority.SuperAdmin.ToString()))
+            var schedules = db.BackupSchedules.Find(filter.Ne(s => s.createdBy, Authority.SuperAdmin.ToString()))
                .SortBy(r => r.LastModified)
                .ToList();
-            return ToBackupScheduleViews(t);
+            return ToBackupScheduleViews(schedules);
         }
 
         public IList<BackupSchedule> GetAllSchedules()
         {
-            return db.BackupSchedules.Find(b.Ne(s => s.createdBy, Authority.SuperAdmin.ToString()))
+            return db.BackupSchedules.Find(filter.Ne(s => s.createdBy, Authority.SuperAdmin.ToString()))
                 .SortBy(r => r.LastModified)
                 .ToList();
         }
@@ -60,41 +60,41 @@ namespace ValraNix.API.Models
         /// <summary>
         /// Change List<BackupSchedule> to List<BackupScheduleView>
         /// </summary>
-        private static List<BackupScheduleView> ToBackupScheduleViews(List<BackupSchedule> c)
+        private static List<BackupScheduleView> ToBackupScheduleViews(List<BackupSchedule> schedules)
         {
-            var details = new List<BackupScheduleView>();
+            var views = new List<BackupScheduleView>();
 
-            foreach (BackupSchedule obj in c)
+            foreach (BackupSchedule schedule in schedules)
             {
-                BackupScheduleView f = new BackupScheduleView();
-                f.frequency = obj.frequency;
-                f.statusDescription = obj.statusDescription;
-                f.Name = obj.Name;
-                f.startDate = obj.startDate;
-                f.Location = new BaseEntity();
+                BackupScheduleView view = new BackupScheduleView();
+                view.frequency = schedule.frequency;
+                view.statusDescription = schedule.statusDescription;
+                view.Name = schedule.Name;
+                view.startDate = schedule.startDate;
+                view.Location = new BaseEntity();
 
-                f.status = obj.status.ToString();
-                f.startTypeTime = obj.startTypeTime;
-                BaseEntity iso = (BaseEntity)FTPModel.GetInstance().GetFTPForGenericView(obj.storeLocation);
-                if (iso != null)
+                view.status = schedule.status.ToString();
+                view.startTypeTime = schedule.startTypeTime;
+                BaseEntity location = FTPModel.GetInstance().GetFTPForGenericView(schedule.storeLocation);
+                if (location != null)
                 {
-                    f.Location = iso;
+                    view.Location = location;
                 }
-                f.startMinTime = obj.startMinTime;
+                view.startMinTime = schedule.startMinTime;
 
-                f.LastModified = obj.LastModified;
-                f.Id = obj.Id;
-                f.startHsTime = obj.startHsTime;
+                view.LastModified = schedule.LastModified;
+                view.Id = schedule.Id;
+                view.startHsTime = schedule.startHsTime;
 
-                f.nextBackupDate = obj.nextBackupDate.ToLocalTime();
+                view.nextBackupDate = schedule.nextBackupDate.ToLocalTime();
 
-                f.User = new BaseEntity();
-                f.User = UserModel.GetInstance().GetUserForGenericView(obj.createdBy);
+                view.User = new BaseEntity();
+                view.User = UserModel.GetInstance().GetUserForGenericView(schedule.createdBy);
 
-                details.Add(f);
+                views.Add(view);
 
             }
-            return details;
+            return views;
         }
 
         /// <summary>
@@ -108,23 +108,23 @@ namespace ValraNix.API.Models
 
             if (DateService.isDate(query))
             {
-                DateTime dt = DateService.string2DateTime(query);
-                BsonRegularExpression q = BsonRegularExpression.Create(new Regex(".*" + query + ".*", RegexOptions.IgnoreCase));
-                var b1 = Builders<BackupSchedule>.Filter.Regex(x => x.Name,
-                        new BsonRegularExpression(string.Format(".*{0}.*", q)));
+                DateTime date = DateService.string2DateTime(query);
+                BsonRegularExpression pattern = BsonRegularExpression.Create(new Regex(".*" + query + ".*", RegexOptions.IgnoreCase));
+                var nameFilter = Builders<BackupSchedule>.Filter.Regex(x => x.Name,
+                        new BsonRegularExpression(string.Format(".*{0}.*", pattern)));
 
-                var b2 = Builders<BackupSchedule>.Filter.Regex(x => x.frequency,
-                       new BsonRegularExpression(string.Format(".*{0}.*", q)));
+                var frequencyFilter = Builders<BackupSchedule>.Filter.Regex(x => x.frequency,
+                       new BsonRegularExpression(string.Format(".*{0}.*", pattern)));
 
-                var b3 = Builders<BackupSchedule>.Filter.Regex(x => x.statusDescription,
-                      new BsonRegularExpression(string.Format(".*{0}.*", q)));
+                var statusDescriptionFilter = Builders<BackupSchedule>.Filter.Regex(x => x.statusDescription,
+                      new BsonRegularExpression(string.Format(".*{0}.*", pattern)));
 
-                var b4 = Builders<BackupSchedule>.Filter.Regex(x => x.statusErrDesc,
-                    new BsonRegularExpression(string.Format(".*{0}.*", q)));
+                var statusErrDescFilter = Builders<BackupSchedule>.Filter.Regex(x => x.statusErrDesc,
+                    new BsonRegularExpression(string.Format(".*{0}.*", pattern)));
 
-                result = db.BackupSchedules.Find(b.Or(
-                                                        b.Gte(p => p.LastModified, dt),
-                                                        b1, b2, b3, b4
+                result = db.BackupSchedules.Find(filter.Or(
+                                                        filter.Gte(p => p.LastModified, date),
+                                                        nameFilter, frequencyFilter, statusDescriptionFilter, statusErrDescFilter
                                                         )
                                                     )
                                            .SortBy(r => r.LastModified)
@@ -133,21 +133,21 @@ namespace ValraNix.API.Models
             }
             else
             {
-                Regex q = SearchService.TuneUpSearchString(ref query);
-                var b1 = Builders<BackupSchedule>.Filter.Regex(x => x.Name,
-                        new BsonRegularExpression(string.Format(".*{0}.*", q)));
+                Regex pattern = SearchService.TuneUpSearchString(ref query);
+                var nameFilter = Builders<BackupSchedule>.Filter.Regex(x => x.Name,
+                        new BsonRegularExpression(string.Format(".*{0}.*", pattern)));
 
-                var b2 = Builders<BackupSchedule>.Filter.Regex(x => x.frequency,
-                       new BsonRegularExpression(string.Format(".*{0}.*", q)));
+                var frequencyFilter = Builders<BackupSchedule>.Filter.Regex(x => x.frequency,
+                       new BsonRegularExpression(string.Format(".*{0}.*", pattern)));
 
-                var b3 = Builders<BackupSchedule>.Filter.Regex(x => x.statusDescription,
-                      new BsonRegularExpression(string.Format(".*{0}.*", q)));
+                var statusDescriptionFilter = Builders<BackupSchedule>.Filter.Regex(x => x.statusDescription,
+                      new BsonRegularExpression(string.Format(".*{0}.*", pattern)));
 
-                var b4 = Builders<BackupSchedule>.Filter.Regex(x => x.statusErrDesc,
-                    new BsonRegularExpression(string.Format(".*{0}.*", q)));
+                var statusErrDescFilter = Builders<BackupSchedule>.Filter.Regex(x => x.statusErrDesc,
+                    new BsonRegularExpression(string.Format(".*{0}.*", pattern)));
 
 
-                result = db.BackupSchedules.Find(b.Or(b1, b2, b3, b4))
+                result = db.BackupSchedules.Find(filter.Or(nameFilter, frequencyFilter, statusDescriptionFilter, statusErrDescFilter))
                                            .SortBy(r => r.LastModified)
                                            .ToList();
                 count = result.Count();
@@ -165,8 +165,7 @@ namespace ValraNix.API.Models
         {
             try
             {
-                var r = db.BackupSchedules.Find(b.Eq(c => c.Id, id)).Single();
-                return r;
+                return db.BackupSchedules.Find(filter.Eq(c => c.Id, id)).Single();
             }
             catch
             {
@@ -176,21 +175,21 @@ namespace ValraNix.API.Models
 
         public bool ValidateScheduleForLocation(string id)
         {
-            bool res = false;
-            BackupSchedule r = null;
+            bool hasSchedule = false;
+            BackupSchedule schedule = null;
 
             try
             {
-                r = db.BackupSchedules.Find(b.Eq(c => c.storeLocation, id)).First();
+                schedule = db.BackupSchedules.Find(filter.Eq(c => c.storeLocation, id)).First();
             }
             catch
             {
-                r = null;
+                schedule = null;
             }
 
-            if (r != null) res = true;
+            if (schedule != null) hasSchedule = true;
 
-            return res;
+            return hasSchedule;
         }
 
         public BackupSchedule AddSchedule(BackupSchedule item)
@@ -213,10 +212,10 @@ namespace ValraNix.API.Models
             try
             {
                 var r = db.BackupSchedules.Find(
-                    b.And(
-                        b.Eq(c => c.frequency, schedule.frequency),
-                        b.Eq(c => c.storeLocation, schedule.storeLocation),
-                        b.Eq(c => c.startDate, schedule.startDate)
+                    filter.And(
+                        filter.Eq(c => c.frequency, schedule.frequency),
+                        filter.Eq(c => c.storeLocation, schedule.storeLocation),
+                        filter.Eq(c => c.startDate, schedule.startDate)
                     )
                 ).First();
                 valid = true;
@@ -232,22 +231,22 @@ namespace ValraNix.API.Models
         public bool ValidateScheduleForUpdate(BackupSchedule schedule)
         {
             bool valid = false;
-            BackupSchedule r;
+            BackupSchedule stored;
             try
             {
-                r = db.BackupSchedules.Find(
-                    b.And(
-                        b.Eq(c => c.frequency, schedule.frequency),
-                        b.Eq(c => c.storeLocation, schedule.storeLocation),
-                        b.Eq(c => c.startDate, schedule.startDate)
+                stored = db.BackupSchedules.Find(
+                    filter.And(
+                        filter.Eq(c => c.frequency, schedule.frequency),
+                        filter.Eq(c => c.storeLocation, schedule.storeLocation),
+                        filter.Eq(c => c.startDate, schedule.startDate)
                     )
                 ).First();
 
-                if (r != null)
+                if (stored != null)
                 {
                     if (schedule.Id != null)
                     {
-                        if (schedule.Id != r.Id)
+                        if (schedule.Id != stored.Id)
                             valid = true;
                     }
                 }
@@ -268,7 +267,7 @@ namespace ValraNix.API.Models
             try
             {
                 var result = db.BackupSchedules.Find(
-                    b.Eq(c => c.Name, name)
+                    filter.Eq(c => c.Name, name)
                 ).First();
             }
             catch
@@ -281,9 +280,9 @@ namespace ValraNix.API.Models
 
         public bool RemoveSchedule(string id)
         {
-            DeleteResult r = db.BackupSchedules.DeleteOne(Builders<BackupSchedule>.Filter.Eq("_id", id));
+            DeleteResult deleteResult = db.BackupSchedules.DeleteOne(Builders<BackupSchedule>.Filter.Eq("_id", id));
 
-            return r.DeletedCount == 1;
+            return deleteResult.DeletedCount == 1;
         }
 
         public bool UpdateSchedule(string id, BackupSchedule item, bool isFromCron)
@@ -293,12 +292,12 @@ namespace ValraNix.API.Models
             TimeSpan localOffset = TimeZoneInfo.Local.GetUtcOffset(DateTime.UtcNow.ToLocalTime());
             item.nextBackupDate = calculateNextBackupDate(item.frequency, item.startDate, item.nextBackupDate, localOffset, isFromCron);
 
-            ReplaceOneResult r = db.BackupSchedules.ReplaceOne(b => b.Id.Equals(id), item, new UpdateOptions { IsUpsert = true });
+            ReplaceOneResult replaceResult = db.BackupSchedules.ReplaceOne(b => b.Id.Equals(id), item, new UpdateOptions { IsUpsert = true });
             item.nextBackupDate = new DateTime(item.nextBackupDate.Year, item.nextBackupDate.Month, item.nextBackupDate.Day, item.nextBackupDate.Hour, item.nextBackupDate.Minute, 0).Subtract(localOffset);
             log.Debug("Complete");            
-            log.Debug(r.ModifiedCount);
+            log.Debug(replaceResult.ModifiedCount);
 
-            return r.ModifiedCount == 1;
+            return replaceResult.ModifiedCount == 1;
         }
 
         public static DateTime calculateNextBackupDate(string frequency, DateTime startDate, DateTime nextBackupDate, TimeSpan offset, bool isFromCron)
@@ -357,8 +356,7 @@ namespace ValraNix.API.Models
                             do
                             {
                                 newstartDate = newstartDate.AddDays(7);
-                                int g = System.DateTime.Compare(newstartDate, now);
-                                nextDateIsGt = g >= 0;
+                                nextDateIsGt = System.DateTime.Compare(newstartDate, now) >= 0;
                             } while (!nextDateIsGt);
 
                             nextBackupDate = new DateTime(newstartDate.Year, newstartDate.Month, newstartDate.Day, lastNextBackup.Hour, lastNextBackup.Minute, 0);
@@ -387,8 +385,7 @@ namespace ValraNix.API.Models
                             do
                             {
                                 newstartDate = newstartDate.AddMonths(1);
-                                int g = System.DateTime.Compare(newstartDate, now);
-                                nextDateIsGt = g >= 0;
+                                nextDateIsGt = System.DateTime.Compare(newstartDate, now) >= 0;
                             } while (!nextDateIsGt);
 
                             nextBackupDate = new DateTime(newstartDate.Year, newstartDate.Month, newstartDate.Day, lastNextBackup.Hour, lastNextBackup.Minute, 0);
