@@ -112,7 +112,7 @@ namespace ValraNix.API.Controllers
                         return BadRequest("Unable to connect SFTP with given connection details");
                     //single file check
                     string ftpStatus = FtpService.fileExistsSftp(value.Path, null, value, true);
-                    if (!ftpStatus.Equals("file exist"))
+                    if (!ftpStatus.Equals(FtpService.FILE_EXISTS))
                     {
                         return BadRequest(ftpStatus);
                     }
@@ -202,7 +202,7 @@ namespace ValraNix.API.Controllers
                     if (isValidConnection is false)
                         return BadRequest("Unable to connect SFTP with given connection details");
                     string ftpStatus = FtpService.fileExistsSftp(value.Path, null, value, true);
-                    if (!ftpStatus.Equals("file exist"))
+                    if (!ftpStatus.Equals(FtpService.FILE_EXISTS))
                     {
                         return BadRequest(ftpStatus);
                     }
@@ -314,5 +314,5 @@ namespace ValraNix.API.Controllers
         #endregion
     }
 
-    public class Queryx { public String query { get; set; }}
+    public class SearchQuery { public String query { get; set; }}
 }

@@ -37,9 +37,9 @@ namespace ValraNix.API.Models
         public List<FTPView> GetFTPs()
         {
 
-            var clusters = db.FTP.Find(FilterDefinition<FTP>.Empty).ToList();
+            var ftps = db.FTP.Find(FilterDefinition<FTP>.Empty).ToList();
             List<FTPView> list = new List<FTPView>();
-            foreach (FTP ftp in clusters)
+            foreach (FTP ftp in ftps)
             {
                 FTPView view = new FTPView();
 
@@ -61,8 +61,7 @@ namespace ValraNix.API.Models
         /// <returns></returns>
         public List<FTP> GetNormalFTPs()
         {
-            var clusters = db.FTP.Find(FilterDefinition<FTP>.Empty).ToList();
-            return clusters;
+            return db.FTP.Find(FilterDefinition<FTP>.Empty).ToList();
         }
 
 
@@ -168,8 +167,7 @@ namespace ValraNix.API.Models
         /// <returns></returns>
         public FTP AddFTP(FTP item)
         {
-            FTP ftp = item;
-            ftp.Id = ObjectId.GenerateNewId().ToString();
+            item.Id = ObjectId.GenerateNewId().ToString();
 
             if (item.Password != null)
             {
