@@ -18,16 +18,15 @@ namespace ValraNix.API.Controllers
     public class ClientVersionController:BaseController
 	{
 		#region properties
-		private static readonly log4net.ILog log=log4net.LogManager.GetLogger(
-			(((global::System.Reflection.MemberInfo)global::System.Reflection.MethodBase
-			 .GetCurrentMethod()).DeclaringType));
+		private static readonly ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
 		#endregion
 		#region controller´s methods definition
 		
 		[Route("api/clientversion")]
-[HttpGet]						
+		[HttpGet]
 		public IActionResult Get()
-		{log.Debug(kt.dmx(8680));
+		{
+			log.Debug(kt.dmx(8680));
 			IList<ClientVersion> clientversions=null;
 			try {
 				clientversions=ClientVersionModel.GetInstance().GetClientVersion();	
@@ -41,9 +40,10 @@ namespace ValraNix.API.Controllers
 		
 		// GET api/<controller>/4332e1e5-11fe-42f0-809c-8f9444c5b3c8/77486665-2fc5-4f86-baf8-55dfa2e53f7c
 		[Route("api/clientversion/{hid}/{operatorId}")]
-[HttpGet]						
+		[HttpGet]
 		public IActionResult Get(string hid,string operatorId)
-		{log.Debug(kt.dmx(57229)+hid);
+		{
+			log.Debug(kt.dmx(57229)+hid);
 			ClientVersion clientversion=null;
 			try {
 				clientversion=ClientVersionModel.GetInstance().ClientVersionByHidAndOperatorId(hid, operatorId);
@@ -56,14 +56,15 @@ namespace ValraNix.API.Controllers
 		
 		// GET api/<controller>/4332e1e5-11fe-42f0-809c-8f9444c5b3c8/77486665-2fc5-4f86-baf8-55dfa2e53f7c
 		[Route("api/clientversion/checkupdates/{hid}/{operatorId}")]
-[HttpGet]						
+		[HttpGet]
 		public IActionResult Checkupdates(string hid,string operatorId)
-		{log.Debug(kt.dmx(57136)+hid);
+		{
+			log.Debug(kt.dmx(57136)+hid);
 			//Validate hid registered from the current client
 			ClientVersion clientversion=ClientVersionModel
 			                       .GetInstance().ClientVersionByHidAndOperatorId(hid,operatorId);
 			//Validate authenticated user
-			Token Token=GetTokenFromHeader();
+			Token token=GetTokenFromHeader();
 			if(clientversion==null)
 				return BadRequest(kt.dmx(57021));
 			Operator userOperator=OperatorModel.GetInstance().GetOperator(clientversion.OperatorId);
@@ -128,22 +129,23 @@ namespace ValraNix.API.Controllers
 		
 		// POST api/<controller>
 		[Route("api/clientversion/")]
-[HttpPost]						
+		[HttpPost]
 		public IActionResult Post([FromBody]ClientVersion value)
-		{log.Debug(kt.dmx(56341)+value.Hid);
+		{
+			log.Debug(kt.dmx(56341)+value.Hid);
 			IActionResult result = null;
-			Token Token=GetTokenFromHeader();
+			Token token=GetTokenFromHeader();
 			try {
 				//Validate hid registered for other client
 				ClientVersion clientversion=ClientVersionModel.GetInstance()
 					.ClientVersionByHidAndOperatorId(value.Hid,value.OperatorId);
 				if(clientversion!=null)
 				{
-					value.TenantId=Token.TenantId;
+					value.TenantId=token.TenantId;
 					ClientVersion updatedClientVersion=ClientVersionModel.GetInstance().UpdateClientVersion(clientversion.Id, value);
 					result=Ok(updatedClientVersion);
 				}else {
-					ClientVersion newClientVersion=ClientVersionModel.GetInstance().AddClientVersion(value,Token.TenantId);
+					ClientVersion newClientVersion=ClientVersionModel.GetInstance().AddClientVersion(value,token.TenantId);
 					result=Ok(newClientVersion);
 				}
 			} catch (Exception e) {
@@ -155,13 +157,15 @@ namespace ValraNix.API.Controllers
 		
 		// PUT api/<controller>
 		[Route("api/clientversion/{id}")]
-[HttpPut]						
+		[HttpPut]
 		public IActionResult Put(string id,[FromBody]ClientVersion value)
-		{log.Debug(kt.dmx(56164)+value.Hid);
-			Token Token=GetTokenFromHeader();
+		{
+			log.Debug(kt.dmx(56164)+value.Hid);
+			Token token=GetTokenFromHeader();
 			ClientVersion clientversion=ClientVersionModel.GetInstance().GetClientVersion(id);
 			if(clientversion!=null)
-			{value.TenantId=Token.TenantId;
+			{
+				value.TenantId=token.TenantId;
 				clientversion=ClientVersionModel.GetInstance().UpdateClientVersion(id, value);
 				if(clientversion!=null)
 				{
@@ -178,9 +182,10 @@ namespace ValraNix.API.Controllers
 		
 		// DELETE api/<controller>
 		[Route("api/clientversion/{id}")]
-[HttpDelete]						
+		[HttpDelete]
 		public void Delete(string id)
-		{log.Debug(kt.dmx(56046)+id);
+		{
+			log.Debug(kt.dmx(56046)+id);
 			if(ClientVersionModel.GetInstance().RemoveClientVersion(id))
 			{
 				return;
@@ -192,7 +197,7 @@ namespace ValraNix.API.Controllers
 		}
 		
 		[Route("api/clientversion/makeItGeneral/{id}")]
-[HttpPut]						
+		[HttpPut]
 		public IActionResult makeItAvailableInAllGroupsAndAllTenant(string id) {
 			AvailableUpdate availableUpdate=AvailableUpdatesModel.GetInstance().GetAvailableUpdate(id);
 			if(availableUpdate!=null)
