@@ -46,8 +46,8 @@ namespace ValraNix.API.Jobs
 
             log.Debug("Job " + c.JobDetail.Key?.ToString() +" executed at: " + c.NextFireTimeUtc.ToString());
             JobDataMap jobDataMap = c.JobDetail.JobDataMap;
-            string idItem = jobDataMap.GetString("scheduleID");
-            BackupSchedule backupScheduleItem = BackupScheduleModel.GetInstance().GetSchedule(idItem);
+            string scheduleId = jobDataMap.GetString("scheduleID");
+            BackupSchedule backupScheduleItem = BackupScheduleModel.GetInstance().GetSchedule(scheduleId);
 
             if (backupScheduleItem != null)
             {
@@ -71,7 +71,7 @@ namespace ValraNix.API.Jobs
                             backupTaken.Name = nameBackupFolder + date + ".zip";
                             backupTaken.FtpId = ftp.Id;
                             log.Info("Adding new taken backup with schedule backup Id: " + backupScheduleItem.Name);
-                            BackupTaken newTakenBackup = BackupTakenModel.GetInstance().AddBackupTaken(backupTaken);
+                            BackupTakenModel.GetInstance().AddBackupTaken(backupTaken);
                         }
                     }
                     catch (Exception e)

@@ -155,31 +155,18 @@ namespace ValraNix.API.Jobs
         }
 
         private CronScheduleBuilder BuildSchedule(Entities.Schedule c) {
-            var day = new DayOfWeek();
-            int dayofmonth = 0;
-            DateTime DateMod = new DateTime();
             CronScheduleBuilder result = null;
-            DateTime ts = c.nextBackupDate;
-
-            ts = ts.ToLocalTime();
-            day = ts.DayOfWeek;
-
-            ts = c.nextBackupDate;
-            ts = ts.ToLocalTime();
-            dayofmonth = ts.Day;
-
-            ts = c.nextBackupDate;
-            DateMod = ts.ToLocalTime();
+            DateTime nextRun = c.nextBackupDate.ToLocalTime();
 
             if (c.frequency != null && c.frequency.EndsWith(Daily, StringComparison.OrdinalIgnoreCase)) {
-                log.Info("The first task will be at: " + DateMod.Hour + ":" + DateMod.Minute);
-                result = CronScheduleBuilder.DailyAtHourAndMinute(DateMod.Hour, DateMod.Minute);
+                log.Info("The first task will be at: " + nextRun.Hour + ":" + nextRun.Minute);
+                result = CronScheduleBuilder.DailyAtHourAndMinute(nextRun.Hour, nextRun.Minute);
             } else if (c.frequency != null && c.frequency.EndsWith(Weekly, StringComparison.OrdinalIgnoreCase)) {
-                log.Info("The first weekly task will be at: " + DateMod.Hour + ":" + DateMod.Minute);
-                result = CronScheduleBuilder.WeeklyOnDayAndHourAndMinute(day, DateMod.Hour, DateMod.Minute);
+                log.Info("The first weekly task will be at: " + nextRun.Hour + ":" + nextRun.Minute);
+                result = CronScheduleBuilder.WeeklyOnDayAndHourAndMinute(nextRun.DayOfWeek, nextRun.Hour, nextRun.Minute);
             } else if (c.frequency != null && c.frequency.EndsWith(Monthly, StringComparison.OrdinalIgnoreCase)) {
-                log.Info("The first monthly task will be at: " + DateMod.Hour + ":" + DateMod.Minute);
-                result = CronScheduleBuilder.MonthlyOnDayAndHourAndMinute(dayofmonth, DateMod.Hour, DateMod.Minute);
+                log.Info("The first monthly task will be at: " + nextRun.Hour + ":" + nextRun.Minute);
+                result = CronScheduleBuilder.MonthlyOnDayAndHourAndMinute(nextRun.Day, nextRun.Hour, nextRun.Minute);
             }
 
             return result;

@@ -44,35 +44,35 @@ namespace ValraNix.API.Jobs
 
         private static void Run(IJobExecutionContext c)
         {
-            JobSync job_sync = null;
-            string jobHash = "";
+            JobSync jobSync = null;
+            string scheduleId = "";
             log.Debug("Job '" + c.JobDetail.Key + "' was shoot at " + c.NextFireTimeUtc.ToString());
 
             var data = c.JobDetail.JobDataMap;
-            jobHash = data.GetString("scheduleID");
+            scheduleId = data.GetString("scheduleID");
 
-            job_sync = JobSyncModel.GetInstance().GetJobSync(jobHash);
-            if (job_sync == null)
+            jobSync = JobSyncModel.GetInstance().GetJobSync(scheduleId);
+            if (jobSync == null)
             {
                 return;
             }
 
-            job_sync.nextBackupDate = c.NextFireTimeUtc.Value.UtcDateTime;
+            jobSync.nextBackupDate = c.NextFireTimeUtc.Value.UtcDateTime;
 
-            if (job_sync.jobType == JobType.RestartTomcat)
+            if (jobSync.jobType == JobType.RestartTomcat)
             {
                 bool restarted = ShellServices.RestartTomcat();
-                job_sync.status = restarted ? JobErrorStatus.SUCCESSFULLY_EXECUTED : JobErrorStatus.FAIL_EXECUTED;
-                job_sync.statusDescription = restarted ? "Job executed successfully" : "Restart failed";
+                jobSync.status = restarted ? JobErrorStatus.SUCCESSFULLY_EXECUTED : JobErrorStatus.FAIL_EXECUTED;
+                jobSync.statusDescription = restarted ? "Job executed successfully" : "Restart failed";
             }
-            else if (job_sync.file != null && !job_sync.file.Equals(""))
+            else if (jobSync.file != null && !jobSync.file.Equals(""))
             {
                 try
                 {
                     string result = "";
                     using (Process p = new Process())
                     {
-                        p.StartInfo.FileName = job_sync.file;
+                        p.StartInfo.FileName = jobSync.file;
                         p.StartInfo.RedirectStandardOutput = true;
                         p.StartInfo.RedirectStandardError = true;
                         p.StartInfo.UseShellExecute = false;
@@ -87,25 +87,25 @@ namespace ValraNix.API.Jobs
                         result = Regex.Replace(result, @"<[^>]*>", String.Empty);
                     }
 
-                    job_sync.status = JobErrorStatus.SUCCESSFULLY_EXECUTED;
-                    job_sync.statusDescription = "Job executed successfully";
+                    jobSync.status = JobErrorStatus.SUCCESSFULLY_EXECUTED;
+                    jobSync.statusDescription = "Job executed successfully";
                     log.Info("Job run successfully");
                 }
                 catch (Exception e)
                 {
-                    job_sync.status = JobErrorStatus.FAIL_EXECUTED;
-                    job_sync.statusDescription = "Exception -> (" + e.Message + ") - Execution file not found found";
+                    jobSync.status = JobErrorStatus.FAIL_EXECUTED;
+                    jobSync.statusDescription = "Exception -> (" + e.Message + ") - Execution file not found found";
                     log.Error("Exception -> (" + e.Message + ") - Executing job '" + c.JobDetail.Key + "' for the " + c.NextFireTimeUtc.ToString());
                 }
             }
             else
             {
-                job_sync.status = JobErrorStatus.FAIL_EXECUTED;
-                job_sync.statusDescription = "Execution file not found found";
+                jobSync.status = JobErrorStatus.FAIL_EXECUTED;
+                jobSync.statusDescription = "Execution file not found found";
                 log.Error("No file to run for the job '" + c.JobDetail.Key + "' for the " + c.NextFireTimeUtc.ToString());
             }
 
-            JobSyncModel.GetInstance().UpdateJobSync(job_sync.Id, job_sync, true);
+            JobSyncModel.GetInstance().UpdateJobSync(jobSync.Id, jobSync, true);
            
         }
     }
