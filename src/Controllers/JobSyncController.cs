@@ -43,13 +43,13 @@ namespace ValraNix.API.Controllers
             try
             {
                 log.Debug("Get Job Sync - " + query);
-                List<JobSync> BO = JobSyncModel.GetInstance().Search(query);
+                List<JobSync> jobs = JobSyncModel.GetInstance().Search(query);
 
-                List<JobSyncView> jv = ConvertToView(BO);
+                List<JobSyncView> views = ConvertToView(jobs);
 
                 (await JobScheduler.GetInstance()).List();
 
-                return Ok(jv);
+                return Ok(views);
             }
             catch (Exception ex)
             {
@@ -64,12 +64,12 @@ namespace ValraNix.API.Controllers
         {
             log.Debug("Get Job " + id);
             JobSyncView jobView = null;
-            JobSync BO = null;
+            JobSync job = null;
 
             try
             {
-                BO = JobSyncModel.GetInstance().GetJobSync(id);
-                jobView = ConvertToView(BO);
+                job = JobSyncModel.GetInstance().GetJobSync(id);
+                jobView = ConvertToView(job);
             }
             catch (Exception ex)
             {
@@ -148,52 +148,52 @@ namespace ValraNix.API.Controllers
 
         [Route("{id}")]
         [HttpPut]
-        public async Task<IActionResult> UpdateJobSync(string id, [FromBody] JobSync jobs)
+        public async Task<IActionResult> UpdateJobSync(string id, [FromBody] JobSync job)
         {
 
             try
             {
                 log.Debug("Update Job Sync - " + id);
 
-                if (jobs.createdBy == null)
+                if (job.createdBy == null)
                 {
                     var token = GetTokenFromHeader();
                     User user = UserModel.GetInstance().GetUserByEmail(token.LoginId);
-                    jobs.createdBy = user.Id;
+                    job.createdBy = user.Id;
                 }
 
-                JobSync act = JobSyncModel.GetInstance().GetJobSync(id);
+                JobSync storedJob = JobSyncModel.GetInstance().GetJobSync(id);
 
-                if (act.Name != jobs.Name)
+                if (storedJob.Name != job.Name)
                 {
-                    if (JobSyncModel.GetInstance().ValidateJobSyncName(jobs.Name))
+                    if (JobSyncModel.GetInstance().ValidateJobSyncName(job.Name))
                     {
-                        log.Debug("Does Not Validate Job Sync Name - " + jobs.Name);
+                        log.Debug("Does Not Validate Job Sync Name - " + job.Name);
                         return BadRequest("bad_request");
                     }
                 }
 
-                if (JobSyncModel.GetInstance().ValidateJobSyncForUpdate(jobs))
+                if (JobSyncModel.GetInstance().ValidateJobSyncForUpdate(job))
                 {
                     return BadRequest("bad_request_date");
                 }
 
-                jobs.status = JobErrorStatus.RESCHEDULED_PENDING_EXECUTION;
+                job.status = JobErrorStatus.RESCHEDULED_PENDING_EXECUTION;
 
-                if (jobs.jobType == JobType.RestartTomcat)
+                if (job.jobType == JobType.RestartTomcat)
                 {
-                    jobs.statusDescription = "-";
-                    jobs.file = "-";
+                    job.statusDescription = "-";
+                    job.file = "-";
                 }
 
-                if (!JobSyncModel.GetInstance().UpdateJobSync(id, jobs, false))
+                if (!JobSyncModel.GetInstance().UpdateJobSync(id, job, false))
                 {
                     return BadRequest("bad_request_update");
                 }
 
                 // Quartz knows the job under its old name: a renamed schedule's job is made anew.
-                if (act.Name != jobs.Name) { (await JobScheduler.GetInstance()).Delete(act); (await JobScheduler.GetInstance()).Create(jobs); } else
-                (await JobScheduler.GetInstance()).Reschedule(jobs);
+                if (storedJob.Name != job.Name) { (await JobScheduler.GetInstance()).Delete(storedJob); (await JobScheduler.GetInstance()).Create(job); } else
+                (await JobScheduler.GetInstance()).Reschedule(job);
             }
             catch (Exception ex)
             {
@@ -239,7 +239,6 @@ namespace ValraNix.API.Controllers
                 (await JobScheduler.GetInstance()).Create(jobSync);
 
                 var jobSyncView = ConvertToView(jobSync);
-                jobSync = null;
 
                 return Ok(jobSyncView);
             }
@@ -267,7 +266,6 @@ namespace ValraNix.API.Controllers
                 }
 
                 (await JobScheduler.GetInstance()).Delete(jobSync);
-                jobSync = null;
             }
             catch (Exception ex)
             {

@@ -138,7 +138,7 @@ namespace ValraNix.API.Models
         /// <returns></returns>
         public bool ValidateJobSyncForLocation(string id)
         {
-            bool flag = false;
+            bool found = false;
             JobSync jobSync = null;
             try
             {
@@ -152,7 +152,7 @@ namespace ValraNix.API.Models
             {
                 return true;
             }
-            return flag;
+            return found;
         }
         /// <summary>
         /// Method to add a JobSync
@@ -179,7 +179,7 @@ namespace ValraNix.API.Models
         /// <returns></returns>
         public bool ValidateJobSync(JobSync js)
         {
-            bool flag = false;
+            bool exists = false;
             try
             {
                 JobSync jobSyncStored = _context.JobSync.Find
@@ -189,13 +189,13 @@ namespace ValraNix.API.Models
                         _filter.Eq(x => x.@file, js.@file),
                        _filter.Eq(x => x.startDate, js.startDate))
                 ).First();
-                flag = true;
+                exists = true;
             }
             catch
             {
                 return false;
             }
-            return flag;
+            return exists;
         }
         /// <summary>
         /// Validate for schedule
@@ -204,7 +204,7 @@ namespace ValraNix.API.Models
         /// <returns></returns>
         public bool ValidateJobSyncForUpdate(JobSync js)
         {
-            bool flag = false;
+            bool isDuplicate = false;
             try
             {
 
@@ -221,11 +221,11 @@ namespace ValraNix.API.Models
                 {
                     if (js.Id != null && js.Id != jobSyncStored.Id)
                     {
-                        flag = true;
+                        isDuplicate = true;
                     }
                     else
                     {
-                        flag = false;
+                        isDuplicate = false;
                     }
                 }
 
@@ -235,7 +235,7 @@ namespace ValraNix.API.Models
             {
                 return false;
             }
-            return flag;
+            return isDuplicate;
         }
 
         /// <summary>
