@@ -283,8 +283,6 @@ namespace ValraNix.API.Controllers
         {
             string fileName = "";
 
-            var updatesOriginPath = ConfigurationManager.AppSettings["updatesPath"];
-
             //Get the group settings
             Group group = GroupModel.GetInstance().GetGroup(groupId);
 
@@ -305,7 +303,7 @@ namespace ValraNix.API.Controllers
                 System.IO.FileStream stream = null;
                 try
                 {
-                    stream = new System.IO.FileStream(ConfigurationManager.AppSettings["updatesPath"] + "Packages/" + fileName, System.IO.FileMode.Open);
+                    stream = new System.IO.FileStream(ConfigurationManager.AppSettings["updatesPath"] + ClientPackageGeneratorService.PACKAGES_FOLDER + fileName, System.IO.FileMode.Open);
                 }
                 catch (System.IO.FileNotFoundException e)
                 {
@@ -412,17 +410,15 @@ namespace ValraNix.API.Controllers
 
             var updatesOriginPath = ConfigurationManager.AppSettings["updatesPath"];
 
-            var availableUpdates = updates;
+            string[] files = System.IO.Directory.GetFiles(updatesOriginPath, "*.exe");
 
-            string[] directories = System.IO.Directory.GetFiles(updatesOriginPath, "*.exe");
-
-            string[] fileEntries = directories.Select(srcPath => System.IO.Path.GetFileName(srcPath)).ToArray();
+            string[] fileEntries = files.Select(srcPath => System.IO.Path.GetFileName(srcPath)).ToArray();
 
 
             var groups = new System.Collections.Generic.List<Group>();
             // obtener los uuids de los grupos que ya no corresponden a los uuids de los updates
 
-            foreach( var update in availableUpdates)
+            foreach( var update in updates)
             {
                 groups.AddRange(GroupModel.GetInstance().GetGroupsByUpdateRaw(update.Id));
             }
@@ -458,7 +454,7 @@ namespace ValraNix.API.Controllers
          **/
         private string GetFileUUID(string nombreArchivo)
         {
-            string version = "";
+            string uuid = "";
             try
             {
                 if (nombreArchivo.StartsWith("Setup"))
@@ -469,15 +465,15 @@ namespace ValraNix.API.Controllers
                 Regex r = new Regex(@"(?<=\_)([^\/:*?<>|]+)(?=\.)");
 
                 var m = r.Match(nombreArchivo);
-                version = m.Value;
+                uuid = m.Value;
 
             }
             catch (Exception)
             {
-                version = "";
+                uuid = "";
             }
 
-            return version;
+            return uuid;
         }
 
         /**

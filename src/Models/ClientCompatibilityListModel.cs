@@ -50,14 +50,12 @@ namespace ValraNix.API.Models
 
         public ClientCompatibilityList ClientCompatibilityListUpdate (string id, ClientCompatibilityList item)
         {
-            ClientCompatibilityList X = item;
-            
-            var ReplaceOneResult = Context.ClientCompatibilityList
+            Context.ClientCompatibilityList
                     .ReplaceOne(p => p.Id == id,
                                     item,
                                     new UpdateOptions { IsUpsert = true });
 
-            return X;
+            return item;
         }
 
     }
