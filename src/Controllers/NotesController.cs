@@ -219,7 +219,7 @@ namespace ValraNix.API.Controllers
         [HttpPost]
         public IActionResult PostNote([FromBody]Note note)
         {
-            Note notelist = null;
+            Note addedNote = null;
             Token tokenInfo = GetTokenFromHeader();
 
             Operator requestOperator = OperatorModel.GetInstance().GetOperatorByEmail(tokenInfo.LoginId);
@@ -239,7 +239,7 @@ namespace ValraNix.API.Controllers
 
             try
             {
-                    notelist = NotesModel.GetInstance().AddNote(note);
+                    addedNote = NotesModel.GetInstance().AddNote(note);
                     _shareNoteHub.Clients.Group(note.GroupId).SendAsync("PostNote", note.OperatorId + "/" + note.GroupId + "/" + note.Id);
 
             }catch (Exception ex)
@@ -248,27 +248,27 @@ namespace ValraNix.API.Controllers
                 return BadRequest("편지를 사라지게 하는 도중 오류가 발생");
             }
 
-            return Ok(notelist);
+            return Ok(addedNote);
         }
 
         [HttpPost("list/{groupId}")]
         public IActionResult PostNotesList([FromBody]IList<Note> noteList, string groupId)
         {
-            IActionResult ia;
+            IActionResult result;
 
             try
             {
                 NotesModel.GetInstance().AddNotes(noteList);
                 _shareNoteHub.Clients.Group(groupId).SendAsync("PostNotes", "PostNotes");
-                ia = Ok();
+                result = Ok();
             }
             catch (Exception ex)
             {
                 logger.Error("메모리스트를 받아 운영자"+ " " + "그룹:" + groupId + "Insert하는 도중 예외발생" + ex);
-                ia = StatusCode(304);
+                result = StatusCode(304);
             }
 
-            return ia;
+            return result;
         }
 
         /// <summary>

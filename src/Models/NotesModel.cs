@@ -124,8 +124,7 @@ namespace ValraNix.API.Models
 
         public Note AddNote(Note note)
         {
-            var noteResult = note;
-            noteResult.Id = ObjectId.GenerateNewId().ToString();
+            note.Id = ObjectId.GenerateNewId().ToString();
             _context.Notes.InsertOne(note);
             return note;
         }

@@ -94,7 +94,6 @@ namespace ValraNix.API.Models
             item.Id = id;
             item.LastModified = DateTime.UtcNow;
             ReplaceOneResult updateStatus = context.UserPreferences.ReplaceOne(e => e.Id.Equals(item.Id), item, new UpdateOptions { IsUpsert = true });
-            FilterDefinition<UserPreferences> eqFilterDefinition = builder.Eq(e => e.Id, item.Id);
             return updateStatus.ModifiedCount >= 1;
         }
 
