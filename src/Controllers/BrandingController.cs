@@ -59,11 +59,11 @@ namespace ValraNix.API.Controllers
 
                 if (fs == null)
                 {
-                    string brandLocationCeo = diskLocation + "/acoco_logo_" + Path.GetFileName(type) + ".png";
+                    string defaultLogoPath = diskLocation + "/acoco_logo_" + Path.GetFileName(type) + ".png";
 
-                    if (System.IO.File.Exists(brandLocationCeo))
+                    if (System.IO.File.Exists(defaultLogoPath))
                     {
-                        fs = System.IO.File.OpenRead(brandLocationCeo);
+                        fs = System.IO.File.OpenRead(defaultLogoPath);
                         mimeType = FileExtension.GetMimeTypeFromExtension(".png");
                         name = fs.Name != null ? fs.Name.Replace(diskLocation + "/", "") : "";
                     }
@@ -140,8 +140,6 @@ namespace ValraNix.API.Controllers
 
                             foreach (var imageFile in request.Form.Files)
                             {
-                                string contentType = imageFile.ContentType;
-                                string contentDisposition = imageFile.ContentDisposition;
                                 var extension = Path.GetExtension(imageFile.FileName);
                                 
                                 finalPath = diskLocation + "/acoco_logo_" + type + "_" + extension;
@@ -251,11 +249,11 @@ namespace ValraNix.API.Controllers
             
             if (!licensed || (fs == null))
             {
-                string certPath = diskLocation + "/acoco_logo_" + Path.GetFileName(type) + ".png";
+                string defaultLogoPath = diskLocation + "/acoco_logo_" + Path.GetFileName(type) + ".png";
 
-                if (System.IO.File.Exists(certPath))
+                if (System.IO.File.Exists(defaultLogoPath))
                 {
-                    fs = System.IO.File.OpenRead(certPath);
+                    fs = System.IO.File.OpenRead(defaultLogoPath);
                     mimeType = FileExtension.GetMimeTypeFromExtension(".png");
                     name = fs.Name != null ? fs.Name.Replace(diskLocation + "/", "") : "";
                 }

@@ -59,16 +59,16 @@ namespace ValraNix.API.Controllers
                     return null;
                 }
                 fsSource.Position = 0;
-                var imgBytes = new byte[fsSource.Length];
+                var pfxBytes = new byte[fsSource.Length];
                 var i = 0;
                 do
                 {
                     if (i >= fsSource.Length) break;
-                    i += fsSource.Read(imgBytes, i, Convert.ToInt32(fsSource.Length - i));
+                    i += fsSource.Read(pfxBytes, i, Convert.ToInt32(fsSource.Length - i));
                 } while (i < fsSource.Length);
                 fsSource.Dispose();
 
-                var result = new FileContentResult(imgBytes, "application/octet-stream")
+                var result = new FileContentResult(pfxBytes, "application/octet-stream")
                 {
                     FileDownloadName = "myCertificate.pfx"
                 };
@@ -89,7 +89,6 @@ namespace ValraNix.API.Controllers
         [HttpGet]
         public IActionResult Get()
         {
-            HttpResponseMessage result;
             FileStream fsSource;
             var path = "";
             if (!(path.Equals("")))
