@@ -26,13 +26,13 @@ namespace ValraNix.API.Controllers
                 {
                     log.Debug("开始 第 " + i + "次循环");
 
-                    Thread th1 = new Thread(StressSimulationTasks.DoingCalls);
-                    th1.Start();
+                    Thread callsThread = new Thread(StressSimulationTasks.DoingCalls);
+                    callsThread.Start();
 
                     log.Debug("结束 第 " + i + "次循环");
 
-                    Thread th3 = new Thread(StressSimulationTasks.SearchingMysql);
-                    th3.Start();
+                    Thread mysqlSearchThread = new Thread(StressSimulationTasks.SearchingMysql);
+                    mysqlSearchThread.Start();
                 }
             }
             catch (Exception e)

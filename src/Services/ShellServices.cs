@@ -18,9 +18,9 @@ namespace ValraNix.API.Services
 
             try
             {
-                SOProcessExecutor sxp = new SOProcessExecutor();
+                SOProcessExecutor executor = new SOProcessExecutor();
                 log.Error("Restarting ValraNix");
-                sxp.execute("shutdown_and_startupValraNix.sh", "/", true, null, false);
+                executor.execute("shutdown_and_startupValraNix.sh", "/", true, null, false);
                 log.Error("ValraNix restart launched");
                 commandResult = true;
             }
