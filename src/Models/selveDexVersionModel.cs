@@ -2,7 +2,6 @@ using MongoDB.Bson;
 using MongoDB.Driver;
 using System.Collections.Generic;
 using ValraNix.API.Models;
-using System.Linq.Expressions;
 using ValraNix.API.Entities;
 
 namespace ValraNix.API.Models
@@ -36,8 +35,7 @@ namespace ValraNix.API.Models
         public List<Entities.selveDexVersion> GetaCOVersion()
         {
             //查询所有ACo的版本号
-            ParameterExpression pe = Expression.Parameter(typeof(selveDexVersion), "a");
-            return _context.selveDexVersion.Find(Expression.Lambda<System.Func<selveDexVersion, bool>>(Expression.Constant(true, typeof(bool)), new ParameterExpression[] { pe })).ToList<selveDexVersion>();
+            return _context.selveDexVersion.Find(a => true).ToList();
         }
 
         /// <summary>
