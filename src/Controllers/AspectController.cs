@@ -28,12 +28,12 @@ namespace ValraNix.API.Controllers
                 return Unauthorized();
             }
 
-            var file = HttpContext.Request;
+            var request = HttpContext.Request;
             byte[] fileContents = null;
 
-            if (file.Form.Files.Count > 0)
+            if (request.Form.Files.Count > 0)
             {
-                foreach (var postedFile in file.Form.Files)
+                foreach (var postedFile in request.Form.Files)
                 {
                     using (var br = new BinaryReader(postedFile.OpenReadStream()))
                     {

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
-using System.Linq.Expressions;
 using System.Text.RegularExpressions;
 using MongoDB.Driver;
 using ValraNix.API.Services;
@@ -31,8 +30,7 @@ namespace ValraNix.API.Models
 
         public IList<SSO> GetSSOs()
         {            
-            var SSO = _context.SSOObject.Find(_ => true).SortBy(m => m.LastModified).ToList();
-            return SSO;
+            return _context.SSOObject.Find(_ => true).SortBy(m => m.LastModified).ToList();
         }
 
         public Page<SSO> GetSelectedGroups(int offset, int max, string tenantId)
@@ -110,8 +108,7 @@ namespace ValraNix.API.Models
         public SSO GetSSOByTenant (string tenantId)
         {
             
-            var sso_l = _context.SSOObject.Find(filter.Eq(sa => sa.TenantId, tenantId)).ToList();
-            var sso = sso_l; 
+            var sso = _context.SSOObject.Find(filter.Eq(sa => sa.TenantId, tenantId)).ToList();
             if(sso == null || (sso != null && sso.Count == 0))
                 return null;
 
