@@ -103,7 +103,6 @@ namespace ValraNix.API.Models
         /// <param name="query">Search query text.</param>
         public List<BackupScheduleView> Search(string query)
         {
-            long count = 0;
             List<BackupSchedule> result = new List<BackupSchedule>();
 
             if (DateService.isDate(query))
@@ -129,7 +128,6 @@ namespace ValraNix.API.Models
                                                     )
                                            .SortBy(r => r.LastModified)
                                            .ToList();
-                count = result.Count();
             }
             else
             {
@@ -150,7 +148,6 @@ namespace ValraNix.API.Models
                 result = db.BackupSchedules.Find(filter.Or(nameFilter, frequencyFilter, statusDescriptionFilter, statusErrDescFilter))
                                            .SortBy(r => r.LastModified)
                                            .ToList();
-                count = result.Count();
             }
                                   
             var backupViewSchedules = ToBackupScheduleViews(result);

@@ -83,7 +83,6 @@ namespace ValraNix.API.Models
         /// <returns></returns>
         public List<JobSync> Search(string query)
         {
-            var count = 0L;
             var jobSyncList = new List<JobSync>();
             if (DateService.isDate(query))
             {
@@ -111,7 +110,6 @@ namespace ValraNix.API.Models
                 jobSyncList = _context.JobSync.Find(orFilter).SortBy(x => x.LastModified).ToList();
             }
 
-            count = jobSyncList.Count();
             return jobSyncList;
         }
         /// <summary>
