@@ -79,92 +79,92 @@ namespace ValraNix.API.Jobs
             }
         }
 
-        public async void Delete(Entities.Schedule schdl) {
+        public async void Delete(Entities.Schedule schedule) {
             try {
-                var jobKey = new JobKey(schdl.Name+schdl.identifier, schdl.groupJobName);
+                var jobKey = new JobKey(schedule.Name+schedule.identifier, schedule.groupJobName);
 
                 await scheduler.DeleteJob(jobKey);
             } catch (Exception e) {
                 log.Error("Exception: " + e.ToString());
             }
         }
-        public async void Reschedule(Entities.Schedule schdl) {
+        public async void Reschedule(Entities.Schedule schedule) {
             try {
 
-                var sched = BuildSchedule(schdl);
+                var cronSchedule = BuildSchedule(schedule);
 
                 var trigger = TriggerBuilder.Create()
-                    .WithIdentity(schdl.Name+"Trigger", schdl.groupName)
+                    .WithIdentity(schedule.Name+"Trigger", schedule.groupName)
                     .StartNow()
-                    .WithSchedule(sched)
-                    .ForJob(schdl.Name+schdl.identifier, schdl.groupJobName)
+                    .WithSchedule(cronSchedule)
+                    .ForJob(schedule.Name+schedule.identifier, schedule.groupJobName)
                     .Build();
 
-                var oldTrigger = new TriggerKey(schdl.Name+"Trigger", schdl.groupName);
+                var oldTrigger = new TriggerKey(schedule.Name+"Trigger", schedule.groupName);
 
                 if (await scheduler.RescheduleJob(oldTrigger, trigger) != null) {
-                    log.Info(DateTime.UtcNow.ToString() + " - Rescheduling of Job: " + schdl.Name + " has been completed");
+                    log.Info(DateTime.UtcNow.ToString() + " - Rescheduling of Job: " + schedule.Name + " has been completed");
                 } else {
-                    log.Error(DateTime.UtcNow.ToString() + " - Rescheduling of Job: " + schdl.Name + " has failed");
+                    log.Error(DateTime.UtcNow.ToString() + " - Rescheduling of Job: " + schedule.Name + " has failed");
                 }
 
             } catch (Exception e) {
                 log.Error("Exception: " + e.ToString());
             }
         }
-        public async void Create(Entities.Schedule schdl) {
+        public async void Create(Entities.Schedule schedule) {
             try {
                 await scheduler.Start();
 
-                var sched = BuildSchedule(schdl);
+                var cronSchedule = BuildSchedule(schedule);
 
                 IJobDetail job = null;
                 JobBuilder builder = null;
 
-                if(schdl.GetType() == typeof(Entities.BackupSchedule)) {
+                if(schedule.GetType() == typeof(Entities.BackupSchedule)) {
                     builder = JobBuilder.Create<BackupsJob>();
                 }
-                if(schdl.GetType() == typeof(Entities.JobSync)) {
+                if(schedule.GetType() == typeof(Entities.JobSync)) {
                     builder = JobBuilder.Create<JobSyncJob>();
                 }
 
                 if (builder != null) {
                     job = builder
-                    .WithIdentity(schdl.Name+schdl.identifier, schdl.groupJobName)
-                    .UsingJobData("scheduleID", schdl.Id)
+                    .WithIdentity(schedule.Name+schedule.identifier, schedule.groupJobName)
+                    .UsingJobData("scheduleID", schedule.Id)
                     .Build();
                 }
 
                 if (job != null) {
 
                     var trigger = TriggerBuilder.Create()
-                        .WithIdentity(schdl.Name+"Trigger", schdl.groupName)
+                        .WithIdentity(schedule.Name+"Trigger", schedule.groupName)
                         .StartNow()
-                        .WithSchedule(sched)
-                        .ForJob(schdl.Name+schdl.identifier, schdl.groupJobName)
+                        .WithSchedule(cronSchedule)
+                        .ForJob(schedule.Name+schedule.identifier, schedule.groupJobName)
                         .Build();
 
                     await JobScheduler.scheduler.ScheduleJob(job, trigger);
-                    log.Info(DateTime.UtcNow.ToString() + " - Scheduling of Job: " + schdl.Name+schdl.identifier +" has been created");
+                    log.Info(DateTime.UtcNow.ToString() + " - Scheduling of Job: " + schedule.Name+schedule.identifier +" has been created");
                 } else {
-                    log.Error(DateTime.UtcNow.ToString() + " - Scheduling of Job: " + schdl.Name+schdl.identifier +" hasn't been created because it did not exit");
+                    log.Error(DateTime.UtcNow.ToString() + " - Scheduling of Job: " + schedule.Name+schedule.identifier +" hasn't been created because it did not exit");
                 }
             } catch (Exception e) {
                 log.Error("Exception: " + e.ToString());
             }
         }
 
-        private CronScheduleBuilder BuildSchedule(Entities.Schedule c) {
+        private CronScheduleBuilder BuildSchedule(Entities.Schedule schedule) {
             CronScheduleBuilder result = null;
-            DateTime nextRun = c.nextBackupDate.ToLocalTime();
+            DateTime nextRun = schedule.nextBackupDate.ToLocalTime();
 
-            if (c.frequency != null && c.frequency.EndsWith(Daily, StringComparison.OrdinalIgnoreCase)) {
+            if (schedule.frequency != null && schedule.frequency.EndsWith(Daily, StringComparison.OrdinalIgnoreCase)) {
                 log.Info("The first task will be at: " + nextRun.Hour + ":" + nextRun.Minute);
                 result = CronScheduleBuilder.DailyAtHourAndMinute(nextRun.Hour, nextRun.Minute);
-            } else if (c.frequency != null && c.frequency.EndsWith(Weekly, StringComparison.OrdinalIgnoreCase)) {
+            } else if (schedule.frequency != null && schedule.frequency.EndsWith(Weekly, StringComparison.OrdinalIgnoreCase)) {
                 log.Info("The first weekly task will be at: " + nextRun.Hour + ":" + nextRun.Minute);
                 result = CronScheduleBuilder.WeeklyOnDayAndHourAndMinute(nextRun.DayOfWeek, nextRun.Hour, nextRun.Minute);
-            } else if (c.frequency != null && c.frequency.EndsWith(Monthly, StringComparison.OrdinalIgnoreCase)) {
+            } else if (schedule.frequency != null && schedule.frequency.EndsWith(Monthly, StringComparison.OrdinalIgnoreCase)) {
                 log.Info("The first monthly task will be at: " + nextRun.Hour + ":" + nextRun.Minute);
                 result = CronScheduleBuilder.MonthlyOnDayAndHourAndMinute(nextRun.Day, nextRun.Hour, nextRun.Minute);
             }
