@@ -20,8 +20,8 @@ namespace ValraNix.API.Controllers
             UserPreferences result = null;
             try
             {
-                Operator oprtr = OperatorModel.GetInstance().GetOperatorByEmail(token.LoginId);
-                result = UserPreferencesModel.GetInstance().GetUserPreferencesByOperatorId(oprtr.Id);
+                Operator requestOperator = OperatorModel.GetInstance().GetOperatorByEmail(token.LoginId);
+                result = UserPreferencesModel.GetInstance().GetUserPreferencesByOperatorId(requestOperator.Id);
             }
             catch(Exception ex)
             {
@@ -42,12 +42,12 @@ namespace ValraNix.API.Controllers
             string identifier = "";
             try
             {
-                Operator oprtr = OperatorModel.GetInstance().GetOperatorByEmail(token.LoginId);
+                Operator requestOperator = OperatorModel.GetInstance().GetOperatorByEmail(token.LoginId);
                 identifier = typeIdetifierMap["identifier"];
                 type = typeIdetifierMap["type"];
                 UserPreferences objUserPreferences
-                               = UserPreferencesModel.GetInstance().GetUserPreferencesByTypeaAndIdentifier(type, identifier, oprtr.Id);
-                operatorName = oprtr.Name;
+                               = UserPreferencesModel.GetInstance().GetUserPreferencesByTypeaAndIdentifier(type, identifier, requestOperator.Id);
+                operatorName = requestOperator.Name;
                 result = (objUserPreferences != null) ? objUserPreferences.UserPreferencePropertyMap : null;
             }
             catch(Exception ex)
@@ -68,10 +68,10 @@ namespace ValraNix.API.Controllers
             string identifier = "";
             try
             {
-                Operator oprtr = OperatorModel.GetInstance().GetOperatorByEmail(token.LoginId);
+                Operator requestOperator = OperatorModel.GetInstance().GetOperatorByEmail(token.LoginId);
                 identifier = userPreferencePropertyMap["identifier"];
-                result = UserPreferencesModel.GetInstance().GetUserPreferencesByTypeaAndIdentifier(type, identifier, oprtr.Id);
-                operatorName = oprtr.Name;
+                result = UserPreferencesModel.GetInstance().GetUserPreferencesByTypeaAndIdentifier(type, identifier, requestOperator.Id);
+                operatorName = requestOperator.Name;
                 if (result != null)
                 {
                     result.UserPreferencePropertyMap = userPreferencePropertyMap;
@@ -104,13 +104,13 @@ namespace ValraNix.API.Controllers
             string operatorName = "";
             try
             {
-                Operator oprtr = OperatorModel.GetInstance().GetOperatorByEmail(token.LoginId);
+                Operator requestOperator = OperatorModel.GetInstance().GetOperatorByEmail(token.LoginId);
                 UserPreferences objUserPreferences =
                     UserPreferencesModel.GetInstance().GetUserPreferencesByTypeaAndIdentifier(userPreference.Type,
-                                                                                 userPreference.Identifier, oprtr.Id);
-                operatorName = oprtr.Name;
-                userPreference.OperatorId = oprtr.Id;
-                userPreference.TenantId = oprtr.TenantId;
+                                                                                 userPreference.Identifier, requestOperator.Id);
+                operatorName = requestOperator.Name;
+                userPreference.OperatorId = requestOperator.Id;
+                userPreference.TenantId = requestOperator.TenantId;
 
                 if (objUserPreferences != null)
                 {
@@ -141,11 +141,11 @@ namespace ValraNix.API.Controllers
             string operatorName = "";
             try
             {
-                Operator oprtr = OperatorModel.GetInstance().GetOperatorByEmail(token.LoginId);
+                Operator requestOperator = OperatorModel.GetInstance().GetOperatorByEmail(token.LoginId);
                 string type = userPreference.Type;
                 Dictionary<string, string> shownPropMap = userPreference.UserPreferencePropertyMap;
-                objUserPreferences = UserPreferencesModel.GetInstance().GetUserPreferencesByType(type, oprtr.Id);
-                operatorName = oprtr.Name;
+                objUserPreferences = UserPreferencesModel.GetInstance().GetUserPreferencesByType(type, requestOperator.Id);
+                operatorName = requestOperator.Name;
 
                 if (objUserPreferences != null)
                 {
@@ -188,8 +188,8 @@ namespace ValraNix.API.Controllers
                 }
                 else
                 {
-                    userPreference.OperatorId = oprtr.Id;
-                    userPreference.TenantId = oprtr.TenantId;
+                    userPreference.OperatorId = requestOperator.Id;
+                    userPreference.TenantId = requestOperator.TenantId;
                     UserPreferencesModel.GetInstance().AddUserPreferences(userPreference);
                     objUserPreferences = userPreference;
                 }
@@ -213,11 +213,11 @@ namespace ValraNix.API.Controllers
             string type = "";
             try
             {
-                Operator oprtr = OperatorModel.GetInstance().GetOperatorByEmail(token.LoginId);
+                Operator requestOperator = OperatorModel.GetInstance().GetOperatorByEmail(token.LoginId);
                 type = userPreference.Type;
                 result = UserPreferencesModel.GetInstance().GetUserPreferencesByType
-                    (type, oprtr.Id);
-                operatorName = oprtr.Name;
+                    (type, requestOperator.Id);
+                operatorName = requestOperator.Name;
             }
             catch (Exception ex)
             {
@@ -234,15 +234,15 @@ namespace ValraNix.API.Controllers
         public IActionResult PostPagination([FromBody] UserPreferences userPreference)
         {
             Token token = GetTokenFromHeader();
-            Operator oprtr = OperatorModel.GetInstance().GetOperatorByEmail(token.LoginId);
-            string operatorName = oprtr.Name;
+            Operator requestOperator = OperatorModel.GetInstance().GetOperatorByEmail(token.LoginId);
+            string operatorName = requestOperator.Name;
             string type = userPreference.Type;
             UserPreferences objUserPreferences = null;
             try
             {
                 Dictionary<string, string> newPaginationMap = userPreference.UserPreferencePropertyMap;
                 objUserPreferences = UserPreferencesModel.GetInstance().GetUserPreferencesByType(type,
-                                                                                  oprtr.Id);
+                                                                                  requestOperator.Id);
                 if (objUserPreferences != null)
                 {
                     Dictionary<string, string> propMap = objUserPreferences.UserPreferencePropertyMap;
@@ -278,8 +278,8 @@ namespace ValraNix.API.Controllers
                 }
                 else
                 {
-                    userPreference.OperatorId = oprtr.Id;
-                    userPreference.TenantId = oprtr.TenantId;
+                    userPreference.OperatorId = requestOperator.Id;
+                    userPreference.TenantId = requestOperator.TenantId;
                     UserPreferencesModel.GetInstance().AddUserPreferences(userPreference);
                     objUserPreferences = userPreference;
                 }
@@ -298,14 +298,14 @@ namespace ValraNix.API.Controllers
         public IActionResult GetPagination([FromBody] UserPreferences userPreference)
         {
             Token token = GetTokenFromHeader();
-            Operator oprtr = OperatorModel.GetInstance().GetOperatorByEmail(token.LoginId);
-            string operatorName = oprtr.Name;
+            Operator requestOperator = OperatorModel.GetInstance().GetOperatorByEmail(token.LoginId);
+            string operatorName = requestOperator.Name;
             string type = userPreference.Type;
             UserPreferences result = null;
             try
             {
                 result = UserPreferencesModel.GetInstance().GetUserPreferencesByType
-                    (type, oprtr.Id);
+                    (type, requestOperator.Id);
             }
             catch (Exception ex)
             {
