@@ -66,11 +66,11 @@ namespace ValraNix.API.Models
                 log.Error("AvailableUpdatesModel.GetAvailableUpdatesView" + ex.ToString());
                 throw ex;
             }
-            var items_result = convertToView(items);
+            var views = convertToView(items);
             page.TotalItems = (int)total;
             page.CurrentMax = max;
             page.CurrentOffset = offset;
-            page.Items = items_result;
+            page.Items = views;
             return page;
         }
 
@@ -116,30 +116,30 @@ namespace ValraNix.API.Models
                 total = allItems.Count();
 
             }
-            var items_result = convertToView(allItems);
+            var views = convertToView(allItems);
             page.TotalItems = (int)total;
-            page.Items = items_result;
+            page.Items = views;
             return page;
         }
 
         private static List<AvailableUpdateView> convertToView(List<AvailableUpdate> items)
         {
-            var items_result = new List<AvailableUpdateView>();
-            foreach (AvailableUpdate au in items)
+            var views = new List<AvailableUpdateView>();
+            foreach (AvailableUpdate update in items)
             {
                 var availableUpdateView = new AvailableUpdateView();
-                availableUpdateView.Id = au.Id;
-                availableUpdateView.Name = au.Name;
-                availableUpdateView.Description = au.Description;
-                availableUpdateView.PublishedOn = au.PublishedOn;
-                availableUpdateView.Version = au.Version;
-                availableUpdateView.Path = au.Path;
+                availableUpdateView.Id = update.Id;
+                availableUpdateView.Name = update.Name;
+                availableUpdateView.Description = update.Description;
+                availableUpdateView.PublishedOn = update.PublishedOn;
+                availableUpdateView.Version = update.Version;
+                availableUpdateView.Path = update.Path;
 
                 availableUpdateView.Groups = GroupModel.GetInstance().GetGroupsByUpdate(availableUpdateView.Id).ToList();
-                items_result.Add(availableUpdateView);
+                views.Add(availableUpdateView);
             }
 
-            return items_result;
+            return views;
         }
 
         public AvailableUpdate GetAvailableUpdates(string id, string tenantId)
